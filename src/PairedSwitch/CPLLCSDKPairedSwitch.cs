@@ -1,0 +1,143 @@
+using System.Collections.Generic;
+using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK.Definitions;
+using SOLNOTEC.SDK.Device;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+using Crestron.DeviceDrivers.EntityModel.Data;
+
+namespace SOLNOTEC.SDK.Platform
+{
+    public class CPLLCSDKPairedSwitch : CPLLCSDKPlatformExtension
+    {
+        private SOLNOTECRelayDevice _device;
+        private CPLLCSDKDeviceRelay _deviceControl;
+
+        public CPLLCSDKPairedSwitch(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false)
+            : base(owner, device.ID)
+        {
+            Device = device;                                    // External assignment Needed
+            _device = device;                                   // External assignment Needed
+
+            Base = this;                                        // This plugin
+            Entity = this;                                      // This plugin
+
+            _module = ModuleName_PlugPaired_Switch;
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Outlet;
+
+            Settings.ui = ServiceAPI_Configuration_Device;
+            Settings.hasAuto = false;
+
+            Settings.coverType = ModuleName_PlugPaired_Switch;
+            Settings.uiTitle = "Power";
+
+            Settings.isDevice = true;
+
+            Settings.iconClose = ServiceAPI_Image_Power;
+            Settings.textClose = "Power";
+            Settings.uiClose = "OFF";
+            Settings.uiCloseFeedback = "OFF";
+            Settings.hasClose = true;
+
+            Settings.iconOpen = ServiceAPI_Image_Lamp;
+            Settings.textOpen = "Power";
+            Settings.uiOpen = "ON";
+            Settings.uiOpenFeedback = "ON";
+            Settings.hasOpen = true;
+
+            Settings.hasClick = true;
+            Settings.hasPin = true;
+            Settings.hasTileOnly = true;
+
+            Settings.uiAutoMinutes = "Minutes";
+            Settings.uiAutoSeconds = "Seconds";
+
+            Settings.promptScreen = true;    
+            Settings.promptClick = true;  
+            Settings.promptFields = true;
+            Settings.promptPin = true;
+            Settings.promptAuto = true;
+            Settings.promptAutoSeconds = true;
+            Settings.promptFeedback = false;
+            Settings.promptTileOnly = true;
+            Settings.promptPolling = device.hasPolling;
+            Settings.promptIcons = true;
+
+            device.URL = ModuleName_PlugPaired_Switch;
+
+            _deviceControl = new CPLLCSDKDeviceRelay(Base, _device);
+
+            _deviceControl.establishAttributes(ApplyConfigurationItems);
+
+            _deviceControl.establishProperties();
+        }
+
+        public override string ToString()
+        {
+            return ModuleName_PlugPaired_Switch + _device.Name;
+        }
+
+        public override void updateDevice(SOLNOTECBaseDevice device)
+        {
+            onConsole?.Invoke("SOLNOTEC " + _device.Name + Str_i_WithCommand);
+
+            _device = (SOLNOTECRelayDevice)device;
+        }
+
+        public override void Link()
+        {
+            onConsole?.Invoke(string.Format(Fmt_wd_IsTestingWithCommand, ModuleName_PlugPaired_Switch, _device.Name, isTesting));
+            _name = _device.Name;
+
+            _deviceControl.onConsole = toConsole;
+            _deviceControl.onException = onException;
+
+            _deviceControl.Link();
+        }
+
+        protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
+        {
+            onConsole?.Invoke(string.Format(Fmt_wsdd_IsDeviceStepId, ModuleName_PlugPaired_Switch, _device.Name, action, stepId));
+
+            if (stepId == Fmt_d_DefaultLoss) { return null; }
+
+            base.ApplyConfigurationItems(action, stepId, values);
+            if (eDict.Count == 0)
+            {
+                _deviceControl.RetrieveAttributes();
+
+                _deviceControl.establishActions();
+
+                _deviceControl.establishEvents();
+
+                _deviceControl.handleInitialization();
+
+                _deviceControl.update();
+
+                RaiseDefinitionChangedEvent();
+
+                onEnd();
+
+                if (_device.hasPolling) { _device.pollingUpdate(); }
+            }
+
+            return handleApplyConfigurationItemsReturn();
+        }
+
+        public override void Update()
+        {
+            _deviceControl.update();
+        }
+
+        public override void onInitialize()
+        {
+            _deviceControl.updateUIInitialize();
+        }
+
+        public override void onUpdate()
+        {
+            _deviceControl.updateUI();
+        }
+    }
+}

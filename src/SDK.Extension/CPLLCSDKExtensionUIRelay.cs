@@ -1,0 +1,490 @@
+using System;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+
+using SOLNOTEC.SDK.UIX;
+using SOLNOTEC.BaseClass;
+
+namespace SOLNOTEC.SDK.Extension
+{
+    public class CPLLCSDKExtensionUIRelay : CPLLCSDKExtensionUIBase
+    {
+        #region Constants
+
+        public const int totalIDs = 2;
+
+        #endregion
+
+        #region Delegates
+        public Action<string, string> onStateChanged;
+        public Action<bool> onValueChanged;
+        public Action onButtonPressed;
+        #endregion
+
+        #region Fields
+        private CPLLCSDKUIXButton _on;
+        private CPLLCSDKUIXButton _off;
+        private bool _value;
+        private bool _waiting;
+        private CPLLCSDKExtensionUIButton _ceOn;
+        private CPLLCSDKExtensionUIButton _ceOff;
+        private bool _alwaysTrigger;
+        private string _mrFeedback;
+        private bool _hasMirror;
+        private int _mode;
+        #endregion
+
+        #region Constructors
+        public CPLLCSDKExtensionUIRelay(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id, CPLLCSDKUIXButton on, CPLLCSDKUIXButton off, bool isList = false, bool alwaysTrigger = false) // constructor
+            : base()
+        {
+            Owner = owner;
+            Device = device;
+            Settings = settings;
+            coverType = Settings.coverType;
+            Id = id;
+            this.isList = isList;
+            _alwaysTrigger = alwaysTrigger;
+
+            Prefix = "R";
+
+            On = on;
+            Off = off;
+            Value = Device.isOn;
+
+            On.noAttributes = true; // Relays used as "actions" do not have attributes
+            Off.noAttributes = true;
+            // The Relay is composed of 2 "Action" Buttons - this is to allow for the drop-down-listbox workaround
+            // also our onPressed handler but ONLY on the physical UI
+
+            ceOn = new CPLLCSDKExtensionUIButton(Owner, name, id, On);
+            ceOff = new CPLLCSDKExtensionUIButton(Owner, name, id + 1, Off);
+        }
+        #endregion
+
+        #region Event Handlers
+        private void handleOnClick()
+        {
+            handlePress(true);
+        }
+
+        private void handleOffClick()
+        {
+            handlePress(false);
+        }
+
+        protected virtual void handlePress(bool state)
+        {
+            onConsole?.Invoke($"{Id}: {name}.handlePress({state})");
+            if (!isActive) return;
+
+            // This is the User manifesting a press -- invoke the PressHandler to raise the event(s) on the Physical UI
+            onButtonPressed?.Invoke();
+            setValue(state, false);
+        }
+
+        private void handleToggle()
+        {
+            handlePress(!Value);
+        }
+
+        #endregion
+
+        #region Properties
+        public CPLLCSDKUIXButton On
+        {
+            get { return _on; }
+            set { _on = value; }
+        }
+
+        public CPLLCSDKUIXButton Off
+        {
+            get { return _off; }
+            set { _off = value; }
+        }
+
+        public bool Value
+        {
+            get { return _value; }
+            set { _value = value; }
+        }
+
+        public bool isWaiting
+        {
+            get { return _waiting; }
+            set { _waiting = value; }
+        }
+
+        #region Component Extensions
+        private CPLLCSDKExtensionUIButton ceOn
+        {
+            get { return _ceOn; }
+            set { _ceOn = value; }
+        }
+
+        private CPLLCSDKExtensionUIButton ceOff
+        {
+            get { return _ceOff; }
+            set { _ceOff = value; }
+        }
+        #endregion
+
+        private bool alwaysTrigger
+        {
+            get { return _alwaysTrigger; }
+            set { _alwaysTrigger = value; }
+        }
+
+        private string mrFeedback
+        {
+            get { return _mrFeedback; }
+            set { _mrFeedback = value; }
+        }
+
+        private bool hasMirror
+        {
+            get { return _hasMirror; }
+            set { _hasMirror = value; }
+        }
+
+        private int mode
+        {
+            get { return _mode; }
+            set { _mode = value; }
+        }
+
+        private string key
+        {
+            get { return string.Format("{0}-VALUE", coverType); }
+        }
+
+        private string hTitle
+        {
+            get { return string.Format("{0}-TITLE", coverType); }
+        }
+
+        private string actionFB
+        {
+            get { return string.Format("{0}-TOGGLE", coverType); }
+        }
+
+        private string hIcon(string state)
+        {
+            return string.Format("{0}-{1}-ICON", coverType, state);
+        }
+
+        private string uiText(string state)
+        {
+            return string.Format("{0}-{1}-TEXT", coverType, state);
+        }
+
+        private string uiFeedback(string state)
+        {
+            return string.Format("{0}-{1}-FEEDBACK", coverType, state);
+        }
+        #endregion
+
+        #region Logic
+
+        public void toggle()
+        {
+            onConsole?.Invoke($"{Id}: {name}.toggle({Value})");
+            if (!isActive) return;
+
+            // This method is used for the "Command to Device" interface and to simulate a press
+
+            onButtonPressed?.Invoke(); // Simulate the push of the button outside the driver
+            setValue(!Value, false);
+        }
+
+        public void command(bool state)
+        {
+            onConsole?.Invoke($"{Id}: {name}.command({state})");
+            setValue(state, false);
+        }
+
+        public void setFeedback(bool state)
+        {
+            onConsole?.Invoke($"{Id}: {name}.setFeedback({state})");
+            setValue(state, true);
+        }
+
+        public void setValue(bool state)
+        {
+            onConsole?.Invoke($"{Id}: {name}.setValue({state})");
+            store(state);
+        }
+
+        private void setValue(bool state, bool isFeedback)
+        {
+            try
+            {
+                onConsole?.Invoke($"{Id}: {name}.setValue({state}, {isFeedback}) USEFEEDBACK: {Settings.useOnlyFeedback}");
+                if (!isActive) return;
+
+                using (Owner.Base.PropertyChangeTracker.StartBatchedUpdate())
+                {
+                    isWaiting = ((Settings.useOnlyFeedback) && (!isFeedback));
+
+                    // In "useOnlyFeedback" mode we can toggle the UI but we are not going to dirty the Feedback event
+                    // as the Feedback event should only remaining firing if the input drops - once the User
+                    // has manifest a Trigger request (see handlePress) and the Signal hasn't dropped,
+                    // this just going to be a rainbow colored journey to nowhere.
+                    // That being said, we want to use method to simulate a press remotely (with
+                    // Driver Changed invoked) and also want to show the "waiting" condition on
+                    // the button...
+
+                    // Notice that an initial Trigger or Feedback that is False will
+                    // render the Button in its False state. On the other hand a true
+                    // will force the Button into a "waiting" state until its resolution.
+
+                    if (!isWaiting) store(state); // Store the state...
+
+                    updateUI(true, true);
+                    onStateChanged?.Invoke(getIcon(), getFB()); // Notify the CPLLCSDKExtensionUIFB that the values have changed...
+
+                    if (!isFeedback) onValueChanged?.Invoke(state); // Notify the Driver that the value has changed - this is effectively DriverTriggerChanged
+
+                }
+
+                // autoTrigger the events associated with the individual buttons...
+                if (state) doOn();
+                else doOff();
+            }
+            catch (Exception e)
+            {
+                onException?.Invoke($"{Id}: {name}.setValue()", e);
+            }
+        }
+        #endregion
+
+        #region Attributes
+        private void store(bool b)
+        {
+            onConsole?.Invoke($"{Id}: {name}.store({b})");
+            _value = b;
+            storeSaved(key, _value ? bTrue : bFalse);
+        }
+        #endregion
+
+        #region System Methods overridden
+        public override string Name
+        {
+            get { return name; }
+            set
+            {
+                name = value;
+                ceOn.Name = value; // Force the change here - we don't need to ask for permission because we haven't changed the definition...
+                ceOff.Name = value; // Force the change here - we don't need to ask for permission because we haven't changed the definition...
+            }
+        }
+
+        public string uiPage { set { mrFeedback = CPLLCSDKUIX.uiPageSubTitle(value); hasMirror = true; } }
+
+        public string getLabel()
+        {
+            if (!Value) return Off.uiText;
+
+            return On.uiText;
+        }
+
+        public string getIcon()
+        {
+            if (isWaiting) return "icEllipsis";
+            if (!Value) return Off.icon;
+
+            return On.icon;
+        }
+
+        public string getFB()
+        {
+            if (isWaiting) return "{" + (Value ? Off.uiFeedback : On.uiFeedback) + "-EYE}";
+            if (!Value) return Off.uiFeedback;
+
+            return On.uiFeedback;
+        }
+
+        public override void Dispose()
+        {
+            onConsole?.Invoke($"{Id}: {name}.Dispose()");
+            ceOn?.Dispose();
+            ceOff?.Dispose();
+        }
+
+        public override void Link(bool isTesting = false)
+        {
+            onConsole?.Invoke($"{Id}: {name}.Link({isTesting})");
+            base.Link(isTesting);
+
+            ceOn.onConsole = (s) => { onConsole?.Invoke(s); };
+            ceOn.onException = onException;
+            ceOn.onButtonPressed = handleOnClick;
+
+            ceOff.onConsole = (s) => { onConsole?.Invoke(s); };
+            ceOff.onException = onException;
+            ceOff.onButtonPressed = handleOffClick;
+        }
+
+        public override void establishAttributes()
+        {
+            onConsole?.Invoke($"{Id}: {name}.establishAttributes() PROMPT: {CoverDefinition.promptFields}");
+
+            addSaved(key, bFalse);
+
+            if (!CoverDefinition.promptFields) return;
+
+            if (!titleIsProtected)
+            {
+                string uiStr = CPLLCIO.checkTranslation(CoverDefinition.uiTitle); // ensure the translation text is bundled
+                Owner.UIDef.addString(hTitle, hCover, uiTitle, uiStr, true, false);
+            }
+
+            Owner.UIDef.addString(hIcon("ON"), $"{name} {On.uiText} Icon", $"Icon for {On.uiText}", On.icon, true, false);
+            Owner.UIDef.addString(uiText("ON"), $"{name} {On.uiText} Text", $"Text for {On.uiText} State", On.uiText, true, false);
+            Owner.UIDef.addString(uiFeedback("ON"), $"{name} {On.uiText} Feedback", $"Feedback for {On.uiText}", On.uiText, true, false);
+
+            Owner.UIDef.addString(hIcon("OFF"), $"{name} {Off.uiText} Icon", $"Icon for {Off.uiText}", Off.icon, true, false);
+            Owner.UIDef.addString(uiText("OFF"), $"{name} {Off.uiText} Text", $"Text for {Off.uiText} State", Off.uiText, true, false);
+            Owner.UIDef.addString(uiFeedback("OFF"), $"{name} {Off.uiText} Feedback", $"Feedback for {Off.uiText}", Off.uiText, true, false);
+        }
+
+        public override void retrieveAttributes()
+        {
+            Value = (getSaved(key, bFalse) == bTrue);
+            onConsole?.Invoke($"{Id}: {name}.retrieveAttributes() [{Value} {CoverDefinition.promptFields}]");
+            if (!CoverDefinition.promptFields) return;
+            if (!titleIsProtected) CoverDefinition.uiTitle = Owner.UIDef.getString(hTitle); // Pull the UI Definition down to the CoverDefinition - it shouldn't have the new UI cover title loaded into it!
+            On.icon = Owner.UIDef.getString(hIcon("ON"));
+            On.uiText = Owner.UIDef.getString(uiText("ON"));
+            On.uiFeedback = Owner.UIDef.getString(uiFeedback("ON"));
+            On.uiMoving = On.uiFeedback;
+            On.text = On.uiText; // initialize the Text field too...
+
+            Off.icon = Owner.UIDef.getString(hIcon("OFF"));
+            Off.uiText = Owner.UIDef.getString(uiText("OFF"));
+            Off.uiFeedback = Owner.UIDef.getString(uiFeedback("OFF"));
+            Off.uiMoving = Off.uiFeedback;
+            Off.text = Off.uiText;
+        }
+
+        public override void establishProperties()
+        {
+            onConsole?.Invoke($"{Id}: {name}.establishProperties()");
+
+            ceOn.establishProperties();
+            ceOff.establishProperties();
+        }
+
+        public override void establishActions()
+        {
+            onConsole?.Invoke($"{Id}: {name}.establishActions() ACTIONS: {CoverDefinition.hasActions}");
+
+            ceOn.usePress = false; // The Button is composed of 2 "Action" Buttons - 2 methods to interact with it and the UI
+            ceOn.hasSequence = CoverDefinition.hasActions;
+            ceOn.establishActions();
+
+            ceOff.usePress = false; // The Button is composed of 2 "Action" Buttons - 2 methods to interact with it and the UI
+            ceOff.hasSequence = CoverDefinition.hasActions;
+            ceOff.establishActions();
+
+            // This requires a separate CASE because it is a UI type action that corresponds to the "TOGGLE" get/set method above not the "Command" method...
+            removeAction(actionFB);
+            if (CoverDefinition.hasActions)
+            {
+                addSequenceAction(actionFB, $"{friendlyName(name, "Toggle")}", handleToggle);
+            }
+            addUIAction(actionUI, doUIActions);
+        }
+
+        private void doUIActions()
+        {
+            onConsole?.Invoke($"{Id}: {name}.actionUI() [{CoverDefinition.hasClick} {CoverDefinition.eatClick}]");
+            if ((!CoverDefinition.hasClick) || (CoverDefinition.eatClick) || (CoverDefinition.hasPin)) return; // Fire handleOnClick only if hasClick and do not "eatClick" and do not "hasPin"
+            toggle();
+        }
+
+        public override void establishEvents()
+        {
+            onConsole?.Invoke($"{Id}: {name}.establishEvents()");
+
+            ceOn.usePressed = false; // CPLLCSDKExtensionUIButton has a feature to add the methods for Feedback - this doesn't apply here...
+            ceOn.establishEvents();
+
+            ceOff.usePressed = false; // CPLLCSDKExtensionUIButton has a feature to add the methods for Feedback - this doesn't apply here...
+            ceOff.establishEvents();
+
+            useEvents = true;
+        }
+
+        private void doOn()
+        {
+            onConsole?.Invoke($"{Id}: {name}.doOn()");
+
+            if ((( mode != 1 ) || ( alwaysTrigger )))
+            {
+                if (useEvents) ceOn.triggerEvent();
+            }
+
+            mode = 1;
+        }
+
+        private void doOff()
+        {
+            onConsole?.Invoke($"{Id}: {name}.doOff()");
+            if ((( mode != 2 ) || ( alwaysTrigger )))
+            {
+                if (useEvents) ceOff.triggerEvent();
+            }
+            mode = 2;
+        }
+        #endregion
+
+        #region UI
+        public override string createUI(int indent = 15)
+        {
+            onConsole?.Invoke($"{Id}: {name}.createUI({indent})");
+
+            string str = CPLLCSDKUIX.uiButtonGroupBegin(indent);
+            str += ceOn.createUI(indent + 3);
+            str += ceOff.createUI(indent + 3);
+            str += CPLLCSDKUIX.uiButtonGroupEnd(indent);
+
+            return str;
+        }
+
+        public override void initializeUI()
+        {
+            onConsole?.Invoke($"{Id}: {name}.initializeUI() ON {On.text} OFF {Off.text}");
+            base.setProperty(uiTitle, CoverDefinition.uiTitle);
+
+            ceOn.initializeUI();
+            ceOff.initializeUI();
+
+            if (hasMirror) base.setProperty(mrFeedback, getFB());
+
+            initializedUI = true;
+        }
+
+        public override void updateUI(bool visible = true, bool enabled = true)
+        {
+            onConsole?.Invoke($"{Id}: {name}.updateUI() [{Value} {CoverDefinition.uiTitle}]");
+            if (initializedUI == false) initializeUI();
+
+            ceOn.updateUI(On.active, ((false == isWaiting) && (false == Value)));
+            ceOff.updateUI(Off.active, ((false == isWaiting) && (true == Value)));
+
+            if (titleIsProtected)
+            {
+                if (hasMirror) base.setProperty(mrFeedback, getFB());
+            }
+            else
+            {
+                base.setProperty(uiTitle, CoverDefinition.uiTitle);
+            }
+
+            base.setProperty(mrIcon, getIcon());
+            base.setProperty(FBm, getFB());
+            base.setProperty(FB, getFB());
+        }
+        #endregion
+    }
+}

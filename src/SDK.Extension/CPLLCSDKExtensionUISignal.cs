@@ -1,0 +1,168 @@
+using System;
+using Crestron.DeviceDrivers.SDK;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+
+namespace SOLNOTEC.SDK.Extension
+{
+    public class CPLLCSDKExtensionUISignal : CPLLCSDKExtensionUIStatusButton
+    {
+        #region Constants
+        public const string iconActive = "icRemoteButtonGreen";
+        public const string iconInactive = "icRemoteButtonRed";
+        #endregion
+
+        #region Delegates
+        public Action<bool> onStateChanged;
+        #endregion
+
+        #region Fields
+        private int _number;
+        private string _input = string.Empty;
+        private bool _state;
+        #endregion
+
+        #region Constructors
+        public CPLLCSDKExtensionUISignal(ICPLLCOwner owner, int id, int number)
+            : base(owner, $"SIGNAL-{number}", id, new CPLLCSDKUIXButton() { index = number - 1, hasAction = true,hasNavigation = false, hasStatusIcon = true, uiText = "Empty" })
+        {
+            Number = number;
+            hasSequence = false; // the default for all messengers for actions is to add them to the Sequence DropDown which is totally annoying...
+            hasEvent = false; // the default for all messengers for events is to create an advanced event which is totally annoying...
+            triggerOnPress = false; // the default for all messengers for actions is to create an OnClick event when *no* advanced events exist, but we don't want that either...
+
+            onButtonPressed = handleToggle; // the physical iPad button was pressed...
+        }
+        #endregion
+
+        #region Properties
+        public int Number
+        {
+            get { return _number; }
+            private set { _number = value; }
+        }
+
+        public string SignalName
+        {
+            get { return _input; }
+            private set { _input = value; }
+        }
+
+        public bool State
+        {
+            get { return _state; }
+            private set { _state = value; }
+        }
+
+        public bool isUsed
+        {
+            get { return !string.IsNullOrEmpty(SignalName); }
+        }
+
+        public string ioName
+        {
+            get { return $"EXPANSIONSIGNAL-{Number}"; }
+        }
+
+        public string ioSaved
+        {
+            get { return $"EXPANSIONSTATE-{Number}"; }
+        }
+
+        public string caRaise
+        {
+            get { return $"RAISE-{Number}"; }
+        }
+
+        public string caLower
+        {
+            get { return $"LOWER-{Number}"; }
+        }
+        #endregion
+
+        #region Attributes
+        public override void establishAttributes()
+        {
+            onConsole?.Invoke($"{Id}: {name}.establishAttributes()");
+
+            Owner.UIDef.addString(ioName, $"SIGNAL-{Number}", UIPageIOBoardLabel, string.Empty, false, false);
+            addSaved(ioSaved, false);
+        }
+
+        public override void retrieveAttributes()
+        {
+            onConsole?.Invoke($"{Id}: {name}.retrieveAttributes()");
+
+            SignalName = Owner.UIDef.getString(ioName)?.Trim() ?? string.Empty;
+            State = getSaved(ioSaved, false);
+
+            Label = SignalName;
+            Value.text = SignalName;
+            Value.active = isUsed; // don't display it if its NOT used...
+        }
+        #endregion
+
+        #region Logic
+        public override void establishActions()
+        {
+            onConsole?.Invoke($"{Id}: {name}.establishActions() USED: {isUsed}");
+
+            base.establishActions();
+
+            removeAction(caRaise);
+            removeAction(caLower);
+        }
+
+        public void raise()
+        {
+            onConsole?.Invoke($"{Id}: {name}.raise()");
+
+            handlePress(true);
+        }
+
+
+        public void lower()
+        {
+            onConsole?.Invoke($"{Id}: {name}.lower()");
+
+            handlePress(false);
+        }
+
+
+        private void handlePress(bool b)
+        {
+            onConsole?.Invoke($"{Id}: {name}.handlePress({b}) IsActive {isActive} IsUsed {isUsed}");
+            if ((!isActive) || (!isUsed)) return;
+
+            setState(b);
+            onStateChanged?.Invoke(b);
+        }
+
+        public override void initializeUI()
+        {
+            onConsole?.Invoke($"{Id}: {name}.initializeUI()");
+
+            updateUI();
+        }
+
+        public void setState(bool state)
+        {
+            onConsole?.Invoke($"{Id}: {name}.setState({state})");
+
+            State = state;
+            storeSaved(ioSaved, state);
+
+            updateUI();
+        }
+
+        private void updateUI()
+        {
+            updateUI(SignalName, State ? iconActive : iconInactive, State ? ftactive : ftinactive, Value.uiText, isUsed);
+        }
+
+        private void handleToggle()
+        {
+            handlePress(!State);
+        }
+        #endregion
+    }
+}

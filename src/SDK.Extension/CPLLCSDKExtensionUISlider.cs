@@ -1,0 +1,103 @@
+using Crestron.DeviceDrivers.SDK.EntityModel;
+using SOLNOTEC.SDK.UIX;
+using SOLNOTEC.BaseClass;
+
+namespace SOLNOTEC.SDK.Extension
+{
+    public class CPLLCSDKExtensionUISlider<T> : CPLLCSDKExtensionUIValue<T>
+    {
+        #region Fields
+        private bool _isMinutes;
+        private bool _useSegmented;
+        private bool _useGroup = true;
+        private string _format = "N0";
+        #endregion
+
+        #region Constructors
+        public CPLLCSDKExtensionUISlider(ICPLLCOwner owner, string type, int id, string units = "") : base(owner, type, id, "SGNS") // virtual constructor
+        {
+            Units = units;
+            isMinutes = (units == "MIN");
+        }
+        #endregion
+
+        #region Properties
+        public bool isMinutes
+        {
+            get { return _isMinutes; }
+            set { _isMinutes = value; }
+        }
+
+        public bool useSegmented
+        {
+            get { return _useSegmented; }
+            set { _useSegmented = value; }
+        }
+
+        public bool useGroup
+        {
+            get { return _useGroup; }
+            set { _useGroup = value; }
+        }
+
+        public string Format
+        {
+            get { return _format; }
+            set { _format = value; }
+        }
+
+        public string prFormat { get { return pr("Format"); } }
+        #endregion
+
+        #region System Methods
+        public override void establishProperties()
+        {
+            onConsole?.Invoke($"{Id}: {name}.establishProperties()");
+            base.establishProperties(); // Defer
+            base.addProperty<string>(prFormat, null, null);
+        }
+        #endregion
+
+        #region UI
+        public override string createUI(int indent = 15)
+        {
+            onConsole?.Invoke($"{Id}: {name}.createUI({indent}) {useSegmented} {useGroup}");
+
+            int I = (useGroup) ? (indent + 3) : indent;
+
+            string s = (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiBeginOfLine(UIXComponentType.Segmented, I);
+            s += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiId(Id + "10");
+            s += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiLabel(prLabel);
+            s += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiValue(prValue);
+            s += (!useSegmented) ? string.Empty : uiCommon();
+            s += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiEndofLine();
+
+            string s2 = CPLLCSDKUIX.uiBeginOfLine(UIXComponentType.Slider, I);
+            s2 += CPLLCSDKUIX.uiId(Id + "20");
+            s2 += CPLLCSDKUIX.uiLabel(prLabel);
+            s2 += CPLLCSDKUIX.uiValue(prValue);
+            s2 += CPLLCSDKUIX.uiFormat(prFormat);
+            s2 += uiCommon();
+            s2 += CPLLCSDKUIX.uiEndofLine();
+
+            return  ((useGroup) ? CPLLCSDKUIX.uiControlGroupBegin(indent) : string.Empty) + s + s2 + ((useGroup) ? CPLLCSDKUIX.uiControlGroupEnd(indent) : string.Empty);
+        }
+
+        public override void initializeUI()
+        {
+            onConsole?.Invoke($"{Id}: {name}.initializeUI() [{Format}]");
+
+            base.initializeUI();
+            setProperty(prFormat, Format);
+        }
+
+        public void setFormat(string format)
+        {
+            onConsole?.Invoke($"{Id}: {name}.setFormat({format})");
+
+            Format = format;
+            setProperty(prFormat, Format);
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,68 @@
+using SOLNOTEC.BaseClass;
+using Crestron.DeviceDrivers.SDK.Standard;
+
+namespace SOLNOTEC.SDK.Extension
+{
+  public class CPLLCSDKExtensionUITransitions : CPLLCSDKExtensionUIBase
+  {
+    #region Constants
+    public const int totalIDs = 0;
+    #endregion
+    #region Constructor
+    public CPLLCSDKExtensionUITransitions(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id, bool isList = false)
+    {
+      this.owner = owner;
+      this.device = device;
+      this.settings = settings;
+      coverType = settings.coverType;
+      Id = id;
+      this.isList = isList;
+      Prefix = "Transition";
+    }
+    #endregion
+    #region Busyness
+    private string TransitionOpen
+    {
+      get
+      {
+        return string.Format("{0} Transition Open", device.device.Id);
+      }
+    }
+    private string TransitionClose
+    {
+      get
+      {
+        return string.Format("{0} Transition Close", device.device.Id);
+      }
+    }
+    #endregion
+    #region Methods
+    public override void Dispose()
+    {
+      onConsole?.Invoke(Id + " " + Title + " Dispose...");
+    }
+    public override void establishAttributes()
+    {
+      onConsole?.Invoke(string.Format("{0} {1} Attributes...({2})", Id, Title, settings.promptTransition));
+      SOLNOTECBaseDeviceOpenCloseStop c4 = device as SOLNOTECBaseDeviceOpenCloseStop;
+      if (c4 == null || !settings.promptTransition) return;
+
+      owner.nd.addNumber(TransitionClose, "C4 Transition Close Time", "Transition (seconds) to fully close windows", (int)(c4.transitionOpen / 1000));
+      owner.nd.addNumber(TransitionOpen, "C4 Transition Open Time", "Transition (seconds) to fully open windows", (int)(c4.transitionClose / 1000));
+    }
+    public override void retrieveAttributes()
+    {
+      onConsole?.Invoke(string.Format("{0} {1} Attributes...({2})", Id, Title, settings.promptTransition));
+      SOLNOTECBaseDeviceOpenCloseStop c4 = device as SOLNOTECBaseDeviceOpenCloseStop;
+      if (c4 == null || !settings.promptTransition) return;
+
+      c4.transitionOpen = owner.nd.getLong(TransitionClose) * 1000;
+      c4.transitionClose = owner.nd.getLong(TransitionOpen) * 1000;
+    }
+    public override void establishProperties()
+    {
+      onConsole?.Invoke(Id + " " + Title + " Properties...");
+    }
+    #endregion
+  }
+}

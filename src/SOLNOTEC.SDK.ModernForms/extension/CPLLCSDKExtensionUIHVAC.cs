@@ -1,0 +1,436 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+using SOLNOTEC.BaseClass;
+
+namespace SOLNOTEC.SDK.Extension
+{
+    public class CPLLCSDKExtensionUIHVAC : CPLLCSDKExtensionUIBase
+    {
+        public const int totalIDs = 5;
+
+        private new CPLLCHVACDevice device { get; set; }
+        private CPLLCSDKExtensionUIPrompts prompts;
+        private IThermostat thermostat;
+        private CPLLCSDKExtensionUITextDisplay humidity;
+        private CPLLCSDKExtensionUIDropDown lstMode;
+        private CPLLCSDKExtensionUIDropDown lstFan;
+        private CPLLCSDKExtensionUIDropDown lstSwing;
+        private CPLLCSDKExtensionUIDropDown lstSmart;
+        private CPLLCSDKExtensionUIButton sync;
+        private string lastMode;
+
+        public Action<string, string> onStateChanged;
+        public Action onButtonPressed;
+
+
+        public CPLLCSDKExtensionUIHVAC(ICPLLCOwner owner, CPLLCHVACDevice device, CPLLCSDKDeviceSettings settings, int id, bool isList = false)
+        {
+            setOwner(owner);
+            setDevice(device);
+            setSettings(settings);
+            setType(settings.coverType);
+            setId(id);
+            setList(isList);
+            Prefix = "UIH.";
+            this.device = device;
+            prompts = new CPLLCSDKExtensionUIPrompts(this.owner, cay(), settings, id, false);
+            if (this.device.hasThermostat)
+            {
+                if (this.device.isCentigrade)
+                {
+                    thermostat = new CPLLCSDKExtensionUIThermostat<double>(owner, this.device, settings, id);
+                }
+                else
+                {
+                    thermostat = new CPLLCSDKExtensionUIThermostat<long>(owner, this.device, settings, id);
+                }
+                id += thermostat.totalIDs;
+            }
+            if (this.device.hasHumidity)
+            {
+                humidity = new CPLLCSDKExtensionUITextDisplay(owner, "HVAC Humidity", id, 1);
+                id++;
+            }
+            if (this.device.hasModes)
+            {
+                lstMode = new CPLLCSDKExtensionUIDropDown(owner, "HVAC Mode", id, settings) { SequenceName = "HVAC Mode" };
+                id++;
+            }
+            if (this.device.hasFan)
+            {
+                lstFan = new CPLLCSDKExtensionUIDropDown(owner, "HVAC Fan", id, settings) { SequenceName = "HVAC Fan" };
+                id++;
+            }
+            if (this.device.hasSwing)
+            {
+                lstSwing = new CPLLCSDKExtensionUIDropDown(owner, "HVAC Swing", id, settings) { SequenceName = "HVAC Swing" };
+                id++;
+            }
+            if (this.device.hasSmart)
+            {
+                lstSmart = new CPLLCSDKExtensionUIDropDown(owner, "HVAC Smart", id, settings) { SequenceName = "HVAC Smart" };
+                id++;
+            }
+            if (this.device.hasSync)
+            {
+                CPLLCSDKUIXButton btnSync = new CPLLCSDKUIXButton { active = true, icon = "fad fa-sync", text = "Sync Temps", uiFeedback = "fad fa-sync", uiText = "Sync Temps", noAttributes = true };
+                sync = new CPLLCSDKExtensionUIButton(owner, null, id, btnSync) { usePress = false, usePressed = false, ignoreType = true, hasEvent = false };
+                id++;
+            }
+        }
+
+        public string getLabel()
+        {
+            return thermostat?.getLabel() ?? string.Empty;
+        }
+
+
+        public string getFB()
+        {
+            return getLabel();
+        }
+
+        public string getIcon()
+        {
+            return thermostat?.getIcon() ?? string.Empty;
+        }
+
+        public override void Dispose()
+        {
+            onConsole?.Invoke(this.Id + "." + this.cbb() + ".dispose" + CRLF);
+            prompts?.Dispose();
+            thermostat?.Dispose();
+            humidity?.Dispose();
+            lstMode?.Dispose();
+            lstFan?.Dispose();
+            lstSwing?.Dispose();
+            lstSmart?.Dispose();
+            sync?.Dispose();
+        }
+
+        public override void Link(bool isTesting = false)
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.Link() isTesting:{2}{3}", Id, cbb(), isTesting, CRLF));
+            base.Link(isTesting);
+
+            prompts.onConsole = amv;
+            prompts.onException = onException;
+
+            if (thermostat != null)
+            {
+                thermostat.onConsole = amv;
+                thermostat.onException = onException;
+                thermostat.onHeatSetpointChanged = UiHeatSetpoint;
+                thermostat.onCoolSetpointChanged = UiCoolSetpoint;
+                thermostat.onAutoSetpointChanged = UiAutoSetpoint;
+            }
+            if (humidity != null)
+            {
+                humidity.onConsole = amv;
+                humidity.onException = onException;
+            }
+            link(lstMode, OnUiMode);
+            link(lstFan, OnUiFan);
+            link(lstSwing, OnUiSwing);
+            link(lstSmart, OnUiSmart);
+            if (sync != null)
+            {
+                sync.onConsole = amv;
+                sync.onException = onException;
+                sync.onButtonPressed = DoSync;
+            }
+        }
+
+        private void link(CPLLCSDKExtensionUIDropDown element, Action<string> onChange)
+        {
+            if (element == null)
+            {
+                return;
+            }
+            element.onConsole = amv;
+            element.onException = onException;
+            element.onValueChanged = onChange;
+        }
+
+        private void DeviceUiOp(Action<double> deviceOp)
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.DeviceUiOp() isDevice:{2}{3}", Id, cbb(), settings.isDevice, CRLF));
+            double value = device.isCentigrade ? thermostat.getDouble() : thermostat.getLong();
+            DeviceCheck(() => deviceOp(value));
+        }
+
+        private void OnUiMode(string s)
+        {
+            try
+            {
+                onConsole?.Invoke(string.Format("{0}.{1}.OnUiMode() s:{2} isDevice:{3}{4}", Id, cbb(), s, settings.isDevice, CRLF));
+                thermostat?.setMode(s, false);
+                thermostat?.updateUI();
+                DeviceCheck(() =>
+                {
+                    device.changeMode(s);
+                    thermostat?.updateUI();
+                });
+                OnDevMode(s);
+                onStateChanged?.Invoke(getIcon(), getLabel());
+            }
+            catch (Exception ex)
+            {
+                onException?.Invoke(this.Id + "." + this.cbb() + ".OnUiMode() for " + s + " failed.", ex);
+            }
+        }
+
+        private void DeviceCheck(Action deviceOp)
+        {
+            onButtonPressed?.Invoke();
+            if (settings.isDevice)
+            {
+                deviceOp();
+            }
+        }
+
+        public override void establishAttributes()
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.establishAttributes() hasUi:{2}{3}", Id, cbb(), settings.hasUi, CRLF));
+            thermostat?.establishAttributes();
+            lstMode?.establishAttributes();
+            lstFan?.establishAttributes();
+            lstSwing?.establishAttributes();
+            lstSmart?.establishAttributes();
+            sync?.establishAttributes();
+        }
+
+        public override void retrieveAttributes()
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.retrieveAttributes() hasUi:{2}{3}", Id, cbb(), hasUi, CRLF));
+            thermostat?.retrieveAttributes();
+            lstMode?.retrieveAttributes(device.currentMode);
+            OnDevMode(device.currentMode);
+            lstFan?.retrieveAttributes(device.currentFanMode);
+            lstSwing?.retrieveAttributes(device.currentSwing);
+            lstSmart?.retrieveAttributes(device.currentSmart);
+            sync?.retrieveAttributes();
+        }
+
+        public override void establishProperties()
+        {
+            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishProperties()" + CRLF);
+            thermostat?.establishProperties(device.heat, device.cool);
+            humidity?.establishProperties();
+            lstMode?.setAvailable(device.modes.Keys.ToList());
+            lstMode?.establishProperties();
+            lstFan?.setAvailable(device.fanModes.Keys.ToList());
+            lstFan?.establishProperties();
+            lstSwing?.setAvailable(device.swingModes.Keys.ToList());
+            lstSwing?.establishProperties();
+            lstSmart?.setAvailable(device.smartModes.Keys.ToList());
+            lstSmart?.establishProperties();
+            sync?.establishProperties();
+        }
+
+        public void updateModes()
+        {
+            onConsole?.Invoke(this.Id + "." + this.cbb() + ".updateModes()" + CRLF);
+            lstMode?.updateAvailable(device.modes.Keys.ToList());
+        }
+
+        public override void establishActions()
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.establishActions() hasUi:{2}{3}", Id, cbb(), hasUi, CRLF));
+            thermostat?.establishActions();
+            lstMode?.establishActions();
+            lstFan?.establishActions();
+            lstSwing?.establishActions();
+            lstSmart?.establishActions();
+            sync?.establishActions();
+        }
+
+        public override void establishEvents()
+        {
+            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishEvents()" + CRLF);
+            thermostat?.establishEvents();
+            lstMode?.establishEvents();
+            lstFan?.establishEvents();
+            lstSwing?.establishEvents();
+            lstSmart?.establishEvents();
+            sync?.establishEvents();
+            EstablishModeEvents();
+            AbleUi();
+        }
+
+        private string getModeEvent(int value)
+        {
+            return string.Format("{0}.{1}.modeActivity", Id, value);
+        }
+
+        private void EstablishModeEvents()
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.EstablishModeEvents() count:{2}{3}", Id, cbb(), device.modes.Count, CRLF));
+            var list = device.modes.Keys.ToList();
+            for (int x = 0; x < list.Count; x++)
+            {
+                addEvent(getModeEvent(x), "HVAC Changed To " + list[x]);
+            }
+
+        }
+
+        private void OnDevMode(string value)
+        {
+            onConsole?.Invoke(this.Id + "." + this.cbb() + ".OnDevMode() value:" + value + " lastMode:" + lastMode + CRLF);
+            if (string.IsNullOrEmpty(value) || (value == lastMode))
+            {
+                return;
+            }
+            lastMode = value;
+            var list = device.modes.Keys.ToList();
+            var index = list.IndexOf(value);
+            if (index >= 0)
+            {
+                raiseEvent(getModeEvent(index));
+            }
+        }
+
+        public override string createUI(int indent = 15)
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.createUI() indent:{2}{3}", Id, cbb(), indent, CRLF));
+            return createUI(indent, true);
+        }
+
+        public string createUI(int indent, bool includeSync)
+        {
+            onConsole?.Invoke(string.Format(
+                "{0}.{1}.createUI() indent:{2} includeSync:{3}{4}", Id, cbb(), indent, includeSync, CRLF));
+            return thermostat?.createUI(indent) +
+                    humidity?.createUI(indent) +
+                    createListUI(indent) +
+                    (includeSync ? createSyncUI(indent) : string.Empty);
+        }
+
+        public string createSyncUI(int indent)
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.createSyncUI() indent:{2}{3}", Id, cbb(), indent, CRLF));
+            if (sync == null)
+            {
+                return string.Empty;
+            }
+            return createUIXButtonGroup(new CPLLCSDKExtensionUIBase[] { sync }, indent);
+        }
+
+        private string createListUI(int indent)
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.createListUI() indent:{2}{3}", Id, cbb(), indent, CRLF));
+            var list = (new CPLLCSDKExtensionUIBase[] { lstMode, lstFan, lstSwing, lstSmart }).Where(x => x != null).ToList();
+            var sb = string.Empty;
+            for (int x = 0; x < list.Count; x += 2)
+            {
+                sb += createUIXButtonGroup(list.Skip(x).Take(2), indent);
+            }
+            return sb;
+        }
+
+        private string createUIXButtonGroup(IEnumerable<CPLLCSDKExtensionUIBase> cmds, int indent)
+        {
+            onConsole?.Invoke(string.Format(
+                "{0}.{1}.createUIXButtonGroup() indent:{2}{3}", Id, cbb(), indent, CRLF));
+            var list = cmds.ToList();
+            if (list.Count == 0)
+            {
+                return string.Empty;
+            }
+            else
+            {
+                return CPLLCSDKUIX.uiButtonGroupBegin(indent) +
+                    string.Concat(list.Select(x => x.createUI(indent + CPLLCSDKUIX.tabIndent))) +
+                    CPLLCSDKUIX.uiButtonGroupEnd(indent);
+            }
+        }
+
+        public override void initializeUI()
+        {
+            onConsole?.Invoke(this.Id + "." + this.cbb() + ".initializeUI()" + CRLF);
+            thermostat?.initializeUI();
+            humidity?.setText("HVAC Humidity Data", humidityText(), string.Empty, string.Empty);
+            lstMode?.initializeUI();
+            lstFan?.initializeUI();
+            lstSwing?.initializeUI();
+            lstSmart?.initializeUI();
+            sync?.setButton("fad fa-sync", "fad fa-sync");
+            initialized = true;
+        }
+
+        public override void updateDeviceValues()
+        {
+            onConsole?.Invoke(this.Id + "." + this.cbb() + ".updateDeviceValues()" + CRLF);
+            thermostat?.updateDeviceValues();
+            humidity?.setLine(1, humidityText());
+            lstMode?.setValue(device.currentMode);
+            OnDevMode(device.currentMode);
+            lstFan?.setValue(device.currentFanMode);
+            lstSwing?.setValue(device.currentSwing);
+            lstSmart?.setValue(device.currentSmart);
+        }
+
+        public override void updateUI(bool visible = true, bool enabled = true)
+        {
+            onConsole?.Invoke(this.Id + "." + this.cbb() + ".updateUI()" + CRLF);
+            if (!initialized)
+            {
+                initializeUI();
+            }
+            using (Driver.PropertyChangeTracker.StartBatchedUpdate())
+            {
+                thermostat?.updateUI();
+                lstMode?.updateUI();
+                lstFan?.updateUI();
+                lstSwing?.updateUI();
+                lstSmart?.updateUI();
+                sync?.updateUI();
+            }
+            onStateChanged?.Invoke(getIcon(), getLabel());
+        }
+
+        private string humidityText()
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.humidityText() humidity:{2}%{3}", Id, cbb(), device.humidity, CRLF));
+            return string.Format("{0}%", Math.Round(device.humidity));
+        }
+
+        private void UiHeatSetpoint()
+        {
+            DeviceUiOp(d => device.setHeatTemp(d));
+        }
+
+        private void UiCoolSetpoint()
+        {
+            DeviceUiOp(d => device.setCoolTemp(d));
+        }
+
+        private void UiAutoSetpoint()
+        {
+            DeviceUiOp(d => device.setAutoTemp(d));
+        }
+
+        private void OnUiFan(string s)
+        {
+            DeviceCheck(() => device.changeFanMode(s));
+        }
+
+        private void OnUiSwing(string s)
+        {
+            DeviceCheck(() => device.changeSwingMode(s));
+        }
+
+        private void OnUiSmart(string s)
+        {
+            DeviceCheck(() => device.changeSmartMode(s));
+        }
+
+        private void DoSync()
+        {
+            DeviceCheck(() => device.sync());
+        }
+
+    }
+}
