@@ -1,4 +1,5 @@
 using System;
+using SOLNOTECFileChange = System.IO.WatcherChangeTypes;
 
 /*=============================================================================
   Module    : SOLNOTECFileEvent.cs

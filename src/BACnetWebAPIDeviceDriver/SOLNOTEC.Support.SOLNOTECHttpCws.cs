@@ -129,7 +129,8 @@ namespace SOLNOTEC.Support
 
             return message.IndexOf("prefix already in use", StringComparison.OrdinalIgnoreCase) >= 0
                 || message.IndexOf("registration already exists", StringComparison.OrdinalIgnoreCase) >= 0
-                || message.IndexOf("already in use", StringComparison.OrdinalIgnoreCase) >= 0;
+                || message.IndexOf("already in use", StringComparison.OrdinalIgnoreCase) >= 0
+                || message.IndexOf("conflicts with an existing registration", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static void CleanUpFailedLink(HttpListener listenerToClean, PCQueue<string> queueToClean)

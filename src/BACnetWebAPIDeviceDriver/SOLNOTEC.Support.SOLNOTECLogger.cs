@@ -88,7 +88,7 @@ namespace SOLNOTEC.Support
                     .Name;
 
                 _file = new FileInfo(
-                    $@"debug/{applicationName}{DateTime.Now}.log");
+                    $@"debug/{applicationName}{DateTime.Now:yyyyMMdd_HHmmss}.log");
             }
             catch (Exception)
             {

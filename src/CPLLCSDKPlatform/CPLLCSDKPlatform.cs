@@ -301,7 +301,6 @@ namespace SOLNOTEC.SDK.Platform
 				foreach (KeyValuePair<string, IPlatformExtension> device in this.devices()) 
 				{
 					device.Value.isLicensed = this.license().isLicensed;
-					device.Value.onLicenseStateChanged(this.license().isLicensed);
 				}
 			});
 		}

@@ -108,14 +108,14 @@ namespace SOLNOTEC.SDK.Platform
         {
             onConsole?.Invoke("CPLLCSDKPairedLight: Update the light device: " + _device.Name + " to license expired");
 
-            ((SOLNOTECProperty<bool>)Properties["isLicensed"]).Value = false;
+            _devicesdk.licenseStateChanged(false);
         }
 
         public override void onIsLicensed()
         {
             onConsole?.Invoke("CPLLCSDKPairedLight: Update the light device: " + _device.Name + " to now licensed!");
 
-            ((SOLNOTECProperty<bool>)Properties["isLicensed"]).Value = true;
+            _devicesdk.licenseStateChanged(true);
         }
 
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)

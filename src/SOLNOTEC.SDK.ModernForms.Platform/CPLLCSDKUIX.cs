@@ -9,6 +9,9 @@ namespace SOLNOTEC.SDK.Extension
 	public static class CPLLCSDKUIX
 		{
 		public const string cEOL = "\r\n";
+		public const int tabIndent = 3; // indent of a nested element
+		public const string elementSelector = "selector";
+		public const string elementButton = "buttonItem";
 
 		// UIX
 
@@ -50,6 +53,12 @@ namespace SOLNOTEC.SDK.Extension
 		public static string command( string name )
 			{
 			return "@" + name;
+			}
+
+		// the contact text of a disabled device
+		public static string enableDisable()
+			{
+			return translate( "DEVICE_DISABLED" );
 			}
 
 		public static string navigate( string target )

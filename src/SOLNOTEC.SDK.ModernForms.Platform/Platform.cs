@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 
 using Crestron.DeviceDrivers.EntityModel;
+using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 
@@ -78,24 +79,24 @@ namespace SOLNOTEC.SDK.ModernForms.Platform
 		private void DefineConfiguration()
 			{
 			onConsole?.Invoke( "DefineConfiguration" );
-			controller = new CPLLCIO( digital_ports, analog_serial_ports );
+			io( new CPLLCIO( moduleSettings(), dataDrivenControllerArgs() ) );
 
-			if( hasDebug() )
-				IO.onConsole = toConsole;
+			if( isTesting() )
+				io().onConsole = toConsole;
 
-			IO.onException = onException;
+			io().onException = onException;
 
 			// ** Platform level devices need to use step 1 URL not 0 as 0 is alerts
 
-			IO.addStep( "Access" );
-			IO.addLM( definition.URL );
+			io().addStep( "Access" );
+			io().addLM( definition.URL );
 
-			IO.addString( "DeviceDiscoveryByMAC", "DeviceDiscoveryByMAC", "Device Discovery by MAC Address CSV", string.Empty, false );
+			io().addString( "DeviceDiscoveryByMAC", "DeviceDiscoveryByMAC", "Device Discovery by MAC Address CSV", string.Empty, false );
 
-			CPLLCIO.fillIn( IO.Args.Definition.Items );
+			CPLLCIO.fillIn( io().Args.Definition.Items );
 
-			ConfigurationController = new DelegateDataDrivenConfigurationController( IO.Args, ApplyConfigurationItems );
-			IO.ConfigurationController = ConfigurationController;
+			ConfigurationController = new DelegateDataDrivenConfigurationController( io().Args, ApplyConfigurationItems );
+			io().ConfigurationController = ConfigurationController;
 			}
 
 		protected override ConfigurationItemErrors ApplyConfigurationItems( DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values )
@@ -104,14 +105,14 @@ namespace SOLNOTEC.SDK.ModernForms.Platform
 
 			try
 				{
-				if( stepId == IOController.getAlerts() )
+				if( stepId == "deviceMain" )
 					// Ignore Alerts
 					return default;
 
 				// fills in driverValues
 				base.ApplyConfigurationItems( action, stepId, values );
 
-				if( ( ( action == DataDrivenConfigurationController.ApplyConfigurationAction.Validate ) || ( ( action == DataDrivenConfigurationController.ApplyConfigurationAction.Apply ) && ( stepId == "Access" ) ) ) && ( eDict.Count == 0 ) )
+				if( ( ( action == DataDrivenConfigurationController.ApplyConfigurationAction.Validate ) || ( ( action == DataDrivenConfigurationController.ApplyConfigurationAction.Apply ) && ( stepId == "Access" ) ) ) && ( errors().Count == 0 ) )
 					{
 					// ** Add - Platform specific process here
 					browseDevices();
@@ -131,7 +132,7 @@ namespace SOLNOTEC.SDK.ModernForms.Platform
 
 			try
 				{
-				if( hasDebug() )
+				if( isTesting() )
 					browse_mDNS();
 
 				foundList = SOLNOTECModernForms.Discover( 3, onConsole, onException );
@@ -172,7 +173,7 @@ namespace SOLNOTEC.SDK.ModernForms.Platform
 				SOLNOTECModernForms.Discover( 3, onConsole, onException ) );
 
 			// Look for any directly supplied hosts
-			string[] hosts = ( from lm in IO.getString( "DeviceDiscoveryByMAC" ).Split( new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries ) select lm.ToUpper() ).ToArray();
+			string[] hosts = ( from lm in io().getString( "DeviceDiscoveryByMAC" ).Split( new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries ) select lm.ToUpper() ).ToArray();
 			foreach( string host in hosts )
 				{
 				// Already found - skip
@@ -233,10 +234,10 @@ namespace SOLNOTEC.SDK.ModernForms.Platform
 
 				// ** Platform and Class handling
 				if( deviceBase is ModernFormsFan paired_1 )
-					device_ = new CPLLCSDKPairedFan( this, paired_1, hasDebug() );
+					device_ = new CPLLCSDKPairedFan( this, paired_1, isTesting() );
 
 				else if( deviceBase is ModernFormsLight paired_2 )
-					device_ = new CPLLCSDKPairedLight( this, paired_2, hasDebug() );
+					device_ = new CPLLCSDKPairedLight( this, paired_2, isTesting() );
 
 				if( device_ == null )
 					return;

@@ -27,6 +27,7 @@ namespace SOLNOTEC.Support
 
         private Timer _myTimeOut;                 // internal timer object
         private onElapsed _callback;              // the user's callback to be called on the timeout
+        private ElapsedEventHandler _handler;     // the user's (sender, args) callback to be called on the timeout
         volatile private bool _isDisposed;
 
         #endregion
@@ -36,6 +37,13 @@ namespace SOLNOTEC.Support
         public SOLNOTECTimer(onElapsed callback, double seconds, bool autoReset = false, bool ms = false)
             {
             _callback = callback;
+            TimerInit(seconds, autoReset: autoReset, ms: ms);
+            }
+
+        // (sender, args) callback; "long" keeps plain delegate { } callers with a double on the onElapsed constructor
+        public SOLNOTECTimer(ElapsedEventHandler callback, long seconds, bool autoReset = false, bool ms = false)
+            {
+            _handler = callback;
             TimerInit(seconds, autoReset: autoReset, ms: ms);
             }
 
@@ -91,7 +99,9 @@ namespace SOLNOTEC.Support
 
             try
                 {
-                if (_callback != null)
+                if (_handler != null)
+                    _handler(this, e);
+                else if (_callback != null)
                     _callback();
                 else
                     onTimedout?.Invoke();

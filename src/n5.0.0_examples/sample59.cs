@@ -16,10 +16,10 @@ namespace SOLNOTEC.Support
 {
     public class PCQueue<T> : IDisposable {
 		// construction
-		public PCQueue(string name, System.Threading.ThreadPriority priority = System.Threading.ThreadPriority.Normal, int max = 100) {
+		public PCQueue(string name, System.Threading.ThreadPriority threadPriority = System.Threading.ThreadPriority.Normal, int maxQueueDepth = 100) {
 			Name = name;
-			Tasks = new System.Collections.Concurrent.BlockingCollection<T>(max);
-			NewThread = new System.Threading.Thread(Dequeue) { IsBackground= true, Priority= priority };
+			Tasks = new System.Collections.Concurrent.BlockingCollection<T>(maxQueueDepth);
+			NewThread = new System.Threading.Thread(Dequeue) { IsBackground= true, Priority= threadPriority };
 			NewThread.Start();
 		}
 

@@ -34,4 +34,9 @@ namespace SOLNOTEC.BaseClass {
 		door,
 		gate
 	}
+	public enum SOLNOTECLogicType {
+		And,
+		Or,
+		Xor
+	}
 }

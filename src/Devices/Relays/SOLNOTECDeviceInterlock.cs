@@ -14,7 +14,7 @@ namespace SOLNOTEC.SDK.Device
 			{
 			onConsole?.Invoke(string.Format("[CPLLCSDKDeviceListInterlock.newList] Name '{0}' Item '{1}' Number '{2}'", owner.Name, item, number));
 
-			return new CPLLCSDKExtensionUIListInterlock(owner, device.coverType, 100, item, number);
+			return new CPLLCSDKExtensionUIListInterlock(owner, owner.Settings.coverType, 100, item, number);
 			}
 
 		public string Current => (_list as CPLLCSDKExtensionUIListInterlock)?.Current ?? string.Empty;

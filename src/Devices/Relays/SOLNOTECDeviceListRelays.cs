@@ -22,6 +22,13 @@ namespace SOLNOTEC.SDK.Device
 		public const string ioLow    = "lowRelay";
 		public const string ioHigh   = "highRelay";
 
+		public const string ioIcon         = "IconCover";
+		public const string ioIconDisabled = "BaseIcon";
+		public const string ioInterface    = "value";
+		public const string ioSubInterface = "valuelabel";
+		public const string ioTitle        = "ExtHeaderView";
+		public const string ioSubmit       = "UI";
+
 		public const string ioModeHeat = "modeHeat";
 		public const string ioModeCool = "modeCool";
 		public const string ioModeDual = "modeDual";
@@ -100,7 +107,7 @@ namespace SOLNOTEC.SDK.Device
 				if (thermoDevice != null)
 					{
 					deviceModes = new Dictionary<string, string>(thermoDevice.modes);
-					thermoUI    = new CPLLCSDKExtensionUIHVAC(owner, thermoDevice, settings, 40, additionalSetpoints:false);
+					thermoUI    = new CPLLCSDKExtensionUIHVAC(owner, thermoDevice, settings, 40, false);
 					}
 				}
 			catch (Exception e)
@@ -209,7 +216,7 @@ namespace SOLNOTEC.SDK.Device
 
 				if (thermoUI != null)
 					{
-					owner.nd.addBoolean("hvacUse", "HVAC Use", "Specifies if the room control and sensor should be used.", false, listenOnly:false, display:false);
+					owner.nd.addBoolean("hvacUse", "HVAC Use", "Specifies if the room control and sensor should be used.", false, false, false);
 					owner.nd.addNumber("heatRelay", "Heat Index", ioLabel("first stage heat"), 0, 0, RelayDevices.Length, false, false);
 					owner.nd.addNumber("cool1Relay", "Cool Index", ioLabel("first stage cool"), 0, 0, RelayDevices.Length, false, false);
 					establishSupportedMode(ioModeHeat, "Heat", "Heat");
@@ -444,21 +451,21 @@ namespace SOLNOTEC.SDK.Device
 				{
 				switch (command)
 					{
-					case "cycle":
+					case "on":
 						{
 						cycleOff(index);
 						relay.setOn();
 						break;
 						}
 
-					case "on":
+					case "off":
 						{
 						cycleOff(index);
 						relay.setOff();
 						break;
 						}
 
-					case "hold":
+					case "toggle":
 						{
 						cycleOff(index);
 
@@ -474,7 +481,7 @@ namespace SOLNOTEC.SDK.Device
 						break;
 						}
 
-					case "latched":
+					case "cycle":
 						{
 						cycleOn(index, relay);
 						break;
@@ -503,7 +510,8 @@ namespace SOLNOTEC.SDK.Device
 					(
 					delegate
 						{
-						listUI.setState(index, false);
+						relay.setOn();
+						listUI.setState(index, true);
 						RelayTimers[index] = null;
 						}, 
 					cycleSecondsDefault
@@ -747,7 +755,7 @@ namespace SOLNOTEC.SDK.Device
 			onConsole?.Invoke($"[{GetType().Name}.enableDisableUI] '{device.Name}' state = {state}");
 
 			var submit  = state ? uiHasButtons()  : uiBlank();
-			var icon    = state ? string.Empty    : iconClose;
+			var icon    = state ? string.Empty    : settings.iconClose;
 			var visible = state ? string.Empty    : "hidden";
 
 			using (owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
@@ -769,7 +777,7 @@ namespace SOLNOTEC.SDK.Device
 			onConsole?.Invoke($"[{GetType().Name}.uiHasButtons] '{device.Name}' hasHome = {settings.hasHome} hasRoom = {settings.hasRoom} hasClick = {settings.hasClick} hasTileOnly = {settings.hasTileOnly} hasPin = {settings.hasPin}");
 			var footer = uiHeader(settings.hasHome, settings.hasRoom, settings.hasClick, settings.hasTileOnly, settings.hasPin) + 
 				    uiPageBegin("fullA", true) + 
-				    pincodeUI?.createUI(rows:15) + 
+				    pincodeUI?.createUI(15) + 
 					(hasThermostat ? thermoUI?.createUI(12, false) : string.Empty) + 
 					listUI?.createUI(12) + 
 					(hasThermostat ? thermoUI?.createSyncUI(12) : string.Empty) +  

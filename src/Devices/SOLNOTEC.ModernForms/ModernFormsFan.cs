@@ -47,7 +47,7 @@ namespace SOLNOTEC.Devices
 			if (doc.fanOn.HasValue)
 			{
 				isOn = (bool)doc.fanOn;
-				state = (isOn ? SOLNOTECMoveState.Open : SOLNOTECMoveState.Closed);
+				state = (isOn ? SOLNOTECMoveState.closed : SOLNOTECMoveState.opened);
 			}
 
 			if (doc.fanSpeed.HasValue) speed.value = (long)doc.fanSpeed;
@@ -152,7 +152,7 @@ namespace SOLNOTEC.Devices
 		{
 			onConsole?.Invoke($"Starting setFanSleepTimer for {ID} to {seconds}");
 			sleepTimer = Math.Max(0, seconds);
-			Owner._postJSONTimer(false, (int)Math.Min(seconds, 86400));
+			Owner._postJSONTimer(true, (int)Math.Min(seconds, 86400));
 		}
 		#endregion
 	}

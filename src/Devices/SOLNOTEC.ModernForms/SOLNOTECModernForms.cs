@@ -106,7 +106,7 @@ namespace SOLNOTEC.Devices
 			lock (_lock)
 			{
 				_addressSet(address.Trim());
-				_http?.Link($"http://{Address}/mf", 5, "SOLNOTEC");
+				_http?.Link($"http://{Address}/mf", 5);
 			}
 
 			_polling?.PollNow();
@@ -180,11 +180,11 @@ namespace SOLNOTEC.Devices
 			seconds = Math.Min(Math.Max(seconds, 0), 86400);
 			if (hasRelativeTimers)
 			{
-				_postJSONState(new Dictionary<string, object> { { (forFan ? "fanSleepTimer" : "lightSleepTimer"), seconds } });
+				_postJSONState(new Dictionary<string, object> { { (forFan ? "fanTimer" : "lightTimer"), seconds } });
 			}
 			else
 			{
-				_postJSONState(new Dictionary<string, object> { { (forFan ? "fanTimer" : "lightTimer"), (seconds == 0 ? 0 : DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds) } });
+				_postJSONState(new Dictionary<string, object> { { (forFan ? "fanSleepTimer" : "lightSleepTimer"), (seconds == 0 ? 0 : DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds) } });
 			}
 		}
 
@@ -294,7 +294,7 @@ namespace SOLNOTEC.Devices
 			{
 				http.onConsole = console;
 				http.TimeOut = 5;
-				http.Link($"http://{address}/mf", 5, "SOLNOTEC");
+				http.Link($"http://{address}/mf", 5);
 
 				MFJSONInfo info = http.postJSON<MFJSONInfo>("/mf", new Dictionary<string, object> { { "method", 1 } }, 1);
 				if (http.Response?.StatusCode != HttpStatusCode.OK || info == null) return null;

@@ -37,6 +37,79 @@ namespace SOLNOTEC.SDK.Extension
         private string _stateMode;
         private int _modeFlag, _currentFlag;
         private string _currentMode = string.Empty;
+        private bool monitorEvents;
+        private bool lastVisibilityState;
+
+        #endregion
+
+        #region Constants
+
+        // device modes (keys of CPLLCHVACDevice.modes)
+        private const string modeHvacHeat = "heat";
+        private const string modeHvacCool = "cool";
+        private const string modeHvacAuto = "auto";
+        private const string modeAltHeat = "aux heat";
+        private const string modeFan = "fan";
+
+        // units of the set point actions
+        private const string actionGroupLong = "\u00B0F";
+        private const string actionGroupDouble = "\u00B0C";
+
+        // saved values
+        private const string appendHeatSetpointSaveKey = "heatSetpointSaved";
+        private const string appendCoolSetpointSaveKey = "coolSetpointSaved";
+        private const string appendAutoSetpointSaveKey = "autoSetpointSaved";
+        private const string appendModeSaveKey = "modeSaved";
+
+        // properties
+        private const string uiInfo = "info";
+        private const string uiIcon = "icon";
+        private const string appendCurrentState = "currentState";
+        private const string appendHeatIcon = "heatIcon";
+        private const string appendHeatSetpoint = "heatSetpoint";
+        private const string appendCoolSetpoint = "coolSetpoint";
+        private const string appendAutoSetpoint = "autoSetpoint";
+        private const string appendIndoorBounds = "indoorBounds";
+        private const string appendOutdoorBounds = "outdoorBounds";
+        private const string appendHeatActiveVisible = "heatActive";
+        private const string appendCoolActiveVisible = "coolActive";
+        private const string appendAutoActiveVisible = "autoActive";
+        private const string appendCurrentTemp = "currentTemp";
+        private const string appendCurrentTempSticky = "currentTempSticky";
+
+        // sequence actions and their names
+        private const string appendHeatSetpointCmd = "heatSetpointCommand";
+        private const string appendCoolSetpointCmd = "coolSetpointCommand";
+        private const string appendAutoSetpointCmd = "autoSetpointCommand";
+        private const string appendHeatCmdName = "Heat Setpoint";
+        private const string appendCoolCmdName = "Cool Setpoint";
+        private const string appendAutoCmdName = "Auto Setpoint";
+        private const string appendSingleCmdName = "Setpoint";
+
+        // events and their names
+        private const string appendHeatMonitorEvent = "heatMonitor";
+        private const string appendCoolMonitorEvent = "coolMonitor";
+        private const string appendOffMonitorEvent = "offMonitor";
+        private const string appendCurrentTempEvent = "currentTempMonitor";
+        private const string appendHeatMonitorDesc = "Thermostat On";
+        private const string appendCoolMonitorDesc = "Thermostat Off";
+        private const string appendMonitorCurrentDesc = "Temperature Above Setpoint";
+        private const string appendOffMonitorDesc = "Temperature Below Setpoint";
+
+        // state icons and labels
+        private const string iconDefault = "fad fa-temperature-half";
+        private const string iconThermoOff = "fad fa-power-off";
+        private const string iconThermoHeat = "fad fa-fire";
+        private const string iconThermoCool = "fad fa-snowflake";
+        private const string iconThermoFan = "fad fa-fan";
+        private const string iconAltHeat = "fad fa-fire-flame-curved";
+        private const string labelThermoOff = "Off";
+        private const string labelThermoHeating = "Heating";
+        private const string labelThermoCooling = "Cooling";
+        private const string labelThermoFan = "Fan";
+        private const string labelThermoAuto = "Auto";
+        private const string labelAltHeat = "Aux Heat";
+        private const string labelIceHeat = "Ice Heat";
 
         #endregion
 
@@ -44,11 +117,11 @@ namespace SOLNOTEC.SDK.Extension
 
         public CPLLCSDKExtensionUIThermostat(ICPLLCOwner owner, CPLLCHVACDevice device, CPLLCSDKDeviceSettings settings, int id)
         {
-            init(owner);
-            init(device);
-            init(settings);
-            init(settings.coverType);
-            init(id);
+            setOwner(owner);
+            setBaseDevice(device);
+            setSettings(settings);
+            setElementType(settings.coverType);
+            setElementId(id);
 
             Prefix = "thermo";
             _device = device;
@@ -120,7 +193,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Dispose()
         {
-            onConsole?.Invoke(Id + " " + getName() + " Destroyed!");
+            onConsole?.Invoke(Id + " " + getElementType() + " Destroyed!");
         }
 
         public override void establishAttributes()
@@ -130,7 +203,7 @@ namespace SOLNOTEC.SDK.Extension
             var auto = _device.auto.value;
             var mode = _device.currentMode;
 
-            onConsole?.Invoke($"Thermo ( {Id} {getName()} ) Sticky States-> Heat: {heat}, Cool: {cool}, Auto: {auto}, Mode: {mode}");
+            onConsole?.Invoke($"Thermo ( {Id} {getElementType()} ) Sticky States-> Heat: {heat}, Cool: {cool}, Auto: {auto}, Mode: {mode}");
 
             if (isLong)
             {
@@ -149,10 +222,10 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void retrieveAttributes()
         {
-            var useSaved = _save.useSaveState;
+            var useSaved = settings.useSaveState;
             var desiredState = useSaved ? getSaved(uiGetSaveKey, string.Empty) : _device.currentMode;
 
-            onConsole?.Invoke($"Thermo ( {Id} {getName()} ) Use Sticky States = {useSaved}, Desired State = {desiredState}");
+            onConsole?.Invoke($"Thermo ( {Id} {getElementType()} ) Use Sticky States = {useSaved}, Desired State = {desiredState}");
 
             if (isLong)
             {
@@ -190,7 +263,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void establishProperties(SOLNOTECRange heat, SOLNOTECRange cool)
         {
-            onConsole?.Invoke(Id + " " + getName() + " \r\nHeater: " + heat.ToString() + "\r\nCooler:" + cool.ToString());
+            onConsole?.Invoke(Id + " " + getElementType() + " \r\nHeater: " + heat.ToString() + "\r\nCooler:" + cool.ToString());
 
             addProperty<Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueRange>(uiBoundOutdoor);
             addProperty<Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValueRange>(uiBoundIndoor);
@@ -219,7 +292,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void establishBounds(SOLNOTECRange heat, SOLNOTECRange cool)
         {
-            onConsole?.Invoke($"Thermo ( {Id} {getName()} ) establishBounds, Heat: {heat}, Cool: {cool}");
+            onConsole?.Invoke($"Thermo ( {Id} {getElementType()} ) establishBounds, Heat: {heat}, Cool: {cool}");
 
             var heatMax = heat.max;
             var coolMin = cool.min;
@@ -246,7 +319,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishActions()
         {
-            onConsole?.Invoke($"({Id} {getName()}) Setting Actions!\r\nUse Single = {_device.useSingleSetPoint}");
+            onConsole?.Invoke($"({Id} {getElementType()}) Setting Actions!\r\nUse Single = {_device.useSingleSetPoint}");
 
             var useSingle = _device.useSingleSetPoint;
 
@@ -269,7 +342,7 @@ namespace SOLNOTEC.SDK.Extension
 
         protected virtual void handleHeatSetpoint(T value)
         {
-            onConsole?.Invoke($"({Id} {getName()}) Heat SP Change {value}. Corresponding Link Active = {isActive}");
+            onConsole?.Invoke($"({Id} {getElementType()}) Heat SP Change {value}. Corresponding Link Active = {isActive}");
             if (!isActive)
                 return;
 
@@ -279,7 +352,7 @@ namespace SOLNOTEC.SDK.Extension
 
             storeSaved(uiHeatSpSaveKey, _heatSp);
 
-            using (Base.PropertyChangeTracker.StartBatchedUpdate())
+            using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 setProperty(uiHeatSp, _heatSp);
 
@@ -290,7 +363,7 @@ namespace SOLNOTEC.SDK.Extension
 
         protected virtual void handleCoolSetpoint(T value)
         {
-            onConsole?.Invoke($"({Id} {getName()}) Cool SP Change {value}. Corresponding Link Active = {isActive}");
+            onConsole?.Invoke($"({Id} {getElementType()}) Cool SP Change {value}. Corresponding Link Active = {isActive}");
             if (!isActive)
                 return;
 
@@ -300,7 +373,7 @@ namespace SOLNOTEC.SDK.Extension
 
             storeSaved(uiCoolSpSaveKey, _coolSp);
 
-            using (Base.PropertyChangeTracker.StartBatchedUpdate())
+            using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 setProperty(uiCoolSp, _coolSp);
 
@@ -311,7 +384,7 @@ namespace SOLNOTEC.SDK.Extension
 
         protected virtual void handleAutoSetpoint(T value)
         {
-            onConsole?.Invoke($"({Id} {getName()}) Auto SP Change {value}. Corresponding Link Active = {isActive}");
+            onConsole?.Invoke($"({Id} {getElementType()}) Auto SP Change {value}. Corresponding Link Active = {isActive}");
 
             if (!isActive)
                 return;
@@ -322,7 +395,7 @@ namespace SOLNOTEC.SDK.Extension
 
             storeSaved(uiAutoSpSaveKey, _autoSp);
 
-            using (Base.PropertyChangeTracker.StartBatchedUpdate())
+            using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 setProperty(uiAutoSp, _autoSp);
 
@@ -333,7 +406,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishEvents()
         {
-            onConsole?.Invoke(Id + " " + getName() + " Setting Events!");
+            onConsole?.Invoke(Id + " " + getElementType() + " Setting Events!");
 
             addEvent(uiHeatEventMonitor, appendHeatMonitorDesc);
             addEvent(uiCoolEventMonitor, appendCoolMonitorDesc);
@@ -345,7 +418,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void monitorTemp()
         {
-            onConsole?.Invoke($"Thermo ( {Id} {getName()} ) monitorTemp: {_stateMode}, {currentTemp}, {_currentFlag}, Has current temp: {_device.hasCurrentTemp}");
+            onConsole?.Invoke($"Thermo ( {Id} {getElementType()} ) monitorTemp: {_stateMode}, {currentTemp}, {_currentFlag}, Has current temp: {_device.hasCurrentTemp}");
 
             if (!_device.hasCurrentTemp)
                 return;
@@ -390,7 +463,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void triggerOn()
         {
-            onConsole?.Invoke(Id + " " + getName() + " On!");
+            onConsole?.Invoke(Id + " " + getElementType() + " On!");
 
             if (_modeFlag != 2)
             {
@@ -403,7 +476,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void triggerOff()
         {
-            onConsole?.Invoke(Id + " " + getName() + " Off!");
+            onConsole?.Invoke(Id + " " + getElementType() + " Off!");
 
             if (_modeFlag != 3)
             {
@@ -415,7 +488,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke($"createUI for Thermo ( {Id} {getName()} ), Indent = {indent}, Action Group = {_actionGroup}");
+            onConsole?.Invoke($"createUI for Thermo ( {Id} {getElementType()} ), Indent = {indent}, Action Group = {_actionGroup}");
 
             return 
                 CPLLCSDKUIX.uiBeginOfLine("thermo",indent) +
@@ -448,7 +521,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void setMode(string mode, bool trigger = true)
         {
-            onConsole?.Invoke($"Thermo ( {Id} {getName()} ) setMode, Mode = {mode}, Trigger = {trigger}");
+            onConsole?.Invoke($"Thermo ( {Id} {getElementType()} ) setMode, Mode = {mode}, Trigger = {trigger}");
 
             if (string.IsNullOrEmpty(mode))
                 return;
@@ -533,12 +606,12 @@ namespace SOLNOTEC.SDK.Extension
 
         private void setBarVisible(bool heat, bool cool, bool auto)
         {
-            onConsole?.Invoke($"({Id} {getName()}) setBarVisible called, Heat = {heat}, Cool = {cool}, Auto = {auto}");
+            onConsole?.Invoke($"({Id} {getElementType()}) setBarVisible called, Heat = {heat}, Cool = {cool}, Auto = {auto}");
             var useSingle = _device.useSingleSetPoint;
 
             var autoToggle = (heat || cool || auto) && (auto || useSingle);
 
-            using (Base.PropertyChangeTracker.StartBatchedUpdate())
+            using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 setProperty(uiHeatActiveVisible, heat && !useSingle);
                 setProperty(uiCoolActiveVisible, cool && !useSingle);
@@ -548,7 +621,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void initializeUI()
         {
-            onConsole?.Invoke($"Thermo ( {Id} {getName()} ) initializeUI, Action Group = {_actionGroup}, Value = {Value}");
+            onConsole?.Invoke($"Thermo ( {Id} {getElementType()} ) initializeUI, Action Group = {_actionGroup}, Value = {Value}");
 
             setProperty(uiInfoState, _actionGroup);
             setProperty(uiCurrentTempSticky, _actionGroup);
@@ -562,7 +635,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void updateDeviceValues()
         {
-            onConsole?.Invoke(Id + " " + getName() + " \r\nUpdating Device Values!");
+            onConsole?.Invoke(Id + " " + getElementType() + " \r\nUpdating Device Values!");
 
             currentTemp = convert(_device.currentTemp);
 
@@ -576,13 +649,13 @@ namespace SOLNOTEC.SDK.Extension
 
         public void setCurrentTemp(T value)
         {
-            onConsole?.Invoke($"Thermo ( {Id} {getName()} ) Setting Current Temp = {value}");
+            onConsole?.Invoke($"Thermo ( {Id} {getElementType()} ) Setting Current Temp = {value}");
             currentTemp = value;
         }
 
         public override void updateUI(bool visible = true, bool enabled = true)
         {
-            onConsole?.Invoke($"Thermo ( {Id} {getName()} ), \r\nUpdating UI Values: Value = {Value}, Visible = {visible}");
+            onConsole?.Invoke($"Thermo ( {Id} {getElementType()} ), \r\nUpdating UI Values: Value = {Value}, Visible = {visible}");
 
             if (!lastVisibilityState)
                 initializeUI();

@@ -311,7 +311,7 @@ namespace SOLNOTEC.SDK
         public void addTransition(int open = 5, int close = 5)
         {
             addNumber("IL.OPEN_TIMES", "IL.OPEN_TIME", "IL.OPEN_TIME_DESCRIPTION", open);
-            addNumber("IL.CLOSE_TIMES", "IL.CLOSE_TIME", "IL.OPEN_TIME_DESCRIPTION", close);
+            addNumber("IL.CLOSE_TIMES", "IL.CLOSE_TIME", "IL.CLOSE_TIME_DESCRIPTION", close);
         }
 
         public void addStop(bool stop = false)
@@ -386,7 +386,7 @@ namespace SOLNOTEC.SDK
             {
                 addString(
                     "CONTROLS_CLOSE_ICON_",
-                    text + "CONTROLS_OPEN_ICON",
+                    text + "CONTROLS_CLOSE_ICON",
                     "CONTROLS_ICON_DESC_" + text,
                     checkedIcon,
                     true,
@@ -427,7 +427,7 @@ namespace SOLNOTEC.SDK
             {
                 addString(
                     "CONTROLS_STOP_ICON_",
-                    text + "CONTROLS_OPEN_ICON",
+                    text + "CONTROLS_STOP_ICON",
                     "CONTROLS_ICON_DESC_" + text,
                     checkedIcon,
                     true,

@@ -129,6 +129,10 @@ namespace SOLNOTEC.SDK
         /// </summary>
         internal string itemTypeRef { get; set; }
         /// <summary>
+        /// @exclude: setting the value it already holds does not notify the clients
+        /// </summary>
+        internal bool blockUpdate { get; set; }
+        /// <summary>
         /// @exclude
         /// </summary>
 		public override string ToString()
@@ -191,8 +195,9 @@ namespace SOLNOTEC.SDK
         /// }
         /// ~~~~
         /// </remarks>
-        public SOLNOTECProperty(ICPLLCOwner owner, string name, string range = null, string avail = null, string units = null, string typeref = null, bool prog = false, bool ui = true, bool refresh = false, string itemTypeRef = null, string relativeRange = null)
+        public SOLNOTECProperty(ICPLLCOwner owner, string name, string range = null, string avail = null, string units = null, string typeref = null, bool prog = false, bool ui = true, bool refresh = false, string itemTypeRef = null, string relativeRange = null, bool blockUpdate = false)
         {
+            this.blockUpdate = blockUpdate;
             Link(owner, name, range, avail, units, typeref, prog, ui, refresh, itemTypeRef, relativeRange);
         }
 
@@ -383,6 +388,7 @@ namespace SOLNOTEC.SDK
                 try
                 {
                     onConsole?.Invoke(String.Format("SOLNOTECProperty {0} set -> {1}", Name, value));
+                    if (blockUpdate && Equals(this.value, value)) return;
                     this.value = value;
                     var property = SOLNOTECGetType.getDriverEntityValue<T>(owner, propertyType, this.value, Name, hadConsole);
                     onConsole?.Invoke(String.Format("SOLNOTECProperty {0} set -> {1}", Name, property));

@@ -30,7 +30,7 @@ namespace SOLNOTEC.SDK.Extension {
 
         #region Private Members
 
-        private string _example = ab.et(-137961058);
+        private string _example = "Living Room|fal-fw fa-couch";
         private string[] _params;
         #endregion
 
@@ -39,7 +39,7 @@ namespace SOLNOTEC.SDK.Extension {
         private bool _fromDevice;
 
         private int _repeat;
-        private string _repeatName = ab.et(-137961040);
+        private string _repeatName = "repeat";
         private readonly List<string[]> _items = new List<string[]>();
         private string cIchain;
         private string cIpath;
@@ -48,28 +48,28 @@ namespace SOLNOTEC.SDK.Extension {
 
         public CPLLCSDKExtensionUIButtonList(ICPLLCOwner owner, string type, int id, string item, int number = cMaximum) {
             if (string.IsNullOrWhiteSpace(item))
-                throw new ArgumentException(ab.et(-137970933), ab.et(-137961009));
+                throw new ArgumentException("The item is required.", "item");
 
-            ann(owner);
-            ann(owner?.Settings);
-            ann(type);
-            ann(id);
-            ano(Math.Max(0, Math.Min(number, cLimit)));
+            setOwner(owner);
+            setSettings(owner?.Settings);
+            setElementType(type);
+            setElementId(id);
+            setIndex(Math.Max(0, Math.Min(number, cLimit)));
 
             Item = item.Trim();
             cIchain = CPLLCSDKUIX.uiRemoveSpaces(Item);
-            cIpath = string.Format(ab.et(-137961000), char.ToLowerInvariant(cIchain[0]), cIchain.Substring(1));
+            cIpath = string.Format("{0}{1}", char.ToLowerInvariant(cIchain[0]), cIchain.Substring(1));
 
             Parameters = new string[] {
-                       Item.ToLowerInvariant() + ab.et(-137961001),
-                       ab.et(-137960989)
+                       Item.ToLowerInvariant() + " name",
+                       "icon"
                    };
-            Prefix = ab.et(-137960964);
+            Prefix = "BL";
             hasVisible = false;
             hasEnable = false;
 
-            for (int i = 0; i < ano(); i++)
-                Buttons.Add(new CPLLCSDKExtensionUIButton(ann(), ioText(i), id + i, new CPLLCSDKUIXButton { index = i }) {
+            for (int i = 0; i < getIndex(); i++)
+                Buttons.Add(new CPLLCSDKExtensionUIButton(getOwner(), ioText(i), id + i, new CPLLCSDKUIXButton { index = i }) {
                     hasSequence = false,
                     hasEvent = false,
                     triggerOnPress = false
@@ -112,16 +112,16 @@ namespace SOLNOTEC.SDK.Extension {
         #region Initialize UI
 
         public string ioText(int index) {
-            return string.Format(ab.et(-137960969), cIpath, index + 1);
+            return string.Format("{0}{1:D2}", cIpath, index + 1);
         }
 
         public string ioLabel(int index) {
-            return string.Format(ab.et(-137961465), Item, index + 1);
+            return string.Format("{0} {1:D2}", Item, index + 1);
         }
 
-        public string ioSave => ab.et(-137961450) + cIchain;
-        public string selectAction => ab.et(-137961437) + cIchain;
-        public string selectName => ab.et(-137961410) + Item;
+        public string ioSave => "save" + cIchain;
+        public string selectAction => "select" + cIchain;
+        public string selectName => "Select " + Item;
 
         public string selectParameter => cIpath;
 
@@ -130,11 +130,11 @@ namespace SOLNOTEC.SDK.Extension {
         #region Methods
 
         private string prSelect() {
-            return pr(ab.et(-137961396));
+            return pr("Select");
         }
 
         private static string prSelect(int index) {
-            return string.Format(ab.et(-137961381), index + 1);
+            return string.Format("Press{0}", index + 1);
         }
 
         #endregion
@@ -142,19 +142,19 @@ namespace SOLNOTEC.SDK.Extension {
         #region Implement Base
 
         public override void Dispose() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137962956));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [Dispose]");
             foreach (CPLLCSDKExtensionUIButton button in Buttons)
                 button.Dispose();
         }
 
         public override void Link(bool isTesting = false) {
-            onConsole?.Invoke(string.Format(ab.et(-137963006), Id, cbb(), isTesting));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [Link] isTesting = {2}", Id, getElementType(), isTesting));
 
             base.Link(isTesting);
 
             foreach (CPLLCSDKExtensionUIButton button in Buttons) {
                 int index = button.Value.index;
-                button.onConsole = amv;
+                button.onConsole = consoleAction;
                 button.onException = onException;
                 button.onButtonPressed = () => handlePress(index, 1);
             }
@@ -180,11 +180,11 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         public void setItems(IEnumerable<string[]> items) {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137971095));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [setItems]");
             _items.Clear();
             if (items == null)
                 return;
-            foreach (string[] item in items.Take(ano()))
+            foreach (string[] item in items.Take(getIndex()))
                 _items.Add(item ?? new string[] { });
         }
 
@@ -212,16 +212,16 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         public override void establishAttributes() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137970149));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [establishAttributes]");
 
             if (!fromDevice)
-                for (int i = 0; i < ano(); i++)
+                for (int i = 0; i < getIndex(); i++)
                     addParameters(ioText(i), ioLabel(i), Parameters, Example);
-            addSaved<long>(ioSave);
+            addSaved<long>(ioSave, 0);
         }
 
         public override void retrieveAttributes() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137959588));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [retrieveAttributes]");
             string[] values;
             List<Crestron.DeviceDrivers.EntityModel.Data.DriverEntityAvailableValue> all = new List<Crestron.DeviceDrivers.EntityModel.Data.DriverEntityAvailableValue>();
             int required = Math.Max(2, Parameters?.Length ?? 0);
@@ -237,10 +237,10 @@ namespace SOLNOTEC.SDK.Extension {
                 if (button.Value.active)
                     all.Add(CPLLCIO.CreateAvailableValue(button.Value.text, button.Value.text));
             }
-            removeProperty(ab.et(-137961368));
-            addProperty<IEnumerable<Crestron.DeviceDrivers.EntityModel.Data.DriverEntityAvailableValue>>(ab.et(-137961368)).Value = all;
+            removeProperty(prValues);
+            addProperty<IEnumerable<Crestron.DeviceDrivers.EntityModel.Data.DriverEntityAvailableValue>>(prValues).Value = all;
 
-            Last = (int)getSaved<long>(ioSave) - 1;
+            Last = (int)getSaved<long>(ioSave, 0) - 1;
             if (find(Last) == null)
                 Last = -1;
 
@@ -248,7 +248,7 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         public override void establishProperties() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137970110));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [establishProperties]");
             foreach (CPLLCSDKExtensionUIButton button in Buttons)
                 button.establishProperties();
             removeProperty(prSelect());
@@ -257,32 +257,32 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         public override void establishActions() {
-            onConsole?.Invoke(string.Format(ab.et(-137962196), Id, cbb(), Count));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [establishActions] {2}", Id, getElementType(), Count));
             foreach (CPLLCSDKExtensionUIButton button in Buttons)
                 button.establishActions();
             removeAction(selectAction);
             if (Count == 0)
                 return;
             if (Repeat > 0)
-                addSequenceAction<string, long>(selectAction, selectName, selectParameter, RepeatName, selectActionHandler, 1, ab.et(-137961368), prSelect());
+                addSequenceAction<string, long>(selectAction, selectName, selectParameter, RepeatName, selectActionHandler, 1, prValues, prSelect());
             else
-                addSequenceAction<string>(selectAction, selectName, selectParameter, selectActionHandler, null, null, ab.et(-137961368));
+                addSequenceAction<string>(selectAction, selectName, selectParameter, selectActionHandler, null, null, prValues);
         }
 
         private void selectActionHandler(string text) {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137961348) + text);
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [selectActionHandler] " + text);
             selectActionHandler(text, 1);
         }
 
         private void selectActionHandler(string text, long times) {
-            onConsole?.Invoke(string.Format(ab.et(-137961342), Id, cbb(), text, times));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [selectActionHandler] text = {2} times = {3}", Id, getElementType(), text, times));
             CPLLCSDKExtensionUIButton button = find(text);
             if (button != null)
                 handlePress(button.Value.index, (int)Math.Max(1, Math.Min(Math.Max(1, Repeat), times)));
         }
 
         protected virtual void handlePress(int index, int times = 1) {
-            onConsole?.Invoke(string.Format(ab.et(-137961306), Id, cbb(), index, times, isActive));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [handlePress] index = {2} times = {3} isActive = {4}", Id, getElementType(), index, times, isActive));
             if (!isActive)
                 return;
             CPLLCSDKExtensionUIButton button = find(index);
@@ -295,32 +295,32 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         protected void select(CPLLCSDKExtensionUIButton button) {
-            onConsole?.Invoke(string.Format(ab.et(-137961249), Id, cbb(), button.Value.index, anp()));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [select] index = {2} hasEvents = {3}", Id, getElementType(), button.Value.index, getFlag2()));
             Last = button.Value.index;
             storeSaved<long>(ioSave, Last + 1);
-            if (anp())
+            if (getFlag2())
                 raisePressed(Last);
             onStateChanged?.Invoke(button.Value.icon, button.Value.text);
         }
 
         protected virtual void raisePressed(int index) {
-            onConsole?.Invoke(string.Format(ab.et(-137961219), Id, cbb(), index));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [raisePressed] index = {2}", Id, getElementType(), index));
             raiseEvent(prSelect(index));
         }
 
         public void press(int index) {
-            onConsole?.Invoke(string.Format(ab.et(-137971080), Id, cbb(), index));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [press] index = {2}", Id, getElementType(), index));
             handlePress(index, 1);
         }
 
         public virtual void restore() {
-            onConsole?.Invoke(string.Format(ab.et(-137953507), Id, cbb(), Last, isActive));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [restore] last = {2} isActive = {3}", Id, getElementType(), Last, isActive));
             if (find(Last) != null)
                 handlePress(Last, 1);
         }
 
         public void next() {
-            onConsole?.Invoke(string.Format(ab.et(-137953478), Id, cbb(), Last));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [next] last = {2}", Id, getElementType(), Last));
             List<CPLLCSDKExtensionUIButton> all = Buttons.Where(button => button.Value.active).ToList();
             if (all.Count == 0)
                 return;
@@ -333,14 +333,14 @@ namespace SOLNOTEC.SDK.Extension {
         #region Events
 
         public override void establishEvents() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137969962));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [establishEvents]");
             foreach (CPLLCSDKExtensionUIButton button in Buttons) {
                 int index = button.Value.index;
                 removeEvent(prSelect(index));
                 if (button.Value.active)
-                    addEvent(prSelect(index), ab.et(-137953470) + button.Value.text);
+                    addEvent(prSelect(index), "Pressed " + button.Value.text);
             }
-            anp(true);
+            setFlag2(true);
         }
 
         #endregion
@@ -348,7 +348,7 @@ namespace SOLNOTEC.SDK.Extension {
         #region Implement UI
 
         public override string createUI(int indent = 15) {
-            onConsole?.Invoke(string.Format(ab.et(-137959309), Id, cbb(), indent));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [createUI] indent {2}", Id, getElementType(), indent));
             StringBuilder builder = new StringBuilder();
 
             foreach (CPLLCSDKExtensionUIButton button in Buttons.Where(button => button.Value.active))
@@ -358,7 +358,7 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         public override void initializeUI() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137959012));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [initializeUI]");
             foreach (CPLLCSDKExtensionUIButton button in Buttons) {
                 button.initializeUI();
                 button.updateUI(button.Value.active, button.Value.active);

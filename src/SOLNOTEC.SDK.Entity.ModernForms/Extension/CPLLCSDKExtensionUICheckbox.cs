@@ -9,7 +9,7 @@ namespace SOLNOTEC.SDK.Extension {
         private string mDescription = string.Empty;
 
         public CPLLCSDKExtensionUICheckbox(ICPLLCOwner owner, string type, int id, string description = "") :
-                base(owner, type, id, ab.et(-137953453)) {
+                base(owner, type, id, "CB") {
             Description = description;
             hasSequence = false;
         }
@@ -19,12 +19,12 @@ namespace SOLNOTEC.SDK.Extension {
             set => mDescription = value;
         }
 
-        public string prSecondary => pr(ab.et(-137953430));
+        public string prSecondary => pr(sfSecondary);
 
         #region Implement Base
 
         public override void establishProperties() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137970110));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [establishProperties]");
             base.establishProperties();
             addProperty<string>(prSecondary);
         }
@@ -34,8 +34,8 @@ namespace SOLNOTEC.SDK.Extension {
         #region Implement UI
 
         public override string createUI(int indent = 15) {
-            onConsole?.Invoke(string.Format(ab.et(-137959309), Id, cbb(), indent));
-            return CPLLCSDKUIX.uiBeginOfLine(ab.et(-137953438), indent) +
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [createUI] indent {2}", Id, getElementType(), indent));
+            return CPLLCSDKUIX.uiBeginOfLine("checkbox", indent) +
                    CPLLCSDKUIX.uiId(Id) +
                    CPLLCSDKUIX.uiLabel(prLabel) +
                    CPLLCSDKUIX.uiSecondaryLabel(prSecondary) +
@@ -45,19 +45,19 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         public override void initializeUI() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137959221) + Description);
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [initializeUI] " + Description);
             base.initializeUI();
             setProperty(prSecondary, Description);
         }
 
         public void setDescription(string description) {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137953421) + description);
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [setDescription] " + description);
             Description = description;
             setProperty(prSecondary, Description);
         }
 
         public void updateUI(string description, bool visible = true, bool enabled = true) {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137961076) + description);
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [updateUI] " + description);
             setDescription(description);
             updateUI(visible, enabled);
         }

@@ -28,16 +28,16 @@ namespace SOLNOTEC.SDK.Extension {
 
         #region Extended Members
 
-        private string mProceedLabel = ab.et(-137953381);
-        private string mCancelLabel = ab.et(-137953390);
+        private string mProceedLabel = "OK";
+        private string mCancelLabel = "Cancel";
 
         #endregion
 
         public CPLLCSDKExtensionUIConfirmation(ICPLLCOwner owner, string type, int id, string message) {
-            ann(owner);
-            ann(type);
-            ann(id);
-            Prefix = ab.et(-137953375);
+            setOwner(owner);
+            setElementType(type);
+            setElementId(id);
+            Prefix = "CF";
             Message = message;
             hasVisible = hasEnable = false;
         }
@@ -77,22 +77,22 @@ namespace SOLNOTEC.SDK.Extension {
             set => mInputParameters = value;
         }
 
-        public string prMessage => pr(ab.et(-137958771));
-        public string prProceed => pr(ab.et(-137953352));
-        public string prCancel => pr(ab.et(-137953357));
+        public string prMessage => pr(sfLabel);
+        public string prProceed => pr("PL");
+        public string prCancel => pr("CL");
 
         public string caCommand => Id;
 
-        public string Show => ab.et(-137958925) + Id;
+        public string Show => "Show" + Id;
 
         #region Implement Base
 
         public override void Dispose() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137962956));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [Dispose]");
         }
 
         public override void establishProperties() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137970110));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [establishProperties]");
             addProperty<string>(prMessage);
             addProperty<string>(prProceed);
             addProperty<string>(prCancel);
@@ -103,12 +103,12 @@ namespace SOLNOTEC.SDK.Extension {
         #region Internal functions
 
         public override void establishActions() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137970033));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [establishActions]");
             addUIArgsAction(caCommand, handleProceed);
         }
 
         protected virtual void handleProceed(List<string> args) {
-            onConsole?.Invoke(string.Format(ab.et(-137953334), Id, cbb(), isActive));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [handleProceed] isActive = {2}", Id, getElementType(), isActive));
             if (!isActive)
                 return;
             onButtonPressed?.Invoke();
@@ -120,9 +120,9 @@ namespace SOLNOTEC.SDK.Extension {
         #region Implement UI
 
         public override string createUI(int indent = 6) {
-            onConsole?.Invoke(string.Format(ab.et(-137959309), Id, cbb(), indent));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [createUI] indent {2}", Id, getElementType(), indent));
             bool ternary = !string.IsNullOrEmpty(Navigation);
-            return CPLLCSDKUIX.uiBeginOfLine(ab.et(-137953299), indent) +
+            return CPLLCSDKUIX.uiBeginOfLine("confirmation", indent) +
                    CPLLCSDKUIX.uiId(Id) +
                    CPLLCSDKUIX.uiMessageLabel(prMessage) +
                    CPLLCSDKUIX.uiProceedButtonLabel(prProceed) +
@@ -137,7 +137,7 @@ namespace SOLNOTEC.SDK.Extension {
 
         public override void initializeUI() {
             onConsole?.Invoke(
-                Id + ab.et(-137959165) + cbb() + ab.et(-137959221) + Message + ab.et(-137985616) + ProceedLabel + ab.et(-137985616) +
+                Id + " --> [" + getElementType() + "] [initializeUI] " + Message + "/" + ProceedLabel + "/" +
                 CancelLabel);
             setProperty(prMessage, Message);
             setProperty(prProceed, ProceedLabel);
@@ -145,7 +145,7 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         public void setMessage(string message) {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137953282) + message);
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [setMessage] " + message);
             Message = message;
             setProperty(prMessage, Message);
         }

@@ -28,10 +28,10 @@ namespace SOLNOTEC.SDK.Extension {
         #endregion
 
         public CPLLCSDKExtensionUIDNAV(ICPLLCOwner owner, string type, int id) {
-            ann(owner);
-            ann(type);
-            ann(id);
-            Prefix = ab.et(-137953790);
+            setOwner(owner);
+            setElementType(type);
+            setElementId(id);
+            Prefix = "DN";
         }
 
         public bool hasSequence {
@@ -46,52 +46,52 @@ namespace SOLNOTEC.SDK.Extension {
         public string caOKCommand => keyAction(keyOK);
 
         private string keyAction(long key) {
-            return string.Format(ab.et(-137960036), Prefix, cba() + key);
+            return string.Format("{0}_id_p{1}", Prefix, getElementId() + key);
         }
 
         #region Implement Base
 
         public override void Dispose() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137962956));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [Dispose]");
         }
         #endregion
 
         #region Implement UI
 
         public override void establishActions() {
-            onConsole?.Invoke(string.Format(ab.et(-137962196), Id, cbb(), hasSequence));
-            keyAction(caUpCommand, ab.et(-137953763), keyUp);
-            keyAction(caDownCommand, ab.et(-137953772), keyDown);
-            keyAction(caLeftCommand, ab.et(-137953759), keyLeft);
-            keyAction(caRightCommand, ab.et(-137953734), keyRight);
-            keyAction(caOKCommand, ab.et(-137953381), keyOK);
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [establishActions] {2}", Id, getElementType(), hasSequence));
+            keyAction(caUpCommand, "Up", keyUp);
+            keyAction(caDownCommand, "Down", keyDown);
+            keyAction(caLeftCommand, "Left", keyLeft);
+            keyAction(caRightCommand, "Right", keyRight);
+            keyAction(caOKCommand, "OK", keyOK);
         }
 
         private void keyAction(string command, string name, long key) {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137953738) + command + ab.et(-137985616) + name);
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [keyAction] " + command + "/" + name);
             removeAction(CPLLCSDKExtensionUIBase.setCommand(command));
             if (hasSequence)
-                addSequenceAction(CPLLCSDKExtensionUIBase.setCommand(command), cbb() + ab.et(-137983262) + name + ab.et(-137960872),
+                addSequenceAction(CPLLCSDKExtensionUIBase.setCommand(command), getElementType() + " " + name + " Press",
                                   () => handleKey(key));
             addUIAction(command, () => handleKey(key));
         }
 
         protected virtual void handleKey(long key) {
-            onConsole?.Invoke(string.Format(ab.et(-137953700), Id, cbb(), key, isActive));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [handleKey] key = {2} isActive = {3}", Id, getElementType(), key, isActive));
             if (!isActive)
                 return;
             onKeyPressed?.Invoke(key);
         }
 
         public override string createUI(int indent = 15) {
-            onConsole?.Invoke(string.Format(ab.et(-137959309), Id, cbb(), indent));
-            return CPLLCSDKUIX.uiBeginOfLine(ab.et(-137953665), indent) +
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [createUI] indent {2}", Id, getElementType(), indent));
+            return CPLLCSDKUIX.uiBeginOfLine("dpad", indent) +
                    CPLLCSDKUIX.uiId(Id) +
-                   CPLLCSDKUIX.uiCommand(ab.et(-137953656), caUpCommand) +
-                   CPLLCSDKUIX.uiCommand(ab.et(-137953635), caDownCommand) +
-                   CPLLCSDKUIX.uiCommand(ab.et(-137953632), caLeftCommand) +
-                   CPLLCSDKUIX.uiCommand(ab.et(-137953609), caRightCommand) +
-                   CPLLCSDKUIX.uiCommand(ab.et(-137953571), caOKCommand) +
+                   CPLLCSDKUIX.uiCommand("\\$onUpAction", caUpCommand) +
+                   CPLLCSDKUIX.uiCommand("\\$onDownAction", caDownCommand) +
+                   CPLLCSDKUIX.uiCommand("\\$onLeftAction", caLeftCommand) +
+                   CPLLCSDKUIX.uiCommand("\\$onRightAction", caRightCommand) +
+                   CPLLCSDKUIX.uiCommand("\\$onSelectAction", caOKCommand) +
                    uiCommon() +
                    CPLLCSDKUIX.uiEndofLine();
         }

@@ -7,21 +7,21 @@ using Crestron.DeviceDrivers.EntityModel;
 namespace SOLNOTEC.SDK.Extension {
     public class CPLLCSDKExtensionUIDropDown : CPLLCSDKExtensionUIValue<string> {
         public CPLLCSDKExtensionUIDropDown(ICPLLCOwner owner, string type, int id, CPLLCSDKDeviceSettings settings = null) :
-                base(owner, type, id, ab.et(-137953566)) {
-            ann(settings ?? owner?.Settings);
+                base(owner, type, id, "DD") {
+            setSettings(settings ?? owner?.Settings);
             Value = string.Empty;
         }
 
         public CPLLCSDKDeviceSettings Settings {
-            get => caz();
-            set => ann(value);
+            get => getSettings();
+            set => setSettings(value);
         }
 
         #region Implement Attributes
 
         public override void establishAttributes() {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137970149));
-            establishAttributes(ab.et(-137962057));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [establishAttributes]");
+            establishAttributes("");
         }
 
         #endregion
@@ -29,13 +29,13 @@ namespace SOLNOTEC.SDK.Extension {
         #region Methods
 
         public void retrieveAttributes(string value) {
-            onConsole?.Invoke(string.Format(ab.et(-137953539), Id, cbb(), value, caz()?.useSaveState));
-            Value = caz() != null && caz().useSaveState ? getSaved<string>(ioSave, value) : value;
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [retrieveAttributes] value = {2} useSaveState = {3}", Id, getElementType(), value, getSettings()?.useSaveState));
+            Value = getSettings() != null && getSettings().useSaveState ? getSaved<string>(ioSave, value) : value;
             updateUI(true, true);
         }
 
         public void select(string value) {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137954007) + value + ab.et(-137983243));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [select(" + value + ")]");
             handleValue(value);
         }
 
@@ -44,8 +44,8 @@ namespace SOLNOTEC.SDK.Extension {
         #region Implement UI
 
         public override string createUI(int indent = 15) {
-            onConsole?.Invoke(string.Format(ab.et(-137959309), Id, cbb(), indent));
-            return CPLLCSDKUIX.uiBeginOfLine(ab.et(-137953992), indent) +
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [createUI] indent {2}", Id, getElementType(), indent));
+            return CPLLCSDKUIX.uiBeginOfLine("dropdown-input", indent) +
                    CPLLCSDKUIX.uiId(Id) +
                    CPLLCSDKUIX.uiLabel(prLabel) +
                    CPLLCSDKUIX.uiValue(prValue) +
@@ -54,7 +54,7 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         public override void updateUI(bool visible = true, bool enabled = true) {
-            onConsole?.Invoke(string.Format(ab.et(-137953969), Id, cbb(), visible, enabled, _hasAvailable, Value));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [updateUI] visible = {2} enabled = {3} hasAvailable = {4} value = {5}", Id, getElementType(), visible, enabled, _hasAvailable, Value));
             setProperty(prValue, Value);
             base.updateUI(visible && _hasAvailable, enabled);
         }

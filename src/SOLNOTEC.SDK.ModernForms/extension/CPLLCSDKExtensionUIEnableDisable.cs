@@ -12,60 +12,60 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIEnableDisable(ICPLLCOwner owner, string type = "Extension", int id = 0)
         {
             setOwner(owner);
-            setType(type); ;
-            setId(id);
+            setElementType(type); ;
+            setElementId(id);
             Prefix = "UIED.";
         }
 
         public bool State
         {
-            get { return (this.device.isEnabled); }
+            get { return (owner.isEnabled); }
         }
 
         public override void Dispose()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".dispose" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".dispose" + CPLLCSDKUIX.cEOL);
         }
 
         public override void establishAttributes()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishAttributes()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".establishAttributes()" + CPLLCSDKUIX.cEOL);
             establishAttributes(CPLLCSDKDevice.enabled);
         }
 
         public void establishAttributes(string value)
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishAttributes() - " + value);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".establishAttributes() - " + value);
             this.addSaved<string>(CPLLCSDKAttribute.anyState, value);
         }
 
         public override void retrieveAttributes()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".retrieveAttributes()" + CRLF);
-            this.device.isEnabled = (this.getSaved<string>(CPLLCSDKAttribute.anyState, CPLLCSDKDevice.enabled) == CPLLCSDKDevice.enabled);
-            raiseEvent(this.device.isEnabled ? CPLLCSDKDevice.enable : CPLLCSDKDevice.disable);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".retrieveAttributes()" + CPLLCSDKUIX.cEOL);
+            owner.isEnabled = (this.getSaved<string>(CPLLCSDKAttribute.anyState, CPLLCSDKDevice.enabled) == CPLLCSDKDevice.enabled);
+            raiseEvent(owner.isEnabled ? CPLLCSDKDevice.enable : CPLLCSDKDevice.disable);
         }
 
         public override void establishProperties()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishProperties()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".establishProperties()" + CPLLCSDKUIX.cEOL);
         }
 
         public override void establishActions()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishActions()" + CRLF);
-            addSequenceAction(CPLLCSDKDevice.enabled, this.cbb() + " enable", () => handleState(true));
-            addSequenceAction(CPLLCSDKDevice.disabled, this.cbb() + " disable", () => handleState(false));
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".establishActions()" + CPLLCSDKUIX.cEOL);
+            addSequenceAction(CPLLCSDKDevice.enabled, this.getElementType() + " enable", () => handleState(true));
+            addSequenceAction(CPLLCSDKDevice.disabled, this.getElementType() + " disable", () => handleState(false));
         }
 
         protected virtual void handleState(bool enabled)
         {
-            onConsole?.Invoke($"{Id}.{cbb()}.handleState() - {enabled} isLicensed:{device.isLicensed} isEnabled:{device.isEnabled}{CRLF}");
-            if (!device.isLicensed || (device.isEnabled == enabled))
+            onConsole?.Invoke($"{Id}.{getElementType()}.handleState() - {enabled} isLicensed:{owner.isLicensed} isEnabled:{owner.isEnabled}{CPLLCSDKUIX.cEOL}");
+            if (!owner.isLicensed || (owner.isEnabled == enabled))
             {
                 return;
             }
-            device.isEnabled = enabled;
+            owner.isEnabled = enabled;
             this.storeSaved<string>(CPLLCSDKAttribute.anyState, enabled ? CPLLCSDKDevice.enabled : CPLLCSDKDevice.disabled);
             raiseEvent(enabled ? CPLLCSDKDevice.enable : CPLLCSDKDevice.disable);
             onValueChanged?.Invoke(enabled);
@@ -73,9 +73,9 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishEvents()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishEvents()" + CRLF);
-            addEvent(CPLLCSDKDevice.enable, this.cbb() + " is enabled.");
-            addEvent(CPLLCSDKDevice.disable, this.cbb() + " is disabled.");
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".establishEvents()" + CPLLCSDKUIX.cEOL);
+            addEvent(CPLLCSDKDevice.enable, this.getElementType() + " is enabled.");
+            addEvent(CPLLCSDKDevice.disable, this.getElementType() + " is disabled.");
         }
     }
 }

@@ -18,31 +18,31 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIFeedback(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id, CPLLCSDKUIXButton on, CPLLCSDKUIXButton off)
         {
             setOwner(owner);
-            setDevice(device);
+            setBaseDevice(device);
             setSettings(settings);
-            setType(settings.coverType);
-            setId(id);
+            setElementType(settings.coverType);
+            setElementId(id);
             this.on = on;
             this.off = off;
             Prefix = "UIFB.";
         }
 
-        public string caOn { get { return string.Format("{0}On", cba()); } }
-        public string caOff { get { return string.Format("{0}Off", cba()); } }
+        public string caOn { get { return string.Format("{0}On", getElementId()); } }
+        public string caOff { get { return string.Format("{0}Off", getElementId()); } }
 
         public override void Dispose()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".dispose" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".dispose" + CPLLCSDKUIX.cEOL);
         }
 
         public override void establishProperties()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishProperties()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".establishProperties()" + CPLLCSDKUIX.cEOL);
         }
 
         public override void establishActions()
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.establishActions() () hasFeedbackActions:{2}{3}", Id, cbb(), settings.hasFeedbackActions, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.establishActions() () hasFeedbackActions:{2}{3}", Id, getElementType(), settings.hasFeedbackActions, CPLLCSDKUIX.cEOL));
             if (!settings.hasFeedbackActions)
             {
                 removeAction(caOn);
@@ -55,7 +55,7 @@ namespace SOLNOTEC.SDK.Extension
 
         protected virtual void handleFeedback(bool state)
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.handleFeedback() state:{2}{3}", Id, cbb(), state, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.handleFeedback() state:{2}{3}", Id, getElementType(), state, CPLLCSDKUIX.cEOL));
             onValueChanged?.Invoke(state);
         }
 

@@ -28,14 +28,14 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIHVAC(ICPLLCOwner owner, CPLLCHVACDevice device, CPLLCSDKDeviceSettings settings, int id, bool isList = false)
         {
             setOwner(owner);
-            setDevice(device);
+            setBaseDevice(device);
             setSettings(settings);
-            setType(settings.coverType);
-            setId(id);
+            setElementType(settings.coverType);
+            setElementId(id);
             setList(isList);
             Prefix = "UIH.";
             this.device = device;
-            prompts = new CPLLCSDKExtensionUIPrompts(this.owner, cay(), settings, id, false);
+            prompts = new CPLLCSDKExtensionUIPrompts(this.owner, getBaseDevice(), settings, id, false);
             if (this.device.hasThermostat)
             {
                 if (this.device.isCentigrade)
@@ -99,7 +99,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Dispose()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".dispose" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".dispose" + CPLLCSDKUIX.cEOL);
             prompts?.Dispose();
             thermostat?.Dispose();
             humidity?.Dispose();
@@ -112,15 +112,15 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Link(bool isTesting = false)
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.Link() isTesting:{2}{3}", Id, cbb(), isTesting, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.Link() isTesting:{2}{3}", Id, getElementType(), isTesting, CPLLCSDKUIX.cEOL));
             base.Link(isTesting);
 
-            prompts.onConsole = amv;
+            prompts.onConsole = consoleAction;
             prompts.onException = onException;
 
             if (thermostat != null)
             {
-                thermostat.onConsole = amv;
+                thermostat.onConsole = consoleAction;
                 thermostat.onException = onException;
                 thermostat.onHeatSetpointChanged = UiHeatSetpoint;
                 thermostat.onCoolSetpointChanged = UiCoolSetpoint;
@@ -128,7 +128,7 @@ namespace SOLNOTEC.SDK.Extension
             }
             if (humidity != null)
             {
-                humidity.onConsole = amv;
+                humidity.onConsole = consoleAction;
                 humidity.onException = onException;
             }
             link(lstMode, OnUiMode);
@@ -137,7 +137,7 @@ namespace SOLNOTEC.SDK.Extension
             link(lstSmart, OnUiSmart);
             if (sync != null)
             {
-                sync.onConsole = amv;
+                sync.onConsole = consoleAction;
                 sync.onException = onException;
                 sync.onButtonPressed = DoSync;
             }
@@ -149,14 +149,14 @@ namespace SOLNOTEC.SDK.Extension
             {
                 return;
             }
-            element.onConsole = amv;
+            element.onConsole = consoleAction;
             element.onException = onException;
             element.onValueChanged = onChange;
         }
 
         private void DeviceUiOp(Action<double> deviceOp)
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.DeviceUiOp() isDevice:{2}{3}", Id, cbb(), settings.isDevice, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.DeviceUiOp() isDevice:{2}{3}", Id, getElementType(), settings.isDevice, CPLLCSDKUIX.cEOL));
             double value = device.isCentigrade ? thermostat.getDouble() : thermostat.getLong();
             DeviceCheck(() => deviceOp(value));
         }
@@ -165,7 +165,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             try
             {
-                onConsole?.Invoke(string.Format("{0}.{1}.OnUiMode() s:{2} isDevice:{3}{4}", Id, cbb(), s, settings.isDevice, CRLF));
+                onConsole?.Invoke(string.Format("{0}.{1}.OnUiMode() s:{2} isDevice:{3}{4}", Id, getElementType(), s, settings.isDevice, CPLLCSDKUIX.cEOL));
                 thermostat?.setMode(s, false);
                 thermostat?.updateUI();
                 DeviceCheck(() =>
@@ -178,7 +178,7 @@ namespace SOLNOTEC.SDK.Extension
             }
             catch (Exception ex)
             {
-                onException?.Invoke(this.Id + "." + this.cbb() + ".OnUiMode() for " + s + " failed.", ex);
+                onException?.Invoke(this.Id + "." + this.getElementType() + ".OnUiMode() for " + s + " failed.", ex);
             }
         }
 
@@ -193,7 +193,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishAttributes()
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.establishAttributes() hasUi:{2}{3}", Id, cbb(), settings.hasUi, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.establishAttributes() hasUi:{2}{3}", Id, getElementType(), settings.hasUi, CPLLCSDKUIX.cEOL));
             thermostat?.establishAttributes();
             lstMode?.establishAttributes();
             lstFan?.establishAttributes();
@@ -204,7 +204,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void retrieveAttributes()
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.retrieveAttributes() hasUi:{2}{3}", Id, cbb(), hasUi, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.retrieveAttributes() hasUi:{2}{3}", Id, getElementType(), settings.hasUi, CPLLCSDKUIX.cEOL));
             thermostat?.retrieveAttributes();
             lstMode?.retrieveAttributes(device.currentMode);
             OnDevMode(device.currentMode);
@@ -216,7 +216,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishProperties()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishProperties()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".establishProperties()" + CPLLCSDKUIX.cEOL);
             thermostat?.establishProperties(device.heat, device.cool);
             humidity?.establishProperties();
             lstMode?.setAvailable(device.modes.Keys.ToList());
@@ -232,13 +232,13 @@ namespace SOLNOTEC.SDK.Extension
 
         public void updateModes()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".updateModes()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".updateModes()" + CPLLCSDKUIX.cEOL);
             lstMode?.updateAvailable(device.modes.Keys.ToList());
         }
 
         public override void establishActions()
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.establishActions() hasUi:{2}{3}", Id, cbb(), hasUi, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.establishActions() hasUi:{2}{3}", Id, getElementType(), settings.hasUi, CPLLCSDKUIX.cEOL));
             thermostat?.establishActions();
             lstMode?.establishActions();
             lstFan?.establishActions();
@@ -249,7 +249,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishEvents()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishEvents()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".establishEvents()" + CPLLCSDKUIX.cEOL);
             thermostat?.establishEvents();
             lstMode?.establishEvents();
             lstFan?.establishEvents();
@@ -267,7 +267,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void EstablishModeEvents()
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.EstablishModeEvents() count:{2}{3}", Id, cbb(), device.modes.Count, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.EstablishModeEvents() count:{2}{3}", Id, getElementType(), device.modes.Count, CPLLCSDKUIX.cEOL));
             var list = device.modes.Keys.ToList();
             for (int x = 0; x < list.Count; x++)
             {
@@ -278,7 +278,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void OnDevMode(string value)
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".OnDevMode() value:" + value + " lastMode:" + lastMode + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".OnDevMode() value:" + value + " lastMode:" + lastMode + CPLLCSDKUIX.cEOL);
             if (string.IsNullOrEmpty(value) || (value == lastMode))
             {
                 return;
@@ -294,14 +294,14 @@ namespace SOLNOTEC.SDK.Extension
 
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.createUI() indent:{2}{3}", Id, cbb(), indent, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.createUI() indent:{2}{3}", Id, getElementType(), indent, CPLLCSDKUIX.cEOL));
             return createUI(indent, true);
         }
 
         public string createUI(int indent, bool includeSync)
         {
             onConsole?.Invoke(string.Format(
-                "{0}.{1}.createUI() indent:{2} includeSync:{3}{4}", Id, cbb(), indent, includeSync, CRLF));
+                "{0}.{1}.createUI() indent:{2} includeSync:{3}{4}", Id, getElementType(), indent, includeSync, CPLLCSDKUIX.cEOL));
             return thermostat?.createUI(indent) +
                     humidity?.createUI(indent) +
                     createListUI(indent) +
@@ -310,7 +310,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public string createSyncUI(int indent)
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.createSyncUI() indent:{2}{3}", Id, cbb(), indent, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.createSyncUI() indent:{2}{3}", Id, getElementType(), indent, CPLLCSDKUIX.cEOL));
             if (sync == null)
             {
                 return string.Empty;
@@ -320,7 +320,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private string createListUI(int indent)
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.createListUI() indent:{2}{3}", Id, cbb(), indent, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.createListUI() indent:{2}{3}", Id, getElementType(), indent, CPLLCSDKUIX.cEOL));
             var list = (new CPLLCSDKExtensionUIBase[] { lstMode, lstFan, lstSwing, lstSmart }).Where(x => x != null).ToList();
             var sb = string.Empty;
             for (int x = 0; x < list.Count; x += 2)
@@ -333,7 +333,7 @@ namespace SOLNOTEC.SDK.Extension
         private string createUIXButtonGroup(IEnumerable<CPLLCSDKExtensionUIBase> cmds, int indent)
         {
             onConsole?.Invoke(string.Format(
-                "{0}.{1}.createUIXButtonGroup() indent:{2}{3}", Id, cbb(), indent, CRLF));
+                "{0}.{1}.createUIXButtonGroup() indent:{2}{3}", Id, getElementType(), indent, CPLLCSDKUIX.cEOL));
             var list = cmds.ToList();
             if (list.Count == 0)
             {
@@ -349,7 +349,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void initializeUI()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".initializeUI()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".initializeUI()" + CPLLCSDKUIX.cEOL);
             thermostat?.initializeUI();
             humidity?.setText("HVAC Humidity Data", humidityText(), string.Empty, string.Empty);
             lstMode?.initializeUI();
@@ -362,7 +362,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void updateDeviceValues()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".updateDeviceValues()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".updateDeviceValues()" + CPLLCSDKUIX.cEOL);
             thermostat?.updateDeviceValues();
             humidity?.setLine(1, humidityText());
             lstMode?.setValue(device.currentMode);
@@ -374,12 +374,12 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void updateUI(bool visible = true, bool enabled = true)
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".updateUI()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".updateUI()" + CPLLCSDKUIX.cEOL);
             if (!initialized)
             {
                 initializeUI();
             }
-            using (Driver.PropertyChangeTracker.StartBatchedUpdate())
+            using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 thermostat?.updateUI();
                 lstMode?.updateUI();
@@ -393,7 +393,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private string humidityText()
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.humidityText() humidity:{2}%{3}", Id, cbb(), device.humidity, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.humidityText() humidity:{2}%{3}", Id, getElementType(), device.humidity, CPLLCSDKUIX.cEOL));
             return string.Format("{0}%", Math.Round(device.humidity));
         }
 

@@ -21,8 +21,8 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIKeypad(ICPLLCOwner owner, string type, int id, string functionLabel1 = "", string functionLabel2 = "")
         {
             setOwner(owner);
-            setType(type); ;
-            setId(id);
+            setElementType(type); ;
+            setElementId(id);
             Prefix = "UIK.";
             FunctionLabel1 = functionLabel1;
             FunctionLabel2 = functionLabel2;
@@ -41,12 +41,12 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Dispose()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".dispose" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".dispose" + CPLLCSDKUIX.cEOL);
         }
 
         public override void establishProperties()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishProperties()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".establishProperties()" + CPLLCSDKUIX.cEOL);
             base.establishProperties();
             addProperty<bool>(prFunction1);
             addProperty<bool>(prFunction2);
@@ -56,13 +56,13 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishActions()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".establishActions()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".establishActions()" + CPLLCSDKUIX.cEOL);
             addUIArgsAction(caCommand, x => handleKey(x));
         }
 
         protected virtual void handleKey(List<string> args)
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.handleKey() isActive:{2}{3}", Id, cbb(), isActive, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.handleKey() isActive:{2}{3}", Id, getElementType(), isActive, CPLLCSDKUIX.cEOL));
             if (!isActive || (args.Count == 0))
             {
                 return;
@@ -89,19 +89,19 @@ namespace SOLNOTEC.SDK.Extension
 
         public void setValue(string value)
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".setValue() " + value);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".setValue() " + value);
             this.value = value == null ? string.Empty : value;
         }
 
         public void clear()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".clear()" + CRLF);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".clear()" + CPLLCSDKUIX.cEOL);
             setValue(string.Empty);
         }
 
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke(string.Format("{0}.{1}.createUI() indent:{2}{3}", Id, cbb(), indent, CRLF));
+            onConsole?.Invoke(string.Format("{0}.{1}.createUI() indent:{2}{3}", Id, getElementType(), indent, CPLLCSDKUIX.cEOL));
             return CPLLCSDKUIX.uiBeginOfLine("keypad", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiButtonPressAction(caCommand) +
                         CPLLCSDKUIX.uiBound("function1", prFunction1) + CPLLCSDKUIX.uiBound("function2", prFunction2) +
                         CPLLCSDKUIX.uiBound("functionLabel1", prFunctionLabel1) + CPLLCSDKUIX.uiBound("functionLabel2", prFunctionLabel2) + uiCommon() +
@@ -110,7 +110,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void initializeUI()
         {
-            onConsole?.Invoke(this.Id + "." + this.cbb() + ".initializeUI() functionLabel1:" + FunctionLabel1 + " functionLabel2:" + FunctionLabel2);
+            onConsole?.Invoke(this.Id + "." + this.getElementType() + ".initializeUI() functionLabel1:" + FunctionLabel1 + " functionLabel2:" + FunctionLabel2);
             setProperty<bool>(prFunction1, !string.IsNullOrEmpty(FunctionLabel1));
             setProperty<bool>(prFunction2, !string.IsNullOrEmpty(FunctionLabel2));
             setProperty<string>(prFunctionLabel1, FunctionLabel1);

@@ -22,9 +22,9 @@ namespace SOLNOTEC.SDK.Extension {
         }
         internal Action<string /* message */> consoleAction;
         private Action<string /* title */, Exception /* e */> exceptionAction;
-        private ICPLLCOwner owner;
-        private SOLNOTEC.BaseClass.SOLNOTECBaseDevice baseDevice;
-        private CPLLCSDKDeviceSettings settings;
+        protected ICPLLCOwner owner;
+        protected SOLNOTEC.BaseClass.SOLNOTECBaseDevice device;
+        protected CPLLCSDKDeviceSettings settings;
         private int elementId;
         private string elementType;
         private bool flag1;
@@ -41,8 +41,8 @@ namespace SOLNOTEC.SDK.Extension {
         }
         internal ICPLLCOwner getOwner() { return owner; }
         internal void setOwner(ICPLLCOwner b) { owner = b; }
-        internal SOLNOTEC.BaseClass.SOLNOTECBaseDevice getBaseDevice() { return baseDevice; }
-        internal void setBaseDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice b) { baseDevice = b; }
+        internal SOLNOTEC.BaseClass.SOLNOTECBaseDevice getBaseDevice() { return device; }
+        internal void setBaseDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice b) { device = b; }
         internal CPLLCSDKDeviceSettings getSettings() { return settings; }
         internal void setSettings(CPLLCSDKDeviceSettings b) { settings = b; }
         internal int getElementId() { return elementId; }
@@ -81,6 +81,7 @@ namespace SOLNOTEC.SDK.Extension {
         public const string sfVisible = "V";
         public const string sfEnable = "E";
         public const string cArgs = "args";
+        public const int UINestedPropertyIndent = 15; // default indent of nested UI elements
         public string Prefix {
             get { return prefix; }
             protected set { prefix = value; }

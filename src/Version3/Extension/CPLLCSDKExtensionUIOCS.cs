@@ -196,7 +196,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string closeSaveLabel()
         {
-            return string.Format("{0}_close", CPLLCSDKUIX.uiRemoveSpaces(this.device.id));
+            return string.Format("{0}_close", CPLLCSDKUIX.uiRemoveSpaces(this.device.ID));
         }
 
         /// <summary>
@@ -204,7 +204,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string nameLabel()
         {
-            return string.Format("{0}_name", CPLLCSDKUIX.uiRemoveSpaces(device.id));
+            return string.Format("{0}_name", CPLLCSDKUIX.uiRemoveSpaces(device.ID));
         }
 
         /// <summary>
@@ -212,7 +212,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string stopLabel()
         {
-            return string.Format("{0}_stop", CPLLCSDKUIX.uiRemoveSpaces(device.id));
+            return string.Format("{0}_stop", CPLLCSDKUIX.uiRemoveSpaces(device.ID));
         }
 
         /// <summary>
@@ -221,7 +221,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <returns></returns>
         private string triggerLabel()
         {
-            return string.Format("{0}_event_trigger", CPLLCSDKUIX.uiRemoveSpaces(this.device.id));
+            return string.Format("{0}_event_trigger", CPLLCSDKUIX.uiRemoveSpaces(this.device.ID));
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string closingEventLabel()
         {
-            return string.Format("{0}_event_close", CPLLCSDKUIX.uiRemoveSpaces(this.device.id));
+            return string.Format("{0}_event_close", CPLLCSDKUIX.uiRemoveSpaces(this.device.ID));
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string openingEventLabel()
         {
-            return string.Format("{0}_event_stop", CPLLCSDKUIX.uiRemoveSpaces(device.id));
+            return string.Format("{0}_event_stop", CPLLCSDKUIX.uiRemoveSpaces(device.ID));
         }
 
         /// <summary>
@@ -245,7 +245,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string iconLabel(string opt)
         {
-            return string.Format("ac_{0}_icon{1}", CPLLCSDKUIX.uiRemoveSpaces(this.device.id), opt);
+            return string.Format("ac_{0}_icon{1}", CPLLCSDKUIX.uiRemoveSpaces(this.device.ID), opt);
         }
 
         /// <summary>
@@ -253,7 +253,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string textLabel(string opt)
         {
-            return string.Format("ac_{0}_text{1}", CPLLCSDKUIX.uiRemoveSpaces(this.device.id), opt);
+            return string.Format("ac_{0}_text{1}", CPLLCSDKUIX.uiRemoveSpaces(this.device.ID), opt);
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string feedbackLabel(string opt)
         {
-            return string.Format("ac_{0}_feedback{1}", CPLLCSDKUIX.uiRemoveSpaces(this.device.id), opt);
+            return string.Format("ac_{0}_feedback{1}", CPLLCSDKUIX.uiRemoveSpaces(this.device.ID), opt);
         }
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string movingLabel(string opt)
         {
-            return string.Format("ac_{0}_moving{1}", CPLLCSDKUIX.uiRemoveSpaces(this.device.id), opt);
+            return string.Format("ac_{0}_moving{1}", CPLLCSDKUIX.uiRemoveSpaces(this.device.ID), opt);
         }
 
         /// <summary>
@@ -311,11 +311,11 @@ namespace SOLNOTEC.SDK.Extension
         /// Get the type of animation to render
         /// </summary>
         /// <returns></returns>
-        public eTriStateType getType()
+        public SOLNOTECMoveState getType()
         {
-            if (wasStopped) { return eTriStateType.Stopped; }
-            if (isMoving) { return isClosing ? eTriStateType.Closing : eTriStateType.Opening; }
-            return Value ? eTriStateType.Closed : eTriStateType.Opened;
+            if (wasStopped) { return SOLNOTECMoveState.stopped; }
+            if (isMoving) { return isClosing ? SOLNOTECMoveState.closing : SOLNOTECMoveState.opening; }
+            return Value ? SOLNOTECMoveState.closed : SOLNOTECMoveState.opened;
         }
 
         /// <summary>
@@ -382,16 +382,16 @@ namespace SOLNOTEC.SDK.Extension
                 string label = CPLLCIO.checkTranslation(settings.uiTitle);
                 owner.nd.addString(nameLabel(), "Device Title", "Enter the name of the device that will be displayed to the user", label);
             }
-            owner.nd.addString(iconLabel("_close"), $"{device.id}_{Close.uiText}_icon" , $"Button icon for {Close.uiText}", Close.icon);
-            owner.nd.addString(textLabel("_close"), $"{device.id}_{Close.uiText}_text" , $"Button label for {Close.uiText}", Close.uiText);
-            owner.nd.addString(feedbackLabel("_close"), $"{device.id}_{Close.uiText}_feedback" , $"Close button feedback for {Close.uiText}", Close.uiFeedback);
-            owner.nd.addString(movingLabel("_close"), $"{device.id}_{Close.uiText}_moving_{Open.uiText}" , $"Moving feedback for {Open.uiText}", Close.uiMoving);
+            owner.nd.addString(iconLabel("_close"), $"{device.ID}_{Close.uiText}_icon" , $"Button icon for {Close.uiText}", Close.icon);
+            owner.nd.addString(textLabel("_close"), $"{device.ID}_{Close.uiText}_text" , $"Button label for {Close.uiText}", Close.uiText);
+            owner.nd.addString(feedbackLabel("_close"), $"{device.ID}_{Close.uiText}_feedback" , $"Close button feedback for {Close.uiText}", Close.uiFeedback);
+            owner.nd.addString(movingLabel("_close"), $"{device.ID}_{Close.uiText}_moving_{Open.uiText}" , $"Moving feedback for {Open.uiText}", Close.uiMoving);
 
             // add the open values
-            owner.nd.addString(iconLabel("_open"), $"{device.id}_{Open.uiText}_icon" , $"Button icon for {Open.uiText}", Open.icon);
-            owner.nd.addString(textLabel("_open"), $"{device.id}_{Open.uiText}_text" , $"Button label for {Open.uiText}", Open.uiText);
-            owner.nd.addString(feedbackLabel("_open"), $"{device.id}_{Open.uiText}_feedback" , $"Open button feedback for {Open.uiText}", Open.uiFeedback);
-            owner.nd.addString(movingLabel("_open"), $"{device.id}_{Open.uiText}_moving_{Close.uiText}" , $"Moving feedback for {Close.uiText}", Open.uiMoving);
+            owner.nd.addString(iconLabel("_open"), $"{device.ID}_{Open.uiText}_icon" , $"Button icon for {Open.uiText}", Open.icon);
+            owner.nd.addString(textLabel("_open"), $"{device.ID}_{Open.uiText}_text" , $"Button label for {Open.uiText}", Open.uiText);
+            owner.nd.addString(feedbackLabel("_open"), $"{device.ID}_{Open.uiText}_feedback" , $"Open button feedback for {Open.uiText}", Open.uiFeedback);
+            owner.nd.addString(movingLabel("_open"), $"{device.ID}_{Open.uiText}_moving_{Close.uiText}" , $"Moving feedback for {Close.uiText}", Open.uiMoving);
         }
 
         /// <summary>

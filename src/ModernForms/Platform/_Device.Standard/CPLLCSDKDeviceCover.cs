@@ -199,7 +199,7 @@ namespace SOLNOTEC.SDK.Device
         private void transitionElapsed()
         {
             onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.transitionElapsed {0} {1} current=\"{2}\"", cJunk, device.Name, device.isOn));
-            device.state = device.isOn == true ? SOLNOTECMoveState.opened : SOLNOTECMoveState.closed;
+            device.state = device.isOn == true ? SOLNOTECMoveState.closed : SOLNOTECMoveState.opened;
             Update();
         }
 

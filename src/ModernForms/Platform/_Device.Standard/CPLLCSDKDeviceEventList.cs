@@ -52,7 +52,7 @@ namespace SOLNOTEC.SDK.Device
 
                 if (settings.hasEnableDisable == true) UIeanble = new CPLLCSDKExtensionUIEnableDisable(this.owner);
 
-                UIscreen = new CPLLCSDKExtensionUIScreen(this.owner, this.device, settings);
+                UIscreen = new CPLLCSDKExtensionUIScreen(this.owner, this.device, settings, 10);
             }
             catch (Exception e) { onException?.Invoke(GetType().Name + " " + this.device?.Name + " error", e); }
         }
@@ -125,11 +125,11 @@ namespace SOLNOTEC.SDK.Device
 
                 UIscreen.establishAttributes();
 
-                owner.nd.addString(cIcon, "Color icon shown when controls are disable", "1", settings.iconClose, required: false, loaded: false);
+                owner.nd.addString(cIcon, "Color icon shown when controls are disable", "1", settings.iconClose, required: false, secret: false);
 
                 for (var i = 1; i <= Number; i++)
                 {
-                    owner.nd.addString(eventKey(i), string.Format("Event {0} text", i), string.Format(@"{0} <text equal=""This is a sample"">This is a sample</text> |", i, i), string.Empty, required: false, loaded: false);
+                    owner.nd.addString(eventKey(i), string.Format("Event {0} text", i), string.Format(@"{0} <text equal=""This is a sample"">This is a sample</text> |", i, i), string.Empty, required: false, secret: false);
                 }
 
                 owner.nd.addSaved<string>("event", string.Empty);
@@ -302,8 +302,8 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke(string.Format("{0} {1} TPenabled hasHome={2} hasRoom={3}", cJunk, device.Name, settings.hasHome, settings.hasRoom));
 
             return
-                CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom, classUi: true, classText: true, classValue: false) +
-                CPLLCSDKUIX.uiPageBegin(cStatus, hasCVALUE: true) +
+                CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom) +
+                CPLLCSDKUIX.uiPageBegin(cStatus, true) +
 
                 CPLLCSDKUIX.uiPageEnd() +
 
@@ -316,7 +316,7 @@ namespace SOLNOTEC.SDK.Device
 
             return
                 CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom) +
-                CPLLCSDKUIX.uiPageBegin(cStatus, hasCVALUE: true) +
+                CPLLCSDKUIX.uiPageBegin(cStatus, true) +
 
                 CPLLCSDKUIX.uiPageEnd() +
 

@@ -8,11 +8,11 @@ public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
     public ModernFormsLight(SOLNOTECModernForms owner)
     {
         setOwner(owner);
-        ID = owner.MAC + ab.et(-137984130);
-        Name = owner.Name + ab.et(-137984115);
+        ID = owner.MAC + "_Light";
+        Name = owner.Name + " Light";
         Address = owner.Address;
-        Manufacturer = ab.et(-137983723);
-        Model = ab.et(-137984104);
+        Manufacturer = "ModernForms";
+        Model = "Fan Light";
         SerialNumber = owner.MAC;
         isDimmable = true;
         IScale.deviceMin = 0d;
@@ -33,9 +33,9 @@ public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
         ownerDevice = owner;
     }
 
-    internal void my(MFJSONState state)
+    internal void _jsonProcessState(MFJSONState state)
     {
-        onConsole?.Invoke(ab.et(-137984088) + ID);
+        onConsole?.Invoke("Starting _jsonProcessState for " + ID);
         if (state.lightOn.HasValue)
         {
             isOn = state.lightOn.Value;
@@ -49,32 +49,32 @@ public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
 
     public override string ToString()
     {
-        return string.Format(ab.et(-137984049), isAvailable, isOn, I);
+        return string.Format("Light IsAvailable: {0} IsOn {1} Level: {2}", isAvailable, isOn, I);
     }
 
     public override void setOn()
     {
-        onConsole?.Invoke(ab.et(-137984047) + ID);
+        onConsole?.Invoke("Starting setLightOn for " + ID);
         isOn = true;
-        Owner.kr(new global::System.Collections.Generic.Dictionary<string, object>
+        Owner._postJSONState(new global::System.Collections.Generic.Dictionary<string, object>
         {
-            { ab.et(-137984002), true }
+            { "lightOn", true }
         });
     }
 
     public override void setOff()
     {
-        onConsole?.Invoke(ab.et(-137984500) + ID);
+        onConsole?.Invoke("Starting setLightOff for " + ID);
         isOn = false;
-        Owner.kr(new global::System.Collections.Generic.Dictionary<string, object>
+        Owner._postJSONState(new global::System.Collections.Generic.Dictionary<string, object>
         {
-            { ab.et(-137984002), false }
+            { "lightOn", false }
         });
     }
 
     public void setToggle()
     {
-        onConsole?.Invoke(ab.et(-137984468) + ID);
+        onConsole?.Invoke("Starting setLightToggle for " + ID);
         if (isOn)
         {
             setOff();
@@ -87,7 +87,7 @@ public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
 
     public override void setI()
     {
-        onConsole?.Invoke(string.Format(ab.et(-137984447), ID, I));
+        onConsole?.Invoke(string.Format("Starting setI for {0} to {1}", ID, I));
         long deviceLevel = IScale.toDevice(I);
         if (deviceLevel <= 0)
         {
@@ -96,17 +96,17 @@ public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
         else
         {
             isOn = true;
-            Owner.kr(new global::System.Collections.Generic.Dictionary<string, object>
+            Owner._postJSONState(new global::System.Collections.Generic.Dictionary<string, object>
             {
-                { ab.et(-137984002), true },
-                { ab.et(-137984412), (int)deviceLevel }
+                { "lightOn", true },
+                { "lightBrightness", (int)deviceLevel }
             });
         }
     }
 
     public void setSleepTimer(int seconds)
     {
-        onConsole?.Invoke(string.Format(ab.et(-137984374), ID, seconds));
-        Owner.kr(true, seconds);
+        onConsole?.Invoke(string.Format("Starting setSleepTimer for {0} to {1}", ID, seconds));
+        Owner._postJSONTimer(false, seconds);
     }
 }

@@ -111,12 +111,12 @@ public class LicenseKey : global::System.IDisposable
             version = SOLNOTECLicenseFiles.driverVersion(sender);
             macAddress = SOLNOTECLicenseKey.MAC();
             SOLNOTECLicenseFiles.ensureDirs();
-            testFlag = new SOLNOTECFileFlag(ab.et(-137985532), dllName + ab.et(-137985716));
+            testFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cRoot, dllName + "_TEST");
             testFlag.onConsole = flagConsole;
             testFlag.onException = flagException;
             testFlag.onChanged = flagChanged;
             testFlag.Start();
-            watcher = new SOLNOTECFileWatcher(ab.et(-137985532), ab.et(-137984641), true);
+            watcher = new SOLNOTECFileWatcher(SOLNOTECLicensePaths.cRoot, "*", true);
             watcher.onConsole = watcherConsole;
             watcher.onException = watcherException;
             watcher.onEvent = fileEvent;
@@ -128,13 +128,13 @@ public class LicenseKey : global::System.IDisposable
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137985704), e);
+            onException?.Invoke("LicenseKey failed", e);
         }
     }
 
     public void Dispose()
     {
-        onConsole?.Invoke(ab.et(-137985689) + dllName);
+        onConsole?.Invoke("Disposing license for " + dllName);
         lock (syncRoot)
         {
             if (disposed)
@@ -151,18 +151,18 @@ public class LicenseKey : global::System.IDisposable
             graceTimer?.Dispose();
             if (!string.IsNullOrEmpty(currentEntry))
             {
-                SOLNOTECLicenseFiles.delete(ab.et(-137984291), currentEntry);
+                SOLNOTECLicenseFiles.delete(SOLNOTECLicensePaths.cExtensions, currentEntry);
             }
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137985663), e);
+            onException?.Invoke("Dispose failed", e);
         }
     }
 
     public void setID(string id)
     {
-        onConsole?.Invoke(ab.et(-137985624) + id + ab.et(-137985616) + dllName);
+        onConsole?.Invoke("Setting license ID " + id + "/" + dllName);
         lock (syncRoot)
         {
             string fileId = SOLNOTECLicenseFiles.fileId(id);
@@ -180,7 +180,7 @@ public class LicenseKey : global::System.IDisposable
 
     public void Changed(string key)
     {
-        onConsole?.Invoke(ab.et(-137985592) + dllName);
+        onConsole?.Invoke("License key changed for " + dllName);
         lock (syncRoot)
         {
             licenseKey = key ?? string.Empty;
@@ -190,7 +190,7 @@ public class LicenseKey : global::System.IDisposable
 
     public void ignoreLicense()
     {
-        onConsole?.Invoke(ab.et(-137985582) + dllName);
+        onConsole?.Invoke("Ignoring license for " + dllName);
         lock (syncRoot)
         {
             ignored = true;
@@ -203,31 +203,31 @@ public class LicenseKey : global::System.IDisposable
 
     private void updateEntry(bool active, string key)
     {
-        onConsole?.Invoke(string.Format(ab.et(-137985550), dllName, active));
+        onConsole?.Invoke(string.Format("Updating entry for {0}: {1}", dllName, active));
         string name = ((!active || disposed) ? string.Empty : SOLNOTECLicenseFiles.entryName(dllName, key, deviceId, version));
         if (name == currentEntry)
         {
-            if (name == string.Empty || SOLNOTECFile.Exists(ab.et(-137984291), name))
+            if (name == string.Empty || SOLNOTECFile.Exists(SOLNOTECLicensePaths.cExtensions, name))
             {
                 return;
             }
         }
         if (!string.IsNullOrEmpty(currentEntry) && currentEntry != name)
         {
-            SOLNOTECLicenseFiles.delete(ab.et(-137984291), currentEntry);
+            SOLNOTECLicenseFiles.delete(SOLNOTECLicensePaths.cExtensions, currentEntry);
         }
         currentEntry = name;
         if (!(name == string.Empty))
         {
             SOLNOTECLicenseFiles.ensureDirs();
-            SOLNOTECLicenseFiles.writeFlag(ab.et(-137984291), name);
+            SOLNOTECLicenseFiles.writeFlag(SOLNOTECLicensePaths.cExtensions, name);
         }
     }
 
     private void fileEvent(SOLNOTECFileEvent fileEvent)
     {
-        onConsole?.Invoke(string.Format(ab.et(-137986026), fileEvent));
-        if (!fileEvent.isDirectory && !(fileEvent.folder != ab.et(-137985973)) && !isEntryName(fileEvent.name) && !isEntryName(fileEvent.oldName))
+        onConsole?.Invoke(string.Format("File event {0}", fileEvent));
+        if (!fileEvent.isDirectory && !(fileEvent.folder != "extensions") && !isEntryName(fileEvent.name) && !isEntryName(fileEvent.oldName))
         {
             return;
         }
@@ -236,13 +236,13 @@ public class LicenseKey : global::System.IDisposable
 
     private bool isEntryName(string name)
     {
-        onConsole?.Invoke(ab.et(-137985958) + name);
+        onConsole?.Invoke("Checking entry name " + name);
         return !string.IsNullOrEmpty(name) && SOLNOTECLicenseFiles.parse(name).isEntry;
     }
 
     private void graceElapsed()
     {
-        onConsole?.Invoke(ab.et(-137985948) + dllName);
+        onConsole?.Invoke("Grace time elapsed for " + dllName);
         lock (syncRoot)
         {
             graceExpired = true;
@@ -255,7 +255,7 @@ public class LicenseKey : global::System.IDisposable
 
     private void evaluate()
     {
-        onConsole?.Invoke(ab.et(-137985906) + dllName);
+        onConsole?.Invoke("Evaluating license for " + dllName);
         lock (syncRoot)
         {
             if (disposed)
@@ -264,7 +264,7 @@ public class LicenseKey : global::System.IDisposable
             }
             try
             {
-                bool flag = SOLNOTECLicenseFiles.flagExists(ab.et(-137984736), dllName);
+                bool flag = SOLNOTECLicenseFiles.flagExists(SOLNOTECLicensePaths.cDebug, dllName);
                 if (flag != debugFlag)
                 {
                     debugFlag = flag;
@@ -275,7 +275,7 @@ public class LicenseKey : global::System.IDisposable
                 {
                     return;
                 }
-                if (SOLNOTECLicenseFiles.isDevelopment() && SOLNOTECLicenseFiles.flagExists(ab.et(-137984760), dllName))
+                if (SOLNOTECLicenseFiles.isDevelopment() && SOLNOTECLicenseFiles.flagExists(SOLNOTECLicensePaths.cForce, dllName))
                 {
                     updateEntry(true, string.Empty);
                     setLicensed(false);
@@ -296,14 +296,14 @@ public class LicenseKey : global::System.IDisposable
             }
             catch (global::System.Exception e)
             {
-                onException?.Invoke(ab.et(-137985877), e);
+                onException?.Invoke("evaluate failed", e);
             }
         }
     }
 
     private bool isKeyValid()
     {
-        onConsole?.Invoke(ab.et(-137985867) + dllName);
+        onConsole?.Invoke("Checking key for " + dllName);
         if (string.IsNullOrEmpty(licenseKey))
         {
             return false;
@@ -312,16 +312,16 @@ public class LicenseKey : global::System.IDisposable
         {
             return true;
         }
-        return string.Equals(SOLNOTECLicenseKey.getKey(ab.et(-137984908), macAddress), licenseKey, global::System.StringComparison.OrdinalIgnoreCase);
+        return string.Equals(SOLNOTECLicenseKey.getKey(SOLNOTECLicensePaths.cSiteSku, macAddress), licenseKey, global::System.StringComparison.OrdinalIgnoreCase);
     }
 
     private string findSiteKey()
     {
-        onConsole?.Invoke(ab.et(-137985837) + dllName);
-        string key = SOLNOTECLicenseKey.getKey(ab.et(-137984908), macAddress);
-        foreach (SkuKey item in SOLNOTECLicenseFiles.list(ab.et(-137984291)))
+        onConsole?.Invoke("Finding site key for " + dllName);
+        string key = SOLNOTECLicenseKey.getKey(SOLNOTECLicensePaths.cSiteSku, macAddress);
+        foreach (SkuKey item in SOLNOTECLicenseFiles.list(SOLNOTECLicensePaths.cExtensions))
         {
-            if (item.isEntry && string.Equals(item.sku, ab.et(-137984908), global::System.StringComparison.Ordinal) && string.Equals(item.key, key, global::System.StringComparison.OrdinalIgnoreCase))
+            if (item.isEntry && string.Equals(item.sku, SOLNOTECLicensePaths.cSiteSku, global::System.StringComparison.Ordinal) && string.Equals(item.key, key, global::System.StringComparison.OrdinalIgnoreCase))
             {
                 return key;
             }
@@ -331,7 +331,7 @@ public class LicenseKey : global::System.IDisposable
 
     private void setValid()
     {
-        onConsole?.Invoke(ab.et(-137985795) + dllName);
+        onConsole?.Invoke("License key valid for " + dllName);
         keyValid = true;
         graceTimer?.Dispose();
         setLicensed(true);
@@ -339,7 +339,7 @@ public class LicenseKey : global::System.IDisposable
 
     private void setLicensed(bool value)
     {
-        onConsole?.Invoke(string.Format(ab.et(-137978083), dllName, value));
+        onConsole?.Invoke(string.Format("License state for {0}: {1}", dllName, value));
         if (isLicensed != value)
         {
             isLicensed = value;

@@ -10,25 +10,25 @@ public static class SOLNOTECLicenseFiles
 
     public static void ensureDirs()
     {
-        onConsole?.Invoke(ab.et(-137984328));
+        onConsole?.Invoke("Ensuring license folders");
         try
         {
-            SOLNOTECFile.EnsureDirectory(ab.et(-137984291));
-            SOLNOTECFile.EnsureDirectory(ab.et(-137984760));
-            SOLNOTECFile.EnsureDirectory(ab.et(-137984736));
+            SOLNOTECFile.EnsureDirectory(SOLNOTECLicensePaths.cExtensions);
+            SOLNOTECFile.EnsureDirectory(SOLNOTECLicensePaths.cForce);
+            SOLNOTECFile.EnsureDirectory(SOLNOTECLicensePaths.cDebug);
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137984328), e);
+            onException?.Invoke("Ensuring license folders", e);
         }
     }
 
     public static void clearFolder(string folder)
     {
-        onConsole?.Invoke(ab.et(-137984680) + folder);
+        onConsole?.Invoke("Clearing folder " + folder);
         try
         {
-            string[] names = SOLNOTECFile.List(folder, ab.et(-137984641));
+            string[] names = SOLNOTECFile.List(folder, "*");
             foreach (string name in names)
             {
                 delete(folder, name);
@@ -36,30 +36,30 @@ public static class SOLNOTECLicenseFiles
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137984649), e);
+            onException?.Invoke("clearFolder failed", e);
         }
     }
 
     public static string entryName(string sku, string key, string id = "", string version = "")
     {
-        onConsole?.Invoke(ab.et(-137984597) + sku + ab.et(-137983262) + id + ab.et(-137983262) + version);
-        string keyPart = string.Format(ab.et(-137984564), fileKey(key), '~', sku);
+        onConsole?.Invoke("Starting entryName for " + sku + " " + id + " " + version);
+        string keyPart = string.Format("{0}{1}{2}", fileKey(key), '~', sku);
         string idPart = fileId(id);
         string versionPart = fileVersion(version);
         if (versionPart != string.Empty)
         {
-            return string.Format(ab.et(-137984548), keyPart, '~', idPart, '~', versionPart);
+            return string.Format("{0}{1}{2}{3}{4}", keyPart, '~', idPart, '~', versionPart);
         }
         if (idPart != string.Empty)
         {
-            return string.Format(ab.et(-137984564), keyPart, '~', idPart);
+            return string.Format("{0}{1}{2}", keyPart, '~', idPart);
         }
         return keyPart;
     }
 
     public static string fileVersion(string version)
     {
-        onConsole?.Invoke(ab.et(-137984542));
+        onConsole?.Invoke("Starting fileVersion");
         string result = string.Empty;
         string source = (version ?? string.Empty).Trim();
         for (int i = 0; i < source.Length; i++)
@@ -79,7 +79,7 @@ public static class SOLNOTECLicenseFiles
 
     public static string fileId(string id)
     {
-        onConsole?.Invoke(ab.et(-137985018));
+        onConsole?.Invoke("Starting fileId");
         string result = string.Empty;
         string source = (id ?? string.Empty).Trim();
         for (int i = 0; i < source.Length; i++)
@@ -99,11 +99,11 @@ public static class SOLNOTECLicenseFiles
 
     public static string fileKey(string key)
     {
-        onConsole?.Invoke(ab.et(-137984985));
+        onConsole?.Invoke("Starting fileKey");
         string result = (key ?? string.Empty).Trim().ToUpper();
         if (result.Length > 64)
         {
-            return ab.et(-137984953);
+            return SOLNOTECLicensePaths.cBadKey;
         }
         string source = result;
         for (int i = 0; i < source.Length; i++)
@@ -111,7 +111,7 @@ public static class SOLNOTECLicenseFiles
             char c = source[i];
             if (c != '-' && (c < '0' || c > '9') && (c < 'A' || c > 'F'))
             {
-                return ab.et(-137984953);
+                return SOLNOTECLicensePaths.cBadKey;
             }
         }
         return result;
@@ -119,19 +119,19 @@ public static class SOLNOTECLicenseFiles
 
     public static string siteName(string key)
     {
-        onConsole?.Invoke(ab.et(-137984939));
-        return entryName(ab.et(-137984908), key);
+        onConsole?.Invoke("Starting siteName");
+        return entryName(SOLNOTECLicensePaths.cSiteSku, key);
     }
 
     public static void writeFlag(string folder, string name)
     {
-        onConsole?.Invoke(ab.et(-137984867) + folder + ab.et(-137983262) + name);
+        onConsole?.Invoke("Writing flag " + folder + " " + name);
         write(folder, name);
     }
 
     private static void write(string folder, string name)
     {
-        onConsole?.Invoke(ab.et(-137984834) + folder + ab.et(-137983262) + name);
+        onConsole?.Invoke("Writing file " + folder + " " + name);
         try
         {
             if (!SOLNOTECFile.Exists(folder, name))
@@ -141,26 +141,26 @@ public static class SOLNOTECLicenseFiles
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137984802), e);
+            onException?.Invoke("write failed", e);
         }
     }
 
     public static void delete(string folder, string name)
     {
-        onConsole?.Invoke(ab.et(-137984769) + folder + ab.et(-137983262) + name);
+        onConsole?.Invoke("Deleting file " + folder + " " + name);
         try
         {
             SOLNOTECFile.Delete(folder, name);
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137985249), e);
+            onException?.Invoke("delete failed", e);
         }
     }
 
     public static SkuKey parse(string name)
     {
-        onConsole?.Invoke(ab.et(-137985220) + name);
+        onConsole?.Invoke("Parsing entry " + name);
         string[] parts = (name ?? string.Empty).Split(new char[1] { '~' });
         bool isEntry = parts.Length >= 2 && parts.Length <= 4;
         SkuKey result = default(SkuKey);
@@ -174,11 +174,11 @@ public static class SOLNOTECLicenseFiles
 
     public static global::System.Collections.Generic.List<SkuKey> list(string folder)
     {
-        onConsole?.Invoke(ab.et(-137985187) + folder);
+        onConsole?.Invoke("Listing folder " + folder);
         global::System.Collections.Generic.List<SkuKey> entries = new global::System.Collections.Generic.List<SkuKey>();
         try
         {
-            string[] names = SOLNOTECFile.List(folder, ab.et(-137984641));
+            string[] names = SOLNOTECFile.List(folder, "*");
             foreach (string name in names)
             {
                 entries.Add(parse(name));
@@ -186,17 +186,17 @@ public static class SOLNOTECLicenseFiles
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137985157), e);
+            onException?.Invoke("list failed", e);
         }
         return entries;
     }
 
     public static string driverVersion(global::System.Reflection.Assembly assembly)
     {
-        onConsole?.Invoke(ab.et(-137985146));
+        onConsole?.Invoke("Reading driver version");
         try
         {
-            string suffix = assembly.GetName().Name + ab.et(-137985092);
+            string suffix = assembly.GetName().Name + ".json";
             string[] manifestResourceNames = assembly.GetManifestResourceNames();
             foreach (string resourceName in manifestResourceNames)
             {
@@ -208,7 +208,7 @@ public static class SOLNOTECLicenseFiles
                 try
                 {
                     using global::System.IO.StreamReader streamReader = new global::System.IO.StreamReader(manifestResourceStream);
-                    global::System.Text.RegularExpressions.Match match = global::System.Text.RegularExpressions.Regex.Match(streamReader.ReadToEnd(), ab.et(-137985080));
+                    global::System.Text.RegularExpressions.Match match = global::System.Text.RegularExpressions.Regex.Match(streamReader.ReadToEnd(), @"""DriverVersion""\s*:\s*""([^""]+)""");
                     if (match.Success)
                     {
                         return match.Groups[1].Value;
@@ -225,42 +225,42 @@ public static class SOLNOTECLicenseFiles
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137985146), e);
+            onException?.Invoke("Reading driver version", e);
         }
         return string.Empty;
     }
 
     public static bool isDevelopment()
     {
-        onConsole?.Invoke(ab.et(-137985042));
+        onConsole?.Invoke("Checking development flag");
         try
         {
-            return SOLNOTECFile.Exists(ab.et(-137985532), ab.et(-137985498));
+            return SOLNOTECFile.Exists(SOLNOTECLicensePaths.cRoot, SOLNOTECLicensePaths.cDevelopment);
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137985042), e);
+            onException?.Invoke("Checking development flag", e);
         }
         return false;
     }
 
     public static bool flagExists(string folder, string sku)
     {
-        onConsole?.Invoke(ab.et(-137985467) + folder + ab.et(-137983262) + sku);
+        onConsole?.Invoke("Checking flag " + folder + " " + sku);
         try
         {
             if (SOLNOTECFile.Exists(folder, sku))
             {
                 return true;
             }
-            if (SOLNOTECFile.Exists(folder, ab.et(-137985415)))
+            if (SOLNOTECFile.Exists(folder, SOLNOTECLicensePaths.cAll))
             {
                 return true;
             }
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137985421), e);
+            onException?.Invoke("flagExists failed", e);
         }
         return false;
     }

@@ -8,36 +8,36 @@ public static class SOLNOTECLicenseKey
 
     public static string MAC()
     {
-        onConsole?.Invoke(ab.et(-137985388));
+        onConsole?.Invoke("Reading controller MAC");
         try
         {
             return Crestron.SimplSharp.CrestronEthernetHelper.GetEthernetParameter(Crestron.SimplSharp.CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.GET_MAC_ADDRESS, 0).ToUpper();
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137985388), e);
+            onException?.Invoke("Reading controller MAC", e);
             return string.Empty;
         }
     }
 
     public static string getKey(string dll, string mac)
     {
-        onConsole?.Invoke(ab.et(-137985346) + dll);
+        onConsole?.Invoke("Starting getKey for " + dll);
         try
         {
             return formatKey(hashKey(dll, mac));
         }
         catch (global::System.Exception e)
         {
-            onException?.Invoke(ab.et(-137985316), e);
+            onException?.Invoke("getKey failed", e);
         }
         return string.Empty;
     }
 
     private static string hashKey(string dll, string mac)
     {
-        onConsole?.Invoke(ab.et(-137985285) + dll);
-        string s = dll.ToUpper() + ab.et(-137985766) + mac.ToUpper();
+        onConsole?.Invoke("Starting hashKey for " + dll);
+        string s = dll.ToUpper() + "::" + mac.ToUpper();
         global::System.Text.Encoder encoder = global::System.Text.Encoding.Unicode.GetEncoder();
         byte[] bytes = new byte[s.Length * 2];
         encoder.GetBytes(s.ToCharArray(), 0, s.Length, bytes, 0, flush: true);
@@ -46,14 +46,14 @@ public static class SOLNOTECLicenseKey
         byte[] hash = md5.ComputeHash(bytes);
         foreach (byte value in hash)
         {
-            stringBuilder.Append(value.ToString(ab.et(-137985771)));
+            stringBuilder.Append(value.ToString("X2"));
         }
         return stringBuilder.ToString();
     }
 
     private static string formatKey(string hash)
     {
-        onConsole?.Invoke(ab.et(-137985748));
+        onConsole?.Invoke("Starting formatKey");
         global::System.Text.StringBuilder stringBuilder = new global::System.Text.StringBuilder();
         for (int i = 0; i < 28; i += 4)
         {

@@ -7,6 +7,8 @@ namespace SOLNOTEC.SDK.Extension
     public class CPLLCSDKExtensionUIPinCode : CPLLCSDKExtensionUIBase
     {
         public const int totalIDs = 5;
+        private const String PinCodeKeypadName = "Pin Code";
+        private const String prCVisible = "Control";                     // visible of the page's control group (hidden while the pin code shows)
         private Boolean onHasPinCode;
         private CPLLCSDKExtensionUIKeypad onPinCode;
         private CPLLCSDKExtensionUIButton onPinCodeOk;
@@ -364,6 +366,7 @@ namespace SOLNOTEC.SDK.Extension
             this.addProperty<Boolean>(this.prPCVisible);                    // PC Visible
             this.addProperty<Boolean>(this.prPCCVisible);                   // PC Confirm
             this.addProperty<Boolean>(this.prPCUVisible);                   // PC Update
+            this.addProperty<Boolean>(prCVisible);                          // page controls
 
             // Pin Code Keypad
             this.onPinCode.establishProperties();
@@ -465,7 +468,7 @@ namespace SOLNOTEC.SDK.Extension
             this.onConsole?.Invoke(this.Id                        // int
                                    + "-"                          // string
                                    + this.NameBase                // string
-                                   + " CPLLCSDKExtensionUIPinCode onPinCodeUpdateHandled() UI"     // string
+                                   + " CPLLCSDKExtensionUIPinCode onPinCodeConfirmHandled() UI"     // string
             );
             //------------------------------
 
@@ -475,14 +478,14 @@ namespace SOLNOTEC.SDK.Extension
             }
         }
 
-        private void onPinCodeUpdateHandled()
+        private void onPinCodeCancelHandled()
         {
             //------------------------------
             // Console
             this.onConsole?.Invoke(this.Id                        // int
                                    + "-"                          // string
                                    + this.NameBase                // string
-                                   + " CPLLCSDKExtensionUIPinCode onPinCodeConfirmHandled() UI"     // string
+                                   + " CPLLCSDKExtensionUIPinCode onPinCodeCancelHandled() UI"     // string
             );
             //------------------------------
 
@@ -495,14 +498,14 @@ namespace SOLNOTEC.SDK.Extension
             }
         }
 
-        private void onPinCodeCancelHandled()
+        private void onPinCodeUpdateHandled()
         {
             //------------------------------
             // Console
             this.onConsole?.Invoke(this.Id                        // int
                                    + "-"                          // string
                                    + this.NameBase                // string
-                                   + " CPLLCSDKExtensionUIPinCode onPinCodeCancelHandled() UI"     // string
+                                   + " CPLLCSDKExtensionUIPinCode onPinCodeUpdateHandled() UI"     // string
             );
             //------------------------------
 

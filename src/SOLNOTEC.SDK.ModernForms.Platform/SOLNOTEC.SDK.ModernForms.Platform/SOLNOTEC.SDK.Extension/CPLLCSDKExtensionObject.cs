@@ -16,10 +16,13 @@ namespace SOLNOTEC.SDK.Extension
         public string prStatus { get { return pr("Status-Text"); } }
         public string prStatusIcon { get { return pr("Status-Icon"); } }
         public string prButtonLabel { get { return pr("Button-Text"); } }
+        public CPLLCSDKExtensionUIStatusButton(ICPLLCOwner owner, string type, int id, CPLLCSDKUIXButton button) : base(owner, type, id, button)
+        {
+        }
 
         public override void establishProperties()
         {
-            onConsole?.Invoke($"{Id} {owner()} establishProperties with {Value.hasStatusIcon}");
+            onConsole?.Invoke($"{Id} {getElementType()} establishProperties with {Value.hasStatusIcon}");
             base.establishProperties();
             base.addProperty<string>(prStatus);
             base.addProperty<string>(prButtonLabel);
@@ -28,19 +31,19 @@ namespace SOLNOTEC.SDK.Extension
 
         public override string createUI(int indent = UINestedPropertyIndent)
         {
-            onConsole?.Invoke($"CPNLCUISSIZ20.createUI({Id}) owned by {owner()} with {indent} {Value.hasAction} {Value.hasNavigation}");
-            return CPLLCSDKUIX.uiBeginOfLine("Status", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiLabel(prLabel) + CPLLCSDKUIX.uiStatus(prStatus) + (Value.hasStatusIcon ? CPLLCSDKUIX.uiStatusIcon(prStatusIcon) : String.Empty) + CPLLCSDKUIX.uiEndofLine(false) + CPLLCSDKUIX.uiBeginOfLine() + CPLLCSDKUIX.uiButtonLabel(prButtonLabel) + uiActionAttributes() + uiNavigationAttributes() + CPLLCSDKUIX.uiEndofLine(false) + CPLLCSDKUIX.uiBeginOfLine() + uiCommon() + CPLLCSDKUIX.uiEndofLine(true);
+            onConsole?.Invoke($"CPNLCUISSIZ20.createUI({Id}) owned by {getElementType()} with {indent} {Value.hasAction} {Value.hasNavigation}");
+            return CPLLCSDKUIX.uiBeginOfLine("Status", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiLabel(prLabel) + CPLLCSDKUIX.uiStatus(prStatus) + (Value.hasStatusIcon ? CPLLCSDKUIX.uiStatusIcon(prStatusIcon) : String.Empty) + CPLLCSDKUIX.uiEndofLine(false) + CPLLCSDKUIX.uiBeginOfLine(indent) + CPLLCSDKUIX.uiButtonLabel(prButtonLabel) + uiActionAttributes("guiButton") + uiNavigationAttributes() + CPLLCSDKUIX.uiEndofLine(false) + CPLLCSDKUIX.uiBeginOfLine(indent) + uiCommon() + CPLLCSDKUIX.uiEndofLine(true);
         }
 
         public override void initializeUI()
         {
-            onConsole?.Invoke($"{Id} {owner()} initializeUI {Label} {Value.uiText} {Value.uiFeedback} {Value.icon}");
+            onConsole?.Invoke($"{Id} {getElementType()} initializeUI {Label} {Value.uiText} {Value.uiFeedback} {Value.icon}");
             setStatus(Label, Value.uiFeedback, Value.icon, Value.uiText);
         }
 
         public void setStatus(string label, string status, string icon, string button)
         {
-            onConsole?.Invoke($"{Id} {owner()} setStatus {label} {status} {icon} {button}");
+            onConsole?.Invoke($"{Id} {getElementType()} setStatus {label} {status} {icon} {button}");
             this.setProperty<string>(prLabel, label);
             this.setProperty<string>(prStatus, status);
             this.setProperty<string>(prStatusIcon, icon);
@@ -49,7 +52,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void updateUI(string label, string status, string icon, string button, bool visible = true, bool enabled = true)
         {
-            onConsole?.Invoke($"{Id} {owner()} updateUI {label} {status} {icon} {button}");
+            onConsole?.Invoke($"{Id} {getElementType()} updateUI {label} {status} {icon} {button}");
             updateUI(visible, enabled);
             setStatus(label, status, icon, button);
         }
@@ -75,10 +78,10 @@ namespace SOLNOTEC.SDK.Extension
 
         public CPLLCSDKExtensionUIStatusNavigation(ICPLLCOwner owner, string type, int id, CPLLCSDKUIXButton button)
         {
-            setRequiredAttributes(owner);
-            setRequiredAttributes(owner != null ? owner.Settings : null);
-            setRequiredAttributes(type ?? (owner != null ? owner.Settings?.coverType : null));
-            setRequiredAttributes(id);
+            setOwner(owner);
+            setSettings(owner != null ? owner.Settings : null);
+            setElementType(type ?? (owner != null ? owner.Settings?.coverType : null));
+            setElementId(id);
             Prefix = "Status";
             Value = button;
             Value.id = Id;
@@ -86,11 +89,11 @@ namespace SOLNOTEC.SDK.Extension
 
         public override string ToString() { return Value.ToString(); }
 
-        public override void Dispose() { onConsole?.Invoke($"{Id} {owner()} disposed"); }
+        public override void Dispose() { onConsole?.Invoke($"{Id} {getElementType()} disposed"); }
 
         public override void establishProperties()
         {
-            onConsole?.Invoke($"{Id} {owner()} establishProperties");
+            onConsole?.Invoke($"{Id} {getElementType()} establishProperties");
             base.establishProperties();
             base.addProperty<string>(prLabel);
             base.addProperty<string>(prStatus);
@@ -99,20 +102,20 @@ namespace SOLNOTEC.SDK.Extension
 
         public override string createUI(int indent = UINestedPropertyIndent)
         {
-            onConsole?.Invoke($"createUI({Id}) owned by {owner()} with {indent} { Value.hasNavigation }");
+            onConsole?.Invoke($"createUI({Id}) owned by {getElementType()} with {indent} { Value.hasNavigation }");
             string navigation = (Value.hasNavigation ? CPLLCSDKUIX.uiNavigation(Value.navigation) + CPLLCSDKUIX.uiNavigationParameters(Value.navigationParameters) : String.Empty);
             return CPLLCSDKUIX.uiBeginOfLine("Status", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiLabel(prLabel) + CPLLCSDKUIX.uiStatus(prStatus) + CPLLCSDKUIX.uiStatusIcon(prStatusIcon) + navigation + uiCommon() + CPLLCSDKUIX.uiEndofLine(true);
         }
 
         public override void initializeUI()
         {
-            onConsole?.Invoke($"{Id} {owner()} initializeUI {Value.uiText} {Value.uiFeedback} { Value.icon}");
+            onConsole?.Invoke($"{Id} {getElementType()} initializeUI {Value.uiText} {Value.uiFeedback} { Value.icon}");
             setStatus(Value.uiText, Value.uiFeedback, Value.icon); 
         }
 
         public void setStatus(string label, string status, string icon) 
         {
-            onConsole?.Invoke($"{Id} {owner()} setStatus {label} {status} {icon}");
+            onConsole?.Invoke($"{Id} {getElementType()} setStatus {label} {status} {icon}");
             this.setProperty<string>(prLabel, label); 
             this.setProperty<string>(prStatus, status); 
             this.setProperty<string>(prStatusIcon, icon); 
@@ -120,7 +123,7 @@ namespace SOLNOTEC.SDK.Extension
 
     public void updateUI(string label, string status, string icon, bool visible = true, bool enabled = true )
     {
-        onConsole?.Invoke($"{Id} {owner()} updateUI {label} {status} {icon}");
+        onConsole?.Invoke($"{Id} {getElementType()} updateUI {label} {status} {icon}");
         updateUI(visible, enabled); setStatus(label, status, icon); 
     }
 }
@@ -141,9 +144,9 @@ public class CPLLCSDKExtensionUISubheader : CPLLCSDKExtensionUIBase
 
     public CPLLCSDKExtensionUISubheader(ICPLLCOwner owner, string type, int id, string label = default)
     {
-        setRequiredAttributes(owner);
-        setRequiredAttributes(type);
-        setRequiredAttributes(id);
+        setOwner(owner);
+        setElementType(type);
+        setElementId(id);
         Prefix = "Subheader";
         Label = label != default ? label : type;
         hasEnable = false;
@@ -152,35 +155,35 @@ public class CPLLCSDKExtensionUISubheader : CPLLCSDKExtensionUIBase
     public string Label { get { return label; } set { label = value; } }
     public string prLabel { get { return pr("Label"); } }
 
-    public override void Dispose() { onConsole?.Invoke($"{Id} {owner()} disposed"); }
+    public override void Dispose() { onConsole?.Invoke($"{Id} {getElementType()} disposed"); }
 
     public override void establishProperties()
     {
-        onConsole?.Invoke($"{Id} {owner()} establishProperties");
+        onConsole?.Invoke($"{Id} {getElementType()} establishProperties");
         base.establishProperties();
         base.addProperty<string>(prLabel);
     }
 
     public override string createUI(int indent = UINestedPropertyIndent)
     {
-        onConsole?.Invoke($"{Id} {owner()} createUI {indent}");
+        onConsole?.Invoke($"{Id} {getElementType()} createUI {indent}");
         return CPLLCSDKUIX.uiBeginOfLine("Header", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiLabel(prLabel) + uiCommon() + CPLLCSDKUIX.uiEndofLine(true);
     }
 
     public override void initializeUI()
     {
-        onConsole?.Invoke($"{Id} {owner()} initializeUI {Label}");
+        onConsole?.Invoke($"{Id} {getElementType()} initializeUI {Label}");
         this.setProperty<string>(prLabel, Label);
     }
 
     public void setLabel(string label)
     {
-        onConsole?.Invoke($"{Id} {owner()} setLabel {label}");
+        onConsole?.Invoke($"{Id} {getElementType()} setLabel {label}");
         Label = label; this.setProperty<string>(prLabel, Label);
     }
     public void updateUI(string label, bool visible = true)
     {
-        onConsole?.Invoke($"{Id} {owner()} updateUI {label} {visible}");
+        onConsole?.Invoke($"{Id} {getElementType()} updateUI {label} {visible}");
         setLabel(label); updateUI(visible, true);
     }
 }
@@ -221,16 +224,16 @@ public class CPLLCSDKExtensionUITextDisplay : CPLLCSDKExtensionUIBase
 
     public CPLLCSDKExtensionUITextDisplay(ICPLLCOwner owner, string type, int id, int lines = 0)
     {
-        setRequiredAttributes(owner);
-        setRequiredAttributes(type);
-        setRequiredAttributes(id);
+        setOwner(owner);
+        setElementType(type);
+        setElementId(id);
         Prefix = "TextDisplay";
         Title = type;
         Lines = Math.Max(0, Math.Min(lines, maxLines));
         hasEnable = false;
     }
 
-    public override void Dispose() { onConsole?.Invoke($"{Id} {owner()} disposed"); }
+    public override void Dispose() { onConsole?.Invoke($"{Id} {getElementType()} disposed"); }
 
     public string prTitle { get { return pr("Label"); } }
     public string prLine1 { get { return pr("Line 1"); } }
@@ -239,7 +242,7 @@ public class CPLLCSDKExtensionUITextDisplay : CPLLCSDKExtensionUIBase
 
     public override void establishProperties()
     {
-        onConsole?.Invoke($"{Id} {owner()} establishProperties with {Lines}");
+        onConsole?.Invoke($"{Id} {getElementType()} establishProperties with {Lines}");
         base.establishProperties();
         base.addProperty<string>(prTitle);
         if (Lines > 0) base.addProperty<string>(prLine1);
@@ -249,39 +252,39 @@ public class CPLLCSDKExtensionUITextDisplay : CPLLCSDKExtensionUIBase
 
     public override string createUI(int indent = UINestedPropertyIndent)
     {
-        onConsole?.Invoke($"{Id} {owner()} createUI {indent} {Lines}");
+        onConsole?.Invoke($"{Id} {getElementType()} createUI {indent} {Lines}");
         return CPLLCSDKUIX.uiBeginOfLine("Text", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiTitle(prTitle) + (Lines > 0 ? CPLLCSDKUIX.uiLine1Label(prLine1) : String.Empty) + (Lines > 1 ? CPLLCSDKUIX.uiLine2Label(prLine2) : String.Empty) + (Lines > 2 ? CPLLCSDKUIX.uiLine3Label(prLine3) : String.Empty) + uiCommon() + CPLLCSDKUIX.uiEndofLine(true);
     }
 
     public override void initializeUI()
     {
-        onConsole?.Invoke($"{Id} {owner()} initializeUI {Title}");
+        onConsole?.Invoke($"{Id} {getElementType()} initializeUI {Title}");
         this.setProperty<string>(prTitle, Title); this.setProperty<string>(prLine1, Text[0]); this.setProperty<string>(prLine2, Text[1]); this.setProperty<string>(prLine3, Text[2]);
     }
 
     public void setText(string title, string line1 = "", string line2 = "", string line3 = "")
     {
-        onConsole?.Invoke($"{Id} {owner()} setText {title} {line1} {line2} {line3}");
+        onConsole?.Invoke($"{Id} {getElementType()} setText {title} {line1} {line2} {line3}");
         Title = title != default ? title : String.Empty; Text[0] = line1 != default ? line1 : String.Empty; Text[1] = line2 != default ? line2 : String.Empty; Text[2] = line3 != default ? line3 : String.Empty;
         initializeUI();
     }
 
     public void setTitle(string title)
     {
-        onConsole?.Invoke($"{Id} {owner()} setTitle {title}");
+        onConsole?.Invoke($"{Id} {getElementType()} setTitle {title}");
         Title = title != default ? title : String.Empty; this.setProperty<string>(prTitle, Title);
     }
 
     public void setLine(int line, string text)
     {
-        onConsole?.Invoke($"{Id} {owner()} setLine {line} {text}");
+        onConsole?.Invoke($"{Id} {getElementType()} setLine {line} {text}");
         if (line < 1 || line > 3) return;
         text = text != default ? text : String.Empty; Text[line - 1] = text;
         switch (line) { case 1: this.setProperty<string>(prLine1, Text[0]); break; case 2: this.setProperty<string>(prLine2, Text[1]); break; case 3: this.setProperty<string>(prLine3, Text[2]); break; }
     }
     public void updateUI(string title, string line1 = "", string line2 = "", string line3 = "", bool visible = true)
     {
-        onConsole?.Invoke($"{Id} {owner()} updateUI {title} {visible}");
+        onConsole?.Invoke($"{Id} {getElementType()} updateUI {title} {visible}");
         updateUI(visible, true); setText(title, line1, line2, line3);
     }
 }
@@ -320,21 +323,21 @@ public class CPLLCSDKExtensionUITextEntry : CPLLCSDKExtensionUIValue<string>
 
     public override void establishProperties()
     {
-        onConsole?.Invoke($"{Id} {owner()} establishProperties");
+        onConsole?.Invoke($"{Id} {getElementType()} establishProperties");
         base.establishProperties();
         base.addProperty<string>(prError);
     }
 
     public override string createUI(int indent = UINestedPropertyIndent)
     {
-        onConsole?.Invoke($"{Id} {owner()} createUI {indent} {obscureInput} {numericInputOnly}");
+        onConsole?.Invoke($"{Id} {getElementType()} createUI {indent} {obscureInput} {numericInputOnly}");
         return CPLLCSDKUIX.uiBeginOfLine(Prefix, indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiLabel(prLabel) + CPLLCSDKUIX.uiValue(prValue) + CPLLCSDKUIX.uiErrorText(prError) + CPLLCSDKUIX.uiFixedBool("ObscureText", obscureInput) + CPLLCSDKUIX.uiFixedBool("NumericOnly", numericInputOnly) + uiCommon() + CPLLCSDKUIX.uiEndofLine(true);
     }
 
-    public void setError(string message) { onConsole?.Invoke($"{Id} {owner()} setError {message}"); this.setProperty<string>(prError, message); }
+    public void setError(string message) { onConsole?.Invoke($"{Id} {getElementType()} setError {message}"); this.setProperty<string>(prError, message); }
 
-    public void clearError() { onConsole?.Invoke($"{Id} {owner()} clearError"); this.setProperty<string>(prError, String.Empty); }
-    public void clear() { onConsole?.Invoke($"{Id} {owner()} clear"); setValue(String.Empty); clearError(); }
+    public void clearError() { onConsole?.Invoke($"{Id} {getElementType()} clearError"); this.setProperty<string>(prError, String.Empty); }
+    public void clear() { onConsole?.Invoke($"{Id} {getElementType()} clear"); setValue(String.Empty); clearError(); }
 }
 
 #endregion

@@ -1,4 +1,3 @@
-using SOLNOTEC.SDK.Action;
 using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.EntityModel.Data;
 using Crestron.DeviceDrivers.EntityModel.Data;
@@ -85,7 +84,7 @@ namespace SOLNOTEC.SDK.Device
                 $"isTunable: {device.isDimmable}, isColorable: {device.isColor}, isCCTtable: {device.isCCT}");
             try
             {
-                owner.Properties["ATTR_LICENSED"] = new SOLNOTECProperty<bool>(owner, "ATTR_LICENSED");
+                owner.Properties["ATTR_LICENSED"] = new SOLNOTECProperty<bool>(owner, "ATTR_LICENSED") { Value = owner.isLicensed };
                 owner.Properties["ATTR_AVAIL"] = new SOLNOTECProperty<bool>(owner, "ATTR_AVAIL") { Value = true };
                 owner.Properties["ATTR_LTYP"] = new SOLNOTECProperty<LightTypeVariant>(owner, "ATTR_LTYP") { Value = Variant };
                 establishOn();
@@ -237,7 +236,7 @@ namespace SOLNOTEC.SDK.Device
             {
                 using ((owner.Entity as BaseDriverEntity).PropertyChangeTracker.StartBatchedUpdate())
                 {
-                    (owner.Properties["ATTR_LICENSED"] as SOLNOTECProperty<bool>).Value = device.isAvailable;
+                    (owner.Properties["ATTR_AVAIL"] as SOLNOTECProperty<bool>).Value = device.isAvailable;
                     if (!device.isAvailable) return;
                     switch (device.LightCategory)
                     {
@@ -700,7 +699,7 @@ namespace SOLNOTEC.SDK.Device
                     if (_hwTemp > _attr_TEMPScale.Minimum) setTemperature(_hwTemp - (long)_attr_TEMPScale.StepSize.Value, null);
                     break;
                 case CPLLCSDKBase.FB_HELD:
-                    if (device.hasCCTRamp) device.setCCTUp();
+                    if (device.hasCCTRamp) device.setCCTDown();
                     else
                     { //device doesn't have continuous ramp, we need to react
                         _timer = new SOLNOTECTimer(250, true, true);

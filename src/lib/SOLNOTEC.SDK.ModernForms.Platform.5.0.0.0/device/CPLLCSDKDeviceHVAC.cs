@@ -238,7 +238,7 @@ namespace SOLNOTEC.SDK.Device
         public void setRelays(IEnumerable<SOLNOTECRelayDevice> relays)
         {
             onConsole?.Invoke(string.Format("Device HVAC> {0} - setRelays", (object)this.HVACDevice.Name));
-            HVACRelays = ((relays != null) ? relays.Where(r => r.isOn).ToList<SOLNOTECRelayDevice>() : null) ?? new List<SOLNOTECRelayDevice>();
+            HVACRelays = ((relays != null) ? relays.Where(r => r != null).ToList<SOLNOTECRelayDevice>() : null) ?? new List<SOLNOTECRelayDevice>();
         }
         private void createActionsRelayDevice()
         {
@@ -296,8 +296,8 @@ namespace SOLNOTEC.SDK.Device
             action.Create(true, false);
             action.onExecuted += delegate (string instance, IDictionary<string, DriverEntityValue> p)
             {
-                int index = (int)((SOLNOTECProperty<double>)p["Output"]).Value - 1;
-                double time = hasDelay ? ((SOLNOTECProperty<double>)p["Duration"]).Value : 5.0;
+                int index = int.Parse(p["Output"].GetValue<string>().Split(' ').Last()) - 1;
+                double time = hasDelay ? SOLNOTECAction.getDouble(p, "Duration") : 5.0;
                 assignRelay(this.HVACRelays[index], time);
             };
             this.HVACOwner.Actions[actionName] = action;

@@ -38,7 +38,7 @@ namespace SOLNOTEC.SDK.Device
 			onConsole?.Invoke($"{Debug.doubleLine}\n SOLNOTEC Device {device.Name} Update Poll Start {250}");
 			isPollStable = true;
 			timerPoll?.Dispose();
-			timerPoll = new SOLNOTECTimer(Update, 250);
+			timerPoll = new SOLNOTECTimer(Update, 250, true, true);
 		}
 
 		private void stopPolling(bool state)

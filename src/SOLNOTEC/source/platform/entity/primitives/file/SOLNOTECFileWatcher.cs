@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using SOLNOTECFileChange = System.IO.WatcherChangeTypes;
  
 namespace SOLNOTEC.Support
 {

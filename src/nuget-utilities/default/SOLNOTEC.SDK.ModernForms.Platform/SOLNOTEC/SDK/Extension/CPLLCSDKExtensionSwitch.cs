@@ -22,8 +22,8 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionSwitch(ICPLLCOwner owner, string type, int id)
         {
             this.owner = owner;
-            this.type = type;
-            this.id = id;
+            setElementType(type);
+            setElementId(id);
             Prefix = CPLLCMFPSwitch.prefix;
             hasEnable = false;
         }

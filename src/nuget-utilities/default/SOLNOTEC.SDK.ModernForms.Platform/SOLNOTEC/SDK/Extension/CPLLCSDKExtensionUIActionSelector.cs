@@ -24,8 +24,8 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIActionSelector(ICPLLCOwner owner, string type, int id, string title)
         {
             this.owner = owner;
-            this.type = type;
-            this.id = id;
+            setElementType(type);
+            setElementId(id);
             Prefix = CPLLCMFPUIActionSelector.prefix;
             this.Title = title;
             hasVisible = false;

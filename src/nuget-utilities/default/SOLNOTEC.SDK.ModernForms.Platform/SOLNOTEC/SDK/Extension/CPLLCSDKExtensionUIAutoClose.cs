@@ -35,8 +35,8 @@ namespace SOLNOTEC.SDK.Extension
             this.owner = owner;
             this.device = device;
             this.settings = settings;
-            this.type = settings.coverType;
-            this.id = id;
+            setElementType(settings.coverType);
+            setElementId(id);
             Prefix = CPLLCMFPAutoClose.prefix;
             isNormallyOpen(isRelay);
             storePrimary(on);
@@ -435,7 +435,7 @@ namespace SOLNOTEC.SDK.Extension
 
             pressController.initializeUI(hasPromptAutoSeconds() ? EntitiesExtensionAutoClose.inSeconds : EntitiesExtensionAutoClose.inMinutes);
             pressButton.initializeUI();
-            updateProperties(true);
+            updateUI(true);
         }
 
         public override void updateUI(bool visible = true, bool enabled = true)

@@ -24,42 +24,42 @@ namespace SOLNOTEC.SDK.Extension
         #region Constructors
         public CPLLCSDKExtensionUITriState(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, Int32 id, CPLLCSDKUIXButton close, CPLLCSDKUIXButton open ,CPLLCSDKUIXButton stop)
         {
-            ann(owner);
-            this.ann(device);
-            this.ann(settings);
-            this.ann(caz().coverType);
-            this.ann(id);
+            setOwner(owner);
+            this.setBaseDevice(device);
+            this.setSettings(settings);
+            this.setElementType(getSettings().coverType);
+            this.setElementId(id);
             #region Build UI
-            this.Prefix = ab.et(-138013383);
+            this.Prefix = "TS";
             this.setOpenButton(open);
             this.setCloseButton(close);
             this.setStopButton(stop);
-            this.setShowAuto(caz().hasAuto || caz().promptAuto);
+            this.setShowAuto(getSettings().hasAuto || getSettings().promptAuto);
             #region Prompts
-            this.setPrompts(new CPLLCSDKExtensionUIPrompts(ann(), this.cay(), this.caz(), id, false));
+            this.setPrompts(new CPLLCSDKExtensionUIPrompts(getOwner(), this.getBaseDevice(), this.getSettings(), id, false));
             #endregion
             #region Transitions
-            this.setTransitions(new CPLLCSDKExtensionUITransitions(ann(), this.cay(), this.caz(), id, false));
+            this.setTransitions(new CPLLCSDKExtensionUITransitions(getOwner(), this.getBaseDevice(), this.getSettings(), id, false));
             #endregion
             #region OCS
-            this.setOCS(new CPLLCSDKExtensionUIOCS(ann(), this.cay(), this.caz(), id, this.getCloseButton(), (this.getOpenButton()), this.getStopButton(), false, false)); id += 2;
+            this.setOCS(new CPLLCSDKExtensionUIOCS(getOwner(), this.getBaseDevice(), this.getSettings(), id, this.getCloseButton(), (this.getOpenButton()), this.getStopButton(), false, false)); id += 2;
             #endregion
             #region AutoClose
-            this.setAutoClose(new CPLLCSDKExtensionUIAutoClose(ann(), this.cay(), this.caz(), id, this.getCloseButton(), this.getOpenButton(), false)); id += 2;
+            this.setAutoClose(new CPLLCSDKExtensionUIAutoClose(getOwner(), this.getBaseDevice(), this.getSettings(), id, this.getCloseButton(), this.getOpenButton(), false)); id += 2;
             #endregion
             #region Feedback
-            this.setFeedbackUI(new CPLLCSDKExtensionUIFeedback(ann(), this.cay(), this.caz(), id, this.getCloseButton(), (this.getOpenButton())));
+            this.setFeedbackUI(new CPLLCSDKExtensionUIFeedback(getOwner(), this.getBaseDevice(), this.getSettings(), id, this.getCloseButton(), (this.getOpenButton())));
             #endregion
             #region Additional Buttons
-            SOLNOTECTriStateDevice solnotecTriStateDevice = (SOLNOTECTriStateDevice)(object)this.cay();
+            SOLNOTECTriStateDevice solnotecTriStateDevice = (SOLNOTECTriStateDevice)(object)this.getBaseDevice();
             if (solnotecTriStateDevice.hasOpenTilt)
             {
-                this.setOpenTilt(new CPLLCSDKExtensionUIButton(ann(), cbb(), id, CPLLCSDKExtensionUITriState.createTiltButton(ab.et(-138013392), ab.et(-138013351), ab.et(-138013335))) { useText = true });
+                this.setOpenTilt(new CPLLCSDKExtensionUIButton(getOwner(), getElementType(), id, CPLLCSDKExtensionUITriState.createTiltButton("blinds_open_01-3", "Tilt Open", "Open Tilt")) { useText = true });
                 id++;
             }
             if (solnotecTriStateDevice.hasCloseTilt)
             {
-                this.setCloseTilt(new CPLLCSDKExtensionUIButton(ann(), cbb(), id, CPLLCSDKExtensionUITriState.createTiltButton(ab.et(-138013319), ab.et(-138013311), ab.et(-138013296))) { useText = true });
+                this.setCloseTilt(new CPLLCSDKExtensionUIButton(getOwner(), getElementType(), id, CPLLCSDKExtensionUITriState.createTiltButton("blinds_close_01-3", "Tilt Close", "Close Tilt")) { useText = true });
                 id++;
             }
             #endregion
@@ -238,7 +238,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             return getOCS().getFB();
         }
-        public eTriStateType getType()
+        public SOLNOTECMoveState getType()
         {
             return getOCS().getType();
         }
@@ -260,7 +260,7 @@ namespace SOLNOTEC.SDK.Extension
         #region Base Method
         public override void Dispose()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137962956));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [Dispose]");
             this.getPrompts()?.Dispose();
             this.getTransitions()?.Dispose();
             this.getOCS()?.Dispose();
@@ -273,13 +273,13 @@ namespace SOLNOTEC.SDK.Extension
         {
             try
             {
-                this.onConsole?.Invoke(String.Format(ab.et(-137963006), this.Id, this.cbb(), isTesting));
+                this.onConsole?.Invoke(String.Format("{0} --> [{1}] [Link] isTesting = {2}", this.Id, this.getElementType(), isTesting));
                 base.Link(isTesting);
-                this.getPrompts().onConsole = this.amv;
+                this.getPrompts().onConsole = this.consoleAction;
                 this.getPrompts().onException = this.onException;
-                this.getTransitions().onConsole = this.amv;
+                this.getTransitions().onConsole = this.consoleAction;
                 this.getTransitions().onException = this.onException;
-                this.getOCS().onConsole = this.amv;
+                this.getOCS().onConsole = this.consoleAction;
                 this.getOCS().onException = this.onException;
                 this.getOCS().onButtonPressed = new Action(this.handleOCSButtonPressed);
                 this.getOCS().onStopPressed = new Action(this.handleStopPressed);
@@ -289,28 +289,28 @@ namespace SOLNOTEC.SDK.Extension
                 this.getOCS().onTransitionStoppedOpening = new Action(this.handleTransitionStoppedOpening);
                 this.getOCS().onTransitionStoppedClosing = new Action(this.handleTransitionStoppedClosing);
                 this.getOCS().Link(isTesting);
-                this.getOCS().setValue(this.cay().isOn);
-                this.getAutoClose().onConsole = this.amv;
+                this.getOCS().setValue(this.getBaseDevice().isOn);
+                this.getAutoClose().onConsole = this.consoleAction;
                 this.getAutoClose().onException = this.onException;
                 this.getAutoClose().onButtonPressed = new Action(this.handleAutoButtonPressed);
                 this.getAutoClose().onValueChanged = new Action<long>(this.handleAutoValueChanged);
                 this.getAutoClose().onTimerExpiration = new Action(this.handleTimerExpiration);
                 this.getAutoClose().onCountDown = new Action<string>(this.handleCountDown);
                 this.getAutoClose().Link(isTesting);
-                this.getFeedbackUI().onConsole = this.amv;
+                this.getFeedbackUI().onConsole = this.consoleAction;
                 this.getFeedbackUI().onException = this.onException;
                 this.getFeedbackUI().onValueChanged = new Action<bool>(this.handleFeedbackChanged);
                 this.getFeedbackUI().Link(isTesting);
                 if (this.getOpenTilt() != null)
                 {
-                    this.getOpenTilt().onConsole = this.amv;
+                    this.getOpenTilt().onConsole = this.consoleAction;
                     this.getOpenTilt().onException = this.onException;
                     this.getOpenTilt().onButtonPressed = new Action(this.handleOpenTilt);
                     this.getOpenTilt().Link(isTesting);
                 }
                 if (this.getCloseTilt() != null)
                 {
-                    this.getCloseTilt().onConsole = this.amv;
+                    this.getCloseTilt().onConsole = this.consoleAction;
                     this.getCloseTilt().onException = this.onException;
                     this.getCloseTilt().onButtonPressed = new Action(this.handleCloseTilt);
                     this.getCloseTilt().Link(isTesting);
@@ -318,13 +318,13 @@ namespace SOLNOTEC.SDK.Extension
             }
             catch (Exception ex)
             {
-                this.onException?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137971511), ex);
+                this.onException?.Invoke(this.Id + " --> [" + this.getElementType() + "] [Link]", ex);
             }
         }
         #region Operation
         private void handleOCSButtonPressed()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-138013277));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [handleOCSButtonPressed]");
             this.setManualOverride(true);
             this.setAutoPending(false);
             this.getAutoClose().cancelTimer();
@@ -332,7 +332,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         private void handleStopPressed()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137956355));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [handleStopPressed]");
             this.setManualOverride(true);
             this.setAutoPending(false);
             this.getAutoClose().cancelTimer();
@@ -340,7 +340,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         private void handleTransitionStoppedOpening()
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-138013238), this.Id, this.cbb(), this.caz().hasAuto, this.getManualOverride(), this.getAutoPending(), this.getOCS().isWaiting));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [handleTransitionStoppedOpening] hasAuto = {2} manualOverride = {3} autoPending = {4} isWaiting = {5}", this.Id, this.getElementType(), this.getSettings().hasAuto, this.getManualOverride(), this.getAutoPending(), this.getOCS().isWaiting));
             if (this.getOCS().isWaiting)
             {
                 return;
@@ -351,7 +351,7 @@ namespace SOLNOTEC.SDK.Extension
                 this.getAutoClose().startTimer();
                 return;
             }
-            if (this.caz().hasAuto && !this.getManualOverride() && !this.caz().forceFeedback)
+            if (this.getSettings().hasAuto && !this.getManualOverride() && !this.getSettings().forceFeedback)
             {
                 this.getAutoClose().startTimer();
             }
@@ -360,14 +360,14 @@ namespace SOLNOTEC.SDK.Extension
         #region OCS
         private void handleTransitionStoppedClosing()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-138013210));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [handleTransitionStoppedClosing]");
             this.setAutoPending(false);
             this.getAutoClose().cancelTimer();
         }
         private void handleStateChanged(String icon, String feedback)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-138013683), this.Id, this.cbb(), this.getOCS().isMoving, this.getOCS().Value));
-            this.getAutoClose().updateUI(this.caz().hasAuto, this.getOCS().State());
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [handleStateChanged] isMoving = {2} value = {3}", this.Id, this.getElementType(), this.getOCS().isMoving, this.getOCS().Value));
+            this.getAutoClose().updateUI(this.getSettings().hasAuto, this.getOCS().State());
             Action<String, String> action = this.onStateChanged;
             if (action == null)
             {
@@ -379,7 +379,7 @@ namespace SOLNOTEC.SDK.Extension
         #region Auto-Open-Close
         private void handleAutoButtonPressed()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-138012798));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [handleAutoButtonPressed]");
             this.onButtonPressed?.Invoke();
             this.setManualOverride(false);
             this.setAutoPending(true);
@@ -393,27 +393,27 @@ namespace SOLNOTEC.SDK.Extension
         #region Clock
         private void handleCountDown(String countDown)
         {
-            using (((BaseDriverEntity)ann().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (((BaseDriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                if (this.cbc())
+                if (this.getFlag1())
                 {
                     CPLLCSDKExtensionUIButton cpllcsdkUiextensionButton = Button;
                     if (cpllcsdkUiextensionButton == null)
                     {
                         return;
                     }
-                    cpllcsdkUiextensionButton.setLabel(Button.Value.uiText + ab.et(-138012758) + countDown + ab.et(-137976703));
+                    cpllcsdkUiextensionButton.setLabel(Button.Value.uiText + " (" + countDown + ")");
                     return;
                 }
-                this.setProperty<string>(ab.et(-137970274), countDown);
-                this.setProperty<string>(ab.et(-137970271), countDown);
+                this.setProperty<string>("fb", countDown);
+                this.setProperty<string>("header", countDown);
             }
         }
         #endregion
         #region Tilt
         protected virtual void handleTilt(Boolean open)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-138013661), this.Id, this.cbb(), open));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [handleTilt] open = {2}", this.Id, this.getElementType(), open));
             this.onButtonPressed?.Invoke();
             this.onTiltPressed?.Invoke(open);
         }
@@ -421,7 +421,7 @@ namespace SOLNOTEC.SDK.Extension
         #region Establish Methods
         public override void establishAttributes()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137970149));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [establishAttributes]");
             this.getPrompts().establishAttributes();
             this.getTransitions().establishAttributes();
             this.getOCS().establishAttributes();
@@ -432,7 +432,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         public override void retrieveAttributes()
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-137960487), this.Id, this.cbb(), this.Value));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [retrieveAttributes] {2}", this.Id, this.getElementType(), this.Value));
             this.getPrompts().retrieveAttributes();
             this.getTransitions().retrieveAttributes();
             this.getOCS().retrieveAttributes();
@@ -443,7 +443,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         public override void establishProperties()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137970110));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [establishProperties]");
             this.getPrompts().establishProperties();
             this.getTransitions().establishProperties();
             this.getOCS().establishProperties();
@@ -454,7 +454,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         public override void establishActions()
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-137962196), this.Id, this.cbb(), this.getShowAuto()));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [establishActions] {2}", this.Id, this.getElementType(), this.getShowAuto()));
             this.getOCS().establishActions();
             if (this.getShowAuto())
             {
@@ -468,7 +468,7 @@ namespace SOLNOTEC.SDK.Extension
         #region State
         public void setValue(Boolean closed)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-137959112), this.Id, this.cbb(), closed));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [setValue] {2}", this.Id, this.getElementType(), closed));
             this.getOCS().setValue(closed);
         }
 
@@ -478,21 +478,21 @@ namespace SOLNOTEC.SDK.Extension
         {
             try
             {
-                this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137969962));
+                this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [establishEvents]");
                 this.getOCS().establishEvents();
                 this.getOpenTilt()?.establishEvents();
                 this.getCloseTilt()?.establishEvents();
             }
             catch (Exception ex)
             {
-                this.onException?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137969962), ex);
+                this.onException?.Invoke(this.Id + " --> [" + this.getElementType() + "] [establishEvents]", ex);
             }
         }
         #endregion
         #region UI
         public override String createUI(Int32 indent = 0xF)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-137959707), this.Id, this.cbb(), indent, this.caz().hasAuto));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [createUI] indent {2} hasAuto = {3}", this.Id, this.getElementType(), indent, this.getSettings().hasAuto));
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(this.getOCS().createUI(indent));
             stringBuilder.Append(this.getAutoClose().createUI(indent, false));
@@ -507,29 +507,29 @@ namespace SOLNOTEC.SDK.Extension
         }
         public override void initializeUI()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137959012));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [initializeUI]");
             this.getOCS().initializeUI();
             this.getAutoClose().initializeUI();
             this.getFeedbackUI().initializeUI();
             this.getOpenTilt()?.initializeUI();
             this.getCloseTilt()?.initializeUI();
-            this.ans(true);
+            this.setFlag3(true);
         }
         public override void updateUI(Boolean visible = true, Boolean enabled = true)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-137959005), this.Id, this.cbb(), this.Value, this.getOCS().isMoving));
-            if (!this.ans())
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [updateUI] value = {2} isMoving = {3}", this.Id, this.getElementType(), this.Value, this.getOCS().isMoving));
+            if (!this.getFlag3())
             {
                 this.initializeUI();
             }
             this.getOCS().updateUI(true, true);
-            this.getAutoClose().updateUI(this.caz().hasAuto, this.getOCS().State());
+            this.getAutoClose().updateUI(this.getSettings().hasAuto, this.getOCS().State());
             this.getOpenTilt()?.updateUI(true, true);
             this.getCloseTilt()?.updateUI(true, true);
         }
         public void resetUi()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-138012746));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [resetUi]");
             this.onStateChanged?.Invoke(this.getIcon(), this.getFB());
         }
         #endregion
@@ -540,7 +540,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         private void handleTransitionStarted()
         {
-            this.getAutoClose().updateUI(this.caz().hasAuto, false);
+            this.getAutoClose().updateUI(this.getSettings().hasAuto, false);
         }
         private void handleAutoValueChanged(Int64 value)
         {

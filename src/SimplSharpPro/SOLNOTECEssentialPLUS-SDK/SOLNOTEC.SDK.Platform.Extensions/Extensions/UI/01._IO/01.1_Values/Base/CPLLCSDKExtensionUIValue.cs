@@ -17,9 +17,9 @@ namespace SOLNOTEC.SDK.Extension
         #region Construction
         public CPLLCSDKExtensionUIValue(ICPLLCOwner owner, String type, Int32 id, String prefix)
         {
-            this.ann(owner);
-            this.ann(type);
-            this.ann(id);
+            this.setOwner(owner);
+            this.setElementType(type);
+            this.setElementId(id);
             Prefix = prefix;
             this.SequenceName = type;
             this.Label = type;
@@ -109,28 +109,28 @@ namespace SOLNOTEC.SDK.Extension
         {
             get
             {
-                return this.pr(ab.et(-137958771));
+                return this.pr(sfLabel);
             }
         }
         public String prValue
         {
             get
             {
-                return this.pr(ab.et(-138017697));
+                return this.pr(sfValue);
             }
         }
         public String prRange
         {
             get
             {
-                return this.pr(ab.et(-137959535));
+                return this.pr(sfRange);
             }
         }
         public String prAvailable
         {
             get
             {
-                return this.pr(ab.et(-138013631));
+                return this.pr(sfAvailable);
             }
         }
         public String acSequence
@@ -144,7 +144,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             get
             {
-                return String.Format(ab.et(-138013607), cba(), this.Prefix);
+                return String.Format("{1}_save_id{0}", getElementId(), this.Prefix);
             }
         }
         #endregion
@@ -231,12 +231,12 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Dispose()
         {
-            onConsole?.Invoke(Id + ab.et(-137959165) + cbb() + ab.et(-137962956));
+            onConsole?.Invoke(Id + " --> [" + getElementType() + "] [Dispose]");
         }
 
         public void setRange(T min, T max, T step)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-138013588), this.Id, this.cbb(), min, max, step));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [setRange] min = {2} max = {3} step = {4}", this.Id, this.getElementType(), min, max, step));
             this._hasRange = true;
             this._min = min;
             this._max = max;
@@ -245,10 +245,10 @@ namespace SOLNOTEC.SDK.Extension
 
         public void updateRange(T min, T max, T step)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-138013568), this.Id, this.cbb(), min, max, step));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [updateRange] min = {2} max = {3} step = {4}", this.Id, this.getElementType(), min, max, step));
             this.setRange(min, max, step);
             this.setProperty<DriverEntityValueRange>(this.prRange, this.createRange());
-            if (!this.ann().Properties.ContainsKey(this.prValue))
+            if (!this.getOwner().Properties.ContainsKey(this.prValue))
             {
                 return;
             }
@@ -258,16 +258,16 @@ namespace SOLNOTEC.SDK.Extension
 
         public void setAvailable(IEnumerable<String> values)
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-138013511));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [setAvailable]");
             this._available = new List<String>(values);
             this._hasAvailable = this._available.Count != 0;
         }
 
         public void updateAvailable(IEnumerable<String> values)
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-138013492));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [updateAvailable]");
             this.setAvailable(values);
-            if (!this.ann().Properties.ContainsKey(this.prAvailable))
+            if (!this.getOwner().Properties.ContainsKey(this.prAvailable))
             {
                 return;
             }
@@ -277,7 +277,7 @@ namespace SOLNOTEC.SDK.Extension
                 list.Add(CPLLCIO.CreateAvailableValue(availableValue, availableValue));
             }
             this.setProperty<IEnumerable<DriverEntityAvailableValue>>(this.prAvailable, list);
-            if (!this.ann().Properties.ContainsKey(this.prValue))
+            if (!this.getOwner().Properties.ContainsKey(this.prValue))
             {
                 return;
             }
@@ -289,12 +289,12 @@ namespace SOLNOTEC.SDK.Extension
         #region Establish Methods
         public override void establishAttributes()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137970149));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [establishAttributes]");
             this.establishAttributes(this.Value);
         }
         public virtual void establishAttributes(T start)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-138014933), this.Id, this.cbb(), start, this.hasSave));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [establishAttributes] start = {2} hasSave = {3}", this.Id, this.getElementType(), start, this.hasSave));
             this.Value = start;
             if (this.hasSave)
             {
@@ -303,7 +303,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         public override void retrieveAttributes()
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-137960487), this.Id, this.cbb(), this.hasSave));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [retrieveAttributes] {2}", this.Id, this.getElementType(), this.hasSave));
             if (this.hasSave)
             {
                 this.Value = this.getSaved<T>(this.ioSave, this.Value);
@@ -312,7 +312,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishProperties()
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-137960555), this.Id, this.cbb(), this._hasRange, this._hasAvailable));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [establishProperties] hasRange = {2} hasAvailable = {3}", this.Id, this.getElementType(), this._hasRange, this._hasAvailable));
             base.establishProperties();
             this.addProperty<String>(this.prLabel, null, null);
             String range = null;
@@ -337,7 +337,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private DriverEntityValueRange createRange()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-138013484));
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [createRange]");
             if (typeof(T) == typeof(Double))
             {
                 return new DriverEntityValueRange(new Double?(Convert.ToDouble(this._min)), new Double?(Convert.ToDouble(this._max)), new Double?(Convert.ToDouble(this._step)));
@@ -346,7 +346,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         public override void establishActions()
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-137962196), this.Id, this.cbb(), this.hasSequence));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [establishActions] {2}", this.Id, this.getElementType(), this.hasSequence));
             this.addSetAction<T>(this.prValue, this.handleValue);
             this.removeAction(this.acSequence);
             if (this.hasSequence)
@@ -356,26 +356,26 @@ namespace SOLNOTEC.SDK.Extension
         }
         protected virtual void establishSequence()
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-138013448) + this.SequenceName);
-            this.addSequenceAction<T>(this.acSequence, this.SequenceName, this.cbb(), this.handleValue, this.Units, this._hasRange ? this.prRange : null, this._hasAvailable ? this.prAvailable : null);
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [establishSequence] " + this.SequenceName);
+            this.addSequenceAction<T>(this.acSequence, this.SequenceName, this.getElementType(), this.handleValue, this.Units, this._hasRange ? this.prRange : null, this._hasAvailable ? this.prAvailable : null);
         }
         #endregion
         #region UI
         public override void initializeUI()
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-138017626), this.Id, this.cbb(), this.Label, this.Value));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [initializeUI] label = {2} value = {3}", this.Id, this.getElementType(), this.Label, this.Value));
             this.setProperty<String>(this.prLabel, this.Label);
             this.setProperty<T>(this.prValue, this.Value);
         }
         public virtual void initializeUI(String label)
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137959221) + label);
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [initializeUI] " + label);
             this.Label = label;
             this.initializeUI();
         }
         public void setLabel(String label)
         {
-            this.onConsole?.Invoke(this.Id + ab.et(-137959165) + this.cbb() + ab.et(-137961094) + label);
+            this.onConsole?.Invoke(this.Id + " --> [" + this.getElementType() + "] [setLabel] " + label);
             this.Label = label;
             this.setProperty<String>(this.prLabel, this.Label);
         }
@@ -383,19 +383,19 @@ namespace SOLNOTEC.SDK.Extension
         #region State
         public virtual void setValue(T value)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-138017572), this.Id, this.cbb(), value));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [setValue] value = {2}", this.Id, this.getElementType(), value));
             this.storeValue(value);
         }
         #endregion
         #region Privates
         protected virtual void handleValue(T value)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-138013947), this.Id, this.cbb(), value));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [handleValue] value = {2}", this.Id, this.getElementType(), value));
             if (!this.isActive)
             {
                 return;
             }
-            using (((BaseDriverEntity)ann().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (((BaseDriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 this.storeValue(value);
                 onValueChanged?.Invoke(this.Value);
@@ -403,7 +403,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         protected virtual void storeValue(T value)
         {
-            this.onConsole?.Invoke(String.Format(ab.et(-138013916), this.Id, this.cbb(), value, this.hasSave));
+            this.onConsole?.Invoke(String.Format("{0} --> [{1}] [storeValue] value = {2} hasSave = {3}", this.Id, this.getElementType(), value, this.hasSave));
             this.Value = value;
             this.setProperty<T>(this.prValue, this.Value);
             if (this.hasSave)
