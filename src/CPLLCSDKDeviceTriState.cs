@@ -392,7 +392,7 @@ namespace SOLNOTEC.SDK.Device
 
             using (((BaseDriverEntity)_owner.Base).PropertyChangeTracker.StartBatchedUpdate())
             {
-                ((SOLNOTECProperty<String>)_owner.Properties["CoverType.Type"]).Value = _settings.coverType;
+                ((SOLNOTECProperty<String>)_owner.Properties["CoverType"]).Value = _settings.coverType;
 
                 extEnableDisable?.initializeUI();
                 extTriState?.initializeUI();

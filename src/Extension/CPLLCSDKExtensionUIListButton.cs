@@ -13,9 +13,9 @@ namespace SOLNOTEC.SDK.Extension {
 		#endregion
 		#region Constructors
 		public CPLLCSDKExtensionUIListButton(ICPLLCOwner owner, string type, int id, string source, string itemLabel) {
-			U(owner);
-			U(type);
-			U(id);
+			setOwner(owner);
+			setElementType(type);
+			setElementId(id);
 			Prefix = "btnList";
 			Label = type;
 			Source = source;

@@ -54,7 +54,7 @@ namespace SOLNOTEC.SDK.Extension {
 					addEvent(createEventUnpressed(idx), button.Value.text + " unselected");
 				}
 			}
-			Events = true;
+			setFlag2(true);
 		}
 
 		protected override void raisePressed(int index) {

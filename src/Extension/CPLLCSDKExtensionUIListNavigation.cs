@@ -21,14 +21,14 @@ namespace SOLNOTEC.SDK.Extension {
 		#endregion
 		#region Constructors
 		public CPLLCSDKExtensionUIListNavigation(ICPLLCOwner owner, string type, int id, int number = cMaximum) {
-			U(owner);
-			U(type);
-			U(id);
-			Number = Math.Max(0, number);
+			setOwner(owner);
+			setElementType(type);
+			setElementId(id);
+			setIndex(Math.Max(0, number));
 			Prefix = "btnsNav";
 			hasVisible = false;
 			hasEnable = false;
-			for (int i = 0; i < Number; ++i) {
+			for (int i = 0; i < getIndex(); ++i) {
 				CPLLCSDKUIXButton button = new CPLLCSDKUIXButton {
 					index = i,
 					icon = @"img-002",
@@ -36,7 +36,7 @@ namespace SOLNOTEC.SDK.Extension {
 					hasNavigation = true,
 					navigation = string.Format(@"page-{0:D3}", (i + 1)),
 				};
-				Buttons.Add(new CPLLCSDKExtensionUIButton(U(), string.Format("Navigation{0:D3}", (i + 1)), id + i, button) {
+				Buttons.Add(new CPLLCSDKExtensionUIButton(getOwner(), string.Format("Navigation{0:D3}", (i + 1)), id + i, button) {
 					usePress = false,
 					hasSequence = false,
 					hasVisible = false,
@@ -68,7 +68,7 @@ namespace SOLNOTEC.SDK.Extension {
 		public override void establishAttributes() {
 			onConsole?.Invoke(Id + " CPLLCSDKExtensionUIListNavigation.establishAttributes " + GetType().Name + "");
 			foreach (var button in Buttons) {
-				button.establishAttributes(label: string.Format("Label {0}", button.Value.index + 1));
+				button.establishAttributes(string.Format("Label {0}", button.Value.index + 1), "Label of the navigation button");
 			}
 		}
 		public override void retrieveAttributes() {
@@ -97,14 +97,14 @@ namespace SOLNOTEC.SDK.Extension {
 		public override string createUI(int indent = 15) {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListNavigation.createUIDevice {1} - {2}", new object[] { Id, GetType().Name, indent }));
 			StringBuilder sb = new StringBuilder();
-			foreach (var button in Buttons.Where(b => b.Value.visible)) {
+			foreach (var button in Buttons.Where(b => b.Value.active)) {
 				sb.Append(button.createUI(indent));
 			}
 			return sb.ToString();
 		}
 		public override void initializeUI() {
 			onConsole?.Invoke(Id + " CPLLCSDKExtensionUIListNavigation.initializeUI " + GetType().Name + "");
-			foreach (var button in Buttons.Where(b => b.Value.visible)) {
+			foreach (var button in Buttons.Where(b => b.Value.active)) {
 				button.initializeUI();
 			}
 		}

@@ -32,24 +32,24 @@ namespace SOLNOTEC.SDK.Extension {
 		#region Constructors
 		public CPLLCSDKExtensionUIListRelays(ICPLLCOwner owner, string type, int id, string item, int number = cMaximum) {
 			if (string.IsNullOrWhiteSpace(item)) throw new ArgumentException("The item is required.", "item");
-			U(owner);
-			U(owner?.Settings);
-			U(type);
-			U(id);
-			Number = Math.Max(0, Math.Min(number, cLimit));
+			setOwner(owner);
+			setSettings(owner?.Settings);
+			setElementType(type);
+			setElementId(id);
+			setIndex(Math.Max(0, Math.Min(number, cLimit)));
 			_Item = item.Trim();
 			_IOVarName = CPLLCSDKUIX.uiRemoveSpaces(_Item);
 			_IOBase = string.Format("snip{0}{1}", Char.ToLowerInvariant(_IOVarName[0]), _IOVarName.Substring(1));
 			Prefix = "btnsRelay";
 			hasVisible = false;
 			hasEnable = false;
-			_States = new bool?[Number];
-			_Available = Enumerable.Repeat(true, Number).ToArray();
+			_States = new bool?[getIndex()];
+			_Available = Enumerable.Repeat(true, getIndex()).ToArray();
 			_Selector = new CPLLCSDKExtensionUIActionSelector(owner, _Item, id + cLimit, _Item);
 			_Selector.addChoice("Switch On", null);
 			_Selector.addChoice("Switch Off", null);
 			_Selector.addChoice("Cycle Power", null);
-			_List = new CPLLCSDKExtensionUIListStatusButton(owner, _Item, id, Number, true, true);
+			_List = new CPLLCSDKExtensionUIListStatusButton(owner, _Item, id, getIndex(), true, true);
 			foreach (var button in _List.Buttons) {
 				button.hasSequence = false;
 				button.hasEvent = false;
@@ -125,7 +125,7 @@ namespace SOLNOTEC.SDK.Extension {
 		}
 		public void setDefaultName(int index, string name) {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.setDefaultName {1} - {2} {3}", new object[] { Id, GetType().Name, index, name }));
-			if (index < 0 || index >= Number || string.IsNullOrWhiteSpace(name)) return;
+			if (index < 0 || index >= getIndex() || string.IsNullOrWhiteSpace(name)) return;
 			_Defaults[index] = name.Trim();
 		}
 		public void clearDefaultNames() {
@@ -136,16 +136,16 @@ namespace SOLNOTEC.SDK.Extension {
 			return _Indices.Count(index => _States[index] == true && _Available[index]);
 		}
 		public override void establishAttributes() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.establishAttributes {1} - {2}", new object[] { Id, GetType().Name, Number }));
-			for (int i = 0; i < Number; ++i) U().nd.addString(ioText(i), ioLabel(i), "Name of the relay", string.Empty, false, false);
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.establishAttributes {1} - {2}", new object[] { Id, GetType().Name, getIndex() }));
+			for (int i = 0; i < getIndex(); ++i) getOwner().nd.addString(ioText(i), ioLabel(i), "Name of the relay", string.Empty, false, false);
 		}
 		public override void retrieveAttributes() {
 			onConsole?.Invoke(Id + " CPLLCSDKExtensionUIListRelays.retrieveAttributes " + GetType().Name + "");
 			_Names.Clear();
 			_Indices.Clear();
 			var values = new List<Crestron.DeviceDrivers.EntityModel.Data.DriverEntityAvailableValue>();
-			for (int index = 0; index < Number; ++index) {
-				var letter = U().nd.getString(ioText(index))?.Trim() ?? string.Empty;
+			for (int index = 0; index < getIndex(); ++index) {
+				var letter = getOwner().nd.getString(ioText(index))?.Trim() ?? string.Empty;
 				string pending;
 				if (letter == string.Empty && _Defaults.TryGetValue(index, out pending)) letter = pending;
 				_Names.Add(letter);
@@ -172,7 +172,7 @@ namespace SOLNOTEC.SDK.Extension {
 				bool hasRelays = Count > 0;
 				if (hasRelays) addSequenceAction(caCommand(command), caName(command), _IOBase, delegate (string itemName) {
 					handleAction(command, itemName);
-				}, properties: prValues);
+				}, available: prValues);
 			}
 		}
 
@@ -204,7 +204,7 @@ namespace SOLNOTEC.SDK.Extension {
 		}
 		public override void establishEvents() {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.establishEvents {1} - {2}", new object[] { Id, GetType().Name, Count }));
-			for (int i = 0; i < Number; ++i) {
+			for (int i = 0; i < getIndex(); ++i) {
 				removeEvent(createEventOn(i));
 				removeEvent(createEventOff(i));
 				if (!isNamed(i)) continue;
@@ -228,7 +228,7 @@ namespace SOLNOTEC.SDK.Extension {
 		}
 		public void setState(int index, bool on, bool available = true) {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.setState {1} - {2} {3} {4}", new object[] { Id, GetType().Name, index, on, available }));
-			if (index < 0 || index >= Number) return;
+			if (index < 0 || index >= getIndex()) return;
 			var previous = _States[index];
 			_States[index] = on;
 			_Available[index] = available;

@@ -31,16 +31,16 @@ namespace SOLNOTEC.SDK.Extension {
 		#endregion
 		#region Constructors
 		public CPLLCSDKExtensionUIListStatusButton(ICPLLCOwner owner, string type, int id, int maximum = cMaximum, bool hasAction = false, bool hasStatusIcon = false) {
-			U(owner);
-			U(owner?.Settings);
-			U(type);
-			U(id);
-			Number = Math.Max(0, maximum);
-			Actions = hasAction;
-			Events = hasAction;
+			setOwner(owner);
+			setSettings(owner?.Settings);
+			setElementType(type);
+			setElementId(id);
+			setIndex(Math.Max(0, maximum));
+			setFlag4(hasAction);
+			setFlag2(hasAction);
 			Prefix = "btnsStatus";
-			Maximum = Number;
-			for (int i = 0; i < Number; ++i) {
+			Maximum = getIndex();
+			for (int i = 0; i < getIndex(); ++i) {
 				CPLLCSDKUIXButton button = new CPLLCSDKUIXButton {
 					index = i,
 					hasAction = hasAction,
@@ -73,14 +73,14 @@ namespace SOLNOTEC.SDK.Extension {
 			}
 		}
 		public override void establishProperties() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishProperties {1} - {2}", new object[] { Id, GetType().Name, Number }));
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishProperties {1} - {2}", new object[] { Id, GetType().Name, getIndex() }));
 			foreach (var button in Buttons) {
 				button.establishProperties();
 			}
 		}
 		public override void establishActions() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishActions {1} - {2}", new object[] { Id, GetType().Name, Actions }));
-			if (!Actions) return; 
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishActions {1} - {2}", new object[] { Id, GetType().Name, getFlag4() }));
+			if (!getFlag4()) return; 
 			foreach (var button in Buttons) {
 				button.establishActions();
 			}
@@ -90,8 +90,8 @@ namespace SOLNOTEC.SDK.Extension {
 			onButtonPressed?.Invoke(index);
 		}
 		public override void establishEvents() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishEvents {1} - {2}", new object[] { Id, GetType().Name, Events }));
-			if (!Events) return;
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishEvents {1} - {2}", new object[] { Id, GetType().Name, getFlag2() }));
+			if (!getFlag2()) return;
 			foreach (var button in Buttons) {
 				button.establishEvents();
 			}

@@ -11,6 +11,14 @@ namespace SOLNOTEC.SDK.Platform
     {
         private SOLNOTECRelayDevice _device;
         private CPLLCSDKDeviceRelay _deviceControl;
+        private const string ModuleName_Paired_Zone_Sensor = "CPLLCSDKPairedZone";
+        private const string ServiceAPI_Image_Door_Closed = "sensor_door";
+        private const string ServiceAPI_Image_Door_Open = "meeting_room";
+        private const string ServiceAPI_Configuration_Device = "ui:tile;ui-selected:true;";
+        private const string Str_i_WithCommand = ": Updated From Joins";
+        private const string Fmt_wd_IsTestingWithCommand = "{0} [{1}]: Linking[{2}]";
+        private const string Fmt_wsdd_IsDeviceStepId = "{0} [{1}]: Apply Config Action[{2}] StepID[{3}]";
+        private const string Fmt_d_DefaultLoss = "skipStepId";
 
         public CPLLCSDKPairedZone(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false) : base(owner, device.ID)
         {

@@ -37,27 +37,27 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIRelay(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id, CPLLCSDKUIXButton on, CPLLCSDKUIXButton off, bool isList = false, bool alwaysTrigger = false) // constructor
             : base()
         {
-            Owner = owner;
-            Device = device;
-            Settings = settings;
-            coverType = Settings.coverType;
-            Id = id;
-            this.isList = isList;
+            setOwner(owner);
+            setBaseDevice(device);
+            setSettings(settings);
+            setElementType(settings.coverType);
+            setElementId(id);
+            setFlag1(isList);
             _alwaysTrigger = alwaysTrigger;
 
             Prefix = "R";
 
             On = on;
             Off = off;
-            Value = Device.isOn;
+            Value = device.isOn;
 
             On.noAttributes = true; // Relays used as "actions" do not have attributes
             Off.noAttributes = true;
             // The Relay is composed of 2 "Action" Buttons - this is to allow for the drop-down-listbox workaround
             // also our onPressed handler but ONLY on the physical UI
 
-            ceOn = new CPLLCSDKExtensionUIButton(Owner, name, id, On);
-            ceOff = new CPLLCSDKExtensionUIButton(Owner, name, id + 1, Off);
+            ceOn = new CPLLCSDKExtensionUIButton(owner, getElementType(), id, On);
+            ceOff = new CPLLCSDKExtensionUIButton(owner, getElementType(), id + 1, Off);
         }
         #endregion
 
@@ -74,7 +74,7 @@ namespace SOLNOTEC.SDK.Extension
 
         protected virtual void handlePress(bool state)
         {
-            onConsole?.Invoke($"{Id}: {name}.handlePress({state})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.handlePress({state})");
             if (!isActive) return;
 
             // This is the User manifesting a press -- invoke the PressHandler to raise the event(s) on the Physical UI
@@ -134,6 +134,16 @@ namespace SOLNOTEC.SDK.Extension
             set { _alwaysTrigger = value; }
         }
 
+        private const string bTrue = "true";
+        private const string bFalse = "false";
+        private const string hCover = "Title";
+        private const string uiTitle = "Title";
+        private string actionUI { get { return pr("UI"); } }
+        private string mrIcon { get { return pr("Icon"); } }
+        private string FB { get { return pr("FB"); } }
+        private string FBm { get { return pr("FBm"); } }
+        private bool titleIsProtected { get { return getFlag1(); } } // a list element keeps the title of its owner
+
         private string mrFeedback
         {
             get { return _mrFeedback; }
@@ -154,32 +164,32 @@ namespace SOLNOTEC.SDK.Extension
 
         private string key
         {
-            get { return string.Format("{0}-VALUE", coverType); }
+            get { return string.Format("{0}-VALUE", settings.coverType); }
         }
 
         private string hTitle
         {
-            get { return string.Format("{0}-TITLE", coverType); }
+            get { return string.Format("{0}-TITLE", settings.coverType); }
         }
 
         private string actionFB
         {
-            get { return string.Format("{0}-TOGGLE", coverType); }
+            get { return string.Format("{0}-TOGGLE", settings.coverType); }
         }
 
         private string hIcon(string state)
         {
-            return string.Format("{0}-{1}-ICON", coverType, state);
+            return string.Format("{0}-{1}-ICON", settings.coverType, state);
         }
 
         private string uiText(string state)
         {
-            return string.Format("{0}-{1}-TEXT", coverType, state);
+            return string.Format("{0}-{1}-TEXT", settings.coverType, state);
         }
 
         private string uiFeedback(string state)
         {
-            return string.Format("{0}-{1}-FEEDBACK", coverType, state);
+            return string.Format("{0}-{1}-FEEDBACK", settings.coverType, state);
         }
         #endregion
 
@@ -187,7 +197,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void toggle()
         {
-            onConsole?.Invoke($"{Id}: {name}.toggle({Value})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.toggle({Value})");
             if (!isActive) return;
 
             // This method is used for the "Command to Device" interface and to simulate a press
@@ -198,19 +208,19 @@ namespace SOLNOTEC.SDK.Extension
 
         public void command(bool state)
         {
-            onConsole?.Invoke($"{Id}: {name}.command({state})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.command({state})");
             setValue(state, false);
         }
 
         public void setFeedback(bool state)
         {
-            onConsole?.Invoke($"{Id}: {name}.setFeedback({state})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.setFeedback({state})");
             setValue(state, true);
         }
 
         public void setValue(bool state)
         {
-            onConsole?.Invoke($"{Id}: {name}.setValue({state})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.setValue({state})");
             store(state);
         }
 
@@ -218,12 +228,12 @@ namespace SOLNOTEC.SDK.Extension
         {
             try
             {
-                onConsole?.Invoke($"{Id}: {name}.setValue({state}, {isFeedback}) USEFEEDBACK: {Settings.useOnlyFeedback}");
+                onConsole?.Invoke($"{Id}: {getElementType()}.setValue({state}, {isFeedback}) USEFEEDBACK: {settings.useOnlyFeedback}");
                 if (!isActive) return;
 
-                using (Owner.Base.PropertyChangeTracker.StartBatchedUpdate())
+                using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
                 {
-                    isWaiting = ((Settings.useOnlyFeedback) && (!isFeedback));
+                    isWaiting = ((settings.useOnlyFeedback) && (!isFeedback));
 
                     // In "useOnlyFeedback" mode we can toggle the UI but we are not going to dirty the Feedback event
                     // as the Feedback event should only remaining firing if the input drops - once the User
@@ -252,7 +262,7 @@ namespace SOLNOTEC.SDK.Extension
             }
             catch (Exception e)
             {
-                onException?.Invoke($"{Id}: {name}.setValue()", e);
+                onException?.Invoke($"{Id}: {getElementType()}.setValue()", e);
             }
         }
         #endregion
@@ -260,7 +270,7 @@ namespace SOLNOTEC.SDK.Extension
         #region Attributes
         private void store(bool b)
         {
-            onConsole?.Invoke($"{Id}: {name}.store({b})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.store({b})");
             _value = b;
             storeSaved(key, _value ? bTrue : bFalse);
         }
@@ -269,10 +279,10 @@ namespace SOLNOTEC.SDK.Extension
         #region System Methods overridden
         public override string Name
         {
-            get { return name; }
+            get { return getElementType(); }
             set
             {
-                name = value;
+                setElementType(value);
                 ceOn.Name = value; // Force the change here - we don't need to ask for permission because we haven't changed the definition...
                 ceOff.Name = value; // Force the change here - we don't need to ask for permission because we haven't changed the definition...
             }
@@ -305,14 +315,14 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Dispose()
         {
-            onConsole?.Invoke($"{Id}: {name}.Dispose()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.Dispose()");
             ceOn?.Dispose();
             ceOff?.Dispose();
         }
 
         public override void Link(bool isTesting = false)
         {
-            onConsole?.Invoke($"{Id}: {name}.Link({isTesting})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.Link({isTesting})");
             base.Link(isTesting);
 
             ceOn.onConsole = (s) => { onConsole?.Invoke(s); };
@@ -326,49 +336,49 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishAttributes()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishAttributes() PROMPT: {CoverDefinition.promptFields}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishAttributes() PROMPT: {settings.promptFields}");
 
             addSaved(key, bFalse);
 
-            if (!CoverDefinition.promptFields) return;
+            if (!settings.promptFields) return;
 
             if (!titleIsProtected)
             {
-                string uiStr = CPLLCIO.checkTranslation(CoverDefinition.uiTitle); // ensure the translation text is bundled
-                Owner.UIDef.addString(hTitle, hCover, uiTitle, uiStr, true, false);
+                string uiStr = CPLLCIO.checkTranslation(settings.uiTitle); // ensure the translation text is bundled
+                owner.UIDef.addString(hTitle, hCover, uiTitle, uiStr, true, false);
             }
 
-            Owner.UIDef.addString(hIcon("ON"), $"{name} {On.uiText} Icon", $"Icon for {On.uiText}", On.icon, true, false);
-            Owner.UIDef.addString(uiText("ON"), $"{name} {On.uiText} Text", $"Text for {On.uiText} State", On.uiText, true, false);
-            Owner.UIDef.addString(uiFeedback("ON"), $"{name} {On.uiText} Feedback", $"Feedback for {On.uiText}", On.uiText, true, false);
+            owner.UIDef.addString(hIcon("ON"), $"{getElementType()} {On.uiText} Icon", $"Icon for {On.uiText}", On.icon, true, false);
+            owner.UIDef.addString(uiText("ON"), $"{getElementType()} {On.uiText} Text", $"Text for {On.uiText} State", On.uiText, true, false);
+            owner.UIDef.addString(uiFeedback("ON"), $"{getElementType()} {On.uiText} Feedback", $"Feedback for {On.uiText}", On.uiText, true, false);
 
-            Owner.UIDef.addString(hIcon("OFF"), $"{name} {Off.uiText} Icon", $"Icon for {Off.uiText}", Off.icon, true, false);
-            Owner.UIDef.addString(uiText("OFF"), $"{name} {Off.uiText} Text", $"Text for {Off.uiText} State", Off.uiText, true, false);
-            Owner.UIDef.addString(uiFeedback("OFF"), $"{name} {Off.uiText} Feedback", $"Feedback for {Off.uiText}", Off.uiText, true, false);
+            owner.UIDef.addString(hIcon("OFF"), $"{getElementType()} {Off.uiText} Icon", $"Icon for {Off.uiText}", Off.icon, true, false);
+            owner.UIDef.addString(uiText("OFF"), $"{getElementType()} {Off.uiText} Text", $"Text for {Off.uiText} State", Off.uiText, true, false);
+            owner.UIDef.addString(uiFeedback("OFF"), $"{getElementType()} {Off.uiText} Feedback", $"Feedback for {Off.uiText}", Off.uiText, true, false);
         }
 
         public override void retrieveAttributes()
         {
             Value = (getSaved(key, bFalse) == bTrue);
-            onConsole?.Invoke($"{Id}: {name}.retrieveAttributes() [{Value} {CoverDefinition.promptFields}]");
-            if (!CoverDefinition.promptFields) return;
-            if (!titleIsProtected) CoverDefinition.uiTitle = Owner.UIDef.getString(hTitle); // Pull the UI Definition down to the CoverDefinition - it shouldn't have the new UI cover title loaded into it!
-            On.icon = Owner.UIDef.getString(hIcon("ON"));
-            On.uiText = Owner.UIDef.getString(uiText("ON"));
-            On.uiFeedback = Owner.UIDef.getString(uiFeedback("ON"));
+            onConsole?.Invoke($"{Id}: {getElementType()}.retrieveAttributes() [{Value} {settings.promptFields}]");
+            if (!settings.promptFields) return;
+            if (!titleIsProtected) settings.uiTitle = owner.UIDef.getString(hTitle); // Pull the UI Definition down to the CoverDefinition - it shouldn't have the new UI cover title loaded into it!
+            On.icon = owner.UIDef.getString(hIcon("ON"));
+            On.uiText = owner.UIDef.getString(uiText("ON"));
+            On.uiFeedback = owner.UIDef.getString(uiFeedback("ON"));
             On.uiMoving = On.uiFeedback;
             On.text = On.uiText; // initialize the Text field too...
 
-            Off.icon = Owner.UIDef.getString(hIcon("OFF"));
-            Off.uiText = Owner.UIDef.getString(uiText("OFF"));
-            Off.uiFeedback = Owner.UIDef.getString(uiFeedback("OFF"));
+            Off.icon = owner.UIDef.getString(hIcon("OFF"));
+            Off.uiText = owner.UIDef.getString(uiText("OFF"));
+            Off.uiFeedback = owner.UIDef.getString(uiFeedback("OFF"));
             Off.uiMoving = Off.uiFeedback;
             Off.text = Off.uiText;
         }
 
         public override void establishProperties()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishProperties()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishProperties()");
 
             ceOn.establishProperties();
             ceOff.establishProperties();
@@ -376,35 +386,35 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishActions()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishActions() ACTIONS: {CoverDefinition.hasActions}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishActions() ACTIONS: {settings.hasActions}");
 
             ceOn.usePress = false; // The Button is composed of 2 "Action" Buttons - 2 methods to interact with it and the UI
-            ceOn.hasSequence = CoverDefinition.hasActions;
+            ceOn.hasSequence = settings.hasActions;
             ceOn.establishActions();
 
             ceOff.usePress = false; // The Button is composed of 2 "Action" Buttons - 2 methods to interact with it and the UI
-            ceOff.hasSequence = CoverDefinition.hasActions;
+            ceOff.hasSequence = settings.hasActions;
             ceOff.establishActions();
 
             // This requires a separate CASE because it is a UI type action that corresponds to the "TOGGLE" get/set method above not the "Command" method...
             removeAction(actionFB);
-            if (CoverDefinition.hasActions)
+            if (settings.hasActions)
             {
-                addSequenceAction(actionFB, $"{friendlyName(name, "Toggle")}", handleToggle);
+                addSequenceAction(actionFB, $"{friendlyName(getElementType(), "Toggle")}", handleToggle);
             }
             addUIAction(actionUI, doUIActions);
         }
 
         private void doUIActions()
         {
-            onConsole?.Invoke($"{Id}: {name}.actionUI() [{CoverDefinition.hasClick} {CoverDefinition.eatClick}]");
-            if ((!CoverDefinition.hasClick) || (CoverDefinition.eatClick) || (CoverDefinition.hasPin)) return; // Fire handleOnClick only if hasClick and do not "eatClick" and do not "hasPin"
+            onConsole?.Invoke($"{Id}: {getElementType()}.actionUI() [{settings.hasClick} {settings.eatClick}]");
+            if ((!settings.hasClick) || (settings.eatClick) || (settings.hasPin)) return; // Fire handleOnClick only if hasClick and do not "eatClick" and do not "hasPin"
             toggle();
         }
 
         public override void establishEvents()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishEvents()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishEvents()");
 
             ceOn.usePressed = false; // CPLLCSDKExtensionUIButton has a feature to add the methods for Feedback - this doesn't apply here...
             ceOn.establishEvents();
@@ -412,16 +422,16 @@ namespace SOLNOTEC.SDK.Extension
             ceOff.usePressed = false; // CPLLCSDKExtensionUIButton has a feature to add the methods for Feedback - this doesn't apply here...
             ceOff.establishEvents();
 
-            useEvents = true;
+            setFlag2(true);
         }
 
         private void doOn()
         {
-            onConsole?.Invoke($"{Id}: {name}.doOn()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.doOn()");
 
             if ((( mode != 1 ) || ( alwaysTrigger )))
             {
-                if (useEvents) ceOn.triggerEvent();
+                if (getFlag2()) ceOn.triggerEvent();
             }
 
             mode = 1;
@@ -429,10 +439,10 @@ namespace SOLNOTEC.SDK.Extension
 
         private void doOff()
         {
-            onConsole?.Invoke($"{Id}: {name}.doOff()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.doOff()");
             if ((( mode != 2 ) || ( alwaysTrigger )))
             {
-                if (useEvents) ceOff.triggerEvent();
+                if (getFlag2()) ceOff.triggerEvent();
             }
             mode = 2;
         }
@@ -441,7 +451,7 @@ namespace SOLNOTEC.SDK.Extension
         #region UI
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke($"{Id}: {name}.createUI({indent})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.createUI({indent})");
 
             string str = CPLLCSDKUIX.uiButtonGroupBegin(indent);
             str += ceOn.createUI(indent + 3);
@@ -453,21 +463,21 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void initializeUI()
         {
-            onConsole?.Invoke($"{Id}: {name}.initializeUI() ON {On.text} OFF {Off.text}");
-            base.setProperty(uiTitle, CoverDefinition.uiTitle);
+            onConsole?.Invoke($"{Id}: {getElementType()}.initializeUI() ON {On.text} OFF {Off.text}");
+            base.setProperty(uiTitle, settings.uiTitle);
 
             ceOn.initializeUI();
             ceOff.initializeUI();
 
             if (hasMirror) base.setProperty(mrFeedback, getFB());
 
-            initializedUI = true;
+            setFlag3(true);
         }
 
         public override void updateUI(bool visible = true, bool enabled = true)
         {
-            onConsole?.Invoke($"{Id}: {name}.updateUI() [{Value} {CoverDefinition.uiTitle}]");
-            if (initializedUI == false) initializeUI();
+            onConsole?.Invoke($"{Id}: {getElementType()}.updateUI() [{Value} {settings.uiTitle}]");
+            if (getFlag3() == false) initializeUI();
 
             ceOn.updateUI(On.active, ((false == isWaiting) && (false == Value)));
             ceOff.updateUI(Off.active, ((false == isWaiting) && (true == Value)));
@@ -478,7 +488,7 @@ namespace SOLNOTEC.SDK.Extension
             }
             else
             {
-                base.setProperty(uiTitle, CoverDefinition.uiTitle);
+                base.setProperty(uiTitle, settings.uiTitle);
             }
 
             base.setProperty(mrIcon, getIcon());

@@ -9,17 +9,23 @@ namespace SOLNOTEC.SDK.Extension
     {
         #region Constants
         public const int totalIDs = 1;
+        private const string kHome = "{0}.ADD_HOME";
+        private const string kRoom = "{0}.ADD_ROOM";
+        private const string kFeedback = "SCREENS.ADD_TO_HOME_SCREEN";
+        private const string kbFeedback = "SCREENS.ADD_TO_HOME_SCREEN_DESCRIPTION";
+        private const string kNotifications = "SCREENS.ADD_TO_ROOM_SCREEN";
+        private const string kbNotifications = "SCREENS.ADD_TO_ROOM_SCREEN_DESCRIPTION";
         #endregion
 
         #region Constructors
         public CPLLCSDKExtensionUIScreen(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id)
                : base()
         {
-            Owner = owner;
-            Device = device;
-            Settings = settings;
-            coverType = Settings.coverType;
-            Id = id;
+            setOwner(owner);
+            setBaseDevice(device);
+            setSettings(settings);
+            setElementType(settings.coverType);
+            setElementId(id);
 
             Prefix = "UI";
         }
@@ -28,41 +34,41 @@ namespace SOLNOTEC.SDK.Extension
         #region Properties
         private string hasHomeKey()
         {
-            return string.Format(kHome, coverType);
+            return string.Format(kHome, settings.coverType);
         }
 
         private string hasRoomKey()
         {
-            return string.Format(kRoom, coverType);
+            return string.Format(kRoom, settings.coverType);
         }
         #endregion
 
         #region System Methods
         public override void Dispose()
         {
-            onConsole?.Invoke($"{Id}: {name}.Dispose()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.Dispose()");
         }
 
         public override void establishAttributes()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishAttributes() PROMPT {CoverDefinition.promptScreen} HASUI {CoverDefinition.hasUi}");
-            if ((!CoverDefinition.hasUi) || (!CoverDefinition.promptScreen)) return;
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishAttributes() PROMPT {settings.promptScreen} HASUI {settings.hasUi}");
+            if ((!settings.hasUi) || (!settings.promptScreen)) return;
 
-            Owner.UIDef.addBoolean(hasHomeKey(), kFeedback, kbFeedback, CoverDefinition.defHome, true, false);
-            Owner.UIDef.addBoolean(hasRoomKey(), kNotifications, kbNotifications, CoverDefinition.defRoom, true, false);
+            owner.UIDef.addBoolean(hasHomeKey(), kFeedback, kbFeedback, settings.defHome, true, false);
+            owner.UIDef.addBoolean(hasRoomKey(), kNotifications, kbNotifications, settings.defRoom, true, false);
         }
 
         public override void retrieveAttributes()
         {
-            onConsole?.Invoke($"{Id}: {name}.retrieveAttributes()");
-            var prompt = CoverDefinition.hasUi && CoverDefinition.promptScreen;
-            CoverDefinition.hasHome = (prompt) ? Owner.UIDef.getBool(hasHomeKey()) : CoverDefinition.defHome;
-            CoverDefinition.hasRoom = (prompt) ? Owner.UIDef.getBool(hasRoomKey()) : CoverDefinition.defRoom;
+            onConsole?.Invoke($"{Id}: {getElementType()}.retrieveAttributes()");
+            var prompt = settings.hasUi && settings.promptScreen;
+            settings.hasHome = (prompt) ? owner.UIDef.getBool(hasHomeKey()) : settings.defHome;
+            settings.hasRoom = (prompt) ? owner.UIDef.getBool(hasRoomKey()) : settings.defRoom;
         }
 
         public override void establishProperties()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishProperties()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishProperties()");
         }
         #endregion
     }

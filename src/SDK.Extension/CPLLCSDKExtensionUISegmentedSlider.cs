@@ -10,6 +10,7 @@ namespace SOLNOTEC.SDK.Extension
 
         #region Constants
         public const int maxSegments = 5;
+        public const string sSlider = "SGSL";
         #endregion
 
         #region Constructors
@@ -22,10 +23,10 @@ namespace SOLNOTEC.SDK.Extension
         #region System Methods
         public override void establishProperties()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishProperties() {_available.Count}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishProperties() {_available.Count}");
             if (_available.Count > maxSegments)
             {
-                onException?.Invoke($"CPLLCSDKExtensionUISegmentedSlider {Id} {name}: Maximum available values is {_available.Count} and maximum is {maxSegments}.", null);
+                onException?.Invoke($"CPLLCSDKExtensionUISegmentedSlider {Id} {getElementType()}: Maximum available values is {_available.Count} and maximum is {maxSegments}.", null);
             }
             base.establishProperties(); // Defer
         }
@@ -34,7 +35,7 @@ namespace SOLNOTEC.SDK.Extension
         #region UI
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke($"{Id}: {name}.createUI({indent})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.createUI({indent})");
 
             string str = CPLLCSDKUIX.uiBeginOfLine(UIXComponentType.Segmented, indent);
             str += CPLLCSDKUIX.uiId(Id);

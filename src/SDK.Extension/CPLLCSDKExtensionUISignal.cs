@@ -9,6 +9,9 @@ namespace SOLNOTEC.SDK.Extension
         #region Constants
         public const string iconActive = "icRemoteButtonGreen";
         public const string iconInactive = "icRemoteButtonRed";
+        public const string ftactive = "Active";
+        public const string ftinactive = "Inactive";
+        public const string UIPageIOBoardLabel = "Name of the input signal";
         #endregion
 
         #region Delegates
@@ -82,17 +85,17 @@ namespace SOLNOTEC.SDK.Extension
         #region Attributes
         public override void establishAttributes()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishAttributes()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishAttributes()");
 
-            Owner.UIDef.addString(ioName, $"SIGNAL-{Number}", UIPageIOBoardLabel, string.Empty, false, false);
+            owner.UIDef.addString(ioName, $"SIGNAL-{Number}", UIPageIOBoardLabel, string.Empty, false, false);
             addSaved(ioSaved, false);
         }
 
         public override void retrieveAttributes()
         {
-            onConsole?.Invoke($"{Id}: {name}.retrieveAttributes()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.retrieveAttributes()");
 
-            SignalName = Owner.UIDef.getString(ioName)?.Trim() ?? string.Empty;
+            SignalName = owner.UIDef.getString(ioName)?.Trim() ?? string.Empty;
             State = getSaved(ioSaved, false);
 
             Label = SignalName;
@@ -104,7 +107,7 @@ namespace SOLNOTEC.SDK.Extension
         #region Logic
         public override void establishActions()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishActions() USED: {isUsed}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishActions() USED: {isUsed}");
 
             base.establishActions();
 
@@ -114,7 +117,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void raise()
         {
-            onConsole?.Invoke($"{Id}: {name}.raise()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.raise()");
 
             handlePress(true);
         }
@@ -122,7 +125,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void lower()
         {
-            onConsole?.Invoke($"{Id}: {name}.lower()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.lower()");
 
             handlePress(false);
         }
@@ -130,7 +133,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void handlePress(bool b)
         {
-            onConsole?.Invoke($"{Id}: {name}.handlePress({b}) IsActive {isActive} IsUsed {isUsed}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.handlePress({b}) IsActive {isActive} IsUsed {isUsed}");
             if ((!isActive) || (!isUsed)) return;
 
             setState(b);
@@ -139,14 +142,14 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void initializeUI()
         {
-            onConsole?.Invoke($"{Id}: {name}.initializeUI()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.initializeUI()");
 
             updateUI();
         }
 
         public void setState(bool state)
         {
-            onConsole?.Invoke($"{Id}: {name}.setState({state})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.setState({state})");
 
             State = state;
             storeSaved(ioSaved, state);
@@ -156,7 +159,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void updateUI()
         {
-            updateUI(SignalName, State ? iconActive : iconInactive, State ? ftactive : ftinactive, Value.uiText, isUsed);
+            updateUI(SignalName, State ? ftactive : ftinactive, State ? iconActive : iconInactive, Value.uiText, isUsed);
         }
 
         private void handleToggle()

@@ -33,19 +33,19 @@ namespace SOLNOTEC.SDK.Extension
         #region Constructors
         public CPLLCSDKExtensionUISignalList(ICPLLCOwner owner, string type, int id, int number = cMaximum)
         {
-            Owner = owner;
-            Settings = Owner?.Settings;
-            coverType = type;
-            Id = id;
-            count = Math.Max(0, Math.Min(number, cLimit));
+            setOwner(owner);
+            setSettings(owner?.Settings);
+            setElementType(type);
+            setElementId(id);
+            setIndex(Math.Max(0, Math.Min(number, cLimit)));
 
             Prefix = "SGNS";
             hasVisible = false;
             hasEnable = false;
 
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < getIndex(); i++)
             {
-                Signals.Add(new CPLLCSDKExtensionUISignal(Owner, id + i, i + 1));
+                Signals.Add(new CPLLCSDKExtensionUISignal(owner, id + i, i + 1));
             }
         }
         #endregion
@@ -60,16 +60,16 @@ namespace SOLNOTEC.SDK.Extension
         #region System Methods overridden
         public override void Dispose()
         {
-            onConsole?.Invoke($"{Id}: {name}.Dispose()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.Dispose()");
             foreach (var exitElement in Signals) exitElement.Dispose();
         }
 
         public override void Link(bool isTesting = false)
         {
-            onConsole?.Invoke($"{Id}: {name}.Link({isTesting})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.Link({isTesting})");
             base.Link(isTesting);
 
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < getIndex(); i++)
             {
                 int index = i; // NEED to declare the incrementor correctly *outside* the closure - else it the of the lifetime of the loop and ANY call will be the LAST index of the loop...
                 var signal = Signals[i];
@@ -102,13 +102,13 @@ namespace SOLNOTEC.SDK.Extension
         #region Attributes
         public override void establishAttributes()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishAttributes() COUNT: {count}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishAttributes() COUNT: {getIndex()}");
             foreach (var exitElement in Signals) exitElement.establishAttributes();
         }
 
         public override void retrieveAttributes()
         {
-            onConsole?.Invoke($"{Id}: {name}.retrieveAttributes()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.retrieveAttributes()");
             List<DriverEntityAvailableValue> li = new List<DriverEntityAvailableValue>();
 
             foreach (var exitElement in Signals)
@@ -126,7 +126,7 @@ namespace SOLNOTEC.SDK.Extension
         #region System Methods
         public override void establishProperties()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishProperties()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishProperties()");
 
             foreach (var exitElement in Signals) exitElement.establishProperties();
         }
@@ -135,7 +135,7 @@ namespace SOLNOTEC.SDK.Extension
         #region Logic
         public override void establishActions()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishActions() COUNT: {Count}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishActions() COUNT: {Count}");
 
             foreach (var exitElement in Signals) exitElement.establishActions();
 
@@ -152,7 +152,7 @@ namespace SOLNOTEC.SDK.Extension
         #region UI
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke($"{Id}: {name}.createUI({indent}) {Count}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.createUI({indent}) {Count}");
 
             StringBuilder sb = new StringBuilder();
 
@@ -166,7 +166,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void initializeUI()
         {
-            onConsole?.Invoke($"{Id}: {name}.initializeUI()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.initializeUI()");
             foreach (var item in Signals) item.initializeUI();
         }
         #endregion

@@ -52,7 +52,7 @@ namespace SOLNOTEC.SDK.Extension
         #region System Methods
         public override void establishProperties()
         {
-            onConsole?.Invoke($"{Id}: {name}.establishProperties()");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishProperties()");
             base.establishProperties(); // Defer
             base.addProperty<string>(prFormat, null, null);
         }
@@ -61,7 +61,7 @@ namespace SOLNOTEC.SDK.Extension
         #region UI
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke($"{Id}: {name}.createUI({indent}) {useSegmented} {useGroup}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.createUI({indent}) {useSegmented} {useGroup}");
 
             int I = (useGroup) ? (indent + 3) : indent;
 
@@ -85,7 +85,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void initializeUI()
         {
-            onConsole?.Invoke($"{Id}: {name}.initializeUI() [{Format}]");
+            onConsole?.Invoke($"{Id}: {getElementType()}.initializeUI() [{Format}]");
 
             base.initializeUI();
             setProperty(prFormat, Format);
@@ -93,7 +93,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void setFormat(string format)
         {
-            onConsole?.Invoke($"{Id}: {name}.setFormat({format})");
+            onConsole?.Invoke($"{Id}: {getElementType()}.setFormat({format})");
 
             Format = format;
             setProperty(prFormat, Format);

@@ -28,6 +28,7 @@ namespace SOLNOTEC.SDK.Extension
     private bool _isDevice;
     private bool _pressed;
     private bool _isConst = false;
+    private const string PopupNavigation = "Popup";
     #endregion
     #region Constructor
     public CPLLCSDKExtensionUIToggle(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id, CPLLCSDKUIXButton on, CPLLCSDKUIXButton off, bool isList = false)
@@ -35,9 +36,9 @@ namespace SOLNOTEC.SDK.Extension
       this.owner = owner;
       this.device = device;
       this.settings = settings;
-      coverType = settings.coverType;
-      Id = id;
-      this.isList = isList;
+      setElementType(settings.coverType);
+      setElementId(id);
+      setFlag1(isList);
       Prefix = "Toggle";
       this._on = on;
       this._off = off;
@@ -184,6 +185,13 @@ namespace SOLNOTEC.SDK.Extension
       set
       {
         _isConst = value;
+      }
+    }
+    private bool hasUI
+    {
+      get
+      {
+        return settings.hasUi;
       }
     }
     public bool Value
@@ -464,12 +472,12 @@ namespace SOLNOTEC.SDK.Extension
       Relay.initializeUI();
       AutoClose.initializeUI();
       Feedback.initializeUI();
-      hasInit = true;
+      setFlag3(true);
     }
     public override void updateUI(bool visible = true, bool enabled = true)
     {
       onConsole?.Invoke(string.Format("{0} {1} updateUI()... ({2})", Id, Title, Value));
-      if (!hasInit)
+      if (!getFlag3())
       {
         initializeUI();
       }

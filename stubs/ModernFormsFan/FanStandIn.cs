@@ -63,6 +63,7 @@ namespace Stubs.ModernForms
 				_mdns.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 				_mdns.Client.Bind(new IPEndPoint(IPAddress.Any, 5353));
 				_mdns.JoinMulticastGroup(IPAddress.Parse("224.0.0.251"), IPAddress.Loopback);
+				_mdns.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, IPAddress.Loopback.GetAddressBytes());	// answers leave by lo only
 				new Thread(answerMdns) { IsBackground = true, Name = "FanStandIn-mdns" }.Start();
 			}
 			catch (Exception ex) { onConsole?.Invoke("mDNS not answered: " + ex.Message); }
@@ -226,11 +227,12 @@ namespace Stubs.ModernForms
 
 				try
 				{
-					// answer queries only, only from this machine, only for _babyfan._tcp.local
-					if (Silent || query.Length < 12 || (query[2] & 0x80) != 0 || !IPAddress.IsLoopback(remote.Address)) continue;
-					if (!asks(query, "_babyfan._tcp.local")) continue;
+					// answer queries only, only from this machine (lo sends from 127.0.0.1, or 0.0.0.0 without a route source), only for _babyfan._tcp.local
+					bool local = IPAddress.IsLoopback(remote.Address) || remote.Address.Equals(IPAddress.Any);
+					if (Silent || query.Length < 12 || (query[2] & 0x80) != 0 || !local || !asks(query, "_babyfan._tcp.local")) continue;
 					byte[] answer = mdnsAnswer();
-					udp.Send(answer, answer.Length, remote);
+					udp.Send(answer, answer.Length, new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353));
+					if (IPAddress.IsLoopback(remote.Address)) udp.Send(answer, answer.Length, remote);
 					onConsole?.Invoke($"mDNS answered {remote}: {Instance}");
 				}
 				catch (Exception ex) { onConsole?.Invoke("mDNS failed: " + ex.Message); }

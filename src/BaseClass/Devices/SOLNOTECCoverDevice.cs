@@ -54,6 +54,18 @@ namespace SOLNOTEC.BaseClass
 
 	///////////////////////////////////////////////
 	/// <summary>
+	/// SOLNOTEC.BaseClass.CPLLCSDKShadeCoverType
+	/// The cover type names of a shade
+	/// </summary>
+	///////////////////////////////////////////////
+
+	public static class CPLLCSDKShadeCoverType
+		{
+		public const string Shade = "Shade";
+		}
+
+	///////////////////////////////////////////////
+	/// <summary>
 	/// SOLNOTEC.BaseClass.SOLNOTECLockUser
 	/// A user known to a lock
 	/// </summary>

@@ -31,6 +31,7 @@ namespace SOLNOTEC.SDK.Device
 
         private SOLNOTECListButtonsDevice _device;
         private ICPLLCOwner _owner;
+        protected ICPLLCOwner owner { get { return _owner; } }
         private CPLLCSDKDeviceSettings _settings;
         private string _icon = string.Empty;
         private string _uiLabel = string.Empty;
@@ -203,6 +204,7 @@ namespace SOLNOTEC.SDK.Device
                 _owner.Base.establishPropertiesUI();
                 _owner.Base.establishPropertiesMain();
                 _owner.Properties[JSONEnabled] = new SOLNOTECProperty<bool>(_owner, JSONEnabled, null, null, null, null, false, true, false) { Value = true };
+                foreach (string name in new string[] { JSONFBIcon, JSONFBlack, JSONFBlackUI, JSONUITitle, JSONFBclh }) { _owner.Properties[name] = new SOLNOTECProperty<string>(_owner, name) { Value = string.Empty }; }
                 _enableDisable?.establishProperties();
                 _pin?.establishProperties();
                 _list?.establishProperties();

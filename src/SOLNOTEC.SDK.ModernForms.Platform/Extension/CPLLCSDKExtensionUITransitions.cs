@@ -14,9 +14,9 @@ namespace SOLNOTEC.SDK.Extension
       this.owner = owner;
       this.device = device;
       this.settings = settings;
-      coverType = settings.coverType;
-      Id = id;
-      this.isList = isList;
+      setElementType(settings.coverType);
+      setElementId(id);
+      setFlag1(isList);
       Prefix = "Transition";
     }
     #endregion

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Crestron.DeviceDrivers.EntityModel;
+using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 
 using SOLNOTEC.BaseClass;

@@ -381,7 +381,7 @@ namespace SOLNOTEC.SDK.Device
 
                 if (Device.hasDirection)
                 {
-                    CtrlSwitch = new CPLLCSDKExtensionUIToggleSwitch(this.Owner, "Direction", 45, "Forward", "Reverse") { hasSequence = true };
+                    CtrlSwitch = new CPLLCSDKExtensionUIToggleSwitch(this.Owner, "Direction", 45, "Reverse", "Forward") { hasSequence = true };
                 }
                 if (Device.hasBreeze)
                 {

@@ -32,7 +32,7 @@ namespace SOLNOTEC.SDK.Extension
             setSettings(settings);
             setElementType(settings.coverType);
             setElementId(id);
-            setList(isList);
+            setFlag1(isList);
             Prefix = "UIH.";
             this.device = device;
             prompts = new CPLLCSDKExtensionUIPrompts(this.owner, getBaseDevice(), settings, id, false);
@@ -257,7 +257,6 @@ namespace SOLNOTEC.SDK.Extension
             lstSmart?.establishEvents();
             sync?.establishEvents();
             EstablishModeEvents();
-            AbleUi();
         }
 
         private string getModeEvent(int value)
@@ -357,7 +356,7 @@ namespace SOLNOTEC.SDK.Extension
             lstSwing?.initializeUI();
             lstSmart?.initializeUI();
             sync?.setButton("fad fa-sync", "fad fa-sync");
-            initialized = true;
+            setFlag3(true);
         }
 
         public override void updateDeviceValues()
@@ -375,7 +374,7 @@ namespace SOLNOTEC.SDK.Extension
         public override void updateUI(bool visible = true, bool enabled = true)
         {
             onConsole?.Invoke(this.Id + "." + this.getElementType() + ".updateUI()" + CPLLCSDKUIX.cEOL);
-            if (!initialized)
+            if (!getFlag3())
             {
                 initializeUI();
             }

@@ -120,6 +120,9 @@ namespace SOLNOTEC.SDK.Extension {
             get { return getElementType(); }
             set { setElementType(value); }
         }
+        public string Title { get { return getElementType(); } set { setElementType(value); } }
+        public string NameBase { get { return getElementType(); } }
+        internal string uiOwnerName() { return getElementType(); }
         public virtual void Dispose() {
         }
         public virtual void establishAttributes() {

@@ -155,13 +155,13 @@ namespace SOLNOTEC.SDK.Extension
             this.settings = settings;
 
             // set the dimmer type
-            base.coverType = this.settings.coverType;
+            setElementType(this.settings.coverType);
 
             // set the id
-            this.Id = id;
+            setElementId(id);
 
             // set the is list state
-            this.isList = isList;
+            setFlag1(isList);
 
             // set the always trigger
             this.alwaysTrigger = alwaysTrigger;
@@ -182,13 +182,13 @@ namespace SOLNOTEC.SDK.Extension
             Value = ((SOLNOTECBaseDeviceOnOff)device).isOn;
 
             // create the open
-            openButton = new CPLLCSDKExtensionUIButton(this.owner, this.device, id, Open);
+            openButton = new CPLLCSDKExtensionUIButton(this.owner, null, id, Open);
 
             // create the stop
-            stopButton = new CPLLCSDKExtensionUIButton(this.owner, this.device, id + 1, Stop);
+            stopButton = new CPLLCSDKExtensionUIButton(this.owner, null, id + 1, Stop);
 
             // create the close
-            closeButton = new CPLLCSDKExtensionUIButton(this.owner, this.device, id + 2, Close);
+            closeButton = new CPLLCSDKExtensionUIButton(this.owner, null, id + 2, Close);
         }
 
         /// <summary>
@@ -348,13 +348,13 @@ namespace SOLNOTEC.SDK.Extension
             this.onConsole?.Invoke(string.Format($"{this.Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOCS.Link()\r" +
                                                  $"\t\t\t\t\t   isTesting: {isTesting}"));
             base.Link(isTesting);
-            openButton.onConsole = this.amv;
+            openButton.onConsole = this.consoleAction;
             openButton.onException = this.onException;
             openButton.onButtonPressed = this.pressOpen;
-            closeButton.onConsole = this.amv;
+            closeButton.onConsole = this.consoleAction;
             closeButton.onException = this.onException;
             closeButton.onButtonPressed = this.pressClose;
-            stopButton.onConsole = this.amv;
+            stopButton.onConsole = this.consoleAction;
             stopButton.onException = this.onException;
             stopButton.onButtonPressed = this.handleStop;
         }
@@ -377,7 +377,7 @@ namespace SOLNOTEC.SDK.Extension
             if (!settings.promptFields) { return; }
 
             // add the open/close and stop name variables
-            if (!isList)
+            if (!getFlag1())
             {
                 string label = CPLLCIO.checkTranslation(settings.uiTitle);
                 owner.nd.addString(nameLabel(), "Device Title", "Enter the name of the device that will be displayed to the user", label);
@@ -418,7 +418,7 @@ namespace SOLNOTEC.SDK.Extension
             if (!settings.promptFields) { return; }
 
             // set the simple prompts. If the device is a list the name is always registered by the user
-            if (!isList)
+            if (!getFlag1())
             {
                 settings.uiTitle = owner.nd.getString(nameLabel());
                 settings.coverType = settings.uiTitle;
@@ -785,7 +785,7 @@ namespace SOLNOTEC.SDK.Extension
                 openButton.establishEvents();
 
                 // alert the UI action was changed
-                establishedtriggers = true;
+                setFlag2(true);
             }
             catch (Exception error)
             {
@@ -798,7 +798,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private bool WasUpdated(int sequence)
         {
-            bool onchange = establishedtriggers && (lastSequence != sequence || alwaysTrigger);
+            bool onchange = getFlag2() && (lastSequence != sequence || alwaysTrigger);
             lastSequence = sequence;
             return onchange;
         }
@@ -897,7 +897,7 @@ namespace SOLNOTEC.SDK.Extension
             openButton.updateUI(Open.active, (Value || wasStopped) && !isMoving);
 
             // set the name. This might need to be deactivated
-            if (!isList) { this.setProperty("name", settings.uiTitle); }
+            if (!getFlag1()) { this.setProperty("name", settings.uiTitle); }
 
             // initialize the misc values
             this.setProperty("icon", getIcon());

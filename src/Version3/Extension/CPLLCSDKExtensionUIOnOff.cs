@@ -43,7 +43,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>
         /// Saved ON state label
         /// </summary>
-        public string ioSave { get { return "ce_" + CPLLCSDKUIX.uiRemoveSpaces(coverType) + "_state"; } }
+        public string ioSave { get { return "ce_" + CPLLCSDKUIX.uiRemoveSpaces(getElementType()) + "_state"; } }
 
         /// <summary>
         /// Constructor
@@ -66,10 +66,10 @@ namespace SOLNOTEC.SDK.Extension
             this.settings = settings;
 
             // set the dimmer type
-            base.coverType = this.settings.coverType;
+            setElementType(this.settings.coverType);
 
             // set the id
-            this.Id = id;
+            setElementId(id);
 
             // set the prefix
             Prefix = "ce_";
@@ -81,10 +81,10 @@ namespace SOLNOTEC.SDK.Extension
             OFF = off;
 
             // create the on
-            onButton = new CPLLCSDKExtensionUIButton(this.owner, this.device, id, ON);
+            onButton = new CPLLCSDKExtensionUIButton(this.owner, null, id, ON);
 
             // create the off
-            offButton = new CPLLCSDKExtensionUIButton(this.owner, this.device, id + 1, OFF);
+            offButton = new CPLLCSDKExtensionUIButton(this.owner, null, id + 1, OFF);
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string toggleLabel
         {
-            get { return "ce_" + CPLLCSDKUIX.uiRemoveSpaces(coverType) + "_selected"; }
+            get { return "ce_" + CPLLCSDKUIX.uiRemoveSpaces(getElementType()) + "_selected"; }
         }
 
         /// <summary>
@@ -113,10 +113,10 @@ namespace SOLNOTEC.SDK.Extension
             this.onConsole?.Invoke(string.Format($"{Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOnOff.Link()\r" +
                                                  $"\t\t\t\t\t   isTesting: {isTesting}"));
             base.Link(isTesting);
-            onButton.onConsole = this.amv;
+            onButton.onConsole = this.consoleAction;
             onButton.onException = this.onException;
             onButton.onButtonPressed = this.turnOn;
-            offButton.onConsole = this.amv;
+            offButton.onConsole = this.consoleAction;
             offButton.onException = this.onException;
             offButton.onButtonPressed = this.turnOff;
         }
@@ -181,7 +181,7 @@ namespace SOLNOTEC.SDK.Extension
             offButton.establishActions();
 
             // add a toggle sequence
-            addSequenceAction(toggleLabel, friendlyName(coverType, "Toggle"), this.toggleState);
+            addSequenceAction(toggleLabel, friendlyName(getElementType(), "Toggle"), this.toggleState);
         }
 
         /// <summary>

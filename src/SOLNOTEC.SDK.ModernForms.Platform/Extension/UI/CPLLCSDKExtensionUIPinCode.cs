@@ -28,11 +28,11 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIPinCode(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id) : base()
         {
             // Save arguments
-            this.owner_Set = owner;
-            this.device_Set = device;
-            this.settings_Set = settings;
-            this.coverType_Set = this.settings.coverType;
-            this.Id_Set = id;
+            this.setOwner(owner);
+            this.setBaseDevice(device);
+            this.setSettings(settings);
+            this.setElementType(this.settings.coverType);
+            this.setElementId(id);
 
             // Save internals
             this.Prefix = "PC-";
@@ -681,7 +681,7 @@ namespace SOLNOTEC.SDK.Extension
 
             this.addEvent("pc.event.off", name + "-Off");
             this.addEvent("pc.event.on", name + "-On");
-            this.onHasEvents_Set(true);
+            this.setFlag2(true);
         }
         #endregion
 
@@ -741,7 +741,7 @@ namespace SOLNOTEC.SDK.Extension
             this.onPinCodeUpdate.setButton("Update", "Update Pin Code");
             this.onPinCodeCancel.setButton("Cancel", "Cancel");
 
-            this.onInitialized_Set(true);
+            this.setFlag3(true);
         }
 
         public override void updateUI(bool visible = true, bool enabled = true)
@@ -753,11 +753,11 @@ namespace SOLNOTEC.SDK.Extension
                                                  this.NameBase,               // string
                                                  visible,                     // boolean
                                                  enabled,                     // boolean
-                                                 this.onInitialized_Get()     // boolean
+                                                 this.getFlag3()     // boolean
             ));
             //------------------------------
 
-            if (!this.onInitialized_Get())
+            if (!this.getFlag3())
             {
                 this.initializeUI();
             }

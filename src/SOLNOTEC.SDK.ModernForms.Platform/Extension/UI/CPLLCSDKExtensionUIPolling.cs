@@ -13,11 +13,11 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIPolling(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id) : base()
         {
             // Save arguments
-            this.owner_Set = owner;
-            this.device_Set = device;
-            this.settings_Set = settings;
-            this.coverType_Set = settings?.coverType;
-            this.Id_Set = id;
+            this.setOwner(owner);
+            this.setBaseDevice(device);
+            this.setSettings(settings);
+            this.setElementType(settings?.coverType);
+            this.setElementId(id);
 
             // Save internals
             this.Prefix = "P-";

@@ -9,12 +9,12 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIPrompts(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id, bool isList = false)
         {
             // Save arguments
-            this.owner_Set = owner;
-            this.device_Set = device;
-            this.settings_Set = settings;
-            this.coverType_Set = this.settings.coverType;
-            this.Id_Set = id;
-            this.onIsList_Set(isList);
+            this.setOwner(owner);
+            this.setBaseDevice(device);
+            this.setSettings(settings);
+            this.setElementType(this.settings.coverType);
+            this.setElementId(id);
+            this.setFlag1(isList);
 
             // Save internal
             this.Prefix = "PS-";
@@ -53,11 +53,11 @@ namespace SOLNOTEC.SDK.Extension
             this.onConsole?.Invoke(String.Format("UI[{0}].{1}.establishAttributes() | isList={2}", // string
                                                  this.Id,                    // int
                                                  this.NameBase,              // string
-                                                 this.onIsList_Get()         // boolean
+                                                 this.getFlag1()         // boolean
             ));
             //------------------------------
 
-            if (this.onIsList_Get())
+            if (this.getFlag1())
             {
                 if (this.settings.promptClick)
                 {

@@ -26,9 +26,9 @@ namespace SOLNOTEC.SDK.Extension
         private string[] onText = { String.Empty, String.Empty, String.Empty };
         public CPLLCSDKExtensionUIRadialGauge(ICPLLCOwner owner, String type, int id, T minimum, T maximum, int lines = 1)
         {
-            this.owner_Set = owner;
-            this.coverType_Set = type;
-            this.Id_Set = id;
+            this.setOwner(owner);
+            this.setElementType(type);
+            this.setElementId(id);
 
             // Save internal
             this.Prefix = "RG-";
@@ -87,19 +87,19 @@ namespace SOLNOTEC.SDK.Extension
             this.onText = b;
         }
 
-        public String prLabel => this.prName("Label-Text");
+        public String prLabel => this.pr("Label-Text");
 
-        public String prValue => this.prName("Value");
+        public String prValue => this.pr("Value");
 
-        public String prRange => this.prName("Range");
+        public String prRange => this.pr("Range");
 
-        public String prLine1 => this.prName("Line-1");
+        public String prLine1 => this.pr("Line-1");
 
-        public String prLine2 => this.prName("Line-2");
+        public String prLine2 => this.pr("Line-2");
 
-        public String prLine3 => this.prName("Line-3");
+        public String prLine3 => this.pr("Line-3");
 
-        public String prColor => this.prName("Fill-Color");
+        public String prColor => this.pr("Fill-Color");
 
         #region Override Methods
 

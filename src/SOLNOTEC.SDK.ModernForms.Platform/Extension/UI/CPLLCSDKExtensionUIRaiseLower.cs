@@ -19,7 +19,7 @@ namespace SOLNOTEC.SDK.Extension
             set { this.onFormat = value; }
         }
 
-        public String prFormat => this.prName("Format");
+        public String prFormat => this.pr("Format");
 
         public override void establishProperties()
         {

@@ -297,6 +297,11 @@ namespace SOLNOTEC.SDK.Device
                 getOwner().Properties["Licensed"] = new SOLNOTECProperty<bool>(getOwner(), "Licensed")
                 { Value = true };
 
+                foreach (string name in new[] { "sUI.ActiveIcon", "sUI.Challenge", "sUI.PinEntryStatus", "sUI.Title", "sUI.Page.Data", "sUI.Extended.Data.1" })
+                {
+                    getOwner().Properties[name] = new SOLNOTECProperty<string>(getOwner(), name);
+                }
+
                 getUIEnableDisable()?.establishProperties();
 
                 getUIPinCode()?.establishProperties();

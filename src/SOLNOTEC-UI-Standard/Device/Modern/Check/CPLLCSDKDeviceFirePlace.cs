@@ -289,6 +289,7 @@ namespace SOLNOTEC.SDK.Device
                 onConsole?.Invoke("Establish Properties " + this.device.Name);
                 this.owner.Base.establishPropertiesUI();
                 this.owner.Base.establishPropertiesMain();
+                foreach (var name in new[] { "client UI", "client UI Icon", "Open Feedback", "Roster Item Cue", "Current State" }) this.owner.Properties[name] = new SOLNOTECProperty<string>(this.owner, name);
                 this.uiEnableDisable?.establishProperties();
                 this.uiPinCode?.establishProperties();
                 this.uiClose?.establishProperties();
@@ -491,7 +492,7 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke($"SOLNOTEC {GetType().FullName}::updateUIInitialize() '{this.device.Name}' {this.settings.iconOpen}->{this.settings.uiOpen}");
             using (this.owner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
-                ((SOLNOTECProperty<string>)this.owner.Properties["Cover Type"]).Value = this.settings.coverType;
+                ((SOLNOTECProperty<string>)this.owner.Properties["CoverType"]).Value = this.settings.coverType;
 				this.uiEnableDisable?.initializeUI();
                 this.uiPinCode?.initializeUI();
                 this.uiClose?.initializeUI();

@@ -56,32 +56,32 @@ namespace SOLNOTEC.SDK.Extension
 
         private string atTrue
         {
-            get { return string.Format(EntitiesExtensionSwitch.atTrue, cleanId); }
+            get { return string.Format(EntitiesExtensionSwitch.atTrue, Id); }
         }
 
         private string atFalse
         {
-            get { return string.Format(EntitiesExtensionSwitch.atFalse, cleanId); }
+            get { return string.Format(EntitiesExtensionSwitch.atFalse, Id); }
         }
 
         private string atToggle
         {
-            get { return string.Format(EntitiesExtensionSwitch.atToggle, cleanId); }
+            get { return string.Format(EntitiesExtensionSwitch.atToggle, Id); }
         }
 
         private string atSetValue
         {
-            get { return string.Format(EntitiesExtensionSwitch.atSetValue, cleanId); }
+            get { return string.Format(EntitiesExtensionSwitch.atSetValue, Id); }
         }
 
         private string evOn
         {
-            get { return string.Format(EntitiesExtensionSwitch.evOn, cleanId); }
+            get { return string.Format(EntitiesExtensionSwitch.evOn, Id); }
         }
 
         private string evOff
         {
-            get { return string.Format(EntitiesExtensionSwitch.evOff, cleanId); }
+            get { return string.Format(EntitiesExtensionSwitch.evOff, Id); }
         }
 
         // Custom Properties

@@ -187,12 +187,12 @@ namespace SOLNOTEC.SDK.Extension
 
         private string atStart
         {
-            get { return string.Format(EntitiesExtensionAutoClose.atStart, this.cleanId); }
+            get { return string.Format(EntitiesExtensionAutoClose.atStart, this.Id); }
         }
 
         private string atStartSeconds
         {
-            get { return string.Format(EntitiesExtensionAutoClose.atStartSeconds, this.cleanId); }
+            get { return string.Format(EntitiesExtensionAutoClose.atStartSeconds, this.Id); }
         }
 
         // Default Properties
