@@ -3,13 +3,14 @@
 //   apply <device|platform> <stepId> key=value ...   Validate, then Apply, a configuration step
 //   devices                                          the managed devices and the paired sub-controllers
 //   show <device|platform>                           the properties and their current values, and the actions
-//   invoke <device> <action> key=value ...           run an action of a device with arguments
+//   invoke <device> <action> key=value ...           run an action of a device with arguments (names may hold spaces)
 //   quit                                             Dispose the platform and exit
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
@@ -79,7 +80,7 @@ namespace Host
 					return;
 				case "invoke":
 					if (words.Length < 3) break;
-					invoke(words[1], words[2], words.Skip(3));
+					invoke(words[1], string.Join(" ", words.Skip(2)));
 					return;
 			}
 			Console.WriteLine("host: commands: apply <device|platform> <stepId> key=value ... | devices | show <device|platform> | invoke <device> <action> key=value ... | quit");
@@ -133,11 +134,14 @@ namespace Host
 			Console.WriteLine(errors == null ? "host: " + id + " " + stepId + " applied" : "host: " + id + " " + stepId + " errors: " + errors);
 		}
 
-		// the device's action (from its owner's Actions) run with the arguments typed by its parameters
-		private static void invoke(string id, string name, IEnumerable<string> assignments)
+		// the device's action (from its owner's Actions, the longest name the text starts with) run with the arguments typed by its parameters
+		private static void invoke(string id, string text)
 		{
 			ICPLLCOwner owner = entity(id) as ICPLLCOwner;
-			if (owner?.Actions == null || !owner.Actions.TryGetValue(name, out SOLNOTECAction action)) throw new ArgumentException(id + " has no action " + name);
+			SOLNOTECAction action = owner?.Actions?.Values.Where(a => text == a.Name || text.StartsWith(a.Name + " ")).OrderByDescending(a => a.Name.Length).FirstOrDefault();
+			if (action == null) throw new ArgumentException(id + " has no action " + text);
+			string name = action.Name;
+			IEnumerable<string> assignments = Regex.Matches(text.Substring(name.Length), @"[^\s=][^=]*=\S*").Select(m => m.Value);
 
 			Dictionary<string, DriverEntityValue> args = new Dictionary<string, DriverEntityValue>();
 			foreach (KeyValuePair<string, string> assignment in split(assignments))

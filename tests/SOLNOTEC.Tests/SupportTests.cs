@@ -118,7 +118,7 @@ namespace SOLNOTEC.Tests
 			{
 				Assert.True(cws.Link(prefix));
 				using (var client = new HttpClient())
-					Assert.Equal(HttpStatusCode.OK, client.PostAsync(prefix + "cmd/go", new StringContent("hello")).Result.StatusCode);
+					Assert.Equal(HttpStatusCode.OK, client.Send(new HttpRequestMessage(HttpMethod.Post, prefix + "cmd/go") { Content = new StringContent("hello") }).StatusCode);
 				Assert.True(Loop.Wait(() => body == "hello"));
 				Assert.Equal("cmd/go", url);
 
@@ -326,8 +326,11 @@ namespace SOLNOTEC.Tests
 		public void TimerFiresOnceOrRepeatsUntilDisposed()
 		{
 			int once = 0, ticks = 0;
-			using (new SOLNOTECTimer(() => once++, 20, false, true))
-				Thread.Sleep(200);
+			using (new SOLNOTECTimer(() => Interlocked.Increment(ref once), 20, false, true))
+			{
+				Assert.True(Loop.Wait(() => once == 1));
+				Thread.Sleep(100);
+			}
 			Assert.Equal(1, once);
 
 			var repeat = new SOLNOTECTimer(() => Interlocked.Increment(ref ticks), 20, true, true);
@@ -354,7 +357,7 @@ namespace SOLNOTEC.Tests
 			Assert.True(Loop.Wait(() => ticks == 2, 2000));
 
 			polling.PollNow();
-			Assert.True(Loop.Wait(() => ticks == 3, 500));
+			Assert.True(Loop.Wait(() => ticks == 3, 900));   // before the restarted 1 s timer
 			polling.Stop();
 			polling.PollNow();
 			Thread.Sleep(300);

@@ -138,9 +138,9 @@ namespace SOLNOTEC.Tests
 			host.Configure(list.establishAttributes, (list.ioText(0), "Morning|img-001"), (list.ioText(1), "Night|img-002"));
 			Establish(list);
 
-			list.setMode("Morning");
-			list.setMode("Night");
-			Assert.Equal("Night", toDevice);
+			host.Run("solnotecSDKextensionUI_Button_id_p100");                   // the first button pressed on the page
+			Assert.Equal("Morning", toDevice);
+			list.setMode("Night");                                              // the device changed mode
 			Assert.Equal("Night", list.Current);
 			Assert.Equal(new[] { "button001Pressed", "button001Unpressed", "button002Pressed" }, host.raised);
 		}

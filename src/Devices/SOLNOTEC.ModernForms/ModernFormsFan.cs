@@ -31,6 +31,10 @@ namespace SOLNOTEC.Devices
 			breezeSpeed.max = 3;
 			breezeSpeed.step = 1;
 			hasSleepTimer = true;
+			hasPolling = true;
+			pollingSeconds = owner.pollingSeconds;
+			pollingMin = 1;
+			pollingMax = 300;
 			isInitialized = true;
 		}
 		#endregion
@@ -74,6 +78,12 @@ namespace SOLNOTEC.Devices
 		#endregion
 
 		#region Device methods
+		public override void pollingUpdate()
+		{
+			base.pollingUpdate();
+			Owner._pollNow();
+		}
+
 		public override void setClose()
 		{
 			onConsole?.Invoke("Starting setClose for " + ID);

@@ -58,6 +58,8 @@ namespace SOLNOTEC.Devices
 			_postJSONState(_stateQuery());
 		}
 
+		internal void _pollNow() => _polling?.PollNow();
+
 		private static Dictionary<string, object> _stateQuery() => new Dictionary<string, object> { { "queryDynamicShadowData", 1 } };
 		#endregion
 	}

@@ -17,6 +17,10 @@ public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
         isDimmable = true;
         IScale.deviceMin = 0d;
         IScale.deviceMax = 100d;
+        hasPolling = true;
+        pollingSeconds = owner.pollingSeconds;
+        pollingMin = 1;
+        pollingMax = 300;
         isInitialized = true;
     }
 
@@ -50,6 +54,12 @@ public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
     public override string ToString()
     {
         return string.Format("Light IsAvailable: {0} IsOn {1} Level: {2}", isAvailable, isOn, I);
+    }
+
+    public override void pollingUpdate()
+    {
+        base.pollingUpdate();
+        Owner._pollNow();
     }
 
     public override void setOn()

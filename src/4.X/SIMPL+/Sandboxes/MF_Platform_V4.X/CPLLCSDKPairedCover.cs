@@ -26,6 +26,7 @@ namespace SOLNOTEC.SDK.Platform
             UxCategory = Definitions.DeviceUxCategory.Shade;
             Settings.ui = "CriSecureShadeCurtain";
             Settings.hasAuto = true;
+            Settings.isDevice = true;
             Settings.coverType = "Shade";
             Settings.uiTitle = "Window Shade";
             Settings.iconClose = "fal-fw fa-window-arrow-up-right";
