@@ -461,6 +461,28 @@ namespace SOLNOTEC.Tests
 		}
 
 		[Fact]
+		public void FileFlagFollowsItsMarkerFile()
+		{
+			string dir = Loop.Temp();
+			var changes = new List<bool>();
+			var flag = new SOLNOTECFileFlag(dir, "debug.flag") { onChanged = b => { lock (changes) changes.Add(b); } };
+			try
+			{
+				flag.Start();
+				File.WriteAllText(Path.Combine(dir, "debug.flag"), string.Empty);
+				Assert.True(Loop.Wait(() => flag.isSet));
+				File.Delete(Path.Combine(dir, "debug.flag"));
+				Assert.True(Loop.Wait(() => !flag.isSet));
+				lock (changes) Assert.Equal(new[] { true, false }, changes);
+			}
+			finally
+			{
+				flag.Dispose();
+				Directory.Delete(dir, true);
+			}
+		}
+
+		[Fact]
 		public void FileListsSortedFilesWithoutWriteAsideCopiesAndNothingForAMissingFolder()
 		{
 			string dir = Loop.Temp();
@@ -493,12 +515,21 @@ namespace SOLNOTEC.Tests
 			Assert.Equal(new[] { "one", "two" }, shown);
 		}
 
+		// tests/run gives the run a scratch /user: the controller's fill-in folder
 		[Fact]
-		public void FillInsFallBackWhenTheAssemblyHasNoFile()
+		public void FillInsReadTheAssemblysFileAndFallBackWithoutOne()
 		{
-			var fillIns = new FillIns(typeof(FileSupportTests).Assembly, "absent");
-			Assert.Equal("default", fillIns.getParameter("address", "default"));
+			System.Reflection.Assembly assembly = typeof(FileSupportTests).Assembly;
+			Directory.CreateDirectory("/user/fillins");
+			File.WriteAllText("/user/fillins/" + assembly.GetName().Name + ".json", "[{\"key\":\" Address \",\"value\":\" 127.0.0.1 \"},{\"key\":\"port\",\"value\":\"80\"},{\"key\":\"PORT\",\"value\":\"8080\"}]");
+			File.WriteAllText("/user/fillins/" + assembly.GetName().Name + ".bad.json", "[{\"key\":");
+
+			var fillIns = new FillIns(assembly);
+			Assert.Equal("127.0.0.1", fillIns.getParameter("address", "default"));
+			Assert.Equal("8080", fillIns.getParameter("Port", "default"));
 			Assert.Equal("default", fillIns.getParameter(null, "default"));
+			Assert.Equal("default", new FillIns(assembly, "bad").getParameter("address", "default"));
+			Assert.Equal("default", new FillIns(assembly, "absent").getParameter("address", "default"));
 		}
 	}
 

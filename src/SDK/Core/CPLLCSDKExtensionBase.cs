@@ -101,7 +101,7 @@ namespace SOLNOTEC.SDK.Extension
 			this.suppressDefaultUi = suppressDefaultUi;
 			this.useGroup = useGroup;
 			this.nd.onConsole = this.onConsole;
-			this.nd.addStep("SDK");
+			this.nd.addStep("Device");
 		}
 		public void endExtension(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
 		{
