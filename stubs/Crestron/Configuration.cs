@@ -41,11 +41,15 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 				foreach (KeyValuePair<string, DriverEntityValue?> value in values) this.stored[value.Key] = value.Value;
 		}
 
-		// host side: the kept values with the given ones over them, validated, then applied; applied values are kept
+		// host side: as the installer's form, the items' current values, the kept values over them and the given ones
+		// over those, validated, then applied; applied values are kept
 		public ConfigurationItemErrors ApplyConfiguration(string stepId, IDictionary<string, DriverEntityValue?> values)
 		{
-			Dictionary<string, DriverEntityValue?> merged;
-			lock (this.sync) merged = new Dictionary<string, DriverEntityValue?>(this.stored);
+			Dictionary<string, DriverEntityValue?> merged = new Dictionary<string, DriverEntityValue?>();
+			foreach (ConfigurationItemDefinition item in Definition?.Items ?? new List<ConfigurationItemDefinition>())
+				if (item.CurrentValue != null) merged[item.Id] = shown(item);
+			lock (this.sync)
+				foreach (KeyValuePair<string, DriverEntityValue?> value in this.stored) merged[value.Key] = value.Value;
 			foreach (KeyValuePair<string, DriverEntityValue?> value in values) merged[value.Key] = value.Value;
 
 			ConfigurationItemErrors errors = ApplyConfigurationItemValues(ApplyConfigurationAction.Validate, stepId, new Dictionary<string, DriverEntityValue?>(merged));
@@ -55,6 +59,14 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 				lock (this.sync)
 					foreach (KeyValuePair<string, DriverEntityValue?> value in values) this.stored[value.Key] = value.Value;
 			return errors;
+		}
+
+		// an item's current value typed as its form field sends it
+		private static DriverEntityValue shown(ConfigurationItemDefinition item)
+		{
+			if (item.ValueType == "integer" && long.TryParse(item.CurrentValue, out long number)) return new DriverEntityValue(number);
+			if (item.ValueType == "Boolean" && bool.TryParse(item.CurrentValue, out bool flag)) return new DriverEntityValue(flag);
+			return new DriverEntityValue(item.CurrentValue);
 		}
 
 		protected abstract ConfigurationItemErrors ApplyConfigurationItemValues(ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values);
