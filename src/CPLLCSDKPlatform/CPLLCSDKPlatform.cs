@@ -301,6 +301,7 @@ namespace SOLNOTEC.SDK.Platform
 				foreach (KeyValuePair<string, IPlatformExtension> device in this.devices()) 
 				{
 					device.Value.isLicensed = this.license().isLicensed;
+					device.Value.onLicenseStateChanged(this.license().isLicensed);
 				}
 			});
 		}

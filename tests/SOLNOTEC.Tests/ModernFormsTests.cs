@@ -257,8 +257,11 @@ namespace SOLNOTEC.Tests
 			Assert.Equal("true", host.Property(F, "Subpage-CriSecureFan-PC-Visible"));
 			Assert.Equal("false", host.Property(F, "Control"));
 			Assert.Equal("1..7 step 1", host.Property(F, "SGNS_id_p33R"));
-			fan.Set("fanSpeed=1");
-			Assert.True(ModernFormsHost.Until(() => host.Property(F, "SGNS_id_p40N") == "1", 2500));
+			foreach (string speed in new[] { "1", "2" })
+			{
+				fan.Set("fanSpeed=" + speed);
+				Assert.True(ModernFormsHost.Until(() => host.Property(F, "SGNS_id_p40N") == speed, 2500));
+			}
 		}
 
 		// Job 10: Dispose stops the polling and the HTTP client

@@ -81,7 +81,7 @@ namespace SOLNOTEC.Devices
 		public override void pollingUpdate()
 		{
 			base.pollingUpdate();
-			//Owner._pollNow();
+			Owner._pollNow();
 		}
 
 		public override void setClose()

@@ -257,6 +257,22 @@ namespace SOLNOTEC.SDK.Extension
             lstSmart?.establishEvents();
             sync?.establishEvents();
             EstablishModeEvents();
+            AbleUi();
+        }
+
+        // the sub-controls follow whether the device is enabled
+        private void AbleUi()
+        {
+            onConsole?.Invoke(string.Format("{0}.{1}.AbleUi() enabled:{2}{3}", Id, getElementType(), owner.isEnabled, CPLLCSDKUIX.cEOL));
+            using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
+            {
+                thermostat?.updateUI(true, owner.isEnabled);
+                lstMode?.updateUI(true, owner.isEnabled);
+                lstFan?.updateUI(true, owner.isEnabled);
+                lstSwing?.updateUI(true, owner.isEnabled);
+                lstSmart?.updateUI(true, owner.isEnabled);
+                sync?.updateUI(true, owner.isEnabled);
+            }
         }
 
         private string getModeEvent(int value)
