@@ -105,7 +105,7 @@ namespace SOLNOTEC.SDK.ModernForms.Platform
 
 			try
 				{
-				if( stepId == "deviceMain" )
+				if( stepId == IOController.getAlerts() )
 					// Ignore Alerts
 					return default;
 

@@ -36,6 +36,7 @@ namespace Host
 
 			string directory = Path.GetFullPath(args[0]);
 			Directory.CreateDirectory(directory);
+			Directory.SetCurrentDirectory(directory);	// the driver's relative files (debug and test markers) land in its data folder
 
 			platform = new Platform(new DriverControllerCreationArgs(directory), new DriverImplementationResources());
 			watch(platform);

@@ -118,6 +118,11 @@ namespace SOLNOTEC.Tests
 			host.Invoke(F, "DD_id_p110", ("Sleep timer", "1h"));
 			Assert.InRange(fan.FanSleepTimer - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 3590, 3600);
 			ModernFormsFan device = host.Device<ModernFormsFan>(F);
+			fan.Set("fanSleepTimer=" + (DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3000));
+			device.pollingUpdate();                                                // the time left read back shows the running preset
+			Assert.True(ModernFormsHost.Until(() => device.sleepTimer <= 3000));
+			System.Threading.Thread.Sleep(300);
+			Assert.Equal("1h", host.Property(F, "DD_id_p110N"));
 			device.decrementFanSpeed();
 			Assert.Equal(4, fan.FanSpeed);
 			device.incrementFanSpeed();

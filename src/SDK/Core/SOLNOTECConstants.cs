@@ -45,7 +45,7 @@ namespace SOLNOTEC.SDK
 	public static class IOController
 	{
 		// 0 is alerts
-		private const string alerts = "alerts";
+		private const string alerts = "deviceMain";
 		public static string getAlerts()
 		{
 			return alerts;

@@ -621,7 +621,7 @@ namespace SOLNOTEC.SDK.Device
         {
             if (time <= 0) { return "Off"; }
             return _fanSleepTimerMinutes
-                    .Where(timeOut => timeOut.Value == time)
+                    .Where(timeOut => timeOut.Value >= time)
                     .Select(timeOut => timeOut.Key)
                     .FirstOrDefault() ?? _fanSleepTimerMinutes.Keys.Last();
         }
