@@ -236,7 +236,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public static string uiBeginOfLine( string element, int indent )
 			{
-			return string.Format( "{0}<{1}", new String( ' ', indent ), element );
+			return string.Format( "{0}<{1} ", new String( ' ', indent ), element );
 			}
 
 		public static string uiBeginOfLine( int indent )

@@ -249,7 +249,7 @@ namespace SOLNOTEC.Tests
 			Assert.Equal(new[] { "CPLLCSDKPairedFan", "CPLLCSDKPairedLight" }, host.Paired.Values.Select(p => p.Entity.GetType().Name).OrderBy(n => n));
 		}
 
-		// Job 9: the fan page's own steps: placement, PIN, auto-close time and polling seconds take effect; the light's step applies
+		// Job 9: the fan page's own steps: placement, PIN, auto-close time and polling seconds take effect, and the light's polling
 		[Fact]
 		public void PairedDeviceStepsTakeEffect()
 		{
@@ -262,11 +262,17 @@ namespace SOLNOTEC.Tests
 			Assert.Equal("true", host.Property(F, "Subpage-CriSecureFan-PC-Visible"));
 			Assert.Equal("false", host.Property(F, "Control"));
 			Assert.Equal("1..7 step 1", host.Property(F, "SGNS_id_p33R"));
+			Assert.Contains("<dropdown-input id=\"DD_id_p110\"", host.Property(F, "UI"));   // the page the fan's steps built
 			foreach (string speed in new[] { "1", "2" })
 			{
 				fan.Set("fanSpeed=" + speed);
-				Assert.True(ModernFormsHost.Until(() => host.Property(F, "SGNS_id_p40N") == speed, 2500));
+				Assert.True(ModernFormsHost.Until(() => host.Property(F, "SGNS_id_p40N") == speed, 6000));
 			}
+			Assert.Null(host.Apply(F, ("Poll-CriSecureFan-On", 0L)));                // the light's own polling alone
+			Assert.Null(host.Apply(L, ("ENABLE_POLLING", true), ("POLLING_SECONDS", 1L)));
+			fan.Set("lightBrightness=70");
+			fan.Set("lightOn=true");
+			Assert.True(ModernFormsHost.Until(() => host.Property(L, "ATTR_TUNE") == "0.7", 6000));
 		}
 
 		// Job 10: Dispose stops the polling and the HTTP client

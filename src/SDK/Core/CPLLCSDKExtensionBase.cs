@@ -8,6 +8,7 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.JoinMap;
 using SOLNOTEC.SDK.Platform.Interfaces;
+using SOLNOTEC.Support;
 
 namespace SOLNOTEC.SDK.Extension
 {
@@ -40,6 +41,7 @@ namespace SOLNOTEC.SDK.Extension
 		private bool useGroup = false;
 		private bool hasStandardPrompts = false;
 		private CPLLCSDKExtensionUIPolling polling;
+		private SOLNOTECPolling ioPolling = new SOLNOTECPolling();
 		protected string _module = string.Empty;
 		protected string _name = string.Empty;
 		protected IDictionary<string, string> eDict = new Dictionary<string, string>();
@@ -49,6 +51,7 @@ namespace SOLNOTEC.SDK.Extension
 		{
 			this.nd = new CPLLCIO(this.attributes, DataDrivenConfigurationControllerArgs.FromResources(args, resources, id));
 			this.nd.onException = this.onException;
+			this.ioPolling.onTimedout = this.onPollingTriggered;
 		}
 
 		public CPLLCSDKDeviceSettings Settings { get; private set; } = new CPLLCSDKDeviceSettings();
@@ -240,11 +243,15 @@ namespace SOLNOTEC.SDK.Extension
 		{
 			this.onConsole?.Invoke("[" + this._module + ".startPolling] " + (this.polling != null).ToString());
 			this.polling?.startPolling();
+			// a device without the polling control polls by the items of CPLLCIO.addPolling
+			this.ioPolling.Stop();
+			if (this.polling == null && this.nd.getBool("ENABLE_POLLING")) { this.ioPolling.Start((int)this.nd.getLong("POLLING_SECONDS")); }
 		}
 		public void stopPolling()
 		{
 			this.onConsole?.Invoke("[" + this._module + ".stopPolling] " + (this.polling != null).ToString());
 			this.polling?.stopPolling();
+			this.ioPolling.Stop();
 		}
 		private void onPollingTriggered()
 		{
@@ -273,6 +280,7 @@ namespace SOLNOTEC.SDK.Extension
 			this.onConsole?.Invoke("[" + this._module + ".Dispose]");
 			this.polling?.Dispose();
 			this.polling = null;
+			this.ioPolling.Dispose();
 			base.Dispose();
 		}
 	}
