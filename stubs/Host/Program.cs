@@ -15,6 +15,7 @@ using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.SDK;
+using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.SDK.ModernForms.Platform;
 
 namespace Host
@@ -104,6 +105,7 @@ namespace Host
 			{
 				paired[sub.ControllerId] = sub;
 				watch(sub.Entity);
+				if (sub.Entity is CPLLCSDKExtensionBase extension) extension.onExtensionEvent += name => Console.WriteLine("event: " + sub.ControllerId + " " + name);
 				Console.WriteLine("notify: sub-controller added " + sub.ControllerId + " (" + sub.Entity.GetType().Name + ")");
 			}
 		}
@@ -198,8 +200,12 @@ namespace Host
 			foreach (KeyValuePair<string, DriverEntityValue> property in shown.GetState().PropertyValues.OrderBy(p => p.Key, StringComparer.Ordinal))
 				Console.WriteLine(property.Key + " = " + property.Value);
 			if (shown is ICPLLCOwner owner && owner.Actions != null)
+			{
 				foreach (SOLNOTECAction action in owner.Actions.Values)
-					Console.WriteLine("action " + action.Name + "(" + string.Join(", ", action.Parameters.Select(p => p.name + ": " + p.type.Name)) + ")");
+					Console.WriteLine("action " + action.Name + "(" + string.Join(", ", action.Parameters.Select(p => p.name + ": " + p.type.Name)) + ")" + (action.returnType != null ? " : " + action.returnType.Name : string.Empty) + (action.Friendly != action.Name ? " \"" + action.Friendly + "\"" : string.Empty) + (action.isSequence ? " sequence" : string.Empty) + (action.isHidden ? " hidden" : string.Empty));
+				foreach (SOLNOTECEvent raised in owner.Events.Values)
+					Console.WriteLine("event " + raised.Name + " \"" + raised.Friendly + "\"");
+			}
 		}
 	}
 }
