@@ -500,19 +500,31 @@ namespace SOLNOTEC.Tests
 		}
 
 		[Fact]
-		public void LoggerShowsQueuedLinesUntilStopped()
+		public void LoggerShowsQueuedLinesUntilStoppedAndWritesThemWithDebugCfg()
 		{
-			var shown = new List<string>();
-			var logger = new SOLNOTECLogger { displayMessage = m => { lock (shown) shown.Add(m); } };
-			logger.Log("before start");
-			logger.Start();
-			logger.Log("one");
-			logger.Log("two");
-			Assert.True(Loop.Wait(() => shown.Count == 2));
-			logger.Stop();
-			logger.Log("after stop");
-			Thread.Sleep(100);
-			Assert.Equal(new[] { "one", "two" }, shown);
+			string dir = Loop.Temp(), was = Directory.GetCurrentDirectory();
+			File.WriteAllText(Path.Combine(dir, "debug.cfg"), string.Empty);
+			Directory.SetCurrentDirectory(dir);                                   // debug.cfg and debug/ are read in the working folder
+			try
+			{
+				var shown = new List<string>();
+				var logger = new SOLNOTECLogger { displayMessage = m => { lock (shown) shown.Add(m); } };
+				logger.Log("before start");
+				logger.Start();
+				logger.Log("one");
+				logger.Log("two");
+				Assert.True(Loop.Wait(() => shown.Count == 2));
+				logger.Stop();
+				logger.Log("after stop");
+				Thread.Sleep(100);
+				Assert.Equal(new[] { "one", "two" }, shown);
+				Assert.Equal(new[] { "one", "two" }, File.ReadAllLines(Assert.Single(Directory.GetFiles(Path.Combine(dir, "debug")))));
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(was);
+				Directory.Delete(dir, true);
+			}
 		}
 
 		// tests/run gives the run a scratch /user: the controller's fill-in folder
