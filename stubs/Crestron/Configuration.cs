@@ -80,15 +80,11 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 		public delegate void SetTransportImplementationFunc(Action<string, string> send);
 
 		private readonly ApplyConfigurationItemValuesFunc apply;
-		private readonly SetTransportImplementationFunc setTransport;
-		private readonly Action unsetTransport;
 
 		public DelegateDataDrivenConfigurationController(DataDrivenConfigurationControllerArgs args, ApplyConfigurationItemValuesFunc apply, SetTransportImplementationFunc setTransport = null, Action unsetTransport = null)
 			: base(args)
 		{
 			this.apply = apply;
-			this.setTransport = setTransport;
-			this.unsetTransport = unsetTransport;
 		}
 
 		protected override ConfigurationItemErrors ApplyConfigurationItemValues(ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)

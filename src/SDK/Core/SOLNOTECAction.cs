@@ -17,15 +17,6 @@ namespace SOLNOTEC.SDK
 		{
 			public string name;
 			public Type type;
-			public string range;
-			public string relativeRange;
-			public string available;
-			public bool optional;
-			public bool hidden;
-			public string units;
-			public string preload;
-			public string itemTypeRef;
-			public Func<IEnumerable<DriverEntityAvailableValue>> availableValues;
 		}
 
 		public event Action<string, IDictionary<string, DriverEntityValue>> onExecuted;
@@ -54,14 +45,13 @@ namespace SOLNOTEC.SDK
 
 		public void AddParameter<T>(string name, string range = null, string relativeRange = null, string available = null, bool optional = false, bool hidden = false, string units = null, string preload = null, string itemTypeRef = null)
 		{
-			this.parameters.Add(new Parameter() { name = name, type = typeof(T), range = range, relativeRange = relativeRange, available = available, optional = optional, hidden = hidden, units = units, preload = preload, itemTypeRef = itemTypeRef });
+			this.parameters.Add(new Parameter() { name = name, type = typeof(T) });
 			SOLNOTECTypeDefinition.FromType(this.owner, typeof(T));
 		}
 
 		public void AddParameter<T>(string name, Func<IEnumerable<DriverEntityAvailableValue>> availableValues, Func<string> units, string available, bool optional, bool hidden, Type itemType, string preload)
 		{
 			this.AddParameter<T>(name, null, null, available, optional, hidden, units?.Invoke(), preload, itemType?.Name);
-			this.parameters[this.parameters.Count - 1].availableValues = availableValues;
 		}
 
 		public void AddEnumParameter<T>(string name, string friendly)

@@ -48,7 +48,6 @@ namespace SOLNOTEC.SDK
 	/// </summary>
 	public enum PropertyTypes
 	{
-		Unknown,
 		String,
 		Double,
 		Int16,
