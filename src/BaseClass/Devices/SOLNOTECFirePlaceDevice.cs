@@ -53,24 +53,6 @@ namespace SOLNOTEC.BaseClass
 			fanSpeed.value = value;
 			}
 
-		public virtual void setLightOn( SOLNOTECLightChannel channel )
-			{
-			onConsole?.Invoke( "Starting setLightOn for " + ID );
-			channel.isOn = true;
-			}
-
-		public virtual void setLightOff( SOLNOTECLightChannel channel )
-			{
-			onConsole?.Invoke( "Starting setLightOff for " + ID );
-			channel.isOn = false;
-			}
-
-		public virtual void setLightLevel( SOLNOTECLightChannel channel, double level )
-			{
-			onConsole?.Invoke( $"Starting setLightLevel for {ID} to {level}" );
-			channel.level = level;
-			}
-
 		#endregion
 		}
 	}
