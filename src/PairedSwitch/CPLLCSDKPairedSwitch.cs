@@ -42,16 +42,16 @@ namespace SOLNOTEC.SDK.Platform
 
             Settings.isDevice = true;
 
-            Settings.iconClose = ServiceAPI_Image_Power;
+            Settings.iconClose = ServiceAPI_Image_Lamp;
             Settings.textClose = "Power";
-            Settings.uiClose = "OFF";
-            Settings.uiCloseFeedback = "OFF";
+            Settings.uiClose = "ON";
+            Settings.uiCloseFeedback = "ON";
             Settings.hasClose = true;
 
-            Settings.iconOpen = ServiceAPI_Image_Lamp;
+            Settings.iconOpen = ServiceAPI_Image_Power;
             Settings.textOpen = "Power";
-            Settings.uiOpen = "ON";
-            Settings.uiOpenFeedback = "ON";
+            Settings.uiOpen = "OFF";
+            Settings.uiOpenFeedback = "OFF";
             Settings.hasOpen = true;
 
             Settings.hasClick = true;

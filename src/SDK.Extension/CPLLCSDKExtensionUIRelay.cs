@@ -417,9 +417,11 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke($"{Id}: {getElementType()}.establishEvents()");
 
             ceOn.usePressed = false; // CPLLCSDKExtensionUIButton has a feature to add the methods for Feedback - this doesn't apply here...
+            ceOn.triggerOnPress = false; // doOn raises the event, once
             ceOn.establishEvents();
 
             ceOff.usePressed = false; // CPLLCSDKExtensionUIButton has a feature to add the methods for Feedback - this doesn't apply here...
+            ceOff.triggerOnPress = false; // doOff raises the event, once
             ceOff.establishEvents();
 
             setFlag2(true);

@@ -49,7 +49,7 @@ namespace SOLNOTEC.SDK.Extension
       id = id; // on-off done in relay
       Relay = new CPLLCSDKExtensionUIRelay(this.owner, this.device, this.settings, id, On, Off, false, false);
       id += 2; // relay uses 2
-      AutoClose = new CPLLCSDKExtensionUIAutoClose(this.owner, this.device, this.settings, id, On, Off, true);
+      AutoClose = new CPLLCSDKExtensionUIAutoClose(this.owner, this.device, this.settings, id, On, Off, false); // On is the close slot, as the tri-state passes it: the prompt reads "<name> is Off if On"
       id += 2; // autoclose uses 2
       Feedback = new CPLLCSDKExtensionUIFeedback(this.owner, this.device, this.settings, id, On, Off);
     }
@@ -483,6 +483,7 @@ namespace SOLNOTEC.SDK.Extension
       }
       Relay.updateUI();
       AutoClose.updateUI(settings.hasAuto);
+      if (isActive) resetUi(); // the device's state reaches the tile as a press does
     }
     public void resetUi()
     {

@@ -220,14 +220,15 @@ namespace SOLNOTEC.Tests
 
 		// the relay types: the close (p101) and open (p102) buttons drive the relay; its state enables the other button
 		[Theory]
-		[InlineData("CPLLCSDKPairedSwitch", DeviceUxCategory.Outlet)]
-		[InlineData("CPLLCSDKPairedOutlet", DeviceUxCategory.Outlet)]
-		[InlineData("CPLLCSDKPairedInputBoolean", DeviceUxCategory.Sensor)]
-		public void Relay_CloseOpenReachTheRelay_ItsStateReachesTheButtons(string domain, DeviceUxCategory category)
+		[InlineData("CPLLCSDKPairedSwitch", DeviceUxCategory.Outlet, "lightbulb_outline")]
+		[InlineData("CPLLCSDKPairedOutlet", DeviceUxCategory.Outlet, "lightbulb_outline")]
+		[InlineData("CPLLCSDKPairedInputBoolean", DeviceUxCategory.Sensor, "add")]
+		public void Relay_CloseOpenReachTheRelay_ItsStateReachesTheButtons(string domain, DeviceUxCategory category, string onIcon)
 		{
 			var relay = new Relay { ID = domain, Name = "Relay" };
 			var paired = Paired<CPLLCSDKPlatformExtension>(domain, relay, category);
 
+			Assert.Equal(onIcon, Prop<string>(paired, "solnotecSDKextensionUI_Button_id_p101Icon"));   // the button that closes (turns on) shows On
 			Run(paired, "solnotecSDKextensionUI_Button_id_p101");
 			Run(paired, "solnotecSDKextensionUI_Button_id_p102");
 			Assert.Equal(new[] { "close", "open" }, Take(relay.Calls));
@@ -236,14 +237,15 @@ namespace SOLNOTEC.Tests
 			platform.Changed(relay);
 			Assert.False(Prop<bool>(paired, "solnotecSDKextensionUI_Button_id_p101Enable"));
 			Assert.True(Prop<bool>(paired, "solnotecSDKextensionUI_Button_id_p102Enable"));
+			Assert.Equal(onIcon, Prop<string>(paired, "ButtonState"));                                 // the tile follows the device
 		}
 
 		// the sensor types show the state the device reports; a press on their page does not drive the device
 		[Theory]
-		[InlineData("CPLLCSDKPairedPerson")]
-		[InlineData("CPLLCSDKPairedZone")]
-		[InlineData("")]
-		public void Sensor_ItsStateReachesTheButtons_APressLeavesTheDevice(string domain)
+		[InlineData("CPLLCSDKPairedPerson", "person_outline")]
+		[InlineData("CPLLCSDKPairedZone", "sensor_door")]
+		[InlineData("", "stream")]
+		public void Sensor_ItsStateReachesTheButtons_APressLeavesTheDevice(string domain, string closedIcon)
 		{
 			var relay = new Relay { ID = "sensor" + domain, Name = "Sensor" };
 			var paired = domain == string.Empty
@@ -253,6 +255,7 @@ namespace SOLNOTEC.Tests
 			relay.isOn = true;
 			platform.Changed(relay);
 			Assert.False(Prop<bool>(paired, "solnotecSDKextensionUI_Button_id_p101Enable"));
+			Assert.Equal(closedIcon, Prop<string>(paired, "ButtonState"));
 
 			Run(paired, "solnotecSDKextensionUI_Button_id_p102");
 			Assert.Empty(relay.Calls);

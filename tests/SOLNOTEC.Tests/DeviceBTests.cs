@@ -265,6 +265,7 @@ public class DeviceBTests
 		Apply(fire);
 		Managed("fire1", DeviceUxCategory.Fireplace);
 
+		Assert.Equal(("On", "Oscillate"), (Prop<string>(fire, "solnotecSDKextensionUI_Button_id_p31Label"), Prop<string>(fire, "solnotecSDKextensionUI_Button_id_p40Label")));
 		Run(fire, "solnotecSDKextensionUI_Button_id_p31");
 		Run(fire, "setSGNS_id_p35N", ("value", 3L));
 		Run(fire, "solnotecSDKextensionUI_Button_id_p40");

@@ -105,8 +105,13 @@ namespace SOLNOTEC.Tests
 		[Fact]
 		public void FanControlsReachTheFan()
 		{
-			host.Invoke(F, "CriSecureFan-TOGGLE");
+			var events = new List<string>();
+			((CPLLCSDKExtensionBase) host.Paired[F].Entity).onExtensionEvent += events.Add;
+			Assert.Equal("On", host.Property(F, "solnotecSDKextensionUI_Button_id_p31Label"));
+			host.Invoke(F, "solnotecSDKextensionUI_Button_id_p31");                // the button labelled On turns it on, one press one event
 			Assert.True(fan.FanOn);
+			Assert.Equal(("On", "fal-fw fa-fan"), (host.Property(F, "Get"), host.Property(F, "Status")));
+			Assert.Equal(new[] { "solnotecSDKextensionUI_Button_id_p31" }, events);
 			host.Invoke(F, "SGNS_id_p40", ("Speed", 5L));
 			Assert.Equal(5, fan.FanSpeed);
 			host.Invoke(F, "Toggle Switch_id_p45 Set On");
@@ -129,6 +134,7 @@ namespace SOLNOTEC.Tests
 			Assert.Equal(5, fan.FanSpeed);
 			host.Invoke(F, "CriSecureFan-TOGGLE");
 			Assert.False(fan.FanOn);
+			Assert.Equal(("Off", "fal-fw fa-fan-table"), (host.Property(F, "Get"), host.Property(F, "Status")));
 		}
 
 		// Job 6: the light's actions; the level 0..1 is the fan's brightness 0..100
@@ -168,10 +174,12 @@ namespace SOLNOTEC.Tests
 		[Fact]
 		public void FanStateAndOnlineStateReachTheDevices()
 		{
+			fan.Set("fanOn=true");
 			fan.Set("fanSpeed=6");
 			fan.Set("lightOn=true");
 			fan.Set("lightBrightness=80");
 			Assert.True(ModernFormsHost.Until(() => host.Property(F, "SGNS_id_p40N") == "6" && host.Property(L, "ATTR_TUNE") == "0.8"));
+			Assert.True(ModernFormsHost.Until(() => host.Property(F, "Get") == "On" && host.Property(F, "Status") == "fal-fw fa-fan"));   // the tile follows the fan
 			try
 			{
 				fan.Silent = true;
@@ -181,6 +189,8 @@ namespace SOLNOTEC.Tests
 			finally { fan.Silent = false; }
 			Assert.True(ModernFormsHost.Until(() => host.Property(L, "ATTR_AVAIL") == "true"));
 			Assert.True(host.Device<ModernFormsFan>(F).isAvailable);
+			fan.Set("fanOn=false");
+			Assert.True(ModernFormsHost.Until(() => host.Property(F, "Get") == "Off" && host.Property(F, "Status") == "fal-fw fa-fan-table"));
 		}
 
 		// Job 8: the owner's public calls post away mode, adaptive learning and reboot

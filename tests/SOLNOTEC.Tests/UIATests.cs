@@ -173,7 +173,7 @@ namespace SOLNOTEC.Tests
 			keypad.Link();
 			Establish(keypad);
 
-			foreach (var key in new[] { "1", "2", "11" }) host.Run(keypad.caCommand, CPLLCSDKExtensionUIBase.cArgs, new List<string> { key });
+			foreach (var key in new[] { "1", "2", "11" }) host.Run(keypad.caCommand, "action_parameters", new List<string> { key });
 			Assert.Equal(new[] { "1", "12", "1" }, values);                     // 11 is the back key
 
 			Assert.True(host.Shown<bool>(keypad.prFunction1));

@@ -27,8 +27,8 @@ namespace SOLNOTEC.Tests
 			{
 				Device = device; Base = this; Entity = this; isLicensed = true; isEnabled = true;
 				Settings.coverType = "Fan"; Settings.uiTitle = "Fan"; Settings.isDevice = true; Settings.hasActions = true; Settings.hasEvents = true;
-				Settings.iconClose = "fan-off"; Settings.textClose = "Off"; Settings.uiClose = "Off"; Settings.uiCloseFeedback = "Off"; Settings.hasClose = true;
-				Settings.iconOpen = "fan-on"; Settings.textOpen = "On"; Settings.uiOpen = "On"; Settings.uiOpenFeedback = "On"; Settings.hasOpen = true;
+				Settings.iconClose = "fan-on"; Settings.textClose = "On"; Settings.uiClose = "On"; Settings.uiCloseFeedback = "On"; Settings.hasClose = true;
+				Settings.iconOpen = "fan-off"; Settings.textOpen = "Off"; Settings.uiOpen = "Off"; Settings.uiOpenFeedback = "Off"; Settings.hasOpen = true;
 				Settings.promptPin = true; Settings.promptAuto = true; Settings.promptClick = true; Settings.defClick = true;
 			}
 
@@ -122,7 +122,7 @@ namespace SOLNOTEC.Tests
 			var (paired, logic) = fanPage(fan);
 			var events = new List<string>();
 			paired.onExtensionEvent += events.Add;
-			Action<string> type = (code) => { paired.Run("UIK._id_p20", "args", "10"); foreach (char key in code) { paired.Run("UIK._id_p20", "args", key.ToString()); } };
+			Action<string> type = (code) => { paired.Run("UIK._id_p20", "action_parameters", "10"); foreach (char key in code) { paired.Run("UIK._id_p20", "action_parameters", key.ToString()); } };
 			paired.Apply(("PC-Fan-Pin-Code", "1234"));
 			Assert.False(paired.Get<bool>("Control"));                          // locked: the page's controls are hidden
 			Assert.True(paired.Get<bool>("Subpage-Fan-PC-Visible"));
@@ -144,6 +144,7 @@ namespace SOLNOTEC.Tests
 			paired.Apply(("PC-Fan-Pin-Code", "1234"));                          // set up again: locked, the new PIN opens it
 			Assert.False(paired.Get<bool>("Control"));
 			type("9876");
+			Assert.Equal("9876", paired.Get<string>("PC-Displayed-Code"));
 			paired.Run("solnotecSDKextensionUI_Button_id_p22");                // Confirm
 			Assert.True(paired.Get<bool>("Control"));
 			logic.Dispose();

@@ -427,11 +427,11 @@ namespace SOLNOTEC.SDK.Extension {
         /// <returns></returns>
         public static List<string> getArgs(IDictionary<string, DriverEntityValue> args) {
             List<string> result = new List<string>();
-            if (args == null || !args.ContainsKey("args")) { return result; }
+            if (args == null || !args.ContainsKey("action_parameters")) { return result; }
             List<string> value_list_string;
             List<long> value_list_long;
             string value_string;
-            var tem = args["args"];
+            var tem = args["action_parameters"]; // the parameter addUIArgsAction declares
             if(tem.TryGetValueAsList<string>(out value_list_string) && value_list_string != null) {
                 return value_list_string;
             } else if(tem.TryGetValueAsList<long>(out value_list_long) && value_list_long != null) {

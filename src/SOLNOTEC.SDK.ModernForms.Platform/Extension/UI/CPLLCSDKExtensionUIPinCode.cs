@@ -367,6 +367,7 @@ namespace SOLNOTEC.SDK.Extension
             this.addProperty<Boolean>(this.prPCCVisible);                   // PC Confirm
             this.addProperty<Boolean>(this.prPCUVisible);                   // PC Update
             this.addProperty<Boolean>(prCVisible);                          // page controls
+            this.addProperty<String>("PC-Displayed-Code");                  // the code typed so far
 
             // Pin Code Keypad
             this.onPinCode.establishProperties();

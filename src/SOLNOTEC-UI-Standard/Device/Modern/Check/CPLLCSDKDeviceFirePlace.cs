@@ -68,17 +68,17 @@ namespace SOLNOTEC.SDK.Device
 				if (this.device.hasFan)
 				{
 					var fanClose = CPLLCSDKUIX.closeButton(this.settings);
-					fanClose.icon = "fan";
-					fanClose.text = "Oscillate Off";
-					fanClose.uiText = "Oscillate Off";
+					fanClose.icon = "fan-oscillate";
+					fanClose.text = "Oscillate";
+					fanClose.uiText = "Oscillate";
 					fanClose.active = true;
 					fanClose.hasAction = true;
 					var fanOpen = CPLLCSDKUIX.openButton(this.settings);
-					fanOpen.icon = "fan-oscillate";
-					fanOpen.text = "Oscillate";
+					fanOpen.icon = "fan";
+					fanOpen.text = "Oscillate Off";
 					fanOpen.active = true;
 					fanOpen.hasAction = true;
-					fanOpen.uiText = "Oscillate";
+					fanOpen.uiText = "Oscillate Off";
 					var oscillateSettings = new CPLLCSDKDeviceSettings()
 					{
 						coverType = "Oscillate",

@@ -45,17 +45,17 @@ namespace SOLNOTEC.SDK.Platform
 
             Settings.isDevice = true;
 
-            Settings.iconClose = "remove";
-            Settings.textClose = "Off";
-            Settings.uiClose = "{func:'close',icon:'remove',text:'Off',ui:'blue-grey lighten-1'}";
-            Settings.uiCloseFeedback = "{func:'close',icon:'remove',text:'Off',ui:'blue-grey lighten-1'}";
+            Settings.iconClose = "add";
+            Settings.textClose = "On";
+            Settings.uiClose = "{func:'close',icon:'add',text:'On',ui:'blue'}";
+            Settings.uiCloseFeedback = "{func:'close',icon:'add',text:'On',ui:'blue'}";
 
             Settings.hasClose = true;
 
-            Settings.iconOpen = "add";
-            Settings.textOpen = "On";
-            Settings.uiOpen = "{func:'open',icon:'add',text:'On',ui:'blue'}";
-            Settings.uiOpenFeedback = "{func:'open',icon:'add',text:'On',ui:'blue'}";
+            Settings.iconOpen = "remove";
+            Settings.textOpen = "Off";
+            Settings.uiOpen = "{func:'open',icon:'remove',text:'Off',ui:'blue-grey lighten-1'}";
+            Settings.uiOpenFeedback = "{func:'open',icon:'remove',text:'Off',ui:'blue-grey lighten-1'}";
 
             Settings.hasOpen = true;
 

@@ -43,17 +43,17 @@ namespace SOLNOTEC.SDK.Platform
 
             Settings.isDevice = true;
 
-            Settings.iconClose = "remove";
-            Settings.textClose = "Off";
-            Settings.uiClose = "{func:'close',icon:'remove',text:'Off',ui:'blue-grey lighten-1'}";
-            Settings.uiCloseFeedback = "{func:'close',icon:'remove',text:'Off',ui:'blue-grey lighten-1'}";
+            Settings.iconClose = "lightbulb_outline";
+            Settings.textClose = "On";
+            Settings.uiClose = "{func:'close',icon:'lightbulb_outline',text:'On',ui:'blue'}";
+            Settings.uiCloseFeedback = "{func:'close',icon:'lightbulb_outline',text:'On',ui:'blue'}";
 
             Settings.hasClose = true;
 
-            Settings.iconOpen = "lightbulb_outline";
-            Settings.textOpen = "On";
-            Settings.uiOpen = "{func:'open',icon:'lightbulb_outline',text:'On',ui:'blue'}";
-            Settings.uiOpenFeedback = "{func:'open',icon:'lightbulb_outline',text:'On',ui:'blue'}";
+            Settings.iconOpen = "remove";
+            Settings.textOpen = "Off";
+            Settings.uiOpen = "{func:'open',icon:'remove',text:'Off',ui:'blue-grey lighten-1'}";
+            Settings.uiOpenFeedback = "{func:'open',icon:'remove',text:'Off',ui:'blue-grey lighten-1'}";
 
             Settings.hasOpen = true;
 
