@@ -61,11 +61,12 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 			return errors;
 		}
 
-		// an item's current value typed as its form field sends it
+		// an item's current value typed as its form field sends it (a Boolean's "ON"/"OFF" as true/false)
 		private static DriverEntityValue shown(ConfigurationItemDefinition item)
 		{
 			if (item.ValueType == "integer" && long.TryParse(item.CurrentValue, out long number)) return new DriverEntityValue(number);
 			if (item.ValueType == "Boolean" && bool.TryParse(item.CurrentValue, out bool flag)) return new DriverEntityValue(flag);
+			if (item.ValueType == "Boolean" && (item.CurrentValue == "ON" || item.CurrentValue == "OFF")) return new DriverEntityValue(item.CurrentValue == "ON");
 			return new DriverEntityValue(item.CurrentValue);
 		}
 

@@ -1,8 +1,9 @@
 // Stand-in for Crestron Home: creates the driver's Platform with a data directory, prints what the driver
 // notifies, and reads typed commands (one a line) to configure it and look at its devices:
-//   apply <device|platform> <stepId> key=value ...   Validate, then Apply, a configuration step
+//   apply <device|platform> <stepId> key=value ...   Validate, then Apply, a configuration step (step ids may hold spaces)
 //   devices                                          the managed devices and the paired sub-controllers
-//   show <device|platform>                           the properties and their current values, and the actions
+//   show <device|platform>                           the properties and their current values, the actions, and the
+//                                                    configuration steps with their items' ids, value types and values
 //   invoke <device> <action> key=value ...           run an action of a device with arguments (names may hold spaces)
 //   quit                                             Dispose the platform and exit
 using System;
@@ -71,7 +72,7 @@ namespace Host
 			{
 				case "apply":
 					if (words.Length < 3) break;
-					apply(words[1], words[2], words.Skip(3));
+					apply(words[1], string.Join(" ", words.Skip(2)));
 					return;
 				case "devices":
 					devices();
@@ -117,14 +118,21 @@ namespace Host
 			throw new ArgumentException("no device " + id);
 		}
 
-		// as Crestron Home: the values typed by the step's item definitions, Validate then Apply
-		private static void apply(string id, string stepId, IEnumerable<string> assignments)
+		private static IDriverConfigurationController configuration(string id)
 		{
-			IDriverConfigurationController controller;
-			if (string.Equals(id, PlatformId, StringComparison.OrdinalIgnoreCase)) controller = platform.ConfigurationController;
-			else if (paired.TryGetValue(id, out ConfigurableDriverEntity sub)) controller = sub.Controller;
-			else throw new ArgumentException("no device " + id);
+			if (string.Equals(id, PlatformId, StringComparison.OrdinalIgnoreCase)) return platform.ConfigurationController;
+			if (paired.TryGetValue(id, out ConfigurableDriverEntity sub)) return sub.Controller;
+			throw new ArgumentException("no device " + id);
+		}
+
+		// as Crestron Home: the step (from the controller's Definition, the longest id the text starts with, else the first
+		// word) and the values typed by the step's item definitions, Validate then Apply
+		private static void apply(string id, string text)
+		{
+			IDriverConfigurationController controller = configuration(id);
 			if (controller == null) throw new InvalidOperationException(id + " has no configuration controller");
+			string stepId = controller.Definition?.Steps?.Select(s => s.StepId).Where(s => text == s || text.StartsWith(s + " ")).OrderByDescending(s => s.Length).FirstOrDefault() ?? text.Split(' ')[0];
+			IEnumerable<string> assignments = Regex.Matches(text.Substring(stepId.Length), @"[^\s=][^=]*=\S*").Select(m => m.Value);
 
 			Dictionary<string, DriverEntityValue?> values = new Dictionary<string, DriverEntityValue?>();
 			foreach (KeyValuePair<string, string> assignment in split(assignments))
@@ -205,6 +213,13 @@ namespace Host
 					Console.WriteLine("action " + action.Name + "(" + string.Join(", ", action.Parameters.Select(p => p.name + ": " + p.type.Name)) + ")" + (action.returnType != null ? " : " + action.returnType.Name : string.Empty) + (action.Friendly != action.Name ? " \"" + action.Friendly + "\"" : string.Empty) + (action.isSequence ? " sequence" : string.Empty) + (action.isHidden ? " hidden" : string.Empty));
 				foreach (SOLNOTECEvent raised in owner.Events.Values)
 					Console.WriteLine("event " + raised.Name + " \"" + raised.Friendly + "\"");
+			}
+			ConfigurationStepsDefinition definition = configuration(id)?.Definition;
+			foreach (ConfigurationStepDefinition step in definition?.Steps ?? new List<ConfigurationStepDefinition>())
+			{
+				Console.WriteLine("step " + step.StepId);
+				foreach (ConfigurationItemDefinition item in step.Items.Select(i => definition.Items.Find(d => d.Id == i)).Where(d => d != null))
+					Console.WriteLine("  item " + item.Id + ": " + item.ValueType + " = " + item.CurrentValue);
 			}
 		}
 	}
