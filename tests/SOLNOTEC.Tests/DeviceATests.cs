@@ -156,6 +156,14 @@ namespace SOLNOTEC.Tests
 			platform.Changed(light);
 			Assert.Equal(0.8, Prop<double>(paired, "ATTR_TUNE"));
 			Assert.True(Prop<bool>(paired, "STATUS_ON"));
+
+			// held "raise" on a light that does not ramp by itself: steps every 250 ms, stops on release even if held twice
+			Run(paired, "TUNE_UP", ("level", 0.5));
+			Run(paired, "RUNUPDOWN", ("commandFunction", "Held"));
+			Run(paired, "RUNUPDOWN", ("commandFunction", "Held"));
+			Run(paired, "RUNUPDOWN", ("commandFunction", "Finish"));
+			System.Threading.Thread.Sleep(700);
+			Assert.Equal(new[] { "level 0.5" }, Take(light.Calls));
 		}
 
 		// held "lower" runs the device's own temperature ramp down, held "raise" up

@@ -121,6 +121,7 @@ namespace SOLNOTEC.SDK.Device
         public void Dispose()
         {
             owner.stopPolling();
+            _timer?.Dispose();
             lock (_timers)
             {
                 foreach (SOLNOTECTimer timer in _timers.Values)
@@ -412,6 +413,7 @@ namespace SOLNOTEC.SDK.Device
                     if (device.hasIntRamp) device.setIntUp();
                     else
                     { //device doesn't have continuous ramp, we need to react
+                        _timer?.Dispose();
                         _timer = new SOLNOTECTimer(250, true, true);
                         _timer.onTimedout += RAMPUP;
                     }
@@ -442,6 +444,7 @@ namespace SOLNOTEC.SDK.Device
                     if (device.hasIntRamp) device.setIntDown();
                     else
                     { //device doesn't have continuous ramp, we need to react
+                        _timer?.Dispose();
                         _timer = new SOLNOTECTimer(250, true, true);
                         _timer.onTimedout += RAMPDOWN;
                     }
@@ -672,6 +675,7 @@ namespace SOLNOTEC.SDK.Device
                     if (device.hasCCTRamp) device.setCCTUp();
                     else
                     { //device doesn't have continuous ramp, we need to react
+                        _timer?.Dispose();
                         _timer = new SOLNOTECTimer(250, true, true);
                         _timer.onTimedout += RAMPTEMPUP;
                     }
@@ -702,6 +706,7 @@ namespace SOLNOTEC.SDK.Device
                     if (device.hasCCTRamp) device.setCCTDown();
                     else
                     { //device doesn't have continuous ramp, we need to react
+                        _timer?.Dispose();
                         _timer = new SOLNOTECTimer(250, true, true);
                         _timer.onTimedout += RAMPTEMPDOWN;
                     }
