@@ -157,13 +157,19 @@ namespace SOLNOTEC.Tests
 			Assert.Equal(0.8, Prop<double>(paired, "ATTR_TUNE"));
 			Assert.True(Prop<bool>(paired, "STATUS_ON"));
 
-			// held "raise" on a light that does not ramp by itself: steps every 250 ms, stops on release even if held twice
+			// held "raise" on a light that does not ramp by itself: steps every 250 ms up to full, stops on release even if held twice
 			Run(paired, "TUNE_UP", ("level", 0.5));
 			Run(paired, "RUNUPDOWN", ("commandFunction", "Held"));
 			Run(paired, "RUNUPDOWN", ("commandFunction", "Held"));
 			Run(paired, "RUNUPDOWN", ("commandFunction", "Finish"));
 			System.Threading.Thread.Sleep(700);
 			Assert.Equal(new[] { "level 0.5" }, Take(light.Calls));
+
+			Run(paired, "TUNE_UP", ("level", 0.995));
+			Run(paired, "RUNUPDOWN", ("commandFunction", "Held"));
+			System.Threading.Thread.Sleep(700);
+			Run(paired, "RUNUPDOWN", ("commandFunction", "Finish"));
+			Assert.Equal(new[] { "level 0.995", "level 1" }, Take(light.Calls));
 		}
 
 		// held "lower" runs the device's own temperature ramp down, held "raise" up

@@ -429,7 +429,7 @@ namespace SOLNOTEC.SDK.Device
         {
             if (_hwLevel >= 1)
                 return; //already at max
-            setIntensity(_hwLevel + .01, null);
+            setIntensity(Math.Min(1, _hwLevel + .01), null);
         }
 
         private void RUNDOWNUP(string action, IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue> response)
@@ -460,7 +460,7 @@ namespace SOLNOTEC.SDK.Device
         {
             if (_hwLevel <= 0)
                 return; //already at 0
-            setIntensity(_hwLevel - .01, null);
+            setIntensity(Math.Max(0, _hwLevel - .01), null);
         }
 
         private void ON(string action, IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue> response)
