@@ -123,6 +123,12 @@ namespace SOLNOTEC.Tests
 			fan.speed.value = 5;
 			platform.Changed(fan);
 			Assert.Equal(5L, Prop<long>(paired, "SGNS_id_p40N"));
+
+			// settings that mark the driver as no real device: the controls leave the fan alone
+			paired.Settings.isDevice = false;
+			Run(paired, "CriSecureFan-TOGGLE");
+			Run(paired, "SGNS_id_p40", ("Speed", 2L));
+			Assert.Empty(fan.Calls);
 		}
 
 		// the direction switch is on while the fan turns in reverse: its labels follow isReverse

@@ -1042,6 +1042,7 @@ namespace SOLNOTEC.SDK.Device
         private void ctrlSliderValueChanged(long value)
         {
             this.onConsole?.Invoke(string.Format("{0}" + "-{1} value:{2} isDevice:{3}", "CPLLCSDKDeviceFan", Device.Name, value, DeviceSettings.isDevice));
+            if (!DeviceSettings.isDevice) { return; }
             Device.setFanSpeed(value);
         }
 
