@@ -313,6 +313,30 @@ public class DeviceBTests
 
 	static string Range(DriverEntityValueRange range) { return range.Minimum + ".." + range.Maximum + " step " + range.StepSize; }
 
+	// the thermostat's relay outputs: the "all the relays" actions switch every relay, whichever output is named
+	[Fact]
+	public void Hvac_RelayActionsSwitchAllTheRelays()
+	{
+		var pump = new Relay { ID = "pump2", Name = "Pump" };
+		var blower = new Relay { ID = "blower2", Name = "Blower" };
+		var device = new Hvac { ID = "hvac3", Name = "HVAC", hasThermostat = true };
+		var host = platform.Pair(new Host(platform, device, h =>
+		{
+			h.Settings.hasActions = true;
+			var hvac = new CPLLCSDKDeviceHVAC(h, device);
+			hvac.setRelays(new[] { pump, blower });
+			return hvac;
+		}), device);
+		Apply(host);
+
+		Run(host, "RelaysOn", ("Output", "Output 1"));
+		Assert.Equal(new[] { "on" }, Take(pump.Calls));
+		Assert.Equal(new[] { "on" }, Take(blower.Calls));
+		Run(host, "RelaysOnOff", ("Output", "Output 2"));
+		Assert.Equal(new[] { "on" }, Take(pump.Calls));
+		Assert.Equal(new[] { "on" }, Take(blower.Calls));
+	}
+
 	[Fact]
 	public void ListRelays_OnOffToggleCycleReachTheNamedRelay()
 	{

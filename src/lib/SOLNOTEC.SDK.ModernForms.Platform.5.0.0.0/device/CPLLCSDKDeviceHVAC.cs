@@ -272,11 +272,11 @@ namespace SOLNOTEC.SDK.Device
             };
             createActionsRelayDevice(ActionRelaysName, "Turn On/Off all the relays", false, delegate (SOLNOTECRelayDevice r, double v)
             {
-                r.setFb(v);
+                HVACRelays.ForEach(relay => relay.setFb(v));
             });
             createActionsRelayDevice(ActionRelaysOnName, "Turn On all the relays based upon duration", false, delegate (SOLNOTECRelayDevice r, double v)
             {
-                r.setOn();
+                HVACRelays.ForEach(relay => relay.setOn());
             });
             createActionsRelayDevice(ActionRelaySingleName, "Turn on a specific relay. Turns off the rest.", true, delegate (SOLNOTECRelayDevice r, double v)
             {
