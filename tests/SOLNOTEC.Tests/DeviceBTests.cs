@@ -313,9 +313,9 @@ public class DeviceBTests
 
 	static string Range(DriverEntityValueRange range) { return range.Minimum + ".." + range.Maximum + " step " + range.StepSize; }
 
-	// the thermostat's relay outputs: the "all the relays" actions switch every relay, whichever output is named
+	// the thermostat's relay outputs: the "all the relays" actions switch every relay, whichever output is named; the single one turns off the rest
 	[Fact]
-	public void Hvac_RelayActionsSwitchAllTheRelays()
+	public void Hvac_RelayActionsSwitchAllTheRelaysOrOnlyTheNamedOne()
 	{
 		var pump = new Relay { ID = "pump2", Name = "Pump" };
 		var blower = new Relay { ID = "blower2", Name = "Blower" };
@@ -334,6 +334,9 @@ public class DeviceBTests
 		Assert.Equal(new[] { "on" }, Take(blower.Calls));
 		Run(host, "RelaysOnOff", ("Output", "Output 2"));
 		Assert.Equal(new[] { "on" }, Take(pump.Calls));
+		Assert.Equal(new[] { "on" }, Take(blower.Calls));
+		Run(host, "RelaySingle", ("Output", "Output 2"), ("Duration", 60.0));
+		Assert.Equal(new[] { "off" }, Take(pump.Calls));
 		Assert.Equal(new[] { "on" }, Take(blower.Calls));
 	}
 

@@ -323,6 +323,7 @@ namespace SOLNOTEC.SDK.Device
                 {
                     cplcTimer.Dispose();
                 }
+                HVACRelays.Where(r => r != device).ToList().ForEach(r => r.setOff());
                 device.setOn();
                 HVACZoneTimer[index] = new SOLNOTECTimer(delegate
                 {
