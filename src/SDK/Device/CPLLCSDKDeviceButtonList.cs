@@ -65,6 +65,7 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception ex)
             {
+                if (onException == null) throw;
                 onException?.Invoke("SOLNOTECSampleDevice.SOLNOTECSampleDevice(" + _device.Name + ")", ex);
             }
         }
