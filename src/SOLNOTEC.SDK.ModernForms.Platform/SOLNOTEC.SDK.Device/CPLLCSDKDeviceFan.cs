@@ -442,6 +442,7 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception e)
             {
+                if (onException == null) throw;
                 onException?.Invoke("CPLLCSDKDeviceFan " + Device.Name + "-Constructor.", e);
             }
         }

@@ -88,6 +88,7 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception ex)
             {
+                if (onException == null) throw;
                 onException?.Invoke("CPLLCSDKDeviceLogic: " + getBase().Name + " Constructor", ex);
             }
         }

@@ -108,7 +108,7 @@ namespace SOLNOTEC.SDK.Device
 				this.pinCodeControlUI = new CPLLCSDKExtensionUIPinCode(this.owner, this.device, this.settings, 20);
 				this.toggleControlUI = new CPLLCSDKExtensionUIToggle(this.owner, this.device, this.settings, 100, this.closeButton, this.openButton, false);
 			}
-			catch (Exception e) { this.onException?.Invoke($"Exception (Class: Device: {device.Name}: ", e); }
+			catch (Exception e) { if (this.onException == null) throw; this.onException?.Invoke($"Exception (Class: Device: {device.Name}: ", e); }
 		}
 
 		public Action<string> onConsole

@@ -66,6 +66,7 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception ec)
             {
+                if (onException == null) throw;
                 onException?.Invoke("Device HVAC> " + HVACDevice.Name + " - Ctor", ec);
             }
         }

@@ -95,6 +95,7 @@ namespace SOLNOTEC.SDK.Device
 			}
 			catch (Exception e)
 			{
+				if (onException == null) throw;
 				onException?.Invoke("CREATE FAILED DEVICE " + this.device.Name, e);
 			}
 		}
