@@ -161,8 +161,8 @@ namespace SOLNOTEC.Devices
 		public override void setFanSleepTimer(long seconds)
 		{
 			onConsole?.Invoke($"Starting setFanSleepTimer for {ID} to {seconds}");
-			sleepTimer = Math.Max(0, seconds);
-			Owner._postJSONTimer(true, (int)Math.Min(seconds, 86400));
+			sleepTimer = Math.Min(Math.Max(0, seconds), 86400);
+			Owner._postJSONTimer(true, (int)sleepTimer);
 		}
 		#endregion
 	}
