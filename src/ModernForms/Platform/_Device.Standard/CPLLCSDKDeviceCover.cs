@@ -49,7 +49,7 @@ namespace SOLNOTEC.SDK.Device
                     settings.coverType = "door";
                     break;
                 case SOLNOTECCoverCat.gate:
-                    settings.coverType = "shade";
+                    settings.coverType = "gate";
                     break;
             }
         }
