@@ -163,7 +163,7 @@ namespace SOLNOTEC.SDK.Device
                         this.uiLight.onConsole = _console;
                         this.uiLight.onException += onException;
                         this.uiLight.onValueChanged += onLight;
-                        if (this.device.light.isOn) this.uiLight.setValue(100);
+                        if (this.device.light.isOn) this.uiLight.setValue((long)Math.Round(this.device.light.level*100));
                     }
                     else
                     {
@@ -198,7 +198,7 @@ namespace SOLNOTEC.SDK.Device
                         this.uiDownLight.onConsole = _console;
                         this.uiDownLight.onException += onException;
                         this.uiDownLight.onValueChanged += onDownLight;
-                        if (this.device.downLight.isOn) this.uiDownLight.setValue(100);
+                        if (this.device.downLight.isOn) this.uiDownLight.setValue((long)Math.Round(this.device.downLight.level*100));
                     }
                     else
 					{
