@@ -688,6 +688,7 @@ namespace SOLNOTEC.SDK.Device
 			this.uiScreen?.Dispose();
 			this.uiPinCode?.Dispose();
 			this.uiClose?.Dispose();
+			this.uiFlame?.Dispose();
 			this.uiFan?.Dispose();
 			this.uiFanSpeed?.Dispose();
 			this.uiLight?.Dispose();
