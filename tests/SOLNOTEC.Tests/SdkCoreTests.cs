@@ -69,6 +69,7 @@ namespace SOLNOTEC.Tests
 			io.addString("ul1License", "License", "License", string.Empty, false);
 			io.addNumber("Poll", "Poll", "Poll", 10);
 			io.addBoolean("Enable", "Enable", "Enable", true);
+			Assert.True(io.addString("Password", "Password", "Password", string.Empty, false, true).Masked);   // a secret is masked
 
 			io.Update(new Dictionary<string, DriverEntityValue?> { { "ul1License", new DriverEntityValue("KEY-1") }, { "Poll", new DriverEntityValue("30") } });
 			Assert.True(settings["ul1License"].Changed);

@@ -711,7 +711,7 @@ namespace SOLNOTEC.SDK
             this.attributes[id] = new SOLNOTECAttribute<string>(id) { isMasked = secret };
 
             return this.createConfigurationItem(
-                id, title, description, value, "string", "USER_CHOICE", required, false
+                id, title, description, value, "string", "USER_CHOICE", required, secret
             );
         }
 
