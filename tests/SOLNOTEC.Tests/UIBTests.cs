@@ -187,9 +187,14 @@ namespace SOLNOTEC.Tests
 			Func<string, string> offered = (id) => shade.nd.Args.Definition.Items.First(item => item.Id == id).DefaultValue;
 			Assert.Equal("8", offered("C1 Transition Close"));                             // the installer is offered the device's times
 			Assert.Equal("3", offered("C1 Transition Open"));
-			shade.Apply(("C1 Transition Close", 2L), ("C1 Transition Open", 1L));
+			shade.Apply(("C1 Transition Close", 2L), ("C1 Transition Open", 1L), ("Prompt-Shade-Enable-Auto", true));
 			Assert.Equal(2000, cover.transitionClose);
 			Assert.Equal(1000, cover.transitionOpen);
+
+			shade.Run("solnotecSDKextensionUI_Button_id_p102");                             // close: the shade is moving
+			Assert.True(cover.isOn);
+			shade.Run("AC-_id_p102AutoClose", "Minutes", 1L);                              // the auto-open, while it moves
+			Assert.False(cover.isOn);
 			shadeLogic.Dispose();
 		}
 	}

@@ -581,6 +581,7 @@ namespace SOLNOTEC.SDK.Extension
 
             // set a command
             transitionTimer?.Dispose();
+            isMoving = false;
             wasStopped = false;
             Set(closed);
         }
