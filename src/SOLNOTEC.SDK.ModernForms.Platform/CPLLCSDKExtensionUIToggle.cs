@@ -385,8 +385,6 @@ namespace SOLNOTEC.SDK.Extension
     public override void establishAttributes()
     {
       onConsole?.Invoke(string.Format("{0} {1} Attributes...({2})", Id, Title, settings.hasUi));
-      if (!settings.hasUi) return;
-      
       if (hasUI)
       {
         Button.establishAttributes(Title + " Toggle", "Toggle Button/Navigation", string.Empty, false);

@@ -163,6 +163,12 @@ namespace SOLNOTEC.Tests
 			paired.Run("R_id_p31UI");                                                     // a click on the tile is ignored
 			Assert.False(fan.isOn);
 			logic.Dispose();
+
+			var (plain, plainLogic) = fanPage(fan, (settings) => settings.hasUi = false);   // a page without the toggle's button takes the same prompts
+			plain.Apply(("Prompt-Fan-Enable-Auto", true), ("Prompt-Fan-Auto-Count", 5L));
+			Assert.True(plain.Settings.hasAuto);
+			Assert.Equal(5, plain.Get<DriverEntityValueRange>("SGNS_id_p33R").Maximum);
+			plainLogic.Dispose();
 		}
 
 		[Fact]
