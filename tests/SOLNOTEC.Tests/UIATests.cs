@@ -205,6 +205,22 @@ namespace SOLNOTEC.Tests
 			hvac.updateUI();
 			Assert.Equal(71, host.Shown<long>("thermo.currentTemp"));
 			Assert.Equal("Heating", host.Shown<string>("thermo.currentState"));
+
+			// every part on: an element placed after the HVAC's IDs leaves its lists alone
+			var full = new CPLLCHVACDevice { hasThermostat = true, hasHumidity = true, hasModes = true, hasFan = true, hasSwing = true, hasSmart = true, hasSync = true };
+			foreach (var range in new[] { full.heat, full.cool, full.auto }) { range.min = 50; range.max = 90; range.step = 1; range.value = 68; }
+			full.smartModes["eco"] = "eco";
+			var other = new Host();
+			var settings = new CPLLCSDKDeviceSettings { coverType = "HVAC", isDevice = true };
+			var hvacFull = new CPLLCSDKExtensionUIHVAC(other, full, settings, 100, false);
+			var next = new CPLLCSDKExtensionUIDropDown(other, "Next", 100 + CPLLCSDKExtensionUIHVAC.totalIDs, settings);
+			hvacFull.Link();
+			next.Link();
+			other.Configure(() => { hvacFull.establishAttributes(); next.establishAttributes(); });
+			Establish(hvacFull);
+			Establish(next);
+			other.Run("setDD_id_p105N", "value", "eco");                       // the smart mode list
+			Assert.Equal("eco", full.currentSmart);
 		}
 
 		[Fact]

@@ -8,7 +8,7 @@ namespace SOLNOTEC.SDK.Extension
 {
     public class CPLLCSDKExtensionUIHVAC : CPLLCSDKExtensionUIBase
     {
-        public const int totalIDs = 5;
+        public const int totalIDs = 7;
 
         private new CPLLCHVACDevice device { get; set; }
         private CPLLCSDKExtensionUIPrompts prompts;
