@@ -206,6 +206,10 @@ namespace SOLNOTEC.Tests
 			Assert.Equal(71, host.Shown<long>("thermo.currentTemp"));
 			Assert.Equal("Heating", host.Shown<string>("thermo.currentState"));
 
+			hvac.updateUI(false, false);                                        // hidden and disabled: the mode list follows
+			Assert.False(host.Shown<bool>("DD_id_p101Visible"));
+			Assert.False(host.Shown<bool>("DD_id_p101Enable"));
+
 			// every part on: an element placed after the HVAC's IDs leaves its lists alone
 			var full = new CPLLCHVACDevice { hasThermostat = true, hasHumidity = true, hasModes = true, hasFan = true, hasSwing = true, hasSmart = true, hasSync = true };
 			foreach (var range in new[] { full.heat, full.cool, full.auto }) { range.min = 50; range.max = 90; range.step = 1; range.value = 68; }

@@ -396,12 +396,12 @@ namespace SOLNOTEC.SDK.Extension
             }
             using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
-                thermostat?.updateUI();
-                lstMode?.updateUI();
-                lstFan?.updateUI();
-                lstSwing?.updateUI();
-                lstSmart?.updateUI();
-                sync?.updateUI();
+                thermostat?.updateUI(visible, enabled);
+                lstMode?.updateUI(visible, enabled);
+                lstFan?.updateUI(visible, enabled);
+                lstSwing?.updateUI(visible, enabled);
+                lstSmart?.updateUI(visible, enabled);
+                sync?.updateUI(visible, enabled);
             }
             onStateChanged?.Invoke(getIcon(), getLabel());
         }
