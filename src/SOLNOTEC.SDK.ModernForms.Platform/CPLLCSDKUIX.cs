@@ -158,7 +158,7 @@ namespace SOLNOTEC.SDK.Extension
 			{
 			string fixedIsDefault = fixedBool( isDefault );
 
-			return string.Format( "<!-- {0} -->{1}<route path=\"#/{0}\"{2}>{1}", page, cEOL, uiRemoveSpaces( fixedIsDefault ) ) +
+			return string.Format( "<!-- {0} -->{1}<route path=\"#/{0}\" $default=\"{2}\">{1}", page, cEOL, uiRemoveSpaces( fixedIsDefault ) ) +
 				string.Format( "    <page>{0}", cEOL );
 			}
 

@@ -76,6 +76,7 @@ namespace SOLNOTEC.Tests
 			var fan = new SOLNOTECFanDevice { ID = "F1", Name = "Fan", hasDirection = true };
 			var (paired, logic) = fanPage(fan);
 			paired.Apply();
+			Assert.Contains("<route path=\"#/Fan\" $default=\"false\">", paired.Get<string>("UI"));
 
 			paired.Run("solnotecSDKextensionUI_Button_id_p31");                // the toggle's first relay button
 			Assert.True(fan.isOn);
