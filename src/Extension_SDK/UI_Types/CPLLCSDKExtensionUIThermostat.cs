@@ -576,7 +576,8 @@ namespace SOLNOTEC.SDK.Extension
                 case "ice heat":
                     if (Convert.ToDouble(_heatSp) >= Convert.ToDouble(_coolSp))
                     {
-                        _coolSp = convert(Convert.ToDouble(_coolSp) + 1);
+                        _coolSp = convert(Convert.ToDouble(_heatSp) + 1);
+                        _device.cool.value = Convert.ToDouble(_coolSp);
                         storeSaved(uiCoolSpSaveKey, _coolSp);
                         setProperty(uiCoolSp, _coolSp);
                     }
@@ -675,8 +676,8 @@ namespace SOLNOTEC.SDK.Extension
 
             setProperty(uiInfoState, _device.hasCurrentTemp ? tempLabel : "--");
             setProperty(uiInfoCurrentState, tempLabel);
-            setProperty("currentState.state.label", tempIcon);
-            setProperty("currentState.state.label.icon.value.icon", tempLabel);
+            setProperty("currentState.state.label", tempLabel);
+            setProperty("currentState.state.label.icon.value.icon", tempIcon);
             setProperty("currentState.state.label.icon.value.label", tempLabel);
         }
 
