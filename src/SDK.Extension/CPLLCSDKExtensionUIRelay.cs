@@ -350,11 +350,11 @@ namespace SOLNOTEC.SDK.Extension
 
             owner.UIDef.addString(hIcon("ON"), $"{getElementType()} {On.uiText} Icon", $"Icon for {On.uiText}", On.icon, true, false);
             owner.UIDef.addString(uiText("ON"), $"{getElementType()} {On.uiText} Text", $"Text for {On.uiText} State", On.uiText, true, false);
-            owner.UIDef.addString(uiFeedback("ON"), $"{getElementType()} {On.uiText} Feedback", $"Feedback for {On.uiText}", On.uiText, true, false);
+            owner.UIDef.addString(uiFeedback("ON"), $"{getElementType()} {On.uiText} Feedback", $"Feedback for {On.uiText}", On.uiFeedback, true, false);
 
             owner.UIDef.addString(hIcon("OFF"), $"{getElementType()} {Off.uiText} Icon", $"Icon for {Off.uiText}", Off.icon, true, false);
             owner.UIDef.addString(uiText("OFF"), $"{getElementType()} {Off.uiText} Text", $"Text for {Off.uiText} State", Off.uiText, true, false);
-            owner.UIDef.addString(uiFeedback("OFF"), $"{getElementType()} {Off.uiText} Feedback", $"Feedback for {Off.uiText}", Off.uiText, true, false);
+            owner.UIDef.addString(uiFeedback("OFF"), $"{getElementType()} {Off.uiText} Feedback", $"Feedback for {Off.uiText}", Off.uiFeedback, true, false);
         }
 
         public override void retrieveAttributes()
@@ -466,7 +466,7 @@ namespace SOLNOTEC.SDK.Extension
         public override void initializeUI()
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.initializeUI() ON {On.text} OFF {Off.text}");
-            base.setProperty(uiTitle, settings.uiTitle);
+            if (!titleIsProtected) base.setProperty(uiTitle, settings.uiTitle);
 
             ceOn.initializeUI();
             ceOff.initializeUI();
