@@ -665,7 +665,7 @@ namespace SOLNOTEC.SDK.Extension
                 return;
             }
 
-            this.establishEvents("Pin-Code-Off");
+            this.establishEvents("Pin-Code");
         }
 
         public void establishEvents(String name)
