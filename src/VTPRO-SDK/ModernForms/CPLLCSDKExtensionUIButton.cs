@@ -133,7 +133,7 @@ namespace SOLNOTEC.SDK.Extension {
             var text = string.IsNullOrEmpty(Value.uiFeedback) ? Value.text : CPLLCSDKUIX.cleanIt(Value.uiFeedback);
             var name = friendlyName(getElementType(), Value.text);
             var friendly = useText ? $"{name} Pressed" : $"{getElementType()} Pressed";
-            addEvent(ceEvent, usePressed ? friendly : name == getElementType() ? $"{getElementType()} Feedback" : $"{getElementType()} Feedback for '{text}");
+            addEvent(ceEvent, usePressed ? friendly : name == getElementType() ? $"{getElementType()} Feedback" : $"{getElementType()} Feedback for '{text}'");
         }
         public void triggerEvent() {
             onConsole?.Invoke($"{Id} --> [{getElementType()}] [triggerEvent] =={hasEvent}");
