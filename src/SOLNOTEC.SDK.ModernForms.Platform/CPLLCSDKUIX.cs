@@ -22,7 +22,13 @@ namespace SOLNOTEC.SDK.Extension
 
 		public static string uiSingular( string input )
 			{
-			return input.TrimEnd( 's' );
+			if( input.EndsWith( "sses" ) )
+				return input.Substring( 0, input.Length - 2 );
+
+			if( input.EndsWith( "ss" ) || !input.EndsWith( "s" ) )
+				return input;
+
+			return input.Substring( 0, input.Length - 1 );
 			}
 
 		public static string bind( string property )
