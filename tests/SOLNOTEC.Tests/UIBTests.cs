@@ -76,6 +76,7 @@ namespace SOLNOTEC.Tests
 			var fan = new SOLNOTECFanDevice { ID = "F1", Name = "Fan", hasDirection = true };
 			var (paired, logic) = fanPage(fan);
 			paired.Apply();
+			Assert.Contains("<route path=\"#/Fan\" $default=\"false\">", paired.Get<string>("UI"));
 
 			paired.Run("solnotecSDKextensionUI_Button_id_p31");                // the toggle's first relay button
 			Assert.True(fan.isOn);
@@ -163,6 +164,12 @@ namespace SOLNOTEC.Tests
 			paired.Run("R_id_p31UI");                                                     // a click on the tile is ignored
 			Assert.False(fan.isOn);
 			logic.Dispose();
+
+			var (plain, plainLogic) = fanPage(fan, (settings) => settings.hasUi = false);   // a page without the toggle's button takes the same prompts
+			plain.Apply(("Prompt-Fan-Enable-Auto", true), ("Prompt-Fan-Auto-Count", 5L));
+			Assert.True(plain.Settings.hasAuto);
+			Assert.Equal(5, plain.Get<DriverEntityValueRange>("SGNS_id_p33R").Maximum);
+			plainLogic.Dispose();
 		}
 
 		[Fact]
@@ -187,9 +194,14 @@ namespace SOLNOTEC.Tests
 			Func<string, string> offered = (id) => shade.nd.Args.Definition.Items.First(item => item.Id == id).DefaultValue;
 			Assert.Equal("8", offered("C1 Transition Close"));                             // the installer is offered the device's times
 			Assert.Equal("3", offered("C1 Transition Open"));
-			shade.Apply(("C1 Transition Close", 2L), ("C1 Transition Open", 1L));
+			shade.Apply(("C1 Transition Close", 2L), ("C1 Transition Open", 1L), ("Prompt-Shade-Enable-Auto", true));
 			Assert.Equal(2000, cover.transitionClose);
 			Assert.Equal(1000, cover.transitionOpen);
+
+			shade.Run("solnotecSDKextensionUI_Button_id_p102");                             // close: the shade is moving
+			Assert.True(cover.isOn);
+			shade.Run("AC-_id_p102AutoClose", "Minutes", 1L);                              // the auto-open, while it moves
+			Assert.False(cover.isOn);
 			shadeLogic.Dispose();
 		}
 	}
