@@ -70,8 +70,6 @@ namespace SOLNOTEC.Support
             HttpClientHandler httpHandler = new HttpClientHandler()
             {
                 AutomaticDecompression = DecompressionMethods.GZip,
-                ServerCertificateCustomValidationCallback = (requestMessage, certificate, chain, sslPolicyErrors) => true,
-
             }; 
 
             HttpClient httpClient = new HttpClient(httpHandler);
@@ -80,11 +78,9 @@ namespace SOLNOTEC.Support
 
         private void make()
         {
-            // Accept self-signed device certificates.
             HttpClientHandler httpHandler = new HttpClientHandler()
             {
                 AutomaticDecompression = DecompressionMethods.GZip,
-                ServerCertificateCustomValidationCallback = (requestMessage, certificate, chain, sslPolicyErrors) => true,
             };
 
             if (this._usecookies)
@@ -170,7 +166,6 @@ namespace SOLNOTEC.Support
 
                 System.Net.ServicePointManager.Expect100Continue = false;
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => true;
 
                 return true;
             }

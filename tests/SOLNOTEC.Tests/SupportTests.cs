@@ -5,8 +5,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -104,6 +108,54 @@ namespace SOLNOTEC.Tests
 			bool invalid = false;
 			Assert.False(new SOLNOTECHttp { onInvalidUri = () => invalid = true }.Link("not a uri"));
 			Assert.True(invalid);
+		}
+
+		// an HTTPS server whose certificate nothing vouches for (self-signed): the owned client, a client from
+		// establishClient and Link leave the platform's certificate validation in place, so the request is refused
+		[Fact]
+		public void HttpRefusesAnUntrustedCertificate()
+		{
+			X509Certificate2 cert;
+			using (RSA key = RSA.Create(2048))
+			using (X509Certificate2 made = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
+				cert = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
+			var server = new TcpListener(IPAddress.Loopback, 0);
+			server.Start();
+			int port = ((IPEndPoint)server.LocalEndpoint).Port;
+			new Thread(() =>
+			{
+				while (true)
+				{
+					try
+					{
+						using (var ssl = new SslStream(server.AcceptTcpClient().GetStream()))
+						{
+							ssl.AuthenticateAsServer(cert);
+							var reader = new StreamReader(ssl);
+							while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+							byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 7\r\nConnection: close\r\n\r\n{\"a\":1}");
+							ssl.Write(reply, 0, reply.Length);
+						}
+					}
+					catch (AuthenticationException) { }
+					catch (IOException) { }
+					catch (SocketException) { break; }
+					catch (ObjectDisposedException) { break; }
+				}
+			}) { IsBackground = true }.Start();
+			try
+			{
+				int exceptions = 0;
+				var http = new SOLNOTECHttp { onException = (area, ex) => exceptions++ };
+				Assert.True(http.Link($"https://127.0.0.1:{port}/"));
+				Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+				Assert.Null(http.getJSON<Dictionary<string, int>>("ok", 1));
+				Assert.Equal(1, exceptions);
+				using (HttpClient client = SOLNOTECHttp.establishClient())
+					Assert.Throws<HttpRequestException>(() => client.Send(new HttpRequestMessage(HttpMethod.Get, $"https://127.0.0.1:{port}/ok")));
+				http.Dispose();
+			}
+			finally { server.Stop(); }
 		}
 
 		[Fact]
