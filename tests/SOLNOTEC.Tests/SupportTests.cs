@@ -647,6 +647,7 @@ namespace SOLNOTEC.Tests
 		{
 			var owner = new Owner();
 			var level = new SOLNOTECProperty<int>(owner, "Level") { Value = 5 };
+			var when = new SOLNOTECProperty<DateTime>(owner, "When") { Value = new DateTime(2024, 5, 6, 7, 8, 9) };
 			var names = new SOLNOTECPropertyList<string>(owner, "Names");
 			int errors = 0;
 			names.onException = (area, ex) => errors++;
@@ -659,6 +660,7 @@ namespace SOLNOTEC.Tests
 
 			IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue> state = owner.GetState().PropertyValues;
 			Assert.Equal(5, state["Level"].GetValue<long>());
+			Assert.Equal(7, state["When"].GetValue<Dictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue>>()["Hour"].GetValue<long>());
 			Assert.Equal(new[] { "b", "c" }, state["Names"].GetValueAsList<string>());
 			level.Remove();
 			Assert.False(owner.GetState().PropertyValues.ContainsKey("Level"));

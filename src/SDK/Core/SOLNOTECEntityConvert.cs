@@ -106,7 +106,7 @@ namespace SOLNOTEC.SDK
 		}
 
 		/// <summary>
-		/// A C# value as a host value: enums by name, lists item by item, structs and classes field by field.
+		/// A C# value as a host value: enums by name, lists item by item, structs and classes field by field (less the members of their own type).
 		/// </summary>
 		public static DriverEntityValue toValue(object value)
 		{
@@ -126,12 +126,12 @@ namespace SOLNOTEC.SDK
 				return new DriverEntityValue((object) items.Cast<object>().Select((item) => toValue(item)).ToList());
 			}
 			Dictionary<string, DriverEntityValue> members = new Dictionary<string, DriverEntityValue>();
-			foreach (PropertyInfo property in value.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where((p) => p.CanRead && p.GetIndexParameters().Length == 0))
+			foreach (PropertyInfo property in value.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where((p) => p.CanRead && p.GetIndexParameters().Length == 0 && p.PropertyType != value.GetType()))
 			{
 				object member = property.GetValue(value);
 				if (member != null) { members[property.Name] = toValue(member); }
 			}
-			foreach (FieldInfo field in value.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+			foreach (FieldInfo field in value.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).Where((f) => f.FieldType != value.GetType()))
 			{
 				object member = field.GetValue(value);
 				if (member != null) { members[field.Name] = toValue(member); }
