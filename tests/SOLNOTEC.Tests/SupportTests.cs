@@ -648,6 +648,7 @@ namespace SOLNOTEC.Tests
 			var owner = new Owner();
 			var level = new SOLNOTECProperty<int>(owner, "Level") { Value = 5 };
 			var when = new SOLNOTECProperty<DateTime>(owner, "When") { Value = new DateTime(2024, 5, 6, 7, 8, 9) };
+			Assert.Throws<InvalidCastException>(() => new SOLNOTECProperty<int>(owner, "Pick", avail: "Level"));
 			var names = new SOLNOTECPropertyList<string>(owner, "Names");
 			int errors = 0;
 			names.onException = (area, ex) => errors++;

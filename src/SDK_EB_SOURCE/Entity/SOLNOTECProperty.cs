@@ -353,6 +353,7 @@ namespace SOLNOTEC.SDK
             }
             catch (Exception e)
             {
+                if (onException == null) throw;
                 onException?.Invoke("SOLNOTECProperty " + name + " link", e);
             }
         }
