@@ -263,6 +263,11 @@ namespace SOLNOTEC.Support
                     _connectedClient = client;
                     }
 
+                // Probe an idle client, so one that is gone without closing fails the read below
+                client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 5);
+                client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 5);
+
                 remoteEndPoint = client.Client.RemoteEndPoint as IPEndPoint;
                 onConsole?.Invoke(String.Format("Client connected from {0}", remoteEndPoint));
                 Invoke(onClientConnected, remoteEndPoint, "onClientConnected");

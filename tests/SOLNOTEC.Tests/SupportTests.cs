@@ -204,6 +204,16 @@ namespace SOLNOTEC.Tests
 
 				Assert.False(taken.Link(port));
 				Assert.True(busy);
+
+				// a client gone without closing (its socket dropped in repair mode, so no FIN or RST is sent): the
+				// listener finds it dead and serves the client that connects next
+				var lost = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				lost.Connect(IPAddress.Loopback, port);
+				lost.SetRawSocketOption(6, 19, BitConverter.GetBytes(1));
+				lost.Close();
+				Assert.True(client.Link("127.0.0.1", port));
+				client.TxAppend("again");
+				Assert.True(Loop.Wait(() => received == "again", 15000));
 			}
 			finally
 			{
