@@ -397,6 +397,7 @@ namespace SOLNOTEC.SDK
                 }
                 catch (Exception e)
                 {
+                    if (onException == null) throw;
                     onException?.Invoke("SOLNOTECProperty " + Name + " SetAll", e);
                 }
             }

@@ -199,6 +199,7 @@ namespace SOLNOTEC.SDK
             }
             catch (Exception e)
             {
+                if (onException == null) throw;
                 onException?.Invoke("SOLNOTECPropertyList " + name + " link", e);
             }
         }
@@ -276,6 +277,7 @@ namespace SOLNOTEC.SDK
                 }
                 catch (Exception e)
                 {
+                    if (onException == null) throw;
                     onException?.Invoke("SOLNOTECPropertyList " + Name + " SetAll", e);
                 }
             }
@@ -329,6 +331,7 @@ namespace SOLNOTEC.SDK
             }
             catch (Exception e)
             {
+                if (onException == null) throw;
                 onException?.Invoke("SOLNOTECPropertyList " + Name + " Insert error", e);
             }
         }
@@ -353,6 +356,7 @@ namespace SOLNOTEC.SDK
             }
             catch (Exception e)
             {
+                if (onException == null) throw;
                 onException?.Invoke("SOLNOTECPropertyList " + Name + " RemoveAt error", e);
             }
         }
@@ -378,6 +382,7 @@ namespace SOLNOTEC.SDK
             }
             catch (Exception e)
             {
+                if (onException == null) throw;
                 onException?.Invoke("SOLNOTECPropertyList " + Name + " Replace error", e);
             }
         }
