@@ -306,7 +306,10 @@ namespace SOLNOTEC.SDK
         public void Add(T item)
         {
             onConsole?.Invoke("SOLNOTECPropertyList " + Name + " Add");
-            this.Insert(Count, item);
+            lock (this.syncRoot)
+            {
+                this.Insert(Count, item);
+            }
         }
 
         /// <summary>
