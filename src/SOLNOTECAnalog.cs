@@ -334,7 +334,7 @@ namespace SOLNOTEC.Support
                     var stepAmount = 1;
                     if (duration < 150.0)
                     {
-                        stepAmount = (int)Math.Round(150.0 / duration) + 1;
+                        stepAmount = (int)Math.Round(150.0 / duration);
                         duration = 150.0;
                     }
 
