@@ -861,10 +861,11 @@ namespace SOLNOTEC.Support
                     }
                     else
                     {
-                        content = new StringContent(body.ToString(),
+                        var bodyJson = body as string ?? JsonConvert.SerializeObject(body);
+                        content = new StringContent(bodyJson,
                             System.Text.Encoding.UTF8,
                             "application/json");
-                        onConsole?.Invoke("PUT with Body: " + body.ToString());
+                        onConsole?.Invoke("PUT with Body: " + bodyJson);
                     }
 
                     HttpResponseMessage response = this.send(HttpMethod.Post, url, content, null);
