@@ -177,14 +177,14 @@ namespace SOLNOTEC.Support
                     return;
                 }
                 setFlag(set);
-            }
-            try
-            {
-                onChanged?.Invoke(set);
-            }
-            catch (Exception ex)
-            {
-                onException?.Invoke("onChanged handler failed", ex);
+                try
+                {
+                    onChanged?.Invoke(set);
+                }
+                catch (Exception ex)
+                {
+                    onException?.Invoke("onChanged handler failed", ex);
+                }
             }
         }
 
