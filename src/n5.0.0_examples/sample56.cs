@@ -124,6 +124,7 @@ namespace SOLNOTEC.Support {
                 try {
                     buf = client.Receive(ref remoteSender);
                 } catch (ObjectDisposedException) {
+                    _running = false;
                     break;
                 } catch (System.Net.Sockets.SocketException se) {
                     if (!_running) break;
