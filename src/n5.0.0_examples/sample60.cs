@@ -244,7 +244,12 @@ namespace SOLNOTEC.Support {
                             if (result.MessageType == WebSocketMessageType.Close) {
                                 // Log details then close our side
                                 onConsole?.Invoke($"SOLNOTECSimpleWebSocketClient.ReceiveLoop() closing; Close {result.CloseStatus} : {result.CloseStatusDescription}");
-                                StopSessionSocket(socket);
+                                SocketLocker.Wait();
+                                try {
+                                    StopSessionSocket(socket);
+                                } finally {
+                                    SocketLocker.Release();
+                                }
                                 return; // leave loop so the worker thread can end the session
                             }
                             ms.Write(segment.Array, segment.Offset, result.Count);
