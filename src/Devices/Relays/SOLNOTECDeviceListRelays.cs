@@ -506,13 +506,18 @@ namespace SOLNOTEC.SDK.Device
 
 			lock (lockHandler)
 				{
-				RelayTimers[index] = new SOLNOTECTimer
+				SOLNOTECTimer timer = null;
+				timer = RelayTimers[index] = new SOLNOTECTimer
 					(
 					delegate
 						{
 						relay.setOn();
 						listUI.setState(index, true);
-						RelayTimers[index] = null;
+						lock (lockHandler)
+							{
+							if (ReferenceEquals(RelayTimers[index], timer))
+								RelayTimers[index] = null;
+							}
 						}, 
 					cycleSecondsDefault
 					);
