@@ -5,8 +5,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -106,6 +110,54 @@ namespace SOLNOTEC.Tests
 			Assert.True(invalid);
 		}
 
+		// an HTTPS server whose certificate nothing vouches for (self-signed): the owned client, a client from
+		// establishClient and Link leave the platform's certificate validation in place, so the request is refused
+		[Fact]
+		public void HttpRefusesAnUntrustedCertificate()
+		{
+			X509Certificate2 cert;
+			using (RSA key = RSA.Create(2048))
+			using (X509Certificate2 made = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
+				cert = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
+			var server = new TcpListener(IPAddress.Loopback, 0);
+			server.Start();
+			int port = ((IPEndPoint)server.LocalEndpoint).Port;
+			new Thread(() =>
+			{
+				while (true)
+				{
+					try
+					{
+						using (var ssl = new SslStream(server.AcceptTcpClient().GetStream()))
+						{
+							ssl.AuthenticateAsServer(cert);
+							var reader = new StreamReader(ssl);
+							while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+							byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 7\r\nConnection: close\r\n\r\n{\"a\":1}");
+							ssl.Write(reply, 0, reply.Length);
+						}
+					}
+					catch (AuthenticationException) { }
+					catch (IOException) { }
+					catch (SocketException) { break; }
+					catch (ObjectDisposedException) { break; }
+				}
+			}) { IsBackground = true }.Start();
+			try
+			{
+				int exceptions = 0;
+				var http = new SOLNOTECHttp { onException = (area, ex) => exceptions++ };
+				Assert.True(http.Link($"https://127.0.0.1:{port}/"));
+				Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+				Assert.Null(http.getJSON<Dictionary<string, int>>("ok", 1));
+				Assert.Equal(1, exceptions);
+				using (HttpClient client = SOLNOTECHttp.establishClient())
+					Assert.Throws<HttpRequestException>(() => client.Send(new HttpRequestMessage(HttpMethod.Get, $"https://127.0.0.1:{port}/ok")));
+				http.Dispose();
+			}
+			finally { server.Stop(); }
+		}
+
 		[Fact]
 		public void HttpCwsReceivesPostsAndRefusesADuplicatePrefix()
 		{
@@ -152,6 +204,16 @@ namespace SOLNOTEC.Tests
 
 				Assert.False(taken.Link(port));
 				Assert.True(busy);
+
+				// a client gone without closing (its socket dropped in repair mode, so no FIN or RST is sent): the
+				// listener finds it dead and serves the client that connects next
+				var lost = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				lost.Connect(IPAddress.Loopback, port);
+				lost.SetRawSocketOption(6, 19, BitConverter.GetBytes(1));
+				lost.Close();
+				Assert.True(client.Link("127.0.0.1", port));
+				client.TxAppend("again");
+				Assert.True(Loop.Wait(() => received == "again", 15000));
 			}
 			finally
 			{
@@ -595,6 +657,8 @@ namespace SOLNOTEC.Tests
 		{
 			var owner = new Owner();
 			var level = new SOLNOTECProperty<int>(owner, "Level") { Value = 5 };
+			var when = new SOLNOTECProperty<DateTime>(owner, "When") { Value = new DateTime(2024, 5, 6, 7, 8, 9) };
+			Assert.Throws<InvalidCastException>(() => new SOLNOTECProperty<int>(owner, "Pick", avail: "Level"));
 			var names = new SOLNOTECPropertyList<string>(owner, "Names");
 			int errors = 0;
 			names.onException = (area, ex) => errors++;
@@ -607,6 +671,7 @@ namespace SOLNOTEC.Tests
 
 			IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue> state = owner.GetState().PropertyValues;
 			Assert.Equal(5, state["Level"].GetValue<long>());
+			Assert.Equal(7, state["When"].GetValue<Dictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue>>()["Hour"].GetValue<long>());
 			Assert.Equal(new[] { "b", "c" }, state["Names"].GetValueAsList<string>());
 			level.Remove();
 			Assert.False(owner.GetState().PropertyValues.ContainsKey("Level"));

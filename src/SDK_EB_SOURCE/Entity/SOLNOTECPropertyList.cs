@@ -199,6 +199,7 @@ namespace SOLNOTEC.SDK
             }
             catch (Exception e)
             {
+                if (onException == null) throw;
                 onException?.Invoke("SOLNOTECPropertyList " + name + " link", e);
             }
         }
@@ -276,6 +277,7 @@ namespace SOLNOTEC.SDK
                 }
                 catch (Exception e)
                 {
+                    if (onException == null) throw;
                     onException?.Invoke("SOLNOTECPropertyList " + Name + " SetAll", e);
                 }
             }
@@ -304,7 +306,10 @@ namespace SOLNOTEC.SDK
         public void Add(T item)
         {
             onConsole?.Invoke("SOLNOTECPropertyList " + Name + " Add");
-            this.Insert(Count, item);
+            lock (this.syncRoot)
+            {
+                this.Insert(Count, item);
+            }
         }
 
         /// <summary>
@@ -329,6 +334,7 @@ namespace SOLNOTEC.SDK
             }
             catch (Exception e)
             {
+                if (onException == null) throw;
                 onException?.Invoke("SOLNOTECPropertyList " + Name + " Insert error", e);
             }
         }
@@ -353,6 +359,7 @@ namespace SOLNOTEC.SDK
             }
             catch (Exception e)
             {
+                if (onException == null) throw;
                 onException?.Invoke("SOLNOTECPropertyList " + Name + " RemoveAt error", e);
             }
         }
@@ -378,6 +385,7 @@ namespace SOLNOTEC.SDK
             }
             catch (Exception e)
             {
+                if (onException == null) throw;
                 onException?.Invoke("SOLNOTECPropertyList " + Name + " Replace error", e);
             }
         }
