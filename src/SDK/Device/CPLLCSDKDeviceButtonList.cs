@@ -4,7 +4,6 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.EntityModel;
 using SOLNOTEC.Support;
-using SOLNOTEC.SDK.Modern.Context;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Extension;
 

@@ -2,8 +2,6 @@ namespace SOLNOTEC.SDK.Extension
 {
     using SOLNOTEC.BaseClass;
     using SOLNOTEC.Support;
-    using SOLNOTEC.SDK.Device.ModernForms;
-    using SOLNOTEC.SDK.Device.Networking;
     using System;
     using System.Text;
     using Crestron.DeviceDrivers.SDK.EntityModel;

@@ -1,8 +1,6 @@
 namespace SOLNOTEC.SDK.Extension
 {
     using SOLNOTEC.BaseClass;
-    using SOLNOTEC.SDK.Device.ModernForms;
-    using SOLNOTEC.SDK.Device.Networking;
     using System;
     using Crestron.DeviceDrivers.SDK.EntityModel;
 

@@ -5,7 +5,6 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 
 using SOLNOTEC.SDK;
-using SOLNOTEC.SDK.UI;
 
 namespace SOLNOTEC.SDK.Extension
 {

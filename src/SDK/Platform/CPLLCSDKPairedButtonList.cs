@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SOLNOTEC.SDK.Device;
-using SOLNOTEC.SDK.Prompts;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Definitions;
 using Crestron.DeviceDrivers.SDK.EntityModel;
