@@ -34,13 +34,13 @@ namespace SOLNOTEC.Support
 
         #region Event Lists
 
-        readonly object bok = new object();
-        readonly List<SOLNOTECScheduleEvent> bol = new List<SOLNOTECScheduleEvent>();  // Loaded events (all events)
-        readonly List<SOLNOTECScheduleEvent> bom = new List<SOLNOTECScheduleEvent>();  // Remaining events (subset of bol)
-        Timer bon = null;                      // Timer instance
-        bool boo = false;                      // True when scheduler is running
-        bool bop = false;                      // True when scheduler has been disposed
-        int boq = 0;                           // Run generation, increments at every reset boundary so stale timer callbacks detect it
+        readonly object syncRoot = new object();
+        readonly List<SOLNOTECScheduleEvent> loadedEvents = new List<SOLNOTECScheduleEvent>();  // Loaded events (all events)
+        readonly List<SOLNOTECScheduleEvent> remainingEvents = new List<SOLNOTECScheduleEvent>();  // Remaining events (subset of loadedEvents)
+        Timer timer = null;                      // Timer instance
+        bool isRunning = false;                      // True when scheduler is running
+        bool isDisposed = false;                      // True when scheduler has been disposed
+        int generation = 0;                           // Run generation, increments at every reset boundary so stale timer callbacks detect it
 
         #endregion // Event Lists
 
@@ -49,13 +49,13 @@ namespace SOLNOTEC.Support
         public void scheduleClear()
         {
             onConsole?.Invoke("[SOLNOTECScheduler.scheduleClear] IN");
-            lock (bok)
+            lock (syncRoot)
             {
-                bol.Clear();
-                bom.Clear();
-                boo = false;
-                boq++;
-                bon?.Change(Timeout.Infinite, Timeout.Infinite);
+                loadedEvents.Clear();
+                remainingEvents.Clear();
+                isRunning = false;
+                generation++;
+                timer?.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
@@ -68,13 +68,13 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke("[SOLNOTECScheduler.scheduleReset] IN");
             try
             {
-                lock (bok)
+                lock (syncRoot)
                 {
-                    if (bop) return;
+                    if (isDisposed) return;
 
-                    bol.Clear();
-                    bom.Clear();
-                    boq++;
+                    loadedEvents.Clear();
+                    remainingEvents.Clear();
+                    generation++;
 
                     scheduleSet();
                 }
@@ -91,15 +91,15 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"[SOLNOTECScheduler.scheduleEvent] Adding event '{name}' ({datetime})");
             try
             {
-                lock (bok)
+                lock (syncRoot)
                 {
-                    if (bop) return;
+                    if (isDisposed) return;
 
-                    var b = new SOLNOTECScheduleEvent { name = name, datetime = datetime };
+                    var scheduled = new SOLNOTECScheduleEvent { name = name, datetime = datetime };
 
-                    insertSorted(bol, b);
+                    insertSorted(loadedEvents, scheduled);
 
-                    if (!boo) return;
+                    if (!isRunning) return;
 
                     if (datetime <= DateTime.Now)
                     {
@@ -107,7 +107,7 @@ namespace SOLNOTEC.Support
                         return;
                     }
 
-                    insertSorted(bom, b);
+                    insertSorted(remainingEvents, scheduled);
                     scheduleSet();
                 }
             }
@@ -122,30 +122,30 @@ namespace SOLNOTEC.Support
         {
             try
             {
-                lock (bok)
+                lock (syncRoot)
                 {
-                    if (bop) return;
+                    if (isDisposed) return;
 
-                    boq++;
-                    bom.Clear();
+                    generation++;
+                    remainingEvents.Clear();
 
-                    int nb = 0;
+                    int skipped = 0;
                     DateTime now = DateTime.Now;
 
-                    foreach (var e in bol)
+                    foreach (var e in loadedEvents)
                     {
                         if (e.datetime > now)
-                            bom.Add(e);
+                            remainingEvents.Add(e);
                         else
-                            nb++;
+                            skipped++;
                     }
 
-                    onConsole?.Invoke($"[SOLNOTECScheduler.scheduleStart] Scheduled {bom.Count} events (skipped {nb} past)");
+                    onConsole?.Invoke($"[SOLNOTECScheduler.scheduleStart] Scheduled {remainingEvents.Count} events (skipped {skipped} past)");
 
-                    boo = true;
+                    isRunning = true;
 
-                    if (bon == null)
-                        bon = new Timer(scheduleExec, null, Timeout.Infinite, Timeout.Infinite);
+                    if (timer == null)
+                        timer = new Timer(scheduleExec, null, Timeout.Infinite, Timeout.Infinite);
 
                     scheduleSet();
                 }
@@ -163,17 +163,17 @@ namespace SOLNOTEC.Support
             {
                 onConsole?.Invoke("[SOLNOTECScheduler.Dispose] Disposing...");
 
-                lock (bok)
+                lock (syncRoot)
                 {
-                    if (bop) return;
+                    if (isDisposed) return;
 
-                    bop = true;
-                    boo = false;
+                    isDisposed = true;
+                    isRunning = false;
 
-                    boq++;
+                    generation++;
 
-                    bon?.Dispose();
-                    bon = null;
+                    timer?.Dispose();
+                    timer = null;
                 }
             }
             catch (Exception) { }
@@ -185,22 +185,22 @@ namespace SOLNOTEC.Support
 
         #region scheduleSet (arms the next timer tick)
 
-        // bok must be held on entry.
+        // syncRoot must be held on entry.
         void scheduleSet()
         {
-            if (bon == null) return;
+            if (timer == null) return;
 
-            if (bom.Count == 0)
+            if (remainingEvents.Count == 0)
             {
-                bon.Change(Timeout.Infinite, Timeout.Infinite);
+                timer.Change(Timeout.Infinite, Timeout.Infinite);
                 onConsole?.Invoke("[SOLNOTECScheduler.scheduleSet] No upcoming events, idling");
                 return;
             }
 
-            var delta = bom[0].datetime - DateTime.Now;
+            var delta = remainingEvents[0].datetime - DateTime.Now;
             if (delta < TimeSpan.Zero) delta = TimeSpan.Zero;
             if (delta > MaximumWait) delta = MaximumWait;
-            bon.Change(delta, Timeout.InfiniteTimeSpan);
+            timer.Change(delta, Timeout.InfiniteTimeSpan);
         }
 
         #endregion // scheduleSet
@@ -214,17 +214,17 @@ namespace SOLNOTEC.Support
                 List<SOLNOTECScheduleEvent> due = null;
                 int gen;
 
-                lock (bok)
+                lock (syncRoot)
                 {
-                    if (bop || !boo) return;
+                    if (isDisposed || !isRunning) return;
 
-                    gen = boq;
+                    gen = generation;
                     DateTime now = DateTime.Now;
 
-                    while (bom.Count > 0 && bom[0].datetime <= now)
+                    while (remainingEvents.Count > 0 && remainingEvents[0].datetime <= now)
                     {
-                        var e = bom[0];
-                        bom.RemoveAt(0);
+                        var e = remainingEvents[0];
+                        remainingEvents.RemoveAt(0);
 
                         if (now - e.datetime > StaleEventCutoff)
                             onConsole?.Invoke($"[SOLNOTECScheduler.scheduleExec] Skipping stale event '{e.name}' ({e.datetime})");
@@ -236,12 +236,12 @@ namespace SOLNOTEC.Support
                 if (due != null)
                     foreach (var e in due)
                     {
-                        if (gen != Volatile.Read(ref boq)) break;
+                        if (gen != Volatile.Read(ref generation)) break;
                         firePulse(e);
                     }
 
-                lock (bok)
-                    if (!bop && boo && gen == boq)
+                lock (syncRoot)
+                    if (!isDisposed && isRunning && gen == generation)
                         scheduleSet();
             }
             catch (Exception e) { onException?.Invoke("[SOLNOTECScheduler.scheduleExec]", e); }
