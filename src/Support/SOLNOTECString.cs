@@ -40,8 +40,8 @@ namespace SOLNOTEC.Support
                     if (i + 3 >= input.Length)
                         return null; // Incomplete escape sequence
 
-                    int hi = _svalue2h(input[i + 2]);
-                    int lo = _svalue2h(input[i + 3]);
+                    int hi = hexValue(input[i + 2]);
+                    int lo = hexValue(input[i + 3]);
 
                     if (hi < 0 || lo < 0)
                         return null; // Invalid hex digit
@@ -56,7 +56,7 @@ namespace SOLNOTEC.Support
             return output.ToString();
         }
 
-        static int _svalue2h(char c)
+        static int hexValue(char c)
         {
             if (c >= '0' && c <= '9')
                 return c - '0';
