@@ -33,7 +33,7 @@ namespace SOLNOTEC.Support
 
         Thread linkThread;              
         volatile bool linked;           
-        int host;                       
+        int linkGeneration;                       
         volatile bool detached;         
 
         readonly object linkLock = new object();      
@@ -111,9 +111,9 @@ namespace SOLNOTEC.Support
             linked = true;
 
 
-            int myHost = Interlocked.Increment(ref host);
+            int instance = Interlocked.Increment(ref linkGeneration);
 
-            linkThread = new Thread(() => _link(myHost))
+            linkThread = new Thread(() => _link(instance))
             {
                 IsBackground = true, 
                 Name = $"SOLNOTECTcp.{Ip}:{Port}",
@@ -129,7 +129,7 @@ namespace SOLNOTEC.Support
             return isConnected;
         }
 
-        bool _linkHosted(int instance) => linked && instance == Volatile.Read(ref host);
+        bool _linkHosted(int instance) => linked && instance == Volatile.Read(ref linkGeneration);
 
         void _link(int instance)
         {                                                 
@@ -197,7 +197,7 @@ namespace SOLNOTEC.Support
             }
             finally
             {
-                if (instance == Volatile.Read(ref host))
+                if (instance == Volatile.Read(ref linkGeneration))
                 {
                     linked = false;                       
                     _close(instance);
@@ -330,7 +330,7 @@ namespace SOLNOTEC.Support
         {
             linked = false;
 
-            Interlocked.Increment(ref host);    
+            Interlocked.Increment(ref linkGeneration);    
 
             stop.Set();                          
 
@@ -378,7 +378,7 @@ namespace SOLNOTEC.Support
         {
             lock (linkLock)
             {
-                if (instance != Volatile.Read(ref host))
+                if (instance != Volatile.Read(ref linkGeneration))
                     return;
 
                 try { Stream?.Close(); } catch { }
@@ -484,7 +484,7 @@ namespace SOLNOTEC.Support
                 
                 lock (linkLock)                  
                 {
-                    if (instance != Volatile.Read(ref host)) break;
+                    if (instance != Volatile.Read(ref linkGeneration)) break;
 
                     socket = Client?.Client;
                     stream = Stream;
