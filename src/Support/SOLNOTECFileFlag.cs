@@ -72,7 +72,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Internal: lock object for flag.
         /// </summary>
-        private readonly object mFlag = new object();
+        private readonly object mFlagLock = new object();
 
         /// <summary>
         /// Constructor.
@@ -141,11 +141,11 @@ namespace SOLNOTEC.Support
                 SOLNOTECFile.EnsureDirectory(mDirectory);
                 // Watch the directory for the marker file.
                 mWatcher = new SOLNOTECFileWatcher(mDirectory, mFileName, false);
-                mWatcher.onConsole = setFlag;
-                mWatcher.onException = setFlag;
-                mWatcher.onCreated = setFlag;
-                mWatcher.onDeleted = delegateSet;
-                mWatcher.onLost = setFlag;
+                mWatcher.onConsole = watcherConsole;
+                mWatcher.onException = watcherException;
+                mWatcher.onCreated = watcherCreated;
+                mWatcher.onDeleted = watcherDeleted;
+                mWatcher.onLost = watcherLost;
                 mWatcher.Start();
                 delegateSet(SOLNOTECFile.Exists(mDirectory, mFileName));
             }
@@ -169,7 +169,7 @@ namespace SOLNOTEC.Support
             {
                 return;
             }
-            lock (mFlag)
+            lock (mFlagLock)
             {
                 if (set == isSet)
                 {
@@ -194,7 +194,7 @@ namespace SOLNOTEC.Support
         /// <param name="message">
         /// Message to output to the console log.
         /// </param>
-        private void setFlag(string message)
+        private void watcherConsole(string message)
         {
             onConsole?.Invoke(message);
         }
@@ -211,7 +211,7 @@ namespace SOLNOTEC.Support
         /// <param name="ex">
         /// Exception.
         /// </param>
-        private void setFlag(string message, Exception ex)
+        private void watcherException(string message, Exception ex)
         {
             onException?.Invoke(message, ex);
         }
@@ -222,7 +222,7 @@ namespace SOLNOTEC.Support
         /// <param name="message">
         /// SOLNOTECFileEvent.
         /// </param>
-        private void setFlag(SOLNOTECFileEvent message)
+        private void watcherCreated(SOLNOTECFileEvent message)
         {
             delegateSet(true);
         }
@@ -233,7 +233,7 @@ namespace SOLNOTEC.Support
         /// <param name="message">
         /// SOLNOTECFileEvent.
         /// </param>
-        private void delegateSet(SOLNOTECFileEvent message)
+        private void watcherDeleted(SOLNOTECFileEvent message)
         {
             delegateSet(false);
         }
@@ -241,7 +241,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Watcher onLost
         /// </summary>
-        private void setFlag()
+        private void watcherLost()
         {
             delegateSet(SOLNOTECFile.Exists(mDirectory, mFileName));
         }
