@@ -139,10 +139,10 @@ namespace SOLNOTEC.Support
  
                 foreach (var sub in Directory.GetDirectories(dir))
                 {
-                    var i = new DirectoryInfo(sub);
-                    if ((i.Attributes & FileAttributes.ReparsePoint) != 0) continue;
+                    var info = new DirectoryInfo(sub);
+                    if ((info.Attributes & FileAttributes.ReparsePoint) != 0) continue;
  
-                    if (is_accepted(i.Name))
+                    if (is_accepted(info.Name))
                         raise(create_event(SOLNOTECFileChange.Created, sub, true));
  
                     walk(sub, depth + 1);
@@ -172,11 +172,11 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke("renamed: " + e.OldFullPath + " -> " + e.FullPath);
  
-            bool wasStatic = is_accepted(e.OldName);
-            bool isStatic  = is_accepted(e.Name);
+            bool wasAccepted = is_accepted(e.OldName);
+            bool isAccepted  = is_accepted(e.Name);
             bool dir       = Directory.Exists(e.FullPath);
  
-            if (wasStatic && isStatic)
+            if (wasAccepted && isAccepted)
             {
                 var ev = create_event(
                             SOLNOTECFileChange.Renamed,
@@ -190,15 +190,15 @@ namespace SOLNOTEC.Support
                 return;
             }
  
-            if (wasStatic)
+            if (wasAccepted)
                 raise(create_event(SOLNOTECFileChange.Deleted,
                                   e.OldFullPath, false));
  
-            if (isStatic)
+            if (isAccepted)
                 raise(create_event(SOLNOTECFileChange.Created,
                                   e.FullPath, dir));
  
-            if (dir && fsubs && !wasStatic)
+            if (dir && fsubs && !wasAccepted)
                 walk(e.FullPath, 0);
         }
  
