@@ -58,7 +58,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Worker thread that services "mClient" while listening.
         /// </summary>
-        private Thread mListenTask;
+        private Thread mListenThread;
 
         /// <summary>
         /// Flag for maintaining the listening while loop.
@@ -120,15 +120,15 @@ namespace SOLNOTEC.Support
                 client.ExclusiveAddressUse = false;
                 client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 client.Client.Bind(new IPEndPoint(IPAddress.Any, mPort));
-                // Serialize with reads of mClient; task captures the socket
+                // Serialize with reads of mClient; thread captures the socket
                 // created for this listen session.
                 lock (mListenerLock)
                 {
                     mClient = client;
                 }
                 mListening = true;
-                mListenTask = new Thread(() => { listenData(client); }) { IsBackground = true, Name = string.Format("SOLNOTEC-Broadcast-{0}", mPort) };
-                mListenTask.Start();
+                mListenThread = new Thread(() => { listenData(client); }) { IsBackground = true, Name = string.Format("SOLNOTEC-Broadcast-{0}", mPort) };
+                mListenThread.Start();
             }
             // Otherwise exception reporting.
             catch (Exception ex)
@@ -179,10 +179,10 @@ namespace SOLNOTEC.Support
                     client?.Close();
                 }
                 catch { }
-                var task = mListenTask;
-                mListenTask = null;
+                var thread = mListenThread;
+                mListenThread = null;
                 // Wait briefly for the worker to exit.
-                if (task != null && !ReferenceEquals(task, Thread.CurrentThread) && task.IsAlive && !task.Join(1500))
+                if (thread != null && !ReferenceEquals(thread, Thread.CurrentThread) && thread.IsAlive && !thread.Join(1500))
                 {
                     onConsole?.Invoke("Listen thread did not exit within timeout");
                 }
