@@ -297,9 +297,9 @@ namespace SOLNOTEC.SDK
             addBoolean("ADD_ONLY_ROOM_SCREEN", "ADD_ONLY_ROOM_SCREEN", "ADD_ONLY_ROOM_SCREEN_DESC", onlyTile);
         }
 
-        public void addFeedback(bool click = false)
+        public void addFeedback(bool feedback = false)
         {
-            addBoolean("IL.ADD_FEEDBACK", "IL.ADD_FEEDBACK", "IL.ADD_FEEDBACK_DESCRIPTION", click);
+            addBoolean("IL.ADD_FEEDBACK", "IL.ADD_FEEDBACK", "IL.ADD_FEEDBACK_DESCRIPTION", feedback);
         }
 
         public void addAuto(string text, bool auto = false)
