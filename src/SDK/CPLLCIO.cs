@@ -544,7 +544,7 @@ namespace SOLNOTEC.SDK
 
                 ddcc.NotifyValuesChanged(new List<KeyValuePair<string, DriverEntityValue?>>
                 {
-                    new KeyValuePair<string, DriverEntityValue?>(key, SOLNOTECEntityConvert.toValue((object) value))
+                    new KeyValuePair<string, DriverEntityValue?>(key, SOLNOTECEntityConvert.toValue(value))
                 });
             }
             catch (Exception ex) {
@@ -961,7 +961,7 @@ namespace SOLNOTEC.SDK
 
         public long getLong(string key)
         {
-            return this.attributes.ContainsKey(key) ? ((SOLNOTECAttribute<long>) this.attributes[key]).Value : (long) 0;
+            return this.attributes.ContainsKey(key) ? ((SOLNOTECAttribute<long>) this.attributes[key]).Value : 0;
         }
 
         public bool getBool(string key )
