@@ -197,8 +197,8 @@ namespace SOLNOTEC.Support {
                 socket = session?.Socket;
             }
 
-		string _state = (socket == null) ? "null socket" : socket.State.ToString();
-            onConsole?.Invoke($"SOLNOTECSimpleWebSocketClient.Send() state={_state}, message={message}");
+		string state = (socket == null) ? "null socket" : socket.State.ToString();
+            onConsole?.Invoke($"SOLNOTECSimpleWebSocketClient.Send() state={state}, message={message}");
             if (socket == null || socket.State != WebSocketState.Open) {
                 onConsole?.Invoke($"SOLNOTECSimpleWebSocketClient.Send() ignoring; socket is null or not open.");
                 if (session == null && !_disposed && !string.IsNullOrEmpty(_url)) Open();
