@@ -367,7 +367,7 @@ namespace SOLNOTEC.Support
             // Check for zero.
             if (percentage <= 0)
             {
-                return 0;
+                return Crestron0Percent;
             }
             // Check for 100 percent.
             if (percentage >= 100)
