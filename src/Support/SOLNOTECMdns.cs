@@ -228,7 +228,7 @@ namespace SOLNOTEC.Support
                                     string text = Encoding.UTF8.GetString(
                                         buffer,
                                         at,
-                                        Math.Min((int)size, data + length - at));
+                                        Math.Min(size, data + length - at));
                                     int split = text.IndexOf('=');
                                     at += size;
 
