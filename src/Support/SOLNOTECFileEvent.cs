@@ -1,5 +1,5 @@
 using System;
-using SOLNOTECFileChange = System.IO.WatcherChangeTypes;
+using System.IO;
 
 /*=============================================================================
   Module    : SOLNOTECFileEvent.cs
@@ -14,7 +14,7 @@ namespace SOLNOTEC.Support
     /// </summary>
     public class SOLNOTECFileEvent
     {
-        SOLNOTECFileChange mChange;
+        WatcherChangeTypes mChange;
         string mFullPath;
         string mRelativePath;
         string mFolder;
@@ -32,7 +32,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Get or Set Change.
         /// </summary>
-        public SOLNOTECFileChange change
+        public WatcherChangeTypes change
         {
             get { return mChange; }
             set { mChange = value; }
@@ -118,7 +118,7 @@ namespace SOLNOTEC.Support
         /// </returns>
         public override string ToString()
         {
-            if (change == SOLNOTECFileChange.Renamed)
+            if (change == WatcherChangeTypes.Renamed)
             {
                 return string.Format("{0} {1} -> {2}", change, oldRelativePath, relativePath);
             }

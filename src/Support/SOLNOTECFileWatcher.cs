@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using SOLNOTECFileChange = System.IO.WatcherChangeTypes;
  
 namespace SOLNOTEC.Support
 {
@@ -120,7 +119,7 @@ namespace SOLNOTEC.Support
             bool isDir = Directory.Exists(e.FullPath);
  
             if (is_accepted(e.Name))
-                raise(create_event(SOLNOTECFileChange.Created, e.FullPath, isDir));
+                raise(create_event(WatcherChangeTypes.Created, e.FullPath, isDir));
  
             if (isDir && fsubs)
                 walk(e.FullPath, 0);
@@ -135,7 +134,7 @@ namespace SOLNOTEC.Support
             {
                 foreach (var file in Directory.GetFiles(dir))
                     if (is_accepted(Path.GetFileName(file)))
-                        raise(create_event(SOLNOTECFileChange.Created, file, false));
+                        raise(create_event(WatcherChangeTypes.Created, file, false));
  
                 foreach (var sub in Directory.GetDirectories(dir))
                 {
@@ -143,7 +142,7 @@ namespace SOLNOTEC.Support
                     if ((info.Attributes & FileAttributes.ReparsePoint) != 0) continue;
  
                     if (is_accepted(info.Name))
-                        raise(create_event(SOLNOTECFileChange.Created, sub, true));
+                        raise(create_event(WatcherChangeTypes.Created, sub, true));
  
                     walk(sub, depth + 1);
                 }
@@ -158,14 +157,14 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke("changed: " + e.FullPath);
             if (!is_accepted(e.Name)) return;
             if (Directory.Exists(e.FullPath)) return;//ignore...
-            raise(create_event(SOLNOTECFileChange.Changed, e.FullPath, false));
+            raise(create_event(WatcherChangeTypes.Changed, e.FullPath, false));
         }
  
         private void handle_deleted(FileSystemEventArgs e)
         {
             onConsole?.Invoke("deleted: " + e.FullPath);
             if (!is_accepted(e.Name)) return;
-            raise(create_event(SOLNOTECFileChange.Deleted, e.FullPath, false));
+            raise(create_event(WatcherChangeTypes.Deleted, e.FullPath, false));
         }
  
         private void handle_renamed(RenamedEventArgs e)
@@ -179,7 +178,7 @@ namespace SOLNOTEC.Support
             if (wasAccepted && isAccepted)
             {
                 var ev = create_event(
-                            SOLNOTECFileChange.Renamed,
+                            WatcherChangeTypes.Renamed,
                             e.FullPath, dir);
  
                 ev.oldFullPath = e.OldFullPath;
@@ -191,11 +190,11 @@ namespace SOLNOTEC.Support
             }
  
             if (wasAccepted)
-                raise(create_event(SOLNOTECFileChange.Deleted,
+                raise(create_event(WatcherChangeTypes.Deleted,
                                   e.OldFullPath, false));
  
             if (isAccepted)
-                raise(create_event(SOLNOTECFileChange.Created,
+                raise(create_event(WatcherChangeTypes.Created,
                                   e.FullPath, dir));
  
             if (dir && fsubs && !wasAccepted)
@@ -221,10 +220,10 @@ namespace SOLNOTEC.Support
                     onEvent?.Invoke(ev);
                     switch (ev.change)
                     {
-                        case SOLNOTECFileChange.Created: onCreated?.Invoke(ev); break;
-                        case SOLNOTECFileChange.Changed: onChanged?.Invoke(ev); break;
-                        case SOLNOTECFileChange.Deleted: onDeleted?.Invoke(ev); break;
-                        case SOLNOTECFileChange.Renamed: onRenamed?.Invoke(ev); break;
+                        case WatcherChangeTypes.Created: onCreated?.Invoke(ev); break;
+                        case WatcherChangeTypes.Changed: onChanged?.Invoke(ev); break;
+                        case WatcherChangeTypes.Deleted: onDeleted?.Invoke(ev); break;
+                        case WatcherChangeTypes.Renamed: onRenamed?.Invoke(ev); break;
                     }
                 }
                 catch (Exception ex)
@@ -235,7 +234,7 @@ namespace SOLNOTEC.Support
         }
  
         private SOLNOTECFileEvent
-        create_event(SOLNOTECFileChange c,string full,bool dir)
+        create_event(WatcherChangeTypes c,string full,bool dir)
         {
             onConsole?.Invoke($"create_event {c} full={full}");
             string rel  = trim_root(full);
