@@ -27,12 +27,12 @@ namespace SOLNOTEC.SDK.Extension {
         protected CPLLCSDKDeviceSettings settings;
         private int elementId;
         private string elementType;
-        private bool flag1;
+        private bool isList;
         private int index;
         private bool testing;
-        private bool flag2;
-        private bool flag3;
-        private bool flag4;
+        private bool hasEvents;
+        private bool initialized;
+        private bool hasActions;
         private bool flag5;
         private string prefix = "solnotecSDKextensionUI_"; // Prefix for UI element ids
         private bool visibleSupported = true; // Control if it supports visible
@@ -49,18 +49,18 @@ namespace SOLNOTEC.SDK.Extension {
         internal void setElementId(int b) { elementId = b; }
         internal string getElementType() { return elementType; }
         internal void setElementType(string b) { elementType = b; }
-        internal bool getFlag1() { return flag1; }
-        internal void setFlag1(bool b) { flag1 = b; }
+        internal bool getIsList() { return isList; }
+        internal void setIsList(bool b) { isList = b; }
         internal int getIndex() { return index; }
         internal void setIndex(int b) { index = b; }
         internal bool getTesting() { return testing; }
         internal void setTesting(bool b) { testing = b; }
-        internal bool getFlag2() { return flag2; }
-        internal void setFlag2(bool b) { flag2 = b; }
-        internal bool getFlag3() { return flag3; }
-        internal void setFlag3(bool b) { flag3 = b; }
-        internal bool getFlag4() { return flag4; }
-        internal void setFlag4(bool b) { flag4 = b; }
+        internal bool getHasEvents() { return hasEvents; }
+        internal void setHasEvents(bool b) { hasEvents = b; }
+        internal bool getInitialized() { return initialized; }
+        internal void setInitialized(bool b) { initialized = b; }
+        internal bool getHasActions() { return hasActions; }
+        internal void setHasActions(bool b) { hasActions = b; }
         internal bool getFlag5() { return flag5; }
         internal void setFlag5(bool b) { flag5 = b; }
         public const string sfLabel = "L";

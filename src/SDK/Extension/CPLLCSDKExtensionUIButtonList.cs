@@ -295,10 +295,10 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         protected void select(CPLLCSDKExtensionUIButton button) {
-            onConsole?.Invoke(string.Format("{0} --> [{1}] [select] index = {2} hasEvents = {3}", Id, getElementType(), button.Value.index, getFlag2()));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [select] index = {2} hasEvents = {3}", Id, getElementType(), button.Value.index, getHasEvents()));
             Last = button.Value.index;
             storeSaved<long>(ioSave, Last + 1);
-            if (getFlag2())
+            if (getHasEvents())
                 raisePressed(Last);
             onStateChanged?.Invoke(button.Value.icon, button.Value.text);
         }
@@ -340,7 +340,7 @@ namespace SOLNOTEC.SDK.Extension {
                 if (button.Value.active)
                     addEvent(prSelect(index), "Pressed " + button.Value.text);
             }
-            setFlag2(true);
+            setHasEvents(true);
         }
 
         #endregion

@@ -32,7 +32,7 @@ namespace SOLNOTEC.SDK.Extension
             setSettings(settings);
             setElementType(settings.coverType);
             setElementId(id);
-            setFlag1(isList);
+            setIsList(isList);
             Prefix = "UIH.";
             this.device = device;
             prompts = new CPLLCSDKExtensionUIPrompts(this.owner, getBaseDevice(), settings, id, false);
@@ -372,7 +372,7 @@ namespace SOLNOTEC.SDK.Extension
             lstSwing?.initializeUI();
             lstSmart?.initializeUI();
             sync?.setButton("fad fa-sync", "fad fa-sync");
-            setFlag3(true);
+            setInitialized(true);
         }
 
         public override void updateDeviceValues()
@@ -390,7 +390,7 @@ namespace SOLNOTEC.SDK.Extension
         public override void updateUI(bool visible = true, bool enabled = true)
         {
             onConsole?.Invoke(this.Id + "." + this.getElementType() + ".updateUI()" + CPLLCSDKUIX.cEOL);
-            if (!getFlag3())
+            if (!getInitialized())
             {
                 initializeUI();
             }

@@ -54,7 +54,7 @@ namespace SOLNOTEC.SDK.Extension {
 					addEvent(createEventUnpressed(idx), button.Value.text + " unselected");
 				}
 			}
-			setFlag2(true);
+			setHasEvents(true);
 		}
 
 		protected override void raisePressed(int index) {

@@ -36,8 +36,8 @@ namespace SOLNOTEC.SDK.Extension {
 			setElementType(type);
 			setElementId(id);
 			setIndex(Math.Max(0, maximum));
-			setFlag4(hasAction);
-			setFlag2(hasAction);
+			setHasActions(hasAction);
+			setHasEvents(hasAction);
 			Prefix = "btnsStatus";
 			Maximum = getIndex();
 			for (int i = 0; i < getIndex(); ++i) {
@@ -79,8 +79,8 @@ namespace SOLNOTEC.SDK.Extension {
 			}
 		}
 		public override void establishActions() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishActions {1} - {2}", new object[] { Id, GetType().Name, getFlag4() }));
-			if (!getFlag4()) return; 
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishActions {1} - {2}", new object[] { Id, GetType().Name, getHasActions() }));
+			if (!getHasActions()) return; 
 			foreach (var button in Buttons) {
 				button.establishActions();
 			}
@@ -90,8 +90,8 @@ namespace SOLNOTEC.SDK.Extension {
 			onButtonPressed?.Invoke(index);
 		}
 		public override void establishEvents() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishEvents {1} - {2}", new object[] { Id, GetType().Name, getFlag2() }));
-			if (!getFlag2()) return;
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishEvents {1} - {2}", new object[] { Id, GetType().Name, getHasEvents() }));
+			if (!getHasEvents()) return;
 			foreach (var button in Buttons) {
 				button.establishEvents();
 			}

@@ -161,7 +161,7 @@ namespace SOLNOTEC.SDK.Extension
             setElementId(id);
 
             // set the is list state
-            setFlag1(isList);
+            setIsList(isList);
 
             // set the always trigger
             this.alwaysTrigger = alwaysTrigger;
@@ -377,7 +377,7 @@ namespace SOLNOTEC.SDK.Extension
             if (!settings.promptFields) { return; }
 
             // add the open/close and stop name variables
-            if (!getFlag1())
+            if (!getIsList())
             {
                 string label = CPLLCIO.checkTranslation(settings.uiTitle);
                 owner.nd.addString(nameLabel(), "Device Title", "Enter the name of the device that will be displayed to the user", label);
@@ -418,7 +418,7 @@ namespace SOLNOTEC.SDK.Extension
             if (!settings.promptFields) { return; }
 
             // set the simple prompts. If the device is a list the name is always registered by the user
-            if (!getFlag1())
+            if (!getIsList())
             {
                 settings.uiTitle = owner.nd.getString(nameLabel());
                 settings.coverType = settings.uiTitle;
@@ -786,7 +786,7 @@ namespace SOLNOTEC.SDK.Extension
                 openButton.establishEvents();
 
                 // alert the UI action was changed
-                setFlag2(true);
+                setHasEvents(true);
             }
             catch (Exception error)
             {
@@ -799,7 +799,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private bool WasUpdated(int sequence)
         {
-            bool onchange = getFlag2() && (lastSequence != sequence || alwaysTrigger);
+            bool onchange = getHasEvents() && (lastSequence != sequence || alwaysTrigger);
             lastSequence = sequence;
             return onchange;
         }
@@ -898,7 +898,7 @@ namespace SOLNOTEC.SDK.Extension
             openButton.updateUI(Open.active, (Value || wasStopped) && !isMoving);
 
             // set the name. This might need to be deactivated
-            if (!getFlag1()) { this.setProperty("name", settings.uiTitle); }
+            if (!getIsList()) { this.setProperty("name", settings.uiTitle); }
 
             // initialize the misc values
             this.setProperty("icon", getIcon());

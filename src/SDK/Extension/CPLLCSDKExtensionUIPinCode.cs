@@ -682,7 +682,7 @@ namespace SOLNOTEC.SDK.Extension
 
             this.addEvent("pc.event.off", name + "-Off");
             this.addEvent("pc.event.on", name + "-On");
-            this.setFlag2(true);
+            this.setHasEvents(true);
         }
         #endregion
 
@@ -742,7 +742,7 @@ namespace SOLNOTEC.SDK.Extension
             this.onPinCodeUpdate.setButton("Update", "Update Pin Code");
             this.onPinCodeCancel.setButton("Cancel", "Cancel");
 
-            this.setFlag3(true);
+            this.setInitialized(true);
         }
 
         public override void updateUI(bool visible = true, bool enabled = true)
@@ -754,11 +754,11 @@ namespace SOLNOTEC.SDK.Extension
                                                  this.NameBase,               // string
                                                  visible,                     // boolean
                                                  enabled,                     // boolean
-                                                 this.getFlag3()     // boolean
+                                                 this.getInitialized()     // boolean
             ));
             //------------------------------
 
-            if (!this.getFlag3())
+            if (!this.getInitialized())
             {
                 this.initializeUI();
             }

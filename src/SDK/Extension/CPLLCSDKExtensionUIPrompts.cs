@@ -14,7 +14,7 @@ namespace SOLNOTEC.SDK.Extension
             this.setSettings(settings);
             this.setElementType(this.settings.coverType);
             this.setElementId(id);
-            this.setFlag1(isList);
+            this.setIsList(isList);
 
             // Save internal
             this.Prefix = "PS-";
@@ -53,11 +53,11 @@ namespace SOLNOTEC.SDK.Extension
             this.onConsole?.Invoke(String.Format("UI[{0}].{1}.establishAttributes() | isList={2}", // string
                                                  this.Id,                    // int
                                                  this.NameBase,              // string
-                                                 this.getFlag1()         // boolean
+                                                 this.getIsList()         // boolean
             ));
             //------------------------------
 
-            if (this.getFlag1())
+            if (this.getIsList())
             {
                 if (this.settings.promptClick)
                 {

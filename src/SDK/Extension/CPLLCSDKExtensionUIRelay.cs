@@ -42,7 +42,7 @@ namespace SOLNOTEC.SDK.Extension
             setSettings(settings);
             setElementType(settings.coverType);
             setElementId(id);
-            setFlag1(isList);
+            setIsList(isList);
             _alwaysTrigger = alwaysTrigger;
 
             Prefix = "R";
@@ -142,7 +142,7 @@ namespace SOLNOTEC.SDK.Extension
         private string mrIcon { get { return pr("Icon"); } }
         private string FB { get { return pr("FB"); } }
         private string FBm { get { return pr("FBm"); } }
-        private bool titleIsProtected { get { return getFlag1(); } } // a list element keeps the title of its owner
+        private bool titleIsProtected { get { return getIsList(); } } // a list element keeps the title of its owner
 
         private string mrFeedback
         {
@@ -424,7 +424,7 @@ namespace SOLNOTEC.SDK.Extension
             ceOff.triggerOnPress = false; // doOff raises the event, once
             ceOff.establishEvents();
 
-            setFlag2(true);
+            setHasEvents(true);
         }
 
         private void doOn()
@@ -433,7 +433,7 @@ namespace SOLNOTEC.SDK.Extension
 
             if ((( mode != 1 ) || ( alwaysTrigger )))
             {
-                if (getFlag2()) ceOn.triggerEvent();
+                if (getHasEvents()) ceOn.triggerEvent();
             }
 
             mode = 1;
@@ -444,7 +444,7 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke($"{Id}: {getElementType()}.doOff()");
             if ((( mode != 2 ) || ( alwaysTrigger )))
             {
-                if (getFlag2()) ceOff.triggerEvent();
+                if (getHasEvents()) ceOff.triggerEvent();
             }
             mode = 2;
         }
@@ -473,13 +473,13 @@ namespace SOLNOTEC.SDK.Extension
 
             if (hasMirror) base.setProperty(mrFeedback, getFB());
 
-            setFlag3(true);
+            setInitialized(true);
         }
 
         public override void updateUI(bool visible = true, bool enabled = true)
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.updateUI() [{Value} {settings.uiTitle}]");
-            if (getFlag3() == false) initializeUI();
+            if (getInitialized() == false) initializeUI();
 
             ceOn.updateUI(On.active, ((false == isWaiting) && (false == Value)));
             ceOff.updateUI(Off.active, ((false == isWaiting) && (true == Value)));

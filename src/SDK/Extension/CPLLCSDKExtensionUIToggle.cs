@@ -38,7 +38,7 @@ namespace SOLNOTEC.SDK.Extension
       this.settings = settings;
       setElementType(settings.coverType);
       setElementId(id);
-      setFlag1(isList);
+      setIsList(isList);
       Prefix = "Toggle";
       this._on = on;
       this._off = off;
@@ -470,12 +470,12 @@ namespace SOLNOTEC.SDK.Extension
       Relay.initializeUI();
       AutoClose.initializeUI();
       Feedback.initializeUI();
-      setFlag3(true);
+      setInitialized(true);
     }
     public override void updateUI(bool visible = true, bool enabled = true)
     {
       onConsole?.Invoke(string.Format("{0} {1} updateUI()... ({2})", Id, Title, Value));
-      if (!getFlag3())
+      if (!getInitialized())
       {
         initializeUI();
       }

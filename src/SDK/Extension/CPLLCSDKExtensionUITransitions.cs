@@ -16,7 +16,7 @@ namespace SOLNOTEC.SDK.Extension
       this.settings = settings;
       setElementType(settings.coverType);
       setElementId(id);
-      setFlag1(isList);
+      setIsList(isList);
       Prefix = "Transition";
     }
     #endregion

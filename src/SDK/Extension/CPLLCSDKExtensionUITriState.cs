@@ -395,7 +395,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             using (((BaseDriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                if (this.getFlag1())
+                if (this.getIsList())
                 {
                     CPLLCSDKExtensionUIButton cpllcsdkUiextensionButton = Button;
                     if (cpllcsdkUiextensionButton == null)
@@ -513,12 +513,12 @@ namespace SOLNOTEC.SDK.Extension
             this.getFeedbackUI().initializeUI();
             this.getOpenTilt()?.initializeUI();
             this.getCloseTilt()?.initializeUI();
-            this.setFlag3(true);
+            this.setInitialized(true);
         }
         public override void updateUI(Boolean visible = true, Boolean enabled = true)
         {
             this.onConsole?.Invoke(String.Format("{0} --> [{1}] [updateUI] value = {2} isMoving = {3}", this.Id, this.getElementType(), this.Value, this.getOCS().isMoving));
-            if (!this.getFlag3())
+            if (!this.getInitialized())
             {
                 this.initializeUI();
             }
