@@ -28,7 +28,7 @@ namespace SOLNOTEC.SDK.Extension {
         private int elementId;
         private string elementType;
         private bool isList;
-        private int index;
+        private int itemCount;
         private bool testing;
         private bool hasEvents;
         private bool initialized;
@@ -51,8 +51,8 @@ namespace SOLNOTEC.SDK.Extension {
         internal void setElementType(string b) { elementType = b; }
         internal bool getIsList() { return isList; }
         internal void setIsList(bool b) { isList = b; }
-        internal int getIndex() { return index; }
-        internal void setIndex(int b) { index = b; }
+        internal int getItemCount() { return itemCount; }
+        internal void setItemCount(int b) { itemCount = b; }
         internal bool getTesting() { return testing; }
         internal void setTesting(bool b) { testing = b; }
         internal bool getHasEvents() { return hasEvents; }

@@ -54,7 +54,7 @@ namespace SOLNOTEC.SDK.Extension {
             setSettings(owner?.Settings);
             setElementType(type);
             setElementId(id);
-            setIndex(Math.Max(0, Math.Min(number, cLimit)));
+            setItemCount(Math.Max(0, Math.Min(number, cLimit)));
 
             Item = item.Trim();
             cIchain = CPLLCSDKUIX.uiRemoveSpaces(Item);
@@ -68,7 +68,7 @@ namespace SOLNOTEC.SDK.Extension {
             hasVisible = false;
             hasEnable = false;
 
-            for (int i = 0; i < getIndex(); i++)
+            for (int i = 0; i < getItemCount(); i++)
                 Buttons.Add(new CPLLCSDKExtensionUIButton(getOwner(), ioText(i), id + i, new CPLLCSDKUIXButton { index = i }) {
                     hasSequence = false,
                     hasEvent = false,
@@ -184,7 +184,7 @@ namespace SOLNOTEC.SDK.Extension {
             _items.Clear();
             if (items == null)
                 return;
-            foreach (string[] item in items.Take(getIndex()))
+            foreach (string[] item in items.Take(getItemCount()))
                 _items.Add(item ?? new string[] { });
         }
 
@@ -215,7 +215,7 @@ namespace SOLNOTEC.SDK.Extension {
             onConsole?.Invoke(Id + " --> [" + getElementType() + "] [establishAttributes]");
 
             if (!fromDevice)
-                for (int i = 0; i < getIndex(); i++)
+                for (int i = 0; i < getItemCount(); i++)
                     addParameters(ioText(i), ioLabel(i), Parameters, Example);
             addSaved<long>(ioSave, 0);
         }

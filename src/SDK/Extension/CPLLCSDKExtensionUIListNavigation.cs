@@ -24,11 +24,11 @@ namespace SOLNOTEC.SDK.Extension {
 			setOwner(owner);
 			setElementType(type);
 			setElementId(id);
-			setIndex(Math.Max(0, number));
+			setItemCount(Math.Max(0, number));
 			Prefix = "btnsNav";
 			hasVisible = false;
 			hasEnable = false;
-			for (int i = 0; i < getIndex(); ++i) {
+			for (int i = 0; i < getItemCount(); ++i) {
 				CPLLCSDKUIXButton button = new CPLLCSDKUIXButton {
 					index = i,
 					icon = @"img-002",

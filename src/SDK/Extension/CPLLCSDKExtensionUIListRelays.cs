@@ -36,20 +36,20 @@ namespace SOLNOTEC.SDK.Extension {
 			setSettings(owner?.Settings);
 			setElementType(type);
 			setElementId(id);
-			setIndex(Math.Max(0, Math.Min(number, cLimit)));
+			setItemCount(Math.Max(0, Math.Min(number, cLimit)));
 			_Item = item.Trim();
 			_IOVarName = CPLLCSDKUIX.uiRemoveSpaces(_Item);
 			_IOBase = string.Format("snip{0}{1}", Char.ToLowerInvariant(_IOVarName[0]), _IOVarName.Substring(1));
 			Prefix = "btnsRelay";
 			hasVisible = false;
 			hasEnable = false;
-			_States = new bool?[getIndex()];
-			_Available = Enumerable.Repeat(true, getIndex()).ToArray();
+			_States = new bool?[getItemCount()];
+			_Available = Enumerable.Repeat(true, getItemCount()).ToArray();
 			_Selector = new CPLLCSDKExtensionUIActionSelector(owner, _Item, id + cLimit, _Item);
 			_Selector.addChoice("Switch On", null);
 			_Selector.addChoice("Switch Off", null);
 			_Selector.addChoice("Cycle Power", null);
-			_List = new CPLLCSDKExtensionUIListStatusButton(owner, _Item, id, getIndex(), true, true);
+			_List = new CPLLCSDKExtensionUIListStatusButton(owner, _Item, id, getItemCount(), true, true);
 			foreach (var button in _List.Buttons) {
 				button.hasSequence = false;
 				button.hasEvent = false;
@@ -125,7 +125,7 @@ namespace SOLNOTEC.SDK.Extension {
 		}
 		public void setDefaultName(int index, string name) {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.setDefaultName {1} - {2} {3}", new object[] { Id, GetType().Name, index, name }));
-			if (index < 0 || index >= getIndex() || string.IsNullOrWhiteSpace(name)) return;
+			if (index < 0 || index >= getItemCount() || string.IsNullOrWhiteSpace(name)) return;
 			_Defaults[index] = name.Trim();
 		}
 		public void clearDefaultNames() {
@@ -136,15 +136,15 @@ namespace SOLNOTEC.SDK.Extension {
 			return _Indices.Count(index => _States[index] == true && _Available[index]);
 		}
 		public override void establishAttributes() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.establishAttributes {1} - {2}", new object[] { Id, GetType().Name, getIndex() }));
-			for (int i = 0; i < getIndex(); ++i) getOwner().nd.addString(ioText(i), ioLabel(i), "Name of the relay", string.Empty, false, false);
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.establishAttributes {1} - {2}", new object[] { Id, GetType().Name, getItemCount() }));
+			for (int i = 0; i < getItemCount(); ++i) getOwner().nd.addString(ioText(i), ioLabel(i), "Name of the relay", string.Empty, false, false);
 		}
 		public override void retrieveAttributes() {
 			onConsole?.Invoke(Id + " CPLLCSDKExtensionUIListRelays.retrieveAttributes " + GetType().Name + "");
 			_Names.Clear();
 			_Indices.Clear();
 			var values = new List<Crestron.DeviceDrivers.EntityModel.Data.DriverEntityAvailableValue>();
-			for (int index = 0; index < getIndex(); ++index) {
+			for (int index = 0; index < getItemCount(); ++index) {
 				var letter = getOwner().nd.getString(ioText(index))?.Trim() ?? string.Empty;
 				string pending;
 				if (letter == string.Empty && _Defaults.TryGetValue(index, out pending)) letter = pending;
@@ -204,7 +204,7 @@ namespace SOLNOTEC.SDK.Extension {
 		}
 		public override void establishEvents() {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.establishEvents {1} - {2}", new object[] { Id, GetType().Name, Count }));
-			for (int i = 0; i < getIndex(); ++i) {
+			for (int i = 0; i < getItemCount(); ++i) {
 				removeEvent(createEventOn(i));
 				removeEvent(createEventOff(i));
 				if (!isNamed(i)) continue;
@@ -228,7 +228,7 @@ namespace SOLNOTEC.SDK.Extension {
 		}
 		public void setState(int index, bool on, bool available = true) {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.setState {1} - {2} {3} {4}", new object[] { Id, GetType().Name, index, on, available }));
-			if (index < 0 || index >= getIndex()) return;
+			if (index < 0 || index >= getItemCount()) return;
 			var previous = _States[index];
 			_States[index] = on;
 			_Available[index] = available;

@@ -35,12 +35,12 @@ namespace SOLNOTEC.SDK.Extension {
 			setSettings(owner?.Settings);
 			setElementType(type);
 			setElementId(id);
-			setIndex(Math.Max(0, maximum));
+			setItemCount(Math.Max(0, maximum));
 			setHasActions(hasAction);
 			setHasEvents(hasAction);
 			Prefix = "btnsStatus";
-			Maximum = getIndex();
-			for (int i = 0; i < getIndex(); ++i) {
+			Maximum = getItemCount();
+			for (int i = 0; i < getItemCount(); ++i) {
 				CPLLCSDKUIXButton button = new CPLLCSDKUIXButton {
 					index = i,
 					hasAction = hasAction,
@@ -73,7 +73,7 @@ namespace SOLNOTEC.SDK.Extension {
 			}
 		}
 		public override void establishProperties() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishProperties {1} - {2}", new object[] { Id, GetType().Name, getIndex() }));
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishProperties {1} - {2}", new object[] { Id, GetType().Name, getItemCount() }));
 			foreach (var button in Buttons) {
 				button.establishProperties();
 			}

@@ -37,13 +37,13 @@ namespace SOLNOTEC.SDK.Extension
             setSettings(owner?.Settings);
             setElementType(type);
             setElementId(id);
-            setIndex(Math.Max(0, Math.Min(number, cLimit)));
+            setItemCount(Math.Max(0, Math.Min(number, cLimit)));
 
             Prefix = "SGNS";
             hasVisible = false;
             hasEnable = false;
 
-            for (int i = 0; i < getIndex(); i++)
+            for (int i = 0; i < getItemCount(); i++)
             {
                 Signals.Add(new CPLLCSDKExtensionUISignal(owner, id + i, i + 1));
             }
@@ -69,7 +69,7 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke($"{Id}: {getElementType()}.Link({isTesting})");
             base.Link(isTesting);
 
-            for (int i = 0; i < getIndex(); i++)
+            for (int i = 0; i < getItemCount(); i++)
             {
                 int index = i; // NEED to declare the incrementor correctly *outside* the closure - else it the of the lifetime of the loop and ANY call will be the LAST index of the loop...
                 var signal = Signals[i];
@@ -102,7 +102,7 @@ namespace SOLNOTEC.SDK.Extension
         #region Attributes
         public override void establishAttributes()
         {
-            onConsole?.Invoke($"{Id}: {getElementType()}.establishAttributes() COUNT: {getIndex()}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishAttributes() COUNT: {getItemCount()}");
             foreach (var exitElement in Signals) exitElement.establishAttributes();
         }
 
