@@ -8,7 +8,7 @@ namespace SOLNOTEC.SDK.Extension {
         public const int totalIDs = 1; // The number of controls used in this UI Element
         public Action onButtonPressed;
         public Action<List<string>> onButtonArgs;
-        private CPLLCSDKUIXButton Value2;
+        private CPLLCSDKUIXButton _button;
         public CPLLCSDKExtensionUIButton(ICPLLCOwner owner, string type, int id, CPLLCSDKUIXButton button) : this(owner, type ?? button.text, id, button, "solnotecSDKextensionUI_Button") {
         }
         protected CPLLCSDKExtensionUIButton(ICPLLCOwner owner, string type, int id, CPLLCSDKUIXButton button, string prefix) {
@@ -17,47 +17,47 @@ namespace SOLNOTEC.SDK.Extension {
             setElementType(type);
             setElementId(id);
             Prefix = prefix;
-            Value2 = button;
+            _button = button;
             Value.id = Id;
         }
         public CPLLCSDKUIXButton Value {
-            get { return Value2; }
-            set { Value2 = value; }
+            get { return _button; }
+            set { _button = value; }
         }
-        private bool Value3 = true;
+        private bool _usePress = true;
         public bool usePress {
-            get { return Value3; }
-            set { Value3 = value; }
+            get { return _usePress; }
+            set { _usePress = value; }
         }
-        private bool Value4= true;
+        private bool _usePressed = true;
         public bool usePressed {
-            get { return Value4; }
-            set { Value4 = value; }
+            get { return _usePressed; }
+            set { _usePressed = value; }
         }
-        private bool Value5;
+        private bool _ignoreType;
         public bool ignoreType {
-            get { return Value5; }
-            set { Value5 = value; }
+            get { return _ignoreType; }
+            set { _ignoreType = value; }
         }
-        private bool Value6;
+        private bool _useText;
         public bool useText {
-            get { return Value6; }
-            set { Value6 = value; }
+            get { return _useText; }
+            set { _useText = value; }
         }
-        private bool Value7 = true;
+        private bool _hasSequence = true;
         public bool hasSequence {
-            get { return Value7; }
-            set { Value7 = value; }
+            get { return _hasSequence; }
+            set { _hasSequence = value; }
         }
-        private bool Value8 = true;
+        private bool _hasEvent = true;
         public bool hasEvent {
-            get { return Value8; }
-            set { Value8 = value; }
+            get { return _hasEvent; }
+            set { _hasEvent = value; }
         }
-        private bool Value9 = true;
+        private bool _triggerOnPress = true;
         public bool triggerOnPress {
-            get { return Value9; }
-            set { Value9 = value; }
+            get { return _triggerOnPress; }
+            set { _triggerOnPress = value; }
         }
 
         public string prLabel { get { return pr("Label"); } }
