@@ -121,7 +121,7 @@ namespace SOLNOTEC.SDK.Extension
             addSequenceAction(atFalse, CPLLCSDKExtensionUIBase.friendlyName(Name, "set to false"), handleFalse);
             addSequenceAction(atToggle, CPLLCSDKExtensionUIBase.friendlyName(Name, "toggled"), handleToggle);
 
-            addUIAction(atSetValue, new Action(handleSetValue));
+            addUIAction(atSetValue, handleSetValue);
         }
 
         protected virtual void handleState(bool state)

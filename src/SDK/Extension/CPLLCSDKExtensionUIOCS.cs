@@ -645,7 +645,7 @@ namespace SOLNOTEC.SDK.Extension
                 transitionTimer?.Dispose();
 
                 // update the value
-                using (BatchedPropertyTransactionScope updateScope = ((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate(false))
+                using (BatchedPropertyTransactionScope updateScope = owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
                 {
                     if (skipCommand)
                     {
@@ -746,7 +746,7 @@ namespace SOLNOTEC.SDK.Extension
             isMoving = false;
 
             // update the value
-            using (BatchedPropertyTransactionScope updateScope = ((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (BatchedPropertyTransactionScope updateScope = owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 onTransitionStopped?.Invoke();
                 if (isClosing) { onTransitionStoppedClosing?.Invoke(); }

@@ -199,7 +199,7 @@ namespace SOLNOTEC.SDK.Extension
                 if (!isActive) { return; }
 
                 // update the value
-                using (BatchedPropertyTransactionScope updateScope = ((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate(false))
+                using (BatchedPropertyTransactionScope updateScope = owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
                 {
                     updateState(state);
                     updateUI();

@@ -541,7 +541,7 @@ namespace SOLNOTEC.SDK.Extension
                     // If it's single, then the value of the control needs to change, too
                     _icon = iconThermoHeat;
                     _label = labelThermoHeating;
-                    Value = (T)(useSingle ? _autoSp : _heatSp);
+                    Value = useSingle ? _autoSp : _heatSp;
 
                     setBarVisible(true, false, false);
                     break;
@@ -549,7 +549,7 @@ namespace SOLNOTEC.SDK.Extension
                     // If it's single, then the value of the control needs to change, too
                     _icon = iconThermoCool;
                     _label = labelThermoCooling;
-                    Value = (T)(useSingle ? _autoSp : _coolSp);
+                    Value = useSingle ? _autoSp : _coolSp;
 
                     setBarVisible(false, true, false);
                     break;

@@ -325,7 +325,7 @@ namespace SOLNOTEC.SDK.Extension
     }
     private void handleTimer(string b)
     {
-      using (((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate(false))
+      using (owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
       {
         if (hasUI)
         {

@@ -51,7 +51,7 @@ namespace SOLNOTEC.SDK.Extension
             this.setFeedbackUI(new CPLLCSDKExtensionUIFeedback(getOwner(), this.getBaseDevice(), this.getSettings(), id, this.getCloseButton(), (this.getOpenButton())));
             #endregion
             #region Additional Buttons
-            SOLNOTECTriStateDevice solnotecTriStateDevice = (SOLNOTECTriStateDevice)(object)this.getBaseDevice();
+            SOLNOTECTriStateDevice solnotecTriStateDevice = (SOLNOTECTriStateDevice)this.getBaseDevice();
             if (solnotecTriStateDevice.hasOpenTilt)
             {
                 this.setOpenTilt(new CPLLCSDKExtensionUIButton(getOwner(), getElementType(), id, CPLLCSDKExtensionUITriState.createTiltButton("blinds_open_01-3", "Tilt Open", "Open Tilt")) { useText = true });
@@ -281,38 +281,38 @@ namespace SOLNOTEC.SDK.Extension
                 this.getTransitions().onException = this.onException;
                 this.getOCS().onConsole = this.consoleAction;
                 this.getOCS().onException = this.onException;
-                this.getOCS().onButtonPressed = new Action(this.handleOCSButtonPressed);
-                this.getOCS().onStopPressed = new Action(this.handleStopPressed);
-                this.getOCS().onStateChanged = new Action<string, string>(this.handleStateChanged);
-                this.getOCS().onValueChanged = new Action<bool>(this.handleValueChanged);
-                this.getOCS().onTransitionStarted = new Action(this.handleTransitionStarted);
-                this.getOCS().onTransitionStoppedOpening = new Action(this.handleTransitionStoppedOpening);
-                this.getOCS().onTransitionStoppedClosing = new Action(this.handleTransitionStoppedClosing);
+                this.getOCS().onButtonPressed = this.handleOCSButtonPressed;
+                this.getOCS().onStopPressed = this.handleStopPressed;
+                this.getOCS().onStateChanged = this.handleStateChanged;
+                this.getOCS().onValueChanged = this.handleValueChanged;
+                this.getOCS().onTransitionStarted = this.handleTransitionStarted;
+                this.getOCS().onTransitionStoppedOpening = this.handleTransitionStoppedOpening;
+                this.getOCS().onTransitionStoppedClosing = this.handleTransitionStoppedClosing;
                 this.getOCS().Link(isTesting);
                 this.getOCS().setValue(this.getBaseDevice().isOn);
                 this.getAutoClose().onConsole = this.consoleAction;
                 this.getAutoClose().onException = this.onException;
-                this.getAutoClose().onButtonPressed = new Action(this.handleAutoButtonPressed);
-                this.getAutoClose().onValueChanged = new Action<long>(this.handleAutoValueChanged);
-                this.getAutoClose().onTimerExpiration = new Action(this.handleTimerExpiration);
-                this.getAutoClose().onCountDown = new Action<string>(this.handleCountDown);
+                this.getAutoClose().onButtonPressed = this.handleAutoButtonPressed;
+                this.getAutoClose().onValueChanged = this.handleAutoValueChanged;
+                this.getAutoClose().onTimerExpiration = this.handleTimerExpiration;
+                this.getAutoClose().onCountDown = this.handleCountDown;
                 this.getAutoClose().Link(isTesting);
                 this.getFeedbackUI().onConsole = this.consoleAction;
                 this.getFeedbackUI().onException = this.onException;
-                this.getFeedbackUI().onValueChanged = new Action<bool>(this.handleFeedbackChanged);
+                this.getFeedbackUI().onValueChanged = this.handleFeedbackChanged;
                 this.getFeedbackUI().Link(isTesting);
                 if (this.getOpenTilt() != null)
                 {
                     this.getOpenTilt().onConsole = this.consoleAction;
                     this.getOpenTilt().onException = this.onException;
-                    this.getOpenTilt().onButtonPressed = new Action(this.handleOpenTilt);
+                    this.getOpenTilt().onButtonPressed = this.handleOpenTilt;
                     this.getOpenTilt().Link(isTesting);
                 }
                 if (this.getCloseTilt() != null)
                 {
                     this.getCloseTilt().onConsole = this.consoleAction;
                     this.getCloseTilt().onException = this.onException;
-                    this.getCloseTilt().onButtonPressed = new Action(this.handleCloseTilt);
+                    this.getCloseTilt().onButtonPressed = this.handleCloseTilt;
                     this.getCloseTilt().Link(isTesting);
                 }
             }
@@ -393,7 +393,7 @@ namespace SOLNOTEC.SDK.Extension
         #region Clock
         private void handleCountDown(String countDown)
         {
-            using (((BaseDriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 if (this.getIsList())
                 {

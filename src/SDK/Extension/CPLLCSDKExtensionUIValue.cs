@@ -395,7 +395,7 @@ namespace SOLNOTEC.SDK.Extension
             {
                 return;
             }
-            using (((BaseDriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 this.storeValue(value);
                 onValueChanged?.Invoke(this.Value);
