@@ -394,8 +394,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void timerHandler()
         {
-            long updateCountDown = countDown();
-            countDown(updateCountDown - 1);
+            countDown(countDown() - 1);
 
             if (countDown() <= 0)
             {

@@ -34,8 +34,7 @@ namespace SOLNOTEC.SDK.Extension {
 
 		public override void restore() {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListInterlock.restore {1} - {2} {3}", new object[] { Id, GetType().Name, Last, isActive }));
-			bool wasFound = find(Last) != null;
-			if (wasFound) {
+			if (find(Last) != null) {
 				press(Last);
 			} else {
 				CPLLCSDKExtensionUIButton selection = Buttons.FirstOrDefault(b => b.Value.active);
@@ -59,8 +58,7 @@ namespace SOLNOTEC.SDK.Extension {
 
 		protected override void raisePressed(int index) {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListInterlock.raisePressed {1} - {2},{3}", new object[] { Id, GetType().Name, lastIndex, index }));
-			bool wasFound = find(lastIndex) != null;
-			if (wasFound) {
+			if (find(lastIndex) != null) {
 				if (lastIndex != index) raiseEvent(createEventUnpressed(lastIndex));
 			}
 			raiseEvent(createEventPressed(index));

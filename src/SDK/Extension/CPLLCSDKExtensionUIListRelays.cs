@@ -169,8 +169,7 @@ namespace SOLNOTEC.SDK.Extension {
 			_Selector.establishActions();
 			foreach (var command in _Commands) {
 				removeAction(caCommand(command));
-				bool hasRelays = Count > 0;
-				if (hasRelays) addSequenceAction(caCommand(command), caName(command), _IOBase, delegate (string itemName) {
+				if (Count > 0) addSequenceAction(caCommand(command), caName(command), _IOBase, delegate (string itemName) {
 					handleAction(command, itemName);
 				}, available: prValues);
 			}

@@ -259,11 +259,10 @@ namespace SOLNOTEC.SDK.Extension
         {
             this.onConsole?.Invoke($"\t\t\t{this.Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOnOff.createUI()\r" +
                               $"\t\t\t\t\t   indent: {indent}");
-            string output = CPLLCSDKUIX.uiButtonGroupBegin(indent) +
+            return CPLLCSDKUIX.uiButtonGroupBegin(indent) +
                             onButton.createUI(indent + 3) +
                             offButton.createUI(indent + 3) +
                             CPLLCSDKUIX.uiButtonGroupEnd(indent);
-            return output;
         }
 
         /// <summary>

@@ -46,7 +46,6 @@ namespace SOLNOTEC.SDK.Extension
       Button = new CPLLCSDKExtensionUIButton(owner, null, id, _navigate) { hasVisible = false, hasEnable = false };
       id++;
       Prompts = new CPLLCSDKExtensionUIPrompts(this.owner, this.device, this.settings, id, false);
-      id = id; // on-off done in relay
       Relay = new CPLLCSDKExtensionUIRelay(this.owner, this.device, this.settings, id, On, Off, false, false);
       id += 2; // relay uses 2
       AutoClose = new CPLLCSDKExtensionUIAutoClose(this.owner, this.device, this.settings, id, On, Off, false); // On is the close slot, as the tri-state passes it: the prompt reads "<name> is Off if On"

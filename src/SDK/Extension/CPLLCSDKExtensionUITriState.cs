@@ -368,12 +368,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             this.onConsole?.Invoke(String.Format("{0} --> [{1}] [handleStateChanged] isMoving = {2} value = {3}", this.Id, this.getElementType(), this.getOCS().isMoving, this.getOCS().Value));
             this.getAutoClose().updateUI(this.getSettings().hasAuto, this.getOCS().State());
-            Action<String, String> action = this.onStateChanged;
-            if (action == null)
-            {
-                return;
-            }
-            action(icon, feedback);
+            this.onStateChanged?.Invoke(icon, feedback);
         }
         #endregion
         #region Auto-Open-Close
