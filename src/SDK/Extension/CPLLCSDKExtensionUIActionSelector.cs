@@ -151,7 +151,7 @@ namespace SOLNOTEC.SDK.Extension
             for (int i = 0; i < Choices.Count; i++)
             {
                 CPLLCSDKUIXButton b = Choices[i];
-                result += CPLLCSDKUIX.uiBeginOfLine(CPLLCSDKUIX.elementButton, indent + 3) +
+                result += CPLLCSDKUIX.uiBeginOfLine(CPLLCSDKUIX.elementButton, indent + CPLLCSDKUIX.tabIndent) +
                     CPLLCSDKUIX.uiId(atChoice(i)) +
                     CPLLCSDKUIX.uiLabel(prChoice(i)) +
                     CPLLCSDKUIX.uiAction(atChoice(i)) +

@@ -421,10 +421,10 @@ namespace SOLNOTEC.SDK.Extension
         {
             if (onConsole != null) onConsole(string.Format("{0}: {1} createUI {2} {3}", Id, Name, indent, includeControlGroup));
 
-            int gIndent = includeControlGroup ? indent : indent - 3;
+            int gIndent = includeControlGroup ? indent : indent - CPLLCSDKUIX.tabIndent;
             return (includeControlGroup ? CPLLCSDKUIX.uiControlGroupBegin(gIndent) : String.Empty) +
-                pressController.createUI(gIndent + 3) +
-                pressButton.createUI(gIndent + 3) +
+                pressController.createUI(gIndent + CPLLCSDKUIX.tabIndent) +
+                pressButton.createUI(gIndent + CPLLCSDKUIX.tabIndent) +
                 (includeControlGroup ? CPLLCSDKUIX.uiControlGroupEnd(gIndent) : String.Empty);
         }
 

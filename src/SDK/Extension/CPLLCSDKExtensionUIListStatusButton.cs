@@ -100,7 +100,7 @@ namespace SOLNOTEC.SDK.Extension {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.createUI {1} - {2} {3}", new object[] { Id, GetType().Name, indent, Count }));
 			if (Count < 2) return Count == 1 ? Buttons[0].createUI(indent) : string.Empty;
 			StringBuilder builder = new StringBuilder();
-			for (int i = 0; i < Count; ++i) builder.Append(Buttons[i].createUI(indent + 3));
+			for (int i = 0; i < Count; ++i) builder.Append(Buttons[i].createUI(indent + CPLLCSDKUIX.tabIndent));
 			return CPLLCSDKUIX.uiControlGroupBegin(indent) + builder.ToString() + CPLLCSDKUIX.uiControlGroupEnd(indent);
 		}
 		public void setCount(int count) {

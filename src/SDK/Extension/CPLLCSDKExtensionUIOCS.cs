@@ -857,9 +857,9 @@ namespace SOLNOTEC.SDK.Extension
                               $"\t\t\t\t\t   indent: {indent}");
             StringBuilder sb = new StringBuilder();
             sb.Append(CPLLCSDKUIX.uiButtonGroupBegin(indent));
-            sb.Append(openButton.createUI(indent + 3));
-            sb.Append(stopButton.createUI(indent + 3));
-            sb.Append(closeButton.createUI(indent + 3));
+            sb.Append(openButton.createUI(indent + CPLLCSDKUIX.tabIndent));
+            sb.Append(stopButton.createUI(indent + CPLLCSDKUIX.tabIndent));
+            sb.Append(closeButton.createUI(indent + CPLLCSDKUIX.tabIndent));
             sb.Append(CPLLCSDKUIX.uiButtonGroupEnd(indent));
             return sb.ToString();
         }

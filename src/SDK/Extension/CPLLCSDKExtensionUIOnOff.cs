@@ -260,8 +260,8 @@ namespace SOLNOTEC.SDK.Extension
             this.onConsole?.Invoke($"\t\t\t{this.Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOnOff.createUI()\r" +
                               $"\t\t\t\t\t   indent: {indent}");
             return CPLLCSDKUIX.uiButtonGroupBegin(indent) +
-                            onButton.createUI(indent + 3) +
-                            offButton.createUI(indent + 3) +
+                            onButton.createUI(indent + CPLLCSDKUIX.tabIndent) +
+                            offButton.createUI(indent + CPLLCSDKUIX.tabIndent) +
                             CPLLCSDKUIX.uiButtonGroupEnd(indent);
         }
 

@@ -701,12 +701,12 @@ namespace SOLNOTEC.SDK.Extension
             String uiPC = CPLLCSDKUIX.uiControlGroupBegin(this.prPCVisible, 12)
                 + this.onPinCode.createUI(indent)
                 + CPLLCSDKUIX.uiButtonGroupBegin(this.prPCCVisible, 15)
-                + this.onPinCodeOk.createUI(indent + 3)
-                + this.onPinCodeConfirm.createUI(indent + 3)
+                + this.onPinCodeOk.createUI(indent + CPLLCSDKUIX.tabIndent)
+                + this.onPinCodeConfirm.createUI(indent + CPLLCSDKUIX.tabIndent)
                 + CPLLCSDKUIX.uiButtonGroupEnd(15)
                 + CPLLCSDKUIX.uiButtonGroupBegin(this.prPCUVisible, 15)
-                + this.onPinCodeUpdate.createUI(indent + 3)
-                + this.onPinCodeCancel.createUI(indent + 3)
+                + this.onPinCodeUpdate.createUI(indent + CPLLCSDKUIX.tabIndent)
+                + this.onPinCodeCancel.createUI(indent + CPLLCSDKUIX.tabIndent)
                 + CPLLCSDKUIX.uiButtonGroupEnd(15)
                 + CPLLCSDKUIX.uiControlGroupEnd(12);
 

@@ -456,8 +456,8 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke($"{Id}: {getElementType()}.createUI({indent})");
 
             string str = CPLLCSDKUIX.uiButtonGroupBegin(indent);
-            str += ceOn.createUI(indent + 3);
-            str += ceOff.createUI(indent + 3);
+            str += ceOn.createUI(indent + CPLLCSDKUIX.tabIndent);
+            str += ceOff.createUI(indent + CPLLCSDKUIX.tabIndent);
             str += CPLLCSDKUIX.uiButtonGroupEnd(indent);
 
             return str;

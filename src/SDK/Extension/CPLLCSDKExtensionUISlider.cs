@@ -63,7 +63,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.createUI({indent}) {useSegmented} {useGroup}");
 
-            int I = (useGroup) ? (indent + 3) : indent;
+            int I = (useGroup) ? (indent + CPLLCSDKUIX.tabIndent) : indent;
 
             string s = (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiBeginOfLine(UIXComponentType.Segmented, I);
             s += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiId(Id + "10");

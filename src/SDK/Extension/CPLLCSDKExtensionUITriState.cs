@@ -494,8 +494,8 @@ namespace SOLNOTEC.SDK.Extension
             if (this.getOpenTilt() != null || this.getCloseTilt() != null)
             {
                 stringBuilder.Append(CPLLCSDKUIX.uiButtonGroupBegin(indent));
-                stringBuilder.Append(getOpenTilt()?.createUI(indent + 3));
-                stringBuilder.Append(getCloseTilt()?.createUI(indent + 3));
+                stringBuilder.Append(getOpenTilt()?.createUI(indent + CPLLCSDKUIX.tabIndent));
+                stringBuilder.Append(getCloseTilt()?.createUI(indent + CPLLCSDKUIX.tabIndent));
                 stringBuilder.Append(CPLLCSDKUIX.uiButtonGroupEnd(indent));
             }
             return stringBuilder.ToString();
