@@ -41,8 +41,8 @@ namespace SOLNOTEC.SDK.Extension {
         private int _repeat;
         private string _repeatName = "repeat";
         private readonly List<string[]> _items = new List<string[]>();
-        private string cIchain;
-        private string cIpath;
+        private string itemKey;
+        private string itemParameter;
 
         #endregion
 
@@ -57,8 +57,8 @@ namespace SOLNOTEC.SDK.Extension {
             setItemCount(Math.Max(0, Math.Min(number, cLimit)));
 
             Item = item.Trim();
-            cIchain = CPLLCSDKUIX.uiRemoveSpaces(Item);
-            cIpath = string.Format("{0}{1}", char.ToLowerInvariant(cIchain[0]), cIchain.Substring(1));
+            itemKey = CPLLCSDKUIX.uiRemoveSpaces(Item);
+            itemParameter = string.Format("{0}{1}", char.ToLowerInvariant(itemKey[0]), itemKey.Substring(1));
 
             Parameters = new string[] {
                        Item.ToLowerInvariant() + " name",
@@ -112,18 +112,18 @@ namespace SOLNOTEC.SDK.Extension {
         #region Initialize UI
 
         public string ioText(int index) {
-            return string.Format("{0}{1:D2}", cIpath, index + 1);
+            return string.Format("{0}{1:D2}", itemParameter, index + 1);
         }
 
         public string ioLabel(int index) {
             return string.Format("{0} {1:D2}", Item, index + 1);
         }
 
-        public string ioSave => "save" + cIchain;
-        public string selectAction => "select" + cIchain;
+        public string ioSave => "save" + itemKey;
+        public string selectAction => "select" + itemKey;
         public string selectName => "Select " + Item;
 
-        public string selectParameter => cIpath;
+        public string selectParameter => itemParameter;
 
         #endregion
 

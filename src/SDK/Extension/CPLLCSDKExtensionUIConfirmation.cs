@@ -121,7 +121,7 @@ namespace SOLNOTEC.SDK.Extension {
 
         public override string createUI(int indent = 6) {
             onConsole?.Invoke(string.Format("{0} --> [{1}] [createUI] indent {2}", Id, getElementType(), indent));
-            bool ternary = !string.IsNullOrEmpty(Navigation);
+            bool hasNavigation = !string.IsNullOrEmpty(Navigation);
             return CPLLCSDKUIX.uiBeginOfLine("confirmation", indent) +
                    CPLLCSDKUIX.uiId(Id) +
                    CPLLCSDKUIX.uiMessageLabel(prMessage) +
@@ -129,8 +129,8 @@ namespace SOLNOTEC.SDK.Extension {
                    CPLLCSDKUIX.uiCancelButtonLabel(prCancel) +
                    CPLLCSDKUIX.uiProceedAction(caCommand) +
                    CPLLCSDKUIX.uiActionParameters(ActionParameters) +
-                   (ternary ? CPLLCSDKUIX.uiNavigation(Navigation) : string.Empty) +
-                   (ternary ? CPLLCSDKUIX.uiNavigationParameters(NavigationParameters) : string.Empty) +
+                   (hasNavigation ? CPLLCSDKUIX.uiNavigation(Navigation) : string.Empty) +
+                   (hasNavigation ? CPLLCSDKUIX.uiNavigationParameters(NavigationParameters) : string.Empty) +
                    CPLLCSDKUIX.uiInputParameters(InputParameters) +
                    CPLLCSDKUIX.uiEndofLine();
         }

@@ -161,24 +161,24 @@ namespace SOLNOTEC.SDK.Extension
             DeviceCheck(() => deviceOp(value));
         }
 
-        private void OnUiMode(string s)
+        private void OnUiMode(string mode)
         {
             try
             {
-                onConsole?.Invoke(string.Format("{0}.{1}.OnUiMode() s:{2} isDevice:{3}{4}", Id, getElementType(), s, settings.isDevice, CPLLCSDKUIX.cEOL));
-                thermostat?.setMode(s, false);
+                onConsole?.Invoke(string.Format("{0}.{1}.OnUiMode() mode:{2} isDevice:{3}{4}", Id, getElementType(), mode, settings.isDevice, CPLLCSDKUIX.cEOL));
+                thermostat?.setMode(mode, false);
                 thermostat?.updateUI();
                 DeviceCheck(() =>
                 {
-                    device.changeMode(s);
+                    device.changeMode(mode);
                     thermostat?.updateUI();
                 });
-                OnDevMode(s);
+                OnDevMode(mode);
                 onStateChanged?.Invoke(getIcon(), getLabel());
             }
             catch (Exception ex)
             {
-                onException?.Invoke(this.Id + "." + this.getElementType() + ".OnUiMode() for " + s + " failed.", ex);
+                onException?.Invoke(this.Id + "." + this.getElementType() + ".OnUiMode() for " + mode + " failed.", ex);
             }
         }
 
@@ -337,12 +337,12 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke(string.Format("{0}.{1}.createListUI() indent:{2}{3}", Id, getElementType(), indent, CPLLCSDKUIX.cEOL));
             var list = (new CPLLCSDKExtensionUIBase[] { lstMode, lstFan, lstSwing, lstSmart }).Where(x => x != null).ToList();
-            var sb = string.Empty;
+            var result = string.Empty;
             for (int x = 0; x < list.Count; x += 2)
             {
-                sb += createUIXButtonGroup(list.Skip(x).Take(2), indent);
+                result += createUIXButtonGroup(list.Skip(x).Take(2), indent);
             }
-            return sb;
+            return result;
         }
 
         private string createUIXButtonGroup(IEnumerable<CPLLCSDKExtensionUIBase> cmds, int indent)
@@ -427,19 +427,19 @@ namespace SOLNOTEC.SDK.Extension
             DeviceUiOp(d => device.setAutoTemp(d));
         }
 
-        private void OnUiFan(string s)
+        private void OnUiFan(string mode)
         {
-            DeviceCheck(() => device.changeFanMode(s));
+            DeviceCheck(() => device.changeFanMode(mode));
         }
 
-        private void OnUiSwing(string s)
+        private void OnUiSwing(string mode)
         {
-            DeviceCheck(() => device.changeSwingMode(s));
+            DeviceCheck(() => device.changeSwingMode(mode));
         }
 
-        private void OnUiSmart(string s)
+        private void OnUiSmart(string mode)
         {
-            DeviceCheck(() => device.changeSmartMode(s));
+            DeviceCheck(() => device.changeSmartMode(mode));
         }
 
         private void DoSync()

@@ -67,22 +67,22 @@ namespace SOLNOTEC.SDK.Extension
             {
                 return;
             }
-            if (!long.TryParse(args[0], out long a))
+            if (!long.TryParse(args[0], out long key))
             {
                 return;
             }
-            onKeyPressed?.Invoke(a);
-            if (a == keyFunction1)
+            onKeyPressed?.Invoke(key);
+            if (key == keyFunction1)
             {
                 this.value = string.Empty;
             }
-            else if (a == keyFunction2)
+            else if (key == keyFunction2)
             {
                 this.value = string.IsNullOrEmpty(this.value) ? string.Empty : this.value.Substring(0, this.value.Length - 1);
             }
             else
             {
-                this.value += string.Format("{0}", a);
+                this.value += string.Format("{0}", key);
             }
             onValueChanged?.Invoke(this.value);
         }

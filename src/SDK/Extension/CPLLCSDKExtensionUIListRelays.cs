@@ -145,13 +145,13 @@ namespace SOLNOTEC.SDK.Extension {
 			_Indices.Clear();
 			var values = new List<Crestron.DeviceDrivers.EntityModel.Data.DriverEntityAvailableValue>();
 			for (int index = 0; index < getItemCount(); ++index) {
-				var letter = getOwner().nd.getString(ioText(index))?.Trim() ?? string.Empty;
-				string pending;
-				if (letter == string.Empty && _Defaults.TryGetValue(index, out pending)) letter = pending;
-				_Names.Add(letter);
-				if (letter == string.Empty) continue;
+				var name = getOwner().nd.getString(ioText(index))?.Trim() ?? string.Empty;
+				string defaultName;
+				if (name == string.Empty && _Defaults.TryGetValue(index, out defaultName)) name = defaultName;
+				_Names.Add(name);
+				if (name == string.Empty) continue;
 				_Indices.Add(index);
-				values.Add(CPLLCIO.CreateAvailableValue(letter, letter));
+				values.Add(CPLLCIO.CreateAvailableValue(name, name));
 			}
 			_List.setCount(_Indices.Count);
 			removeProperty(prValues);

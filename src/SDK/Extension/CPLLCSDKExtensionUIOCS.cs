@@ -720,14 +720,14 @@ namespace SOLNOTEC.SDK.Extension
                               $"\t\t\t\t\t   close: {close}");
             var dev = device as SOLNOTECBaseDeviceOpenCloseStop;
             if (dev == null) { return; }
-            var hs = close ? dev.transitionClose : dev.transitionOpen;
-            if (hs == 0) { return; }
+            var duration = close ? dev.transitionClose : dev.transitionOpen;
+            if (duration == 0) { return; }
 
             // stop the transition timer
             transitionTimer?.Dispose();
 
             // start the transition to next movement
-            this.transitionTimer = new SOLNOTECTimer(Elapsed_Move, hs, false, true);
+            this.transitionTimer = new SOLNOTECTimer(Elapsed_Move, duration, false, true);
             isClosing = close;
             isMoving = true;
         }

@@ -61,7 +61,7 @@ namespace SOLNOTEC.SDK.Extension
         public override void Dispose()
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.Dispose()");
-            foreach (var exitElement in Signals) exitElement.Dispose();
+            foreach (var signal in Signals) signal.Dispose();
         }
 
         public override void Link(bool isTesting = false)
@@ -103,22 +103,22 @@ namespace SOLNOTEC.SDK.Extension
         public override void establishAttributes()
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.establishAttributes() COUNT: {getItemCount()}");
-            foreach (var exitElement in Signals) exitElement.establishAttributes();
+            foreach (var signal in Signals) signal.establishAttributes();
         }
 
         public override void retrieveAttributes()
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.retrieveAttributes()");
-            List<DriverEntityAvailableValue> li = new List<DriverEntityAvailableValue>();
+            List<DriverEntityAvailableValue> values = new List<DriverEntityAvailableValue>();
 
-            foreach (var exitElement in Signals)
+            foreach (var signal in Signals)
             {
-                exitElement.retrieveAttributes();
-                if (exitElement.isUsed) li.Add(CPLLCIO.CreateAvailableValue(exitElement.SignalName, exitElement.SignalName));
+                signal.retrieveAttributes();
+                if (signal.isUsed) values.Add(CPLLCIO.CreateAvailableValue(signal.SignalName, signal.SignalName));
             }
 
             removeProperty(prValues);
-            base.addProperty<IEnumerable<DriverEntityAvailableValue>>(prValues, null, null).Value = li;
+            base.addProperty<IEnumerable<DriverEntityAvailableValue>>(prValues, null, null).Value = values;
             initializeUI();
         }
         #endregion
@@ -128,7 +128,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.establishProperties()");
 
-            foreach (var exitElement in Signals) exitElement.establishProperties();
+            foreach (var signal in Signals) signal.establishProperties();
         }
         #endregion
 
@@ -137,7 +137,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.establishActions() COUNT: {Count}");
 
-            foreach (var exitElement in Signals) exitElement.establishActions();
+            foreach (var signal in Signals) signal.establishActions();
 
             removeAction(caRaise);
             removeAction(caLower);

@@ -63,24 +63,24 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.createUI({indent}) {useSegmented} {useGroup}");
 
-            int I = (useGroup) ? (indent + CPLLCSDKUIX.tabIndent) : indent;
+            int elementIndent = (useGroup) ? (indent + CPLLCSDKUIX.tabIndent) : indent;
 
-            string s = (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiBeginOfLine(UIXComponentType.Segmented, I);
-            s += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiId(Id + "10");
-            s += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiLabel(prLabel);
-            s += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiValue(prValue);
-            s += (!useSegmented) ? string.Empty : uiCommon();
-            s += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiEndofLine();
+            string segmented = (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiBeginOfLine(UIXComponentType.Segmented, elementIndent);
+            segmented += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiId(Id + "10");
+            segmented += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiLabel(prLabel);
+            segmented += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiValue(prValue);
+            segmented += (!useSegmented) ? string.Empty : uiCommon();
+            segmented += (!useSegmented) ? string.Empty : CPLLCSDKUIX.uiEndofLine();
 
-            string s2 = CPLLCSDKUIX.uiBeginOfLine(UIXComponentType.Slider, I);
-            s2 += CPLLCSDKUIX.uiId(Id + "20");
-            s2 += CPLLCSDKUIX.uiLabel(prLabel);
-            s2 += CPLLCSDKUIX.uiValue(prValue);
-            s2 += CPLLCSDKUIX.uiFormat(prFormat);
-            s2 += uiCommon();
-            s2 += CPLLCSDKUIX.uiEndofLine();
+            string slider = CPLLCSDKUIX.uiBeginOfLine(UIXComponentType.Slider, elementIndent);
+            slider += CPLLCSDKUIX.uiId(Id + "20");
+            slider += CPLLCSDKUIX.uiLabel(prLabel);
+            slider += CPLLCSDKUIX.uiValue(prValue);
+            slider += CPLLCSDKUIX.uiFormat(prFormat);
+            slider += uiCommon();
+            slider += CPLLCSDKUIX.uiEndofLine();
 
-            return  ((useGroup) ? CPLLCSDKUIX.uiControlGroupBegin(indent) : string.Empty) + s + s2 + ((useGroup) ? CPLLCSDKUIX.uiControlGroupEnd(indent) : string.Empty);
+            return  ((useGroup) ? CPLLCSDKUIX.uiControlGroupBegin(indent) : string.Empty) + segmented + slider + ((useGroup) ? CPLLCSDKUIX.uiControlGroupEnd(indent) : string.Empty);
         }
 
         public override void initializeUI()
