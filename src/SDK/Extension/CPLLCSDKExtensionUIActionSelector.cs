@@ -75,14 +75,14 @@ namespace SOLNOTEC.SDK.Extension
 
         // Custom Actions
 
-        private string atChoice(int b)
+        private string atChoice(int index)
         {
-            return string.Format(EntitiesExtensionUIActionSelector.atChoice, Id, b);
+            return string.Format(EntitiesExtensionUIActionSelector.atChoice, Id, index);
         }
 
-        private string prChoice(int b)
+        private string prChoice(int index)
         {
-            return atChoice(b) + "Text";
+            return atChoice(index) + "Text";
         }
 
         // Methods
@@ -125,8 +125,8 @@ namespace SOLNOTEC.SDK.Extension
 
             for (int i = 0; i < Choices.Count; i++)
             {
-                var action = i;
-                addUIAction(atChoice(i), () => handleChoice(action));
+                var index = i;
+                addUIAction(atChoice(i), () => handleChoice(index));
             }
         }
 
@@ -150,13 +150,13 @@ namespace SOLNOTEC.SDK.Extension
 
             for (int i = 0; i < Choices.Count; i++)
             {
-                CPLLCSDKUIXButton b = Choices[i];
+                CPLLCSDKUIXButton choice = Choices[i];
                 result += CPLLCSDKUIX.uiBeginOfLine(CPLLCSDKUIX.elementButton, indent + CPLLCSDKUIX.tabIndent) +
                     CPLLCSDKUIX.uiId(atChoice(i)) +
                     CPLLCSDKUIX.uiLabel(prChoice(i)) +
                     CPLLCSDKUIX.uiAction(atChoice(i)) +
-                    (b.hasNavigation ? CPLLCSDKUIX.uiNavigation(b.navigation) : String.Empty) +
-                    (b.hasNavigation ? CPLLCSDKUIX.uiNavigationParameters(b.navigationParameters) : String.Empty) +
+                    (choice.hasNavigation ? CPLLCSDKUIX.uiNavigation(choice.navigation) : String.Empty) +
+                    (choice.hasNavigation ? CPLLCSDKUIX.uiNavigationParameters(choice.navigationParameters) : String.Empty) +
                     CPLLCSDKUIX.uiEndofLine(true);
             }
             result += CPLLCSDKUIX.uiEndElement(CPLLCSDKUIX.elementSelector, indent);

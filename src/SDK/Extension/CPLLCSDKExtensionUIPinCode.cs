@@ -416,7 +416,7 @@ namespace SOLNOTEC.SDK.Extension
 
         #region Event Handlers
 
-        private void onPinCodeChanged(string x)
+        private void onPinCodeChanged(string code)
         {
             //------------------------------
             // Console
@@ -427,7 +427,7 @@ namespace SOLNOTEC.SDK.Extension
             );
             //------------------------------
 
-            this.onCodeUser_Set(x);
+            this.onCodeUser_Set(code);
 
             this.setProperty<String>("PC-Displayed-Code", this.onCodeUser);
         }

@@ -268,10 +268,10 @@ namespace SOLNOTEC.SDK.Extension
         #endregion
 
         #region Attributes
-        private void store(bool b)
+        private void store(bool value)
         {
-            onConsole?.Invoke($"{Id}: {getElementType()}.store({b})");
-            _value = b;
+            onConsole?.Invoke($"{Id}: {getElementType()}.store({value})");
+            _value = value;
             storeSaved(key, _value ? bTrue : bFalse);
         }
         #endregion

@@ -20,7 +20,7 @@ namespace SOLNOTEC.SDK.Extension
 
         #region Fields
         private int _number;
-        private string _input = string.Empty;
+        private string _signalName = string.Empty;
         private bool _state;
         #endregion
 
@@ -46,8 +46,8 @@ namespace SOLNOTEC.SDK.Extension
 
         public string SignalName
         {
-            get { return _input; }
-            private set { _input = value; }
+            get { return _signalName; }
+            private set { _signalName = value; }
         }
 
         public bool State
@@ -131,13 +131,13 @@ namespace SOLNOTEC.SDK.Extension
         }
 
 
-        private void handlePress(bool b)
+        private void handlePress(bool state)
         {
-            onConsole?.Invoke($"{Id}: {getElementType()}.handlePress({b}) IsActive {isActive} IsUsed {isUsed}");
+            onConsole?.Invoke($"{Id}: {getElementType()}.handlePress({state}) IsActive {isActive} IsUsed {isUsed}");
             if ((!isActive) || (!isUsed)) return;
 
-            setState(b);
-            onStateChanged?.Invoke(b);
+            setState(state);
+            onStateChanged?.Invoke(state);
         }
 
         public override void initializeUI()

@@ -38,7 +38,7 @@ namespace SOLNOTEC.SDK.Extension
         private int _modeFlag, _currentFlag;
         private string _currentMode = string.Empty;
         private bool monitorEvents;
-        private bool lastVisibilityState;
+        private bool uiInitialized;
 
         #endregion
 
@@ -429,19 +429,19 @@ namespace SOLNOTEC.SDK.Extension
                 _currentFlag = 0;
             }
 
-            var mySetpoint = 0.0;
+            var setpoint = 0.0;
             var useSingle = _device.useSingleSetPoint;
             switch (_stateMode)
             {
                 case "heat":
                 case modeAltHeat:
-                    mySetpoint = Convert.ToDouble(useSingle ? _autoSp : _heatSp);
+                    setpoint = Convert.ToDouble(useSingle ? _autoSp : _heatSp);
                     break;
                 case "cool":
-                    mySetpoint = Convert.ToDouble(useSingle ? _autoSp : _coolSp);
+                    setpoint = Convert.ToDouble(useSingle ? _autoSp : _coolSp);
                     break;
                 case "auto":
-                    mySetpoint = Convert.ToDouble(_autoSp);
+                    setpoint = Convert.ToDouble(_autoSp);
                     break;
                 default:
                     return;
@@ -449,9 +449,9 @@ namespace SOLNOTEC.SDK.Extension
 
             var flag = 0;
             var current = Convert.ToDouble(currentTemp);
-            if (current > mySetpoint)
+            if (current > setpoint)
                 flag = 1;
-            else if (current < mySetpoint)
+            else if (current < setpoint)
                 flag = -1;
             if (flag == 0 || flag == _currentFlag)
                 return;
@@ -631,7 +631,7 @@ namespace SOLNOTEC.SDK.Extension
             setProperty(uiCoolSp, _coolSp);
             setProperty(uiAutoSp, _autoSp);
 
-            lastVisibilityState = true;
+            uiInitialized = true;
         }
 
         public override void updateDeviceValues()
@@ -658,7 +658,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke($"Thermo ( {Id} {getElementType()} ), \r\nUpdating UI Values: Value = {Value}, Visible = {visible}");
 
-            if (!lastVisibilityState)
+            if (!uiInitialized)
                 initializeUI();
             base.updateUI(visible, enabled);
 
@@ -668,17 +668,17 @@ namespace SOLNOTEC.SDK.Extension
             setProperty(uiAutoSp, _autoSp);
 
 
-            var tempIcon = getIcon();
-            var tempLabel = getLabel();
+            var icon = getIcon();
+            var label = getLabel();
 
-            setProperty(uiHeatIcon, tempIcon);
-            setProperty(uiIconState, tempIcon);
+            setProperty(uiHeatIcon, icon);
+            setProperty(uiIconState, icon);
 
-            setProperty(uiInfoState, _device.hasCurrentTemp ? tempLabel : "--");
-            setProperty(uiInfoCurrentState, tempLabel);
-            setProperty("currentState.state.label", tempLabel);
-            setProperty("currentState.state.label.icon.value.icon", tempIcon);
-            setProperty("currentState.state.label.icon.value.label", tempLabel);
+            setProperty(uiInfoState, _device.hasCurrentTemp ? label : "--");
+            setProperty(uiInfoCurrentState, label);
+            setProperty("currentState.state.label", label);
+            setProperty("currentState.state.label.icon.value.icon", icon);
+            setProperty("currentState.state.label.icon.value.label", label);
         }
 
 

@@ -322,23 +322,23 @@ namespace SOLNOTEC.SDK.Extension
       }
       Pressed = false;
     }
-    private void handleTimer(string b)
+    private void handleTimer(string countDown)
     {
       using (owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
       {
         if (hasUI)
         {
-          Button.setLabel(Button.Value.uiText + " " + b);
+          Button.setLabel(Button.Value.uiText + " " + countDown);
           if (IsDevice)
           {
-            setProperty<string>(Label, b);
+            setProperty<string>(Label, countDown);
             return;
           }
         }
         else
         {
-          setProperty<string>("Countdown", b);
-          setProperty<string>("Secondary", b);
+          setProperty<string>("Countdown", countDown);
+          setProperty<string>("Secondary", countDown);
         }
       }
     }
@@ -346,19 +346,19 @@ namespace SOLNOTEC.SDK.Extension
     {
       Relay.toggle();
     }
-    private void handleValueChanged(bool b)
+    private void handleValueChanged(bool value)
     {
-      onValueChanged?.Invoke(b);
+      onValueChanged?.Invoke(value);
     }
-    private void handleAutoClose(long b)
+    private void handleAutoClose(long value)
     {
       onButtonPressed?.Invoke();
     }
-    private void handleFeedback(bool b)
+    private void handleFeedback(bool state)
     {
-      onConsole?.Invoke(string.Format("{0} {1} Feedback...({2})", Id, Title, b));
-      Relay.setFeedback(b);
-      if (!b)
+      onConsole?.Invoke(string.Format("{0} {1} Feedback...({2})", Id, Title, state));
+      Relay.setFeedback(state);
+      if (!state)
       {
         _isConst = false;
         AutoClose.cancelTimer();

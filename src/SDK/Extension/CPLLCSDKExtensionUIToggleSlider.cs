@@ -54,9 +54,9 @@ namespace SOLNOTEC.SDK.Extension
     }
     #endregion
     #region Methods
-    private static string getDefaultSecondary(string v)
+    private static string getDefaultSecondary(string units)
     {
-      switch ((v ?? string.Empty).ToLower())
+      switch ((units ?? string.Empty).ToLower())
       {
         case "%":
           return "100";
@@ -103,9 +103,9 @@ namespace SOLNOTEC.SDK.Extension
       setProperty<bool>(prToggle, State);
       setProperty<string>(prSecondary, string.Format("{0} {1}", Value, Secondary));
     }
-    private void handleToggle(bool b)
+    private void handleToggle(bool state)
     {
-      handleValue(b ? _max : _min);
+      handleValue(state ? _max : _min);
     }
     #endregion
   }

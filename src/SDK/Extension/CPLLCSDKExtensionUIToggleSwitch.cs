@@ -8,7 +8,7 @@ namespace SOLNOTEC.SDK.Extension
     private string _onText;
     private string _offText;
     private string _navigation;
-    private string _naviagtionParameters;
+    private string _navigationParameters;
     #endregion
     #region Constructor
     public CPLLCSDKExtensionUIToggleSwitch(ICPLLCOwner owner, string type, int id, string onText = "On", string offText = "Off")
@@ -57,11 +57,11 @@ namespace SOLNOTEC.SDK.Extension
     {
       get
       {
-        return _naviagtionParameters;
+        return _navigationParameters;
       }
       set
       {
-        _naviagtionParameters = value;
+        _navigationParameters = value;
       }
     }
     public string prSecondary

@@ -392,12 +392,12 @@ namespace SOLNOTEC.SDK.Extension
             {
                 if (this.getIsList())
                 {
-                    CPLLCSDKExtensionUIButton cpllcsdkUiextensionButton = Button;
-                    if (cpllcsdkUiextensionButton == null)
+                    CPLLCSDKExtensionUIButton button = Button;
+                    if (button == null)
                     {
                         return;
                     }
-                    cpllcsdkUiextensionButton.setLabel(Button.Value.uiText + " (" + countDown + ")");
+                    button.setLabel(Button.Value.uiText + " (" + countDown + ")");
                     return;
                 }
                 this.setProperty<string>("fb", countDown);
