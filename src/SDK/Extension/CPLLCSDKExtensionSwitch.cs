@@ -35,9 +35,9 @@ namespace SOLNOTEC.SDK.Extension
             get { return _value; }
         }
 
-        private void storeValue(bool b)
+        private void storeValue(bool value)
         {
-            _value = b;
+            _value = value;
         }
 
         // Default Properties
@@ -91,9 +91,9 @@ namespace SOLNOTEC.SDK.Extension
             get { return _eventState; }
         }
 
-        private void storeEventState(int b)
+        private void storeEventState(int value)
         {
-            _eventState = b;
+            _eventState = value;
         }
 
         // Methods

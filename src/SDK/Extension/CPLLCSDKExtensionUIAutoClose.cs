@@ -38,7 +38,7 @@ namespace SOLNOTEC.SDK.Extension
             setElementType(settings.coverType);
             setElementId(id);
             Prefix = CPLLCMFPAutoClose.prefix;
-            isNormallyOpen(isRelay);
+            storeIsNormallyOpen(isRelay);
             storePrimary(on);
             storeSecondary(off);
             storePressController(new CPLLCSDKExtensionUISlider<long>(owner, EntitiesExtensionAutoClose.inMinutes, id, EntitiesExtensionAutoClose.inMinutes)
@@ -68,9 +68,9 @@ namespace SOLNOTEC.SDK.Extension
             get { return _value; }
         }
 
-        private void storeValue(long b)
+        private void storeValue(long value)
         {
-            _value = b;
+            _value = value;
         }
 
         public bool isRunning
@@ -78,9 +78,9 @@ namespace SOLNOTEC.SDK.Extension
             get { return _isRunning; }
         }
 
-        private void storeIsRunning(bool b)
+        private void storeIsRunning(bool value)
         {
-            _isRunning = b;
+            _isRunning = value;
         }
 
         private bool isNormallyOpen()
@@ -88,9 +88,9 @@ namespace SOLNOTEC.SDK.Extension
             return _isNormallyOpen;
         }
 
-        private void isNormallyOpen(bool b)
+        private void storeIsNormallyOpen(bool value)
         {
-            _isNormallyOpen = b;
+            _isNormallyOpen = value;
         }
 
         private CPLLCSDKUIXButton primary
@@ -98,9 +98,9 @@ namespace SOLNOTEC.SDK.Extension
             get { return _primary; }
         }
 
-        private void storePrimary(CPLLCSDKUIXButton b)
+        private void storePrimary(CPLLCSDKUIXButton value)
         {
-            _primary = b;
+            _primary = value;
         }
 
         private CPLLCSDKUIXButton secondary
@@ -108,9 +108,9 @@ namespace SOLNOTEC.SDK.Extension
             get { return _secondary; }
         }
 
-        private void storeSecondary(CPLLCSDKUIXButton b)
+        private void storeSecondary(CPLLCSDKUIXButton value)
         {
-            _secondary = b;
+            _secondary = value;
         }
 
         private CPLLCSDKUIXButton prompt
@@ -118,9 +118,9 @@ namespace SOLNOTEC.SDK.Extension
             get { return _prompt; }
         }
 
-        private void storePrompt(CPLLCSDKUIXButton b)
+        private void storePrompt(CPLLCSDKUIXButton value)
         {
-            _prompt = b;
+            _prompt = value;
         }
 
         private CPLLCSDKExtensionUISlider<long> pressController
@@ -128,9 +128,9 @@ namespace SOLNOTEC.SDK.Extension
             get { return _pressController; }
         }
 
-        private void storePressController(CPLLCSDKExtensionUISlider<long> b)
+        private void storePressController(CPLLCSDKExtensionUISlider<long> value)
         {
-            _pressController = b;
+            _pressController = value;
         }
 
         private CPLLCSDKExtensionUIButton pressButton
@@ -138,9 +138,9 @@ namespace SOLNOTEC.SDK.Extension
             get { return _pressButton; }
         }
 
-        private void storePressButton(CPLLCSDKExtensionUIButton b)
+        private void storePressButton(CPLLCSDKExtensionUIButton value)
         {
-            _pressButton = b;
+            _pressButton = value;
         }
 
         private SOLNOTECTimer timerWorker
@@ -148,9 +148,9 @@ namespace SOLNOTEC.SDK.Extension
             get { return _timerWorker; }
         }
 
-        private void storeTimerWorker(SOLNOTECTimer b)
+        private void storeTimerWorker(SOLNOTECTimer value)
         {
-            _timerWorker = b;
+            _timerWorker = value;
         }
 
         private long countDown()
@@ -158,9 +158,9 @@ namespace SOLNOTEC.SDK.Extension
             return _countDown;
         }
 
-        private void countDown(long b)
+        private void storeCountDown(long value)
         {
-            _countDown = b;
+            _countDown = value;
         }
 
         private long timerSeconds()
@@ -168,9 +168,9 @@ namespace SOLNOTEC.SDK.Extension
             return _timerSeconds;
         }
 
-        private void timerSeconds(long b)
+        private void storeTimerSeconds(long value)
         {
-            _timerSeconds = b;
+            _timerSeconds = value;
         }
 
         private bool hasPromptAutoSeconds()
@@ -178,9 +178,9 @@ namespace SOLNOTEC.SDK.Extension
             return _hasPromptAutoSeconds;
         }
 
-        private void hasPromptAutoSeconds(bool b)
+        private void storeHasPromptAutoSeconds(bool value)
         {
-            _hasPromptAutoSeconds = b;
+            _hasPromptAutoSeconds = value;
         }
 
         // Default Actions
@@ -269,7 +269,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             if (onConsole != null) onConsole(string.Format("{0}: {1} updateDuration {2} {3} {4} {5}", Id, Name, settings.promptAutoSeconds, settings.hasAutoSeconds, settings.max, Value));
 
-            hasPromptAutoSeconds(settings.promptAutoSeconds && settings.hasAutoSeconds);
+            storeHasPromptAutoSeconds(settings.promptAutoSeconds && settings.hasAutoSeconds);
             long controllerMax = Math.Max(1, settings.max);
 
             pressController.isMinutes = !hasPromptAutoSeconds();
@@ -337,7 +337,7 @@ namespace SOLNOTEC.SDK.Extension
             if (!isActive) { return; }
 
             storeValue(minutes);
-            timerSeconds(0);
+            storeTimerSeconds(0);
             onButtonPressed?.Invoke();
         }
 
@@ -347,7 +347,7 @@ namespace SOLNOTEC.SDK.Extension
 
             if (!isActive) { return; }
 
-            timerSeconds(Math.Max(1, Math.Min(seconds, (30 * 60))));
+            storeTimerSeconds(Math.Max(1, Math.Min(seconds, (30 * 60))));
             onButtonPressed?.Invoke();
         }
 
@@ -366,7 +366,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             if (onConsole != null) onConsole(string.Format("{0}: {1} startTimer {2} {3}", Id, Name, value, minutes));
 
-            countDown(value * (minutes ? 60 : 1));
+            storeCountDown(value * (minutes ? 60 : 1));
             timerWorker?.Dispose();
             storeTimerWorker(new SOLNOTECTimer(timerHandler, 1, true, false));
             storeIsRunning(true);
@@ -382,7 +382,7 @@ namespace SOLNOTEC.SDK.Extension
                 timerWorker?.Dispose();
                 if (isRunning)
                 {
-                    timerSeconds(0);
+                    storeTimerSeconds(0);
                 }
                 storeIsRunning(false);
             }
@@ -394,7 +394,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void timerHandler()
         {
-            countDown(countDown() - 1);
+            storeCountDown(countDown() - 1);
 
             if (countDown() <= 0)
             {

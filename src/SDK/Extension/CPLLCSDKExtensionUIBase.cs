@@ -40,29 +40,29 @@ namespace SOLNOTEC.SDK.Extension {
         public CPLLCSDKExtensionUIBase() {
         }
         internal ICPLLCOwner getOwner() { return owner; }
-        internal void setOwner(ICPLLCOwner b) { owner = b; }
+        internal void setOwner(ICPLLCOwner value) { owner = value; }
         internal SOLNOTEC.BaseClass.SOLNOTECBaseDevice getBaseDevice() { return device; }
-        internal void setBaseDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice b) { device = b; }
+        internal void setBaseDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice value) { device = value; }
         internal CPLLCSDKDeviceSettings getSettings() { return settings; }
-        internal void setSettings(CPLLCSDKDeviceSettings b) { settings = b; }
+        internal void setSettings(CPLLCSDKDeviceSettings value) { settings = value; }
         internal int getElementId() { return elementId; }
-        internal void setElementId(int b) { elementId = b; }
+        internal void setElementId(int value) { elementId = value; }
         internal string getElementType() { return elementType; }
-        internal void setElementType(string b) { elementType = b; }
+        internal void setElementType(string value) { elementType = value; }
         internal bool getIsList() { return isList; }
-        internal void setIsList(bool b) { isList = b; }
+        internal void setIsList(bool value) { isList = value; }
         internal int getItemCount() { return itemCount; }
-        internal void setItemCount(int b) { itemCount = b; }
+        internal void setItemCount(int value) { itemCount = value; }
         internal bool getTesting() { return testing; }
-        internal void setTesting(bool b) { testing = b; }
+        internal void setTesting(bool value) { testing = value; }
         internal bool getHasEvents() { return hasEvents; }
-        internal void setHasEvents(bool b) { hasEvents = b; }
+        internal void setHasEvents(bool value) { hasEvents = value; }
         internal bool getInitialized() { return initialized; }
-        internal void setInitialized(bool b) { initialized = b; }
+        internal void setInitialized(bool value) { initialized = value; }
         internal bool getHasActions() { return hasActions; }
-        internal void setHasActions(bool b) { hasActions = b; }
+        internal void setHasActions(bool value) { hasActions = value; }
         internal bool getFlag5() { return flag5; }
-        internal void setFlag5(bool b) { flag5 = b; }
+        internal void setFlag5(bool value) { flag5 = value; }
         public const string sfLabel = "L";
         public const string sfSecondary = "S";
         public const string sfStatusIcon = "SI";

@@ -49,9 +49,9 @@ namespace SOLNOTEC.SDK.Extension
 
         public Boolean hasPinCode => this.onHasPinCode;
 
-        private void onHasPinCode_Set(Boolean b)
+        private void onHasPinCode_Set(Boolean value)
         {
-            this.onHasPinCode = b;
+            this.onHasPinCode = value;
         }
 
         public String prPCVisible => String.Format("Subpage-{0}-PC-Visible", this.NameBase);
@@ -73,9 +73,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onPinCode;
         }
 
-        private void onPinCode_Set(CPLLCSDKExtensionUIKeypad e)
+        private void onPinCode_Set(CPLLCSDKExtensionUIKeypad value)
         {
-            this.onPinCode = e;
+            this.onPinCode = value;
         }
 
         private CPLLCSDKExtensionUIButton onPinCodeOk_Get()
@@ -83,9 +83,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onPinCodeOk;
         }
 
-        private void onPinCodeOk_Set(CPLLCSDKExtensionUIButton e)
+        private void onPinCodeOk_Set(CPLLCSDKExtensionUIButton value)
         {
-            this.onPinCodeOk = e;
+            this.onPinCodeOk = value;
         }
 
         private CPLLCSDKExtensionUIButton onPinCodeConfirm_Get()
@@ -93,9 +93,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onPinCodeConfirm;
         }
 
-        private void onPinCodeConfirm_Set(CPLLCSDKExtensionUIButton e)
+        private void onPinCodeConfirm_Set(CPLLCSDKExtensionUIButton value)
         {
-            this.onPinCodeConfirm = e;
+            this.onPinCodeConfirm = value;
         }
 
         private CPLLCSDKExtensionUIButton onPinCodeUpdate_Get()
@@ -103,9 +103,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onPinCodeUpdate;
         }
 
-        private void onPinCodeUpdate_Set(CPLLCSDKExtensionUIButton e)
+        private void onPinCodeUpdate_Set(CPLLCSDKExtensionUIButton value)
         {
-            this.onPinCodeUpdate = e;
+            this.onPinCodeUpdate = value;
         }
 
         private CPLLCSDKExtensionUIButton onPinCodeCancel_Get()
@@ -113,9 +113,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onPinCodeCancel;
         }
 
-        private void onPinCodeCancel_Set(CPLLCSDKExtensionUIButton e)
+        private void onPinCodeCancel_Set(CPLLCSDKExtensionUIButton value)
         {
-            this.onPinCodeCancel = e;
+            this.onPinCodeCancel = value;
         }
 
         private SOLNOTECTimer onPinCodeTimer_Get()
@@ -123,9 +123,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onPinCodeTimer;
         }
 
-        private void onPinCodeTimer_Set(SOLNOTECTimer e)
+        private void onPinCodeTimer_Set(SOLNOTECTimer value)
         {
-            this.onPinCodeTimer = e;
+            this.onPinCodeTimer = value;
         }
 
         private bool onPinCodeTimerActive_Get()
@@ -133,9 +133,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onPinCodeTimerActive;
         }
 
-        private void onPinCodeTimerActive_Set(bool e)
+        private void onPinCodeTimerActive_Set(bool value)
         {
-            this.onPinCodeTimerActive = e;
+            this.onPinCodeTimerActive = value;
         }
 
         private string onCode_Get()
@@ -143,9 +143,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onCode;
         }
 
-        private void onCode_Set(string e)
+        private void onCode_Set(string value)
         {
-            this.onCode = e;
+            this.onCode = value;
         }
 
         private String onCodeSaved_Get()
@@ -153,9 +153,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onCodeSaved;
         }
 
-        private void onCodeSaved_Set(String e)
+        private void onCodeSaved_Set(String value)
         {
-            this.onCodeSaved = e;
+            this.onCodeSaved = value;
         }
 
         private String onCodeUser_Get()
@@ -163,9 +163,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onCodeUser;
         }
 
-        private void onCodeUser_Set(String e)
+        private void onCodeUser_Set(String value)
         {
-            this.onCodeUser = e;
+            this.onCodeUser = value;
         }
 
         private long onTimeOut_Get()
@@ -173,9 +173,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onTimeOut;
         }
 
-        private void onTimeOut_Set(long e)
+        private void onTimeOut_Set(long value)
         {
-            this.onTimeOut = e;
+            this.onTimeOut = value;
         }
 
         private CPLLCSDKExtensionUIButton onButton_New(string prefix, int id)

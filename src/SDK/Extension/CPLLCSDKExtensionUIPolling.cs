@@ -28,9 +28,9 @@ namespace SOLNOTEC.SDK.Extension
             return this.onPolling;
         }
 
-        private void onPolling_Set(SOLNOTECPolling e)
+        private void onPolling_Set(SOLNOTECPolling value)
         {
-            this.onPolling = e;
+            this.onPolling = value;
         }
 
         private String prAMBPollingOn => String.Format("Poll-{0}-On",  // string

@@ -42,23 +42,23 @@ namespace SOLNOTEC.SDK.Extension
 
         public T Value => this.onValue;
 
-        private void onValue_Set(T b)
+        private void onValue_Set(T value)
         {
-            this.onValue = b;
+            this.onValue = value;
         }
 
         public T Minimum => this.onMinimum;
 
-        private void onMinimum_Set(T b)
+        private void onMinimum_Set(T value)
         {
-            this.onMinimum = b;
+            this.onMinimum = value;
         }
 
         public T Maximum => this.onMaximum;
 
-        private void onMaximum_Set(T b)
+        private void onMaximum_Set(T value)
         {
-            this.onMaximum = b;
+            this.onMaximum = value;
         }
 
         public String Label
@@ -69,9 +69,9 @@ namespace SOLNOTEC.SDK.Extension
 
         public int Lines => this.onLines;
 
-        private void onLines_Set(int b)
+        private void onLines_Set(int value)
         {
-            this.onLines = b;
+            this.onLines = value;
         }
 
         public String FillColor
@@ -82,9 +82,9 @@ namespace SOLNOTEC.SDK.Extension
 
         public String[] Text => this.onText;
 
-        private void onText_Set(String[] b)
+        private void onText_Set(String[] value)
         {
-            this.onText = b;
+            this.onText = value;
         }
 
         public String prLabel => this.pr("Label-Text");
