@@ -433,14 +433,14 @@ namespace SOLNOTEC.SDK.Extension
             var useSingle = _device.useSingleSetPoint;
             switch (_stateMode)
             {
-                case "heat":
+                case modeHvacHeat:
                 case modeAltHeat:
                     setpoint = Convert.ToDouble(useSingle ? _autoSp : _heatSp);
                     break;
-                case "cool":
+                case modeHvacCool:
                     setpoint = Convert.ToDouble(useSingle ? _autoSp : _coolSp);
                     break;
-                case "auto":
+                case modeHvacAuto:
                     setpoint = Convert.ToDouble(_autoSp);
                     break;
                 default:
@@ -537,7 +537,7 @@ namespace SOLNOTEC.SDK.Extension
 
                     setBarVisible(false, false, false);
                     break;
-                case "heat":
+                case modeHvacHeat:
                     // If it's single, then the value of the control needs to change, too
                     _icon = iconThermoHeat;
                     _label = labelThermoHeating;
@@ -545,7 +545,7 @@ namespace SOLNOTEC.SDK.Extension
 
                     setBarVisible(true, false, false);
                     break;
-                case "cool":
+                case modeHvacCool:
                     // If it's single, then the value of the control needs to change, too
                     _icon = iconThermoCool;
                     _label = labelThermoCooling;
@@ -566,7 +566,7 @@ namespace SOLNOTEC.SDK.Extension
 
                     setBarVisible(true, false, false);
                     break;
-                case "auto":
+                case modeHvacAuto:
                     _icon = iconDefault;
                     _label = labelThermoAuto;
                     Value = _autoSp;
