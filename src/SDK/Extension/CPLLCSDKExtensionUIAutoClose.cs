@@ -410,7 +410,7 @@ namespace SOLNOTEC.SDK.Extension
             onCountDown?.Invoke(String.Format("{0} {1}", prompt.uiMoving, TimeSpan.FromSeconds(countDown())));
         }
 
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             if (onConsole != null) onConsole(string.Format("{0}: {1} createUI {2}", Id, Name, indent));
 

@@ -140,7 +140,7 @@ namespace SOLNOTEC.SDK.Extension {
             if (!isActive) { return; }
             if (hasEvent) { raiseEvent(ceEvent); }
         }
-        public override string createUI(int indent = 15) {
+        public override string createUI(int indent = UINestedPropertyIndent) {
             onConsole?.Invoke($"{Id} --> [{getElementType()}] [createUI] indent= {indent} hasAction = {Value.hasAction} hasNavigation = {Value.hasNavigation}");
             return CPLLCSDKUIX.uiBeginOfLine("uiPlugin", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiLabel(prLabel) + CPLLCSDKUIX.uiIcon(prIcon) +  uiActionAttributes("guiButton") + uiNavigationAttributes() + uiCommon() + CPLLCSDKUIX.uiEndofLine(true);
         }

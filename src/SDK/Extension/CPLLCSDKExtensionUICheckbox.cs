@@ -33,7 +33,7 @@ namespace SOLNOTEC.SDK.Extension {
 
         #region Implement UI
 
-        public override string createUI(int indent = 15) {
+        public override string createUI(int indent = UINestedPropertyIndent) {
             onConsole?.Invoke(string.Format("{0} --> [{1}] [createUI] indent {2}", Id, getElementType(), indent));
             return CPLLCSDKUIX.uiBeginOfLine("checkbox", indent) +
                    CPLLCSDKUIX.uiId(Id) +

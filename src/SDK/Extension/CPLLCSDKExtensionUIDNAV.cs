@@ -83,7 +83,7 @@ namespace SOLNOTEC.SDK.Extension {
             onKeyPressed?.Invoke(key);
         }
 
-        public override string createUI(int indent = 15) {
+        public override string createUI(int indent = UINestedPropertyIndent) {
             onConsole?.Invoke(string.Format("{0} --> [{1}] [createUI] indent {2}", Id, getElementType(), indent));
             return CPLLCSDKUIX.uiBeginOfLine("dpad", indent) +
                    CPLLCSDKUIX.uiId(Id) +

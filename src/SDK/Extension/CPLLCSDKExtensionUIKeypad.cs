@@ -99,7 +99,7 @@ namespace SOLNOTEC.SDK.Extension
             setValue(string.Empty);
         }
 
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             onConsole?.Invoke(string.Format("{0}.{1}.createUI() indent:{2}{3}", Id, getElementType(), indent, CPLLCSDKUIX.cEOL));
             return CPLLCSDKUIX.uiBeginOfLine("keypad", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiButtonPressAction(caCommand) +

@@ -87,7 +87,7 @@ namespace SOLNOTEC.SDK.Extension {
 			onButtonPressed?.Invoke();
 			onButtonArgs?.Invoke(args);
 		}
-		public override string createUI(int indent = 15) {
+		public override string createUI(int indent = UINestedPropertyIndent) {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListButton.createUI {1} - {2}", new object[] { Id, GetType().Name, indent }));
 			bool isNavigation = !string.IsNullOrEmpty(Navigation);
 			return CPLLCSDKUIX.uiBeginOfLine("buttonItem", indent) +

@@ -94,7 +94,7 @@ namespace SOLNOTEC.SDK.Extension {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListNavigation.handlePress {1} - {2}", new object[] { Id, GetType().Name, index }));
 			onButtonPressed?.Invoke(index);
 		}
-		public override string createUI(int indent = 15) {
+		public override string createUI(int indent = UINestedPropertyIndent) {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListNavigation.createUIDevice {1} - {2}", new object[] { Id, GetType().Name, indent }));
 			StringBuilder sb = new StringBuilder();
 			foreach (var button in Buttons.Where(b => b.Value.active)) {

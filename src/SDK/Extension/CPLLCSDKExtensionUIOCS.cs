@@ -851,7 +851,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>
         /// Intialize the UI
         /// </summary>
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             onConsole?.Invoke($"\t\t\t{this.Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOCS.createUI()\r" +
                               $"\t\t\t\t\t   indent: {indent}");

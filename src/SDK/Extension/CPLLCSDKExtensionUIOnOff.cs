@@ -255,7 +255,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>
         /// Intialize the UI
         /// </summary>
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             this.onConsole?.Invoke($"\t\t\t{this.Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOnOff.createUI()\r" +
                               $"\t\t\t\t\t   indent: {indent}");

@@ -687,7 +687,7 @@ namespace SOLNOTEC.SDK.Extension
         #endregion
 
         #region UI Methods
-        public override String createUI(int indent = 15)
+        public override String createUI(int indent = UINestedPropertyIndent)
         {
             //------------------------------
             // Console

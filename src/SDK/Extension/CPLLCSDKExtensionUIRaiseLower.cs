@@ -40,7 +40,7 @@ namespace SOLNOTEC.SDK.Extension
         }
 
         #region UI Methods
-		public override String createUI(int indent = 15)
+		public override String createUI(int indent = UINestedPropertyIndent)
 		{
 			//------------------------------
             // Console

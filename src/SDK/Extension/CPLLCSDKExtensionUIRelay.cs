@@ -451,7 +451,7 @@ namespace SOLNOTEC.SDK.Extension
         #endregion
 
         #region UI
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.createUI({indent})");
 

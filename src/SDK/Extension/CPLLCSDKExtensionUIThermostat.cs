@@ -486,7 +486,7 @@ namespace SOLNOTEC.SDK.Extension
             _modeFlag = 3;
         }
 
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             onConsole?.Invoke($"createUI for Thermo ( {Id} {getElementType()} ), Indent = {indent}, Action Group = {_actionGroup}");
 

@@ -454,7 +454,7 @@ namespace SOLNOTEC.SDK.Extension
       onConsole?.Invoke(Id + " " + Title + " Events...");
       Relay.establishEvents();
     }
-    public override string createUI(int indent = 15)
+    public override string createUI(int indent = UINestedPropertyIndent)
     {
       onConsole?.Invoke(string.Format("{0} {1} createUI({2})...(AutoClose:{3})", Id, Title, indent, settings.hasAuto));
       return Relay.createUI(indent) + AutoClose.createUI(indent, false); // don't support secondary label button press

@@ -84,7 +84,7 @@ namespace SOLNOTEC.SDK.Extension
       setProperty<bool>(prToggle, State);
       setProperty<string>(prSecondary, string.Format("{0} {1}", Value, Secondary));
     }
-    public override string createUI(int indent = 15)
+    public override string createUI(int indent = UINestedPropertyIndent)
     {
       onConsole?.Invoke(string.Format("{0} {1} createUI({2})...", Id, Title, indent));
       return CPLLCSDKUIX.uiBeginOfLine("Toggle Slider", indent)

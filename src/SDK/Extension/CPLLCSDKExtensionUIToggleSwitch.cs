@@ -113,7 +113,7 @@ namespace SOLNOTEC.SDK.Extension
       base.storeValue(value);
       setProperty<string>(prSecondary, Value ? OnText : OffText);
     }
-    public override string createUI(int indent = 15)
+    public override string createUI(int indent = UINestedPropertyIndent)
     {
       onConsole?.Invoke(string.Format("{0} {1} createUI({2})...", Id, Title, indent));
       bool hasNavigation = !string.IsNullOrEmpty(Navigation);

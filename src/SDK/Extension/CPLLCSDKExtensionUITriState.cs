@@ -12,7 +12,7 @@ namespace SOLNOTEC.SDK.Extension
     public class CPLLCSDKExtensionUITriState : CPLLCSDKExtensionUIBase
     {
         #region Constants
-        public const int totalIDs = 0x3;
+        public const int totalIDs = 3;
         #endregion
         #region Events
         public Action<String, String> onStateChanged;
@@ -485,7 +485,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         #endregion
         #region UI
-        public override String createUI(Int32 indent = 0xF)
+        public override String createUI(Int32 indent = UINestedPropertyIndent)
         {
             this.onConsole?.Invoke(String.Format("{0} --> [{1}] [createUI] indent {2} hasAuto = {3}", this.Id, this.getElementType(), indent, this.getSettings().hasAuto));
             StringBuilder stringBuilder = new StringBuilder();

@@ -8,7 +8,7 @@ namespace SOLNOTEC.SDK.Extension
     public class CPLLCSDKExtensionUIValue<T>  : CPLLCSDKExtensionUIBase
     {
         #region Constants
-        public const int totalIDs = 0x1;
+        public const int totalIDs = 1;
         #endregion
         #region Events
         public Action<T> onValueChanged;
