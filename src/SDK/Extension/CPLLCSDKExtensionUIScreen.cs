@@ -11,10 +11,10 @@ namespace SOLNOTEC.SDK.Extension
         public const int totalIDs = 1;
         private const string kHome = "{0}.ADD_HOME";
         private const string kRoom = "{0}.ADD_ROOM";
-        private const string kFeedback = "SCREENS.ADD_TO_HOME_SCREEN";
-        private const string kbFeedback = "SCREENS.ADD_TO_HOME_SCREEN_DESCRIPTION";
-        private const string kNotifications = "SCREENS.ADD_TO_ROOM_SCREEN";
-        private const string kbNotifications = "SCREENS.ADD_TO_ROOM_SCREEN_DESCRIPTION";
+        private const string kHomeScreen = "SCREENS.ADD_TO_HOME_SCREEN";
+        private const string kbHomeScreen = "SCREENS.ADD_TO_HOME_SCREEN_DESCRIPTION";
+        private const string kRoomScreen = "SCREENS.ADD_TO_ROOM_SCREEN";
+        private const string kbRoomScreen = "SCREENS.ADD_TO_ROOM_SCREEN_DESCRIPTION";
         #endregion
 
         #region Constructors
@@ -54,8 +54,8 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke($"{Id}: {getElementType()}.establishAttributes() PROMPT {settings.promptScreen} HASUI {settings.hasUi}");
             if ((!settings.hasUi) || (!settings.promptScreen)) return;
 
-            owner.UIDef.addBoolean(hasHomeKey(), kFeedback, kbFeedback, settings.defHome, true, false);
-            owner.UIDef.addBoolean(hasRoomKey(), kNotifications, kbNotifications, settings.defRoom, true, false);
+            owner.UIDef.addBoolean(hasHomeKey(), kHomeScreen, kbHomeScreen, settings.defHome, true, false);
+            owner.UIDef.addBoolean(hasRoomKey(), kRoomScreen, kbRoomScreen, settings.defRoom, true, false);
         }
 
         public override void retrieveAttributes()
