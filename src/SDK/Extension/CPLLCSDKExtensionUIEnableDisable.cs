@@ -12,7 +12,7 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIEnableDisable(ICPLLCOwner owner, string type = "Extension", int id = 0)
         {
             setOwner(owner);
-            setElementType(type); ;
+            setElementType(type);
             setElementId(id);
             Prefix = "UIED.";
         }

@@ -21,7 +21,7 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIKeypad(ICPLLCOwner owner, string type, int id, string functionLabel1 = "", string functionLabel2 = "")
         {
             setOwner(owner);
-            setElementType(type); ;
+            setElementType(type);
             setElementId(id);
             Prefix = "UIK.";
             FunctionLabel1 = functionLabel1;

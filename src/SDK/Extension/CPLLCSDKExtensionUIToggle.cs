@@ -42,7 +42,7 @@ namespace SOLNOTEC.SDK.Extension
       Prefix = "Toggle";
       this._on = on;
       this._off = off;
-      this._navigate = new CPLLCSDKUIXButton() { active = false, navigation = string.Format("{0}", PopupNavigation) };
+      this._navigate = new CPLLCSDKUIXButton() { active = false, navigation = PopupNavigation };
       Button = new CPLLCSDKExtensionUIButton(owner, null, id, _navigate) { hasVisible = false, hasEnable = false };
       id++;
       Prompts = new CPLLCSDKExtensionUIPrompts(this.owner, this.device, this.settings, id, false);

@@ -51,13 +51,13 @@ namespace SOLNOTEC.SDK.Extension
             this.setFeedbackUI(new CPLLCSDKExtensionUIFeedback(getOwner(), this.getBaseDevice(), this.getSettings(), id, this.getCloseButton(), (this.getOpenButton())));
             #endregion
             #region Additional Buttons
-            SOLNOTECTriStateDevice solnotecTriStateDevice = (SOLNOTECTriStateDevice)this.getBaseDevice();
-            if (solnotecTriStateDevice.hasOpenTilt)
+            SOLNOTECTriStateDevice triStateDevice = (SOLNOTECTriStateDevice)this.getBaseDevice();
+            if (triStateDevice.hasOpenTilt)
             {
                 this.setOpenTilt(new CPLLCSDKExtensionUIButton(getOwner(), getElementType(), id, CPLLCSDKExtensionUITriState.createTiltButton("blinds_open_01-3", "Tilt Open", "Open Tilt")) { useText = true });
                 id++;
             }
-            if (solnotecTriStateDevice.hasCloseTilt)
+            if (triStateDevice.hasCloseTilt)
             {
                 this.setCloseTilt(new CPLLCSDKExtensionUIButton(getOwner(), getElementType(), id, CPLLCSDKExtensionUITriState.createTiltButton("blinds_close_01-3", "Tilt Close", "Close Tilt")) { useText = true });
                 id++;
