@@ -252,12 +252,12 @@ namespace SOLNOTEC.SDK.Extension
 
 		public static string uiNewLine( int indent )
 			{
-			return "\r\n" + new String( ' ', indent );
+			return cEOL + new String( ' ', indent );
 			}
 
 		public static string uiEndofLine( bool close = true )
 			{
-			return ( close ? "/>" : string.Empty ) + "\r\n";
+			return ( close ? "/>" : string.Empty ) + cEOL;
 			}
 
 		public static string uiEndElement( string element, int indent )
