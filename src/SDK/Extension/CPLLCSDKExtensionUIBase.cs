@@ -431,22 +431,22 @@ namespace SOLNOTEC.SDK.Extension {
             List<string> value_list_string;
             List<long> value_list_long;
             string value_string;
-            var tem = args["action_parameters"]; // the parameter addUIArgsAction declares
-            if(tem.TryGetValueAsList<string>(out value_list_string) && value_list_string != null) {
+            var parameter = args["action_parameters"]; // the parameter addUIArgsAction declares
+            if(parameter.TryGetValueAsList<string>(out value_list_string) && value_list_string != null) {
                 return value_list_string;
-            } else if(tem.TryGetValueAsList<long>(out value_list_long) && value_list_long != null) {
+            } else if(parameter.TryGetValueAsList<long>(out value_list_long) && value_list_long != null) {
                 foreach(var item in value_list_long) {
                     result.Add($"{item}");
                 }
                 return result;
-            } else if(tem.TryGetValue<string>(out value_string) && value_string != null) {
+            } else if(parameter.TryGetValue<string>(out value_string) && value_string != null) {
                 result.Add(value_string);
                 return result;
-            } else if(tem.TryGetValue<long>(out var value_long)) {
+            } else if(parameter.TryGetValue<long>(out var value_long)) {
                 result.Add($"{value_long}");
                 return result;
             } else {
-                result.Add(tem.ToString());
+                result.Add(parameter.ToString());
                 return result;
             }
         }

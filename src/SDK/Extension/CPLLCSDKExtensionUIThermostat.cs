@@ -256,9 +256,9 @@ namespace SOLNOTEC.SDK.Extension
             setMode(desiredState, false);
         }
 
-        private static T convert(object v)
+        private static T convert(object value)
         {
-            return (T)Convert.ChangeType(v, typeof(T));
+            return (T)Convert.ChangeType(value, typeof(T));
         }
 
         public void establishProperties(SOLNOTECRange heat, SOLNOTECRange cool)
