@@ -27,12 +27,12 @@ namespace SOLNOTEC.SDK.Extension {
         protected CPLLCSDKDeviceSettings settings;
         private int elementId;
         private string elementType;
-        private bool flag1;
-        private int index;
+        private bool isList;
+        private int itemCount;
         private bool testing;
-        private bool flag2;
-        private bool flag3;
-        private bool flag4;
+        private bool hasEvents;
+        private bool initialized;
+        private bool hasActions;
         private bool flag5;
         private string prefix = "solnotecSDKextensionUI_"; // Prefix for UI element ids
         private bool visibleSupported = true; // Control if it supports visible
@@ -40,29 +40,29 @@ namespace SOLNOTEC.SDK.Extension {
         public CPLLCSDKExtensionUIBase() {
         }
         internal ICPLLCOwner getOwner() { return owner; }
-        internal void setOwner(ICPLLCOwner b) { owner = b; }
+        internal void setOwner(ICPLLCOwner value) { owner = value; }
         internal SOLNOTEC.BaseClass.SOLNOTECBaseDevice getBaseDevice() { return device; }
-        internal void setBaseDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice b) { device = b; }
+        internal void setBaseDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice value) { device = value; }
         internal CPLLCSDKDeviceSettings getSettings() { return settings; }
-        internal void setSettings(CPLLCSDKDeviceSettings b) { settings = b; }
+        internal void setSettings(CPLLCSDKDeviceSettings value) { settings = value; }
         internal int getElementId() { return elementId; }
-        internal void setElementId(int b) { elementId = b; }
+        internal void setElementId(int value) { elementId = value; }
         internal string getElementType() { return elementType; }
-        internal void setElementType(string b) { elementType = b; }
-        internal bool getFlag1() { return flag1; }
-        internal void setFlag1(bool b) { flag1 = b; }
-        internal int getIndex() { return index; }
-        internal void setIndex(int b) { index = b; }
+        internal void setElementType(string value) { elementType = value; }
+        internal bool getIsList() { return isList; }
+        internal void setIsList(bool value) { isList = value; }
+        internal int getItemCount() { return itemCount; }
+        internal void setItemCount(int value) { itemCount = value; }
         internal bool getTesting() { return testing; }
-        internal void setTesting(bool b) { testing = b; }
-        internal bool getFlag2() { return flag2; }
-        internal void setFlag2(bool b) { flag2 = b; }
-        internal bool getFlag3() { return flag3; }
-        internal void setFlag3(bool b) { flag3 = b; }
-        internal bool getFlag4() { return flag4; }
-        internal void setFlag4(bool b) { flag4 = b; }
+        internal void setTesting(bool value) { testing = value; }
+        internal bool getHasEvents() { return hasEvents; }
+        internal void setHasEvents(bool value) { hasEvents = value; }
+        internal bool getInitialized() { return initialized; }
+        internal void setInitialized(bool value) { initialized = value; }
+        internal bool getHasActions() { return hasActions; }
+        internal void setHasActions(bool value) { hasActions = value; }
         internal bool getFlag5() { return flag5; }
-        internal void setFlag5(bool b) { flag5 = b; }
+        internal void setFlag5(bool value) { flag5 = value; }
         public const string sfLabel = "L";
         public const string sfSecondary = "S";
         public const string sfStatusIcon = "SI";
@@ -431,22 +431,22 @@ namespace SOLNOTEC.SDK.Extension {
             List<string> value_list_string;
             List<long> value_list_long;
             string value_string;
-            var tem = args["action_parameters"]; // the parameter addUIArgsAction declares
-            if(tem.TryGetValueAsList<string>(out value_list_string) && value_list_string != null) {
+            var parameter = args["action_parameters"]; // the parameter addUIArgsAction declares
+            if(parameter.TryGetValueAsList<string>(out value_list_string) && value_list_string != null) {
                 return value_list_string;
-            } else if(tem.TryGetValueAsList<long>(out value_list_long) && value_list_long != null) {
+            } else if(parameter.TryGetValueAsList<long>(out value_list_long) && value_list_long != null) {
                 foreach(var item in value_list_long) {
                     result.Add($"{item}");
                 }
                 return result;
-            } else if(tem.TryGetValue<string>(out value_string) && value_string != null) {
+            } else if(parameter.TryGetValue<string>(out value_string) && value_string != null) {
                 result.Add(value_string);
                 return result;
-            } else if(tem.TryGetValue<long>(out var value_long)) {
+            } else if(parameter.TryGetValue<long>(out var value_long)) {
                 result.Add($"{value_long}");
                 return result;
             } else {
-                result.Add(tem.ToString());
+                result.Add(parameter.ToString());
                 return result;
             }
         }

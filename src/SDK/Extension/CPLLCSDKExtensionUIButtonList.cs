@@ -41,8 +41,8 @@ namespace SOLNOTEC.SDK.Extension {
         private int _repeat;
         private string _repeatName = "repeat";
         private readonly List<string[]> _items = new List<string[]>();
-        private string cIchain;
-        private string cIpath;
+        private string itemKey;
+        private string itemParameter;
 
         #endregion
 
@@ -54,11 +54,11 @@ namespace SOLNOTEC.SDK.Extension {
             setSettings(owner?.Settings);
             setElementType(type);
             setElementId(id);
-            setIndex(Math.Max(0, Math.Min(number, cLimit)));
+            setItemCount(Math.Max(0, Math.Min(number, cLimit)));
 
             Item = item.Trim();
-            cIchain = CPLLCSDKUIX.uiRemoveSpaces(Item);
-            cIpath = string.Format("{0}{1}", char.ToLowerInvariant(cIchain[0]), cIchain.Substring(1));
+            itemKey = CPLLCSDKUIX.uiRemoveSpaces(Item);
+            itemParameter = string.Format("{0}{1}", char.ToLowerInvariant(itemKey[0]), itemKey.Substring(1));
 
             Parameters = new string[] {
                        Item.ToLowerInvariant() + " name",
@@ -68,7 +68,7 @@ namespace SOLNOTEC.SDK.Extension {
             hasVisible = false;
             hasEnable = false;
 
-            for (int i = 0; i < getIndex(); i++)
+            for (int i = 0; i < getItemCount(); i++)
                 Buttons.Add(new CPLLCSDKExtensionUIButton(getOwner(), ioText(i), id + i, new CPLLCSDKUIXButton { index = i }) {
                     hasSequence = false,
                     hasEvent = false,
@@ -112,18 +112,18 @@ namespace SOLNOTEC.SDK.Extension {
         #region Initialize UI
 
         public string ioText(int index) {
-            return string.Format("{0}{1:D2}", cIpath, index + 1);
+            return string.Format("{0}{1:D2}", itemParameter, index + 1);
         }
 
         public string ioLabel(int index) {
             return string.Format("{0} {1:D2}", Item, index + 1);
         }
 
-        public string ioSave => "save" + cIchain;
-        public string selectAction => "select" + cIchain;
+        public string ioSave => "save" + itemKey;
+        public string selectAction => "select" + itemKey;
         public string selectName => "Select " + Item;
 
-        public string selectParameter => cIpath;
+        public string selectParameter => itemParameter;
 
         #endregion
 
@@ -184,7 +184,7 @@ namespace SOLNOTEC.SDK.Extension {
             _items.Clear();
             if (items == null)
                 return;
-            foreach (string[] item in items.Take(getIndex()))
+            foreach (string[] item in items.Take(getItemCount()))
                 _items.Add(item ?? new string[] { });
         }
 
@@ -215,7 +215,7 @@ namespace SOLNOTEC.SDK.Extension {
             onConsole?.Invoke(Id + " --> [" + getElementType() + "] [establishAttributes]");
 
             if (!fromDevice)
-                for (int i = 0; i < getIndex(); i++)
+                for (int i = 0; i < getItemCount(); i++)
                     addParameters(ioText(i), ioLabel(i), Parameters, Example);
             addSaved<long>(ioSave, 0);
         }
@@ -295,10 +295,10 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         protected void select(CPLLCSDKExtensionUIButton button) {
-            onConsole?.Invoke(string.Format("{0} --> [{1}] [select] index = {2} hasEvents = {3}", Id, getElementType(), button.Value.index, getFlag2()));
+            onConsole?.Invoke(string.Format("{0} --> [{1}] [select] index = {2} hasEvents = {3}", Id, getElementType(), button.Value.index, getHasEvents()));
             Last = button.Value.index;
             storeSaved<long>(ioSave, Last + 1);
-            if (getFlag2())
+            if (getHasEvents())
                 raisePressed(Last);
             onStateChanged?.Invoke(button.Value.icon, button.Value.text);
         }
@@ -340,14 +340,14 @@ namespace SOLNOTEC.SDK.Extension {
                 if (button.Value.active)
                     addEvent(prSelect(index), "Pressed " + button.Value.text);
             }
-            setFlag2(true);
+            setHasEvents(true);
         }
 
         #endregion
 
         #region Implement UI
 
-        public override string createUI(int indent = 15) {
+        public override string createUI(int indent = UINestedPropertyIndent) {
             onConsole?.Invoke(string.Format("{0} --> [{1}] [createUI] indent {2}", Id, getElementType(), indent));
             StringBuilder builder = new StringBuilder();
 

@@ -21,7 +21,7 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIKeypad(ICPLLCOwner owner, string type, int id, string functionLabel1 = "", string functionLabel2 = "")
         {
             setOwner(owner);
-            setElementType(type); ;
+            setElementType(type);
             setElementId(id);
             Prefix = "UIK.";
             FunctionLabel1 = functionLabel1;
@@ -67,22 +67,22 @@ namespace SOLNOTEC.SDK.Extension
             {
                 return;
             }
-            if (!long.TryParse(args[0], out long a))
+            if (!long.TryParse(args[0], out long key))
             {
                 return;
             }
-            onKeyPressed?.Invoke(a);
-            if (a == keyFunction1)
+            onKeyPressed?.Invoke(key);
+            if (key == keyFunction1)
             {
                 this.value = string.Empty;
             }
-            else if (a == keyFunction2)
+            else if (key == keyFunction2)
             {
                 this.value = string.IsNullOrEmpty(this.value) ? string.Empty : this.value.Substring(0, this.value.Length - 1);
             }
             else
             {
-                this.value += string.Format("{0}", a);
+                this.value += string.Format("{0}", key);
             }
             onValueChanged?.Invoke(this.value);
         }
@@ -99,7 +99,7 @@ namespace SOLNOTEC.SDK.Extension
             setValue(string.Empty);
         }
 
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             onConsole?.Invoke(string.Format("{0}.{1}.createUI() indent:{2}{3}", Id, getElementType(), indent, CPLLCSDKUIX.cEOL));
             return CPLLCSDKUIX.uiBeginOfLine("keypad", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiButtonPressAction(caCommand) +

@@ -35,12 +35,12 @@ namespace SOLNOTEC.SDK.Extension {
 			setSettings(owner?.Settings);
 			setElementType(type);
 			setElementId(id);
-			setIndex(Math.Max(0, maximum));
-			setFlag4(hasAction);
-			setFlag2(hasAction);
+			setItemCount(Math.Max(0, maximum));
+			setHasActions(hasAction);
+			setHasEvents(hasAction);
 			Prefix = "btnsStatus";
-			Maximum = getIndex();
-			for (int i = 0; i < getIndex(); ++i) {
+			Maximum = getItemCount();
+			for (int i = 0; i < getItemCount(); ++i) {
 				CPLLCSDKUIXButton button = new CPLLCSDKUIXButton {
 					index = i,
 					hasAction = hasAction,
@@ -73,14 +73,14 @@ namespace SOLNOTEC.SDK.Extension {
 			}
 		}
 		public override void establishProperties() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishProperties {1} - {2}", new object[] { Id, GetType().Name, getIndex() }));
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishProperties {1} - {2}", new object[] { Id, GetType().Name, getItemCount() }));
 			foreach (var button in Buttons) {
 				button.establishProperties();
 			}
 		}
 		public override void establishActions() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishActions {1} - {2}", new object[] { Id, GetType().Name, getFlag4() }));
-			if (!getFlag4()) return; 
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishActions {1} - {2}", new object[] { Id, GetType().Name, getHasActions() }));
+			if (!getHasActions()) return; 
 			foreach (var button in Buttons) {
 				button.establishActions();
 			}
@@ -90,8 +90,8 @@ namespace SOLNOTEC.SDK.Extension {
 			onButtonPressed?.Invoke(index);
 		}
 		public override void establishEvents() {
-			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishEvents {1} - {2}", new object[] { Id, GetType().Name, getFlag2() }));
-			if (!getFlag2()) return;
+			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.establishEvents {1} - {2}", new object[] { Id, GetType().Name, getHasEvents() }));
+			if (!getHasEvents()) return;
 			foreach (var button in Buttons) {
 				button.establishEvents();
 			}
@@ -100,7 +100,7 @@ namespace SOLNOTEC.SDK.Extension {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListStatusButton.createUI {1} - {2} {3}", new object[] { Id, GetType().Name, indent, Count }));
 			if (Count < 2) return Count == 1 ? Buttons[0].createUI(indent) : string.Empty;
 			StringBuilder builder = new StringBuilder();
-			for (int i = 0; i < Count; ++i) builder.Append(Buttons[i].createUI(indent + 3));
+			for (int i = 0; i < Count; ++i) builder.Append(Buttons[i].createUI(indent + CPLLCSDKUIX.tabIndent));
 			return CPLLCSDKUIX.uiControlGroupBegin(indent) + builder.ToString() + CPLLCSDKUIX.uiControlGroupEnd(indent);
 		}
 		public void setCount(int count) {

@@ -159,7 +159,7 @@ namespace SOLNOTEC.SDK.Extension
             setElementId(id);
 
             // set the is list state
-            setFlag1(isList);
+            setIsList(isList);
 
             // set the always trigger
             this.alwaysTrigger = alwaysTrigger;
@@ -375,7 +375,7 @@ namespace SOLNOTEC.SDK.Extension
             if (!settings.promptFields) { return; }
 
             // add the open/close and stop name variables
-            if (!getFlag1())
+            if (!getIsList())
             {
                 string label = CPLLCIO.checkTranslation(settings.uiTitle);
                 owner.nd.addString(nameLabel(), "Device Title", "Enter the name of the device that will be displayed to the user", label);
@@ -416,7 +416,7 @@ namespace SOLNOTEC.SDK.Extension
             if (!settings.promptFields) { return; }
 
             // set the simple prompts. If the device is a list the name is always registered by the user
-            if (!getFlag1())
+            if (!getIsList())
             {
                 settings.uiTitle = owner.nd.getString(nameLabel());
                 settings.coverType = settings.uiTitle;
@@ -643,7 +643,7 @@ namespace SOLNOTEC.SDK.Extension
                 transitionTimer?.Dispose();
 
                 // update the value
-                using (BatchedPropertyTransactionScope updateScope = ((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate(false))
+                using (BatchedPropertyTransactionScope updateScope = owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
                 {
                     if (skipCommand)
                     {
@@ -718,14 +718,14 @@ namespace SOLNOTEC.SDK.Extension
                               $"\t\t\t\t\t   close: {close}");
             var dev = device as SOLNOTECBaseDeviceOpenCloseStop;
             if (dev == null) { return; }
-            var hs = close ? dev.transitionClose : dev.transitionOpen;
-            if (hs == 0) { return; }
+            var duration = close ? dev.transitionClose : dev.transitionOpen;
+            if (duration == 0) { return; }
 
             // stop the transition timer
             transitionTimer?.Dispose();
 
             // start the transition to next movement
-            this.transitionTimer = new SOLNOTECTimer(Elapsed_Move, hs, false, true);
+            this.transitionTimer = new SOLNOTECTimer(Elapsed_Move, duration, false, true);
             isClosing = close;
             isMoving = true;
         }
@@ -744,7 +744,7 @@ namespace SOLNOTEC.SDK.Extension
             isMoving = false;
 
             // update the value
-            using (BatchedPropertyTransactionScope updateScope = ((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (BatchedPropertyTransactionScope updateScope = owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 onTransitionStopped?.Invoke();
                 if (isClosing) { onTransitionStoppedClosing?.Invoke(); }
@@ -784,7 +784,7 @@ namespace SOLNOTEC.SDK.Extension
                 openButton.establishEvents();
 
                 // alert the UI action was changed
-                setFlag2(true);
+                setHasEvents(true);
             }
             catch (Exception error)
             {
@@ -797,7 +797,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private bool WasUpdated(int sequence)
         {
-            bool onchange = getFlag2() && (lastSequence != sequence || alwaysTrigger);
+            bool onchange = getHasEvents() && (lastSequence != sequence || alwaysTrigger);
             lastSequence = sequence;
             return onchange;
         }
@@ -849,15 +849,15 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>
         /// Intialize the UI
         /// </summary>
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             onConsole?.Invoke($"\t\t\t{this.Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOCS.createUI()\r" +
                               $"\t\t\t\t\t   indent: {indent}");
             StringBuilder sb = new StringBuilder();
             sb.Append(CPLLCSDKUIX.uiButtonGroupBegin(indent));
-            sb.Append(openButton.createUI(indent + 3));
-            sb.Append(stopButton.createUI(indent + 3));
-            sb.Append(closeButton.createUI(indent + 3));
+            sb.Append(openButton.createUI(indent + CPLLCSDKUIX.tabIndent));
+            sb.Append(stopButton.createUI(indent + CPLLCSDKUIX.tabIndent));
+            sb.Append(closeButton.createUI(indent + CPLLCSDKUIX.tabIndent));
             sb.Append(CPLLCSDKUIX.uiButtonGroupEnd(indent));
             return sb.ToString();
         }
@@ -896,7 +896,7 @@ namespace SOLNOTEC.SDK.Extension
             openButton.updateUI(Open.active, (Value || wasStopped) && !isMoving);
 
             // set the name. This might need to be deactivated
-            if (!getFlag1()) { this.setProperty("name", settings.uiTitle); }
+            if (!getIsList()) { this.setProperty("name", settings.uiTitle); }
 
             // initialize the misc values
             this.setProperty("icon", getIcon());

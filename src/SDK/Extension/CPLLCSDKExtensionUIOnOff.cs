@@ -197,7 +197,7 @@ namespace SOLNOTEC.SDK.Extension
                 if (!isActive) { return; }
 
                 // update the value
-                using (BatchedPropertyTransactionScope updateScope = ((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate(false))
+                using (BatchedPropertyTransactionScope updateScope = owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
                 {
                     updateState(state);
                     updateUI();
@@ -253,15 +253,14 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>
         /// Intialize the UI
         /// </summary>
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             this.onConsole?.Invoke($"\t\t\t{this.Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOnOff.createUI()\r" +
                               $"\t\t\t\t\t   indent: {indent}");
-            string output = CPLLCSDKUIX.uiButtonGroupBegin(indent) +
-                            onButton.createUI(indent + 3) +
-                            offButton.createUI(indent + 3) +
+            return CPLLCSDKUIX.uiButtonGroupBegin(indent) +
+                            onButton.createUI(indent + CPLLCSDKUIX.tabIndent) +
+                            offButton.createUI(indent + CPLLCSDKUIX.tabIndent) +
                             CPLLCSDKUIX.uiButtonGroupEnd(indent);
-            return output;
         }
 
         /// <summary>

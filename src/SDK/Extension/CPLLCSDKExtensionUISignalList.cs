@@ -37,13 +37,13 @@ namespace SOLNOTEC.SDK.Extension
             setSettings(owner?.Settings);
             setElementType(type);
             setElementId(id);
-            setIndex(Math.Max(0, Math.Min(number, cLimit)));
+            setItemCount(Math.Max(0, Math.Min(number, cLimit)));
 
             Prefix = "SGNS";
             hasVisible = false;
             hasEnable = false;
 
-            for (int i = 0; i < getIndex(); i++)
+            for (int i = 0; i < getItemCount(); i++)
             {
                 Signals.Add(new CPLLCSDKExtensionUISignal(owner, id + i, i + 1));
             }
@@ -61,7 +61,7 @@ namespace SOLNOTEC.SDK.Extension
         public override void Dispose()
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.Dispose()");
-            foreach (var exitElement in Signals) exitElement.Dispose();
+            foreach (var signal in Signals) signal.Dispose();
         }
 
         public override void Link(bool isTesting = false)
@@ -69,7 +69,7 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke($"{Id}: {getElementType()}.Link({isTesting})");
             base.Link(isTesting);
 
-            for (int i = 0; i < getIndex(); i++)
+            for (int i = 0; i < getItemCount(); i++)
             {
                 int index = i; // NEED to declare the incrementor correctly *outside* the closure - else it the of the lifetime of the loop and ANY call will be the LAST index of the loop...
                 var signal = Signals[i];
@@ -102,23 +102,23 @@ namespace SOLNOTEC.SDK.Extension
         #region Attributes
         public override void establishAttributes()
         {
-            onConsole?.Invoke($"{Id}: {getElementType()}.establishAttributes() COUNT: {getIndex()}");
-            foreach (var exitElement in Signals) exitElement.establishAttributes();
+            onConsole?.Invoke($"{Id}: {getElementType()}.establishAttributes() COUNT: {getItemCount()}");
+            foreach (var signal in Signals) signal.establishAttributes();
         }
 
         public override void retrieveAttributes()
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.retrieveAttributes()");
-            List<DriverEntityAvailableValue> li = new List<DriverEntityAvailableValue>();
+            List<DriverEntityAvailableValue> values = new List<DriverEntityAvailableValue>();
 
-            foreach (var exitElement in Signals)
+            foreach (var signal in Signals)
             {
-                exitElement.retrieveAttributes();
-                if (exitElement.isUsed) li.Add(CPLLCIO.CreateAvailableValue(exitElement.SignalName, exitElement.SignalName));
+                signal.retrieveAttributes();
+                if (signal.isUsed) values.Add(CPLLCIO.CreateAvailableValue(signal.SignalName, signal.SignalName));
             }
 
             removeProperty(prValues);
-            base.addProperty<IEnumerable<DriverEntityAvailableValue>>(prValues, null, null).Value = li;
+            base.addProperty<IEnumerable<DriverEntityAvailableValue>>(prValues, null, null).Value = values;
             initializeUI();
         }
         #endregion
@@ -128,7 +128,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.establishProperties()");
 
-            foreach (var exitElement in Signals) exitElement.establishProperties();
+            foreach (var signal in Signals) signal.establishProperties();
         }
         #endregion
 
@@ -137,7 +137,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.establishActions() COUNT: {Count}");
 
-            foreach (var exitElement in Signals) exitElement.establishActions();
+            foreach (var signal in Signals) signal.establishActions();
 
             removeAction(caRaise);
             removeAction(caLower);
@@ -150,7 +150,7 @@ namespace SOLNOTEC.SDK.Extension
         #endregion
 
         #region UI
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             onConsole?.Invoke($"{Id}: {getElementType()}.createUI({indent}) {Count}");
 

@@ -38,7 +38,7 @@ namespace SOLNOTEC.SDK.Extension
         private int _modeFlag, _currentFlag;
         private string _currentMode = string.Empty;
         private bool monitorEvents;
-        private bool lastVisibilityState;
+        private bool uiInitialized;
 
         #endregion
 
@@ -256,9 +256,9 @@ namespace SOLNOTEC.SDK.Extension
             setMode(desiredState, false);
         }
 
-        private static T convert(object v)
+        private static T convert(object value)
         {
-            return (T)Convert.ChangeType(v, typeof(T));
+            return (T)Convert.ChangeType(value, typeof(T));
         }
 
         public void establishProperties(SOLNOTECRange heat, SOLNOTECRange cool)
@@ -429,19 +429,19 @@ namespace SOLNOTEC.SDK.Extension
                 _currentFlag = 0;
             }
 
-            var mySetpoint = 0.0;
+            var setpoint = 0.0;
             var useSingle = _device.useSingleSetPoint;
             switch (_stateMode)
             {
-                case "heat":
+                case modeHvacHeat:
                 case modeAltHeat:
-                    mySetpoint = Convert.ToDouble(useSingle ? _autoSp : _heatSp);
+                    setpoint = Convert.ToDouble(useSingle ? _autoSp : _heatSp);
                     break;
-                case "cool":
-                    mySetpoint = Convert.ToDouble(useSingle ? _autoSp : _coolSp);
+                case modeHvacCool:
+                    setpoint = Convert.ToDouble(useSingle ? _autoSp : _coolSp);
                     break;
-                case "auto":
-                    mySetpoint = Convert.ToDouble(_autoSp);
+                case modeHvacAuto:
+                    setpoint = Convert.ToDouble(_autoSp);
                     break;
                 default:
                     return;
@@ -449,9 +449,9 @@ namespace SOLNOTEC.SDK.Extension
 
             var flag = 0;
             var current = Convert.ToDouble(currentTemp);
-            if (current > mySetpoint)
+            if (current > setpoint)
                 flag = 1;
-            else if (current < mySetpoint)
+            else if (current < setpoint)
                 flag = -1;
             if (flag == 0 || flag == _currentFlag)
                 return;
@@ -486,7 +486,7 @@ namespace SOLNOTEC.SDK.Extension
             _modeFlag = 3;
         }
 
-        public override string createUI(int indent = 15)
+        public override string createUI(int indent = UINestedPropertyIndent)
         {
             onConsole?.Invoke($"createUI for Thermo ( {Id} {getElementType()} ), Indent = {indent}, Action Group = {_actionGroup}");
 
@@ -537,19 +537,19 @@ namespace SOLNOTEC.SDK.Extension
 
                     setBarVisible(false, false, false);
                     break;
-                case "heat":
+                case modeHvacHeat:
                     // If it's single, then the value of the control needs to change, too
                     _icon = iconThermoHeat;
                     _label = labelThermoHeating;
-                    Value = (T)(useSingle ? _autoSp : _heatSp);
+                    Value = useSingle ? _autoSp : _heatSp;
 
                     setBarVisible(true, false, false);
                     break;
-                case "cool":
+                case modeHvacCool:
                     // If it's single, then the value of the control needs to change, too
                     _icon = iconThermoCool;
                     _label = labelThermoCooling;
-                    Value = (T)(useSingle ? _autoSp : _coolSp);
+                    Value = useSingle ? _autoSp : _coolSp;
 
                     setBarVisible(false, true, false);
                     break;
@@ -566,7 +566,7 @@ namespace SOLNOTEC.SDK.Extension
 
                     setBarVisible(true, false, false);
                     break;
-                case "auto":
+                case modeHvacAuto:
                     _icon = iconDefault;
                     _label = labelThermoAuto;
                     Value = _autoSp;
@@ -631,7 +631,7 @@ namespace SOLNOTEC.SDK.Extension
             setProperty(uiCoolSp, _coolSp);
             setProperty(uiAutoSp, _autoSp);
 
-            lastVisibilityState = true;
+            uiInitialized = true;
         }
 
         public override void updateDeviceValues()
@@ -658,7 +658,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke($"Thermo ( {Id} {getElementType()} ), \r\nUpdating UI Values: Value = {Value}, Visible = {visible}");
 
-            if (!lastVisibilityState)
+            if (!uiInitialized)
                 initializeUI();
             base.updateUI(visible, enabled);
 
@@ -668,17 +668,17 @@ namespace SOLNOTEC.SDK.Extension
             setProperty(uiAutoSp, _autoSp);
 
 
-            var tempIcon = getIcon();
-            var tempLabel = getLabel();
+            var icon = getIcon();
+            var label = getLabel();
 
-            setProperty(uiHeatIcon, tempIcon);
-            setProperty(uiIconState, tempIcon);
+            setProperty(uiHeatIcon, icon);
+            setProperty(uiIconState, icon);
 
-            setProperty(uiInfoState, _device.hasCurrentTemp ? tempLabel : "--");
-            setProperty(uiInfoCurrentState, tempLabel);
-            setProperty("currentState.state.label", tempLabel);
-            setProperty("currentState.state.label.icon.value.icon", tempIcon);
-            setProperty("currentState.state.label.icon.value.label", tempLabel);
+            setProperty(uiInfoState, _device.hasCurrentTemp ? label : "--");
+            setProperty(uiInfoCurrentState, label);
+            setProperty("currentState.state.label", label);
+            setProperty("currentState.state.label.icon.value.icon", icon);
+            setProperty("currentState.state.label.icon.value.label", label);
         }
 
 

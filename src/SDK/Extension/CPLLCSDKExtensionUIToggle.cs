@@ -38,15 +38,14 @@ namespace SOLNOTEC.SDK.Extension
       this.settings = settings;
       setElementType(settings.coverType);
       setElementId(id);
-      setFlag1(isList);
+      setIsList(isList);
       Prefix = "Toggle";
       this._on = on;
       this._off = off;
-      this._navigate = new CPLLCSDKUIXButton() { active = false, navigation = string.Format("{0}", PopupNavigation) };
+      this._navigate = new CPLLCSDKUIXButton() { active = false, navigation = PopupNavigation };
       Button = new CPLLCSDKExtensionUIButton(owner, null, id, _navigate) { hasVisible = false, hasEnable = false };
       id++;
       Prompts = new CPLLCSDKExtensionUIPrompts(this.owner, this.device, this.settings, id, false);
-      id = id; // on-off done in relay
       Relay = new CPLLCSDKExtensionUIRelay(this.owner, this.device, this.settings, id, On, Off, false, false);
       id += 2; // relay uses 2
       AutoClose = new CPLLCSDKExtensionUIAutoClose(this.owner, this.device, this.settings, id, On, Off, false); // On is the close slot, as the tri-state passes it: the prompt reads "<name> is Off if On"
@@ -323,23 +322,23 @@ namespace SOLNOTEC.SDK.Extension
       }
       Pressed = false;
     }
-    private void handleTimer(string b)
+    private void handleTimer(string countDown)
     {
-      using (((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate(false))
+      using (owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
       {
         if (hasUI)
         {
-          Button.setLabel(Button.Value.uiText + " " + b);
+          Button.setLabel(Button.Value.uiText + " " + countDown);
           if (IsDevice)
           {
-            setProperty<string>(Label, b);
+            setProperty<string>(Label, countDown);
             return;
           }
         }
         else
         {
-          setProperty<string>("Countdown", b);
-          setProperty<string>("Secondary", b);
+          setProperty<string>("Countdown", countDown);
+          setProperty<string>("Secondary", countDown);
         }
       }
     }
@@ -347,19 +346,19 @@ namespace SOLNOTEC.SDK.Extension
     {
       Relay.toggle();
     }
-    private void handleValueChanged(bool b)
+    private void handleValueChanged(bool value)
     {
-      onValueChanged?.Invoke(b);
+      onValueChanged?.Invoke(value);
     }
-    private void handleAutoClose(long b)
+    private void handleAutoClose(long value)
     {
       onButtonPressed?.Invoke();
     }
-    private void handleFeedback(bool b)
+    private void handleFeedback(bool state)
     {
-      onConsole?.Invoke(string.Format("{0} {1} Feedback...({2})", Id, Title, b));
-      Relay.setFeedback(b);
-      if (!b)
+      onConsole?.Invoke(string.Format("{0} {1} Feedback...({2})", Id, Title, state));
+      Relay.setFeedback(state);
+      if (!state)
       {
         _isConst = false;
         AutoClose.cancelTimer();
@@ -455,7 +454,7 @@ namespace SOLNOTEC.SDK.Extension
       onConsole?.Invoke(Id + " " + Title + " Events...");
       Relay.establishEvents();
     }
-    public override string createUI(int indent = 15)
+    public override string createUI(int indent = UINestedPropertyIndent)
     {
       onConsole?.Invoke(string.Format("{0} {1} createUI({2})...(AutoClose:{3})", Id, Title, indent, settings.hasAuto));
       return Relay.createUI(indent) + AutoClose.createUI(indent, false); // don't support secondary label button press
@@ -470,12 +469,12 @@ namespace SOLNOTEC.SDK.Extension
       Relay.initializeUI();
       AutoClose.initializeUI();
       Feedback.initializeUI();
-      setFlag3(true);
+      setInitialized(true);
     }
     public override void updateUI(bool visible = true, bool enabled = true)
     {
       onConsole?.Invoke(string.Format("{0} {1} updateUI()... ({2})", Id, Title, Value));
-      if (!getFlag3())
+      if (!getInitialized())
       {
         initializeUI();
       }

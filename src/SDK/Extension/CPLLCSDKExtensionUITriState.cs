@@ -11,7 +11,7 @@ namespace SOLNOTEC.SDK.Extension
     public class CPLLCSDKExtensionUITriState : CPLLCSDKExtensionUIBase
     {
         #region Constants
-        public const int totalIDs = 0x3;
+        public const int totalIDs = 3;
         #endregion
         #region Events
         public Action<String, String> onStateChanged;
@@ -50,13 +50,13 @@ namespace SOLNOTEC.SDK.Extension
             this.setFeedbackUI(new CPLLCSDKExtensionUIFeedback(getOwner(), this.getBaseDevice(), this.getSettings(), id, this.getCloseButton(), (this.getOpenButton())));
             #endregion
             #region Additional Buttons
-            SOLNOTECTriStateDevice solnotecTriStateDevice = (SOLNOTECTriStateDevice)(object)this.getBaseDevice();
-            if (solnotecTriStateDevice.hasOpenTilt)
+            SOLNOTECTriStateDevice triStateDevice = (SOLNOTECTriStateDevice)this.getBaseDevice();
+            if (triStateDevice.hasOpenTilt)
             {
                 this.setOpenTilt(new CPLLCSDKExtensionUIButton(getOwner(), getElementType(), id, CPLLCSDKExtensionUITriState.createTiltButton("blinds_open_01-3", "Tilt Open", "Open Tilt")) { useText = true });
                 id++;
             }
-            if (solnotecTriStateDevice.hasCloseTilt)
+            if (triStateDevice.hasCloseTilt)
             {
                 this.setCloseTilt(new CPLLCSDKExtensionUIButton(getOwner(), getElementType(), id, CPLLCSDKExtensionUITriState.createTiltButton("blinds_close_01-3", "Tilt Close", "Close Tilt")) { useText = true });
                 id++;
@@ -280,38 +280,38 @@ namespace SOLNOTEC.SDK.Extension
                 this.getTransitions().onException = this.onException;
                 this.getOCS().onConsole = this.consoleAction;
                 this.getOCS().onException = this.onException;
-                this.getOCS().onButtonPressed = new Action(this.handleOCSButtonPressed);
-                this.getOCS().onStopPressed = new Action(this.handleStopPressed);
-                this.getOCS().onStateChanged = new Action<string, string>(this.handleStateChanged);
-                this.getOCS().onValueChanged = new Action<bool>(this.handleValueChanged);
-                this.getOCS().onTransitionStarted = new Action(this.handleTransitionStarted);
-                this.getOCS().onTransitionStoppedOpening = new Action(this.handleTransitionStoppedOpening);
-                this.getOCS().onTransitionStoppedClosing = new Action(this.handleTransitionStoppedClosing);
+                this.getOCS().onButtonPressed = this.handleOCSButtonPressed;
+                this.getOCS().onStopPressed = this.handleStopPressed;
+                this.getOCS().onStateChanged = this.handleStateChanged;
+                this.getOCS().onValueChanged = this.handleValueChanged;
+                this.getOCS().onTransitionStarted = this.handleTransitionStarted;
+                this.getOCS().onTransitionStoppedOpening = this.handleTransitionStoppedOpening;
+                this.getOCS().onTransitionStoppedClosing = this.handleTransitionStoppedClosing;
                 this.getOCS().Link(isTesting);
                 this.getOCS().setValue(this.getBaseDevice().isOn);
                 this.getAutoClose().onConsole = this.consoleAction;
                 this.getAutoClose().onException = this.onException;
-                this.getAutoClose().onButtonPressed = new Action(this.handleAutoButtonPressed);
-                this.getAutoClose().onValueChanged = new Action<long>(this.handleAutoValueChanged);
-                this.getAutoClose().onTimerExpiration = new Action(this.handleTimerExpiration);
-                this.getAutoClose().onCountDown = new Action<string>(this.handleCountDown);
+                this.getAutoClose().onButtonPressed = this.handleAutoButtonPressed;
+                this.getAutoClose().onValueChanged = this.handleAutoValueChanged;
+                this.getAutoClose().onTimerExpiration = this.handleTimerExpiration;
+                this.getAutoClose().onCountDown = this.handleCountDown;
                 this.getAutoClose().Link(isTesting);
                 this.getFeedbackUI().onConsole = this.consoleAction;
                 this.getFeedbackUI().onException = this.onException;
-                this.getFeedbackUI().onValueChanged = new Action<bool>(this.handleFeedbackChanged);
+                this.getFeedbackUI().onValueChanged = this.handleFeedbackChanged;
                 this.getFeedbackUI().Link(isTesting);
                 if (this.getOpenTilt() != null)
                 {
                     this.getOpenTilt().onConsole = this.consoleAction;
                     this.getOpenTilt().onException = this.onException;
-                    this.getOpenTilt().onButtonPressed = new Action(this.handleOpenTilt);
+                    this.getOpenTilt().onButtonPressed = this.handleOpenTilt;
                     this.getOpenTilt().Link(isTesting);
                 }
                 if (this.getCloseTilt() != null)
                 {
                     this.getCloseTilt().onConsole = this.consoleAction;
                     this.getCloseTilt().onException = this.onException;
-                    this.getCloseTilt().onButtonPressed = new Action(this.handleCloseTilt);
+                    this.getCloseTilt().onButtonPressed = this.handleCloseTilt;
                     this.getCloseTilt().Link(isTesting);
                 }
             }
@@ -367,12 +367,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             this.onConsole?.Invoke(String.Format("{0} --> [{1}] [handleStateChanged] isMoving = {2} value = {3}", this.Id, this.getElementType(), this.getOCS().isMoving, this.getOCS().Value));
             this.getAutoClose().updateUI(this.getSettings().hasAuto, this.getOCS().State());
-            Action<String, String> action = this.onStateChanged;
-            if (action == null)
-            {
-                return;
-            }
-            action(icon, feedback);
+            this.onStateChanged?.Invoke(icon, feedback);
         }
         #endregion
         #region Auto-Open-Close
@@ -392,16 +387,16 @@ namespace SOLNOTEC.SDK.Extension
         #region Clock
         private void handleCountDown(String countDown)
         {
-            using (((BaseDriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                if (this.getFlag1())
+                if (this.getIsList())
                 {
-                    CPLLCSDKExtensionUIButton cpllcsdkUiextensionButton = Button;
-                    if (cpllcsdkUiextensionButton == null)
+                    CPLLCSDKExtensionUIButton button = Button;
+                    if (button == null)
                     {
                         return;
                     }
-                    cpllcsdkUiextensionButton.setLabel(Button.Value.uiText + " (" + countDown + ")");
+                    button.setLabel(Button.Value.uiText + " (" + countDown + ")");
                     return;
                 }
                 this.setProperty<string>("fb", countDown);
@@ -489,7 +484,7 @@ namespace SOLNOTEC.SDK.Extension
         }
         #endregion
         #region UI
-        public override String createUI(Int32 indent = 0xF)
+        public override String createUI(Int32 indent = UINestedPropertyIndent)
         {
             this.onConsole?.Invoke(String.Format("{0} --> [{1}] [createUI] indent {2} hasAuto = {3}", this.Id, this.getElementType(), indent, this.getSettings().hasAuto));
             StringBuilder stringBuilder = new StringBuilder();
@@ -498,8 +493,8 @@ namespace SOLNOTEC.SDK.Extension
             if (this.getOpenTilt() != null || this.getCloseTilt() != null)
             {
                 stringBuilder.Append(CPLLCSDKUIX.uiButtonGroupBegin(indent));
-                stringBuilder.Append(getOpenTilt()?.createUI(indent + 3));
-                stringBuilder.Append(getCloseTilt()?.createUI(indent + 3));
+                stringBuilder.Append(getOpenTilt()?.createUI(indent + CPLLCSDKUIX.tabIndent));
+                stringBuilder.Append(getCloseTilt()?.createUI(indent + CPLLCSDKUIX.tabIndent));
                 stringBuilder.Append(CPLLCSDKUIX.uiButtonGroupEnd(indent));
             }
             return stringBuilder.ToString();
@@ -512,12 +507,12 @@ namespace SOLNOTEC.SDK.Extension
             this.getFeedbackUI().initializeUI();
             this.getOpenTilt()?.initializeUI();
             this.getCloseTilt()?.initializeUI();
-            this.setFlag3(true);
+            this.setInitialized(true);
         }
         public override void updateUI(Boolean visible = true, Boolean enabled = true)
         {
             this.onConsole?.Invoke(String.Format("{0} --> [{1}] [updateUI] value = {2} isMoving = {3}", this.Id, this.getElementType(), this.Value, this.getOCS().isMoving));
-            if (!this.getFlag3())
+            if (!this.getInitialized())
             {
                 this.initializeUI();
             }

@@ -8,7 +8,7 @@ namespace SOLNOTEC.SDK.Extension
     public class CPLLCSDKExtensionUIValue<T>  : CPLLCSDKExtensionUIBase
     {
         #region Constants
-        public const int totalIDs = 0x1;
+        public const int totalIDs = 1;
         #endregion
         #region Events
         public Action<T> onValueChanged;
@@ -395,7 +395,7 @@ namespace SOLNOTEC.SDK.Extension
             {
                 return;
             }
-            using (((BaseDriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 this.storeValue(value);
                 onValueChanged?.Invoke(this.Value);
