@@ -15,10 +15,10 @@ namespace SOLNOTEC.SDK.Platform
         private const string ServiceAPI_Image_Door_Closed = "sensor_door";
         private const string ServiceAPI_Image_Door_Open = "meeting_room";
         private const string ServiceAPI_Configuration_Device = "ui:tile;ui-selected:true;";
-        private const string Str_i_WithCommand = ": Updated From Joins";
-        private const string Fmt_wd_IsTestingWithCommand = "{0} [{1}]: Linking[{2}]";
-        private const string Fmt_wsdd_IsDeviceStepId = "{0} [{1}]: Apply Config Action[{2}] StepID[{3}]";
-        private const string Fmt_d_DefaultLoss = "skipStepId";
+        private const string UpdatedFromJoins = ": Updated From Joins";
+        private const string FmtLinking = "{0} [{1}]: Linking[{2}]";
+        private const string FmtApplyConfigItems = "{0} [{1}]: Apply Config Action[{2}] StepID[{3}]";
+        private const string SkipStepId = "skipStepId";
 
         public CPLLCSDKPairedZone(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false) : base(owner, device.ID)
         {
@@ -86,14 +86,14 @@ namespace SOLNOTEC.SDK.Platform
 
         public override void updateDevice(SOLNOTECBaseDevice device)
         {
-            onConsole?.Invoke("SOLNOTEC " + _device.Name + Str_i_WithCommand);
+            onConsole?.Invoke("SOLNOTEC " + _device.Name + UpdatedFromJoins);
 
             _device = (SOLNOTECRelayDevice)device;
         }
 
         public override void Link()
         {
-            onConsole?.Invoke(string.Format(Fmt_wd_IsTestingWithCommand, ModuleName_Paired_Zone_Sensor, _device.Name, isTesting));
+            onConsole?.Invoke(string.Format(FmtLinking, ModuleName_Paired_Zone_Sensor, _device.Name, isTesting));
             _name = _device.Name;
 
             _deviceControl.onConsole = toConsole;
@@ -105,9 +105,9 @@ namespace SOLNOTEC.SDK.Platform
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
 
-            onConsole?.Invoke(string.Format(Fmt_wsdd_IsDeviceStepId, ModuleName_Paired_Zone_Sensor, _device.Name, action, stepId));
+            onConsole?.Invoke(string.Format(FmtApplyConfigItems, ModuleName_Paired_Zone_Sensor, _device.Name, action, stepId));
 
-            if (stepId == Fmt_d_DefaultLoss) { return null; }
+            if (stepId == SkipStepId) { return null; }
 
             base.ApplyConfigurationItems(action, stepId, values);
             if (eDict.Count == 0)
