@@ -30,7 +30,7 @@ namespace SOLNOTEC.SDK.Platform
             Base = this;
             Entity = this;
 
-            _module = "CPLLCSDKPairespPerson";
+            _module = "CPLLCSDKPairedPerson";
             isTesting = testing;
             Settings.isTesting = testing;
 
