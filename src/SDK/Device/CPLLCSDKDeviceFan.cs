@@ -39,7 +39,7 @@ namespace SOLNOTEC.SDK.Device
 
         private ICPLLCOwner _owner;
         private CPLLCSDKDeviceSettings _settings;
-        private static readonly Dictionary<string, long> _fanSleepTimerMinutes = new Dictionary<string, long>
+        private static readonly Dictionary<string, long> _fanSleepTimerSeconds = new Dictionary<string, long>
         {
             {"Off", 0},
             { "15min", 15 * 60},
@@ -621,10 +621,10 @@ namespace SOLNOTEC.SDK.Device
         private static string sleepTimerModeUISelect(long time)
         {
             if (time <= 0) { return "Off"; }
-            return _fanSleepTimerMinutes
+            return _fanSleepTimerSeconds
                     .Where(timeOut => timeOut.Value >= time)
                     .Select(timeOut => timeOut.Key)
-                    .FirstOrDefault() ?? _fanSleepTimerMinutes.Keys.Last();
+                    .FirstOrDefault() ?? _fanSleepTimerSeconds.Keys.Last();
         }
 
         /// <summary>
@@ -748,7 +748,7 @@ namespace SOLNOTEC.SDK.Device
                 this.CtrlToggleSliderDown?.establishProperties();
                 CtrlToggleSwitchDown?.establishProperties();
                 CtrlSwitchOscillat?.establishProperties();
-                CtrlDropDown?.setAvailable(_fanSleepTimerMinutes.Keys);
+                CtrlDropDown?.setAvailable(_fanSleepTimerSeconds.Keys);
                 CtrlDropDown?.establishProperties();
                 CtrlDropDownPreset?.setAvailable(Device.presets);
                 CtrlDropDownPreset?.establishProperties();
@@ -1165,7 +1165,7 @@ namespace SOLNOTEC.SDK.Device
             this.onConsole?.Invoke(string.Format("{0}" + "-{1} isDevice:{2} value:{3}", "CPLLCSDKDeviceFan", Device.Name, DeviceSettings.isDevice, timerMode));
             if (!DeviceSettings.isDevice) { return; }
             long timeOut;
-            Device.setFanSleepTimer(_fanSleepTimerMinutes.TryGetValue(timerMode ?? string.Empty, out timeOut) ? timeOut : 0);
+            Device.setFanSleepTimer(_fanSleepTimerSeconds.TryGetValue(timerMode ?? string.Empty, out timeOut) ? timeOut : 0);
         }
 
         private void ctrlPresetValueChanged(string presetMode)
