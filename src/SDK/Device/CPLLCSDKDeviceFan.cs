@@ -31,7 +31,7 @@ namespace SOLNOTEC.SDK.Device
         private CPLLCSDKExtensionUIToggleSwitch _ctrlToggleSwitchUp;
         private CPLLCSDKExtensionUIToggleSlider<long> _ctrlToggleSliderDown;
         private CPLLCSDKExtensionUIToggleSwitch _ctrlToggleSwitchDown;
-        private CPLLCSDKExtensionUIToggleSwitch _ctrlSwitchOscillat;
+        private CPLLCSDKExtensionUIToggleSwitch _ctrlSwitchOscillate;
         private CPLLCSDKExtensionUIDropDown _ctrlDropDown;
         private CPLLCSDKExtensionUIDropDown _ctrlDropDownPreset;
 
@@ -249,15 +249,15 @@ namespace SOLNOTEC.SDK.Device
             }
         }
 
-        private CPLLCSDKExtensionUIToggleSwitch CtrlSwitchOscillat
+        private CPLLCSDKExtensionUIToggleSwitch CtrlSwitchOscillate
         {
             get
             {
-                return this._ctrlSwitchOscillat;
+                return this._ctrlSwitchOscillate;
             }
             set
             {
-                this._ctrlSwitchOscillat = value;
+                this._ctrlSwitchOscillate = value;
             }
         }
 
@@ -429,7 +429,7 @@ namespace SOLNOTEC.SDK.Device
                 }
                 if (Device.hasOscillate)
                 {
-                    CtrlSwitchOscillat = new CPLLCSDKExtensionUIToggleSwitch(this.Owner, "Oscillate", 100, "On", "Off") { hasSequence = true };
+                    CtrlSwitchOscillate = new CPLLCSDKExtensionUIToggleSwitch(this.Owner, "Oscillate", 100, "On", "Off") { hasSequence = true };
                 }
                 if (Device.hasSleepTimer)
                 {
@@ -463,7 +463,7 @@ namespace SOLNOTEC.SDK.Device
             this.CtrlToggleSlider?.Dispose();
             this.CtrlSwitchBreeze?.Dispose();
             this.CtrlToggleSliderUp?.Dispose();
-            this.CtrlSwitchOscillat?.Dispose();
+            this.CtrlSwitchOscillate?.Dispose();
             this.CtrlToggleSliderDown?.Dispose();
             this.CtrlToggleSwitchUp?.Dispose();
             this.CtrlToggleSwitchDown?.Dispose();
@@ -589,12 +589,12 @@ namespace SOLNOTEC.SDK.Device
                         CtrlToggleSwitchDown.setValue(Device.downLight.isOn);
                     }
                 }
-                if (CtrlSwitchOscillat != null)
+                if (CtrlSwitchOscillate != null)
                 {
-                    CtrlSwitchOscillat.onConsole = this._onConsole;
-                    CtrlSwitchOscillat.onException += onException;
-                    CtrlSwitchOscillat.onValueChanged += this.ctrlOscillateSwitchValueChanged;
-                    CtrlSwitchOscillat.setValue(Device.oscillate);
+                    CtrlSwitchOscillate.onConsole = this._onConsole;
+                    CtrlSwitchOscillate.onException += onException;
+                    CtrlSwitchOscillate.onValueChanged += this.ctrlOscillateSwitchValueChanged;
+                    CtrlSwitchOscillate.setValue(Device.oscillate);
                 }
                 if (CtrlDropDown != null)
                 {
@@ -658,7 +658,7 @@ namespace SOLNOTEC.SDK.Device
                 this.CtrlToggleSwitchUp?.establishAttributes();
                 this.CtrlToggleSliderDown?.establishAttributes();
                 this.CtrlToggleSwitchDown?.establishAttributes();
-                this.CtrlSwitchOscillat?.establishAttributes();
+                this.CtrlSwitchOscillate?.establishAttributes();
                 this.CtrlDropDown?.establishAttributes();
                 this.CtrlDropDownPreset?.establishAttributes();
                 if (DeviceSettings.promptPolling) { Owner.pollingExtension(); }
@@ -696,7 +696,7 @@ namespace SOLNOTEC.SDK.Device
             CtrlToggleSwitchUp?.retrieveAttributes();
             CtrlToggleSliderDown?.retrieveAttributes();
             CtrlToggleSwitchDown?.retrieveAttributes();
-            CtrlSwitchOscillat?.retrieveAttributes();
+            CtrlSwitchOscillate?.retrieveAttributes();
             CtrlDropDown?.retrieveAttributes(sleepTimerModeUISelect(Device.sleepTimer));
             CtrlDropDownPreset?.retrieveAttributes(Device.preset);
         }
@@ -747,7 +747,7 @@ namespace SOLNOTEC.SDK.Device
                 this.CtrlToggleSliderDown?.setRange(0, 100, 1);
                 this.CtrlToggleSliderDown?.establishProperties();
                 CtrlToggleSwitchDown?.establishProperties();
-                CtrlSwitchOscillat?.establishProperties();
+                CtrlSwitchOscillate?.establishProperties();
                 CtrlDropDown?.setAvailable(_fanSleepTimerSeconds.Keys);
                 CtrlDropDown?.establishProperties();
                 CtrlDropDownPreset?.setAvailable(Device.presets);
@@ -781,7 +781,7 @@ namespace SOLNOTEC.SDK.Device
                 this.CtrlToggleSwitchUp?.establishActions();
                 this.CtrlToggleSliderDown?.establishActions();
                 this.CtrlToggleSwitchDown?.establishActions();
-                this.CtrlSwitchOscillat?.establishActions();
+                this.CtrlSwitchOscillate?.establishActions();
                 this.CtrlDropDown?.establishActions();
                 this.CtrlDropDownPreset?.establishActions();
             }
@@ -813,7 +813,7 @@ namespace SOLNOTEC.SDK.Device
                 this.CtrlToggleSwitchUp?.establishEvents();
                 this.CtrlToggleSliderDown?.establishEvents();
                 this.CtrlToggleSwitchDown?.establishEvents();
-                this.CtrlSwitchOscillat?.establishEvents();
+                this.CtrlSwitchOscillate?.establishEvents();
                 this.CtrlDropDown?.establishEvents();
                 this.CtrlDropDownPreset?.establishEvents();
             }
@@ -873,7 +873,7 @@ namespace SOLNOTEC.SDK.Device
                     + extensionShow(Device.showDirection, this.CtrlSwitch?.createUI(12))
                     + extensionShow(Device.showBreeze, this.CtrlSwitchBreeze?.createUI(12))
                     + extensionShow(Device.showBreezeSpeed, this.CtrlSliderBreeze?.createUI(12))
-                    + extensionShow(Device.showOscillate, CtrlSwitchOscillat?.createUI(12))
+                    + extensionShow(Device.showOscillate, CtrlSwitchOscillate?.createUI(12))
                     + extensionShow(Device.showPresets, CtrlDropDownPreset?.createUI(12))
                     + extensionShow(Device.showSleepTimer, CtrlDropDown?.createUI(12))
                     + extensionShow(Device.light.isShown, this.CtrlToggleSlider?.createUI(12) + this.CtrlToggleSwitch?.createUI(12))
@@ -910,7 +910,7 @@ namespace SOLNOTEC.SDK.Device
                 CtrlSwitch?.setValue(Device.isReverse);
                 CtrlSwitchBreeze?.setValue(Device.breeze);
                 CtrlSliderBreeze?.setValue((long)Device.breezeSpeed.value);
-                CtrlSwitchOscillat?.setValue(Device.oscillate);
+                CtrlSwitchOscillate?.setValue(Device.oscillate);
                 CtrlDropDown?.setValue(sleepTimerModeUISelect(Device.sleepTimer));
                 CtrlDropDownPreset?.setValue(Device.preset);
                 CtrlToggleSlider?.setValue((long)Math.Round(Device.light.level * 100));
@@ -947,7 +947,7 @@ namespace SOLNOTEC.SDK.Device
                 this.CtrlToggleSwitchUp?.initializeUI("Open Light level");
                 this.CtrlToggleSliderDown?.initializeUI("Close Light level");
                 this.CtrlToggleSwitchDown?.initializeUI("Close Light level");
-                CtrlSwitchOscillat?.initializeUI("Oscillate");
+                CtrlSwitchOscillate?.initializeUI("Oscillate");
                 CtrlDropDown?.initializeUI("Sleep timer");
                 CtrlDropDownPreset?.initializeUI("Presets");
             }
@@ -977,7 +977,7 @@ namespace SOLNOTEC.SDK.Device
                     this.CtrlToggleSwitchUp?.updateUI(true, true);
                     this.CtrlToggleSliderDown?.updateUI(true, true);
                     this.CtrlToggleSwitchDown?.updateUI(true, true);
-                    CtrlSwitchOscillat?.updateUI(true, true);
+                    CtrlSwitchOscillate?.updateUI(true, true);
                     this.CtrlDropDown?.updateUI(true, true);
                     this.CtrlDropDownPreset?.updateUI(true, true);
                 }
