@@ -102,7 +102,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishAttributes {0} {1} isTesting=\"{2}\" model=\"{3}\" ID=\"{4}\" owner=\"{5}\"", cJunk, device.Name, owner.isTesting, device.Model, device.ID, owner));
+                onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishAttributes {0} {1} isTesting=\"{2}\" model=\"{3}\" ID=\"{4}\" owner=\"{5}\"", cLogTag, device.Name, owner.isTesting, device.Model, device.ID, owner));
 
                 owner.beginExtension(false, true);
 
@@ -116,7 +116,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void establishProperties()
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishProperties {0} {1} {2}", cJunk, device.Name, owner));
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishProperties {0} {1} {2}", cLogTag, device.Name, owner));
 
 
             owner.Properties["on"] = new SOLNOTECProperty<bool>(owner, "on");
@@ -130,7 +130,7 @@ namespace SOLNOTEC.SDK.Device
 
         private ICollection<EntryState> establishPropertyAvailableStates()
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishPropertyAvailableStates {0} {1} hasTransition={2} hasMultiState={3}", cJunk, device.Name, device.hasTransition, settings.hasMultiState));
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishPropertyAvailableStates {0} {1} hasTransition={2} hasMultiState={3}", cLogTag, device.Name, device.hasTransition, settings.hasMultiState));
             var states = new List<EntryState>
             {
                 EntryState.Closed,
@@ -147,7 +147,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void establishActions()
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishActions {0} {1} {2}", cJunk, device.Name, owner));
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishActions {0} {1} {2}", cLogTag, device.Name, owner));
             //text replace
             settings.textOpen = "OPEN";
             settings.textClose = "CLOSE";
@@ -179,7 +179,7 @@ namespace SOLNOTEC.SDK.Device
 
         private void setState(bool state)
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.setState {0} {1} state={2} hasTransition={3} hasMultiState={4} useOnlyFeedback={5}", cJunk, device.Name, state, device.hasTransition, settings.hasMultiState, settings.useOnlyFeedback));
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.setState {0} {1} state={2} hasTransition={3} hasMultiState={4} useOnlyFeedback={5}", cLogTag, device.Name, state, device.hasTransition, settings.hasMultiState, settings.useOnlyFeedback));
             transitioner?.Dispose();
 
             if (settings.hasMultiState == false)
@@ -198,14 +198,14 @@ namespace SOLNOTEC.SDK.Device
 
         private void transitionElapsed()
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.transitionElapsed {0} {1} current=\"{2}\"", cJunk, device.Name, device.isOn));
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.transitionElapsed {0} {1} current=\"{2}\"", cLogTag, device.Name, device.isOn));
             device.state = device.isOn == true ? SOLNOTECMoveState.closed : SOLNOTECMoveState.opened;
             Update();
         }
 
         public void establishEvents()
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishEvents {0} {1} {2}", cJunk, device.Name, owner));
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishEvents {0} {1} {2}", cLogTag, device.Name, owner));
 
             establishEventUI("closeOpen", cCloseOpen);
             establishEventUI("closeOpening", cCloseOpening);
@@ -215,14 +215,14 @@ namespace SOLNOTEC.SDK.Device
 
         private void establishEventUI(string name, string description)
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishEventsUI {0} {1} name=\"{2}\" desc=\"{3}\" hasEvents={4}", cJunk, device.Name, name, description, settings.hasEvents));
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.establishEventsUI {0} {1} name=\"{2}\" desc=\"{3}\" hasEvents={4}", cLogTag, device.Name, name, description, settings.hasEvents));
             SOLNOTECEvent.Remove(owner, name);
             if (settings.hasEvents == true) owner.Events[name] = new SOLNOTECEvent(owner, name, settings.coverType + " " + description, true);
         }
 
         private void trigger(int value, string name)
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.trigger {0} {1} value={2} name={3} lastValue={4}", cJunk, device.Name, value, name, event_));
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.trigger {0} {1} value={2} name={3} lastValue={4}", cLogTag, device.Name, value, name, event_));
             if (event_ != value)
             {
                 if (owner.Events.ContainsKey(name) == true) owner.Events[name].Trigger();
@@ -245,7 +245,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.Update {0} {1} currently=\"{2}\"", cJunk, device.Name, device.isOn));
+                onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.Update {0} {1} currently=\"{2}\"", cLogTag, device.Name, device.isOn));
 
             }
             catch (Exception e) { onException?.Invoke("CPLLCSDKDeviceCover.update " + device.Name + " error", e); }
@@ -253,7 +253,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void Update()
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.Update {0} {1} category=\"{2}\" licensed=\"{3}\" currently=\"{4}\" moving={5} available={6}", cJunk, device.Name, device.Category, owner.isLicensed, device.isOn, device.isMoving, device.isAvailable));
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.Update {0} {1} category=\"{2}\" licensed=\"{3}\" currently=\"{4}\" moving={5} available={6}", cLogTag, device.Name, device.Category, owner.isLicensed, device.isOn, device.isMoving, device.isAvailable));
 
             if (owner.isLicensed == false) return;
 

@@ -3,7 +3,7 @@ namespace SOLNOTEC.SDK.Device
     public partial class CPLLCSDKDeviceCover
     {
         //log tag
-        private const string cJunk = "[CPLLCSDKDeviceCover]";
+        private const string cLogTag = "[CPLLCSDKDeviceCover]";
 
         //properties
         private const string cIsRoot = "isRoot";

@@ -84,7 +84,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(string.Format("{0} {1} Link isTesting=\"{2}\"", cJunk, device.Name, settings.isTesting));
+                onConsole?.Invoke(string.Format("{0} {1} Link isTesting=\"{2}\"", cLogTag, device.Name, settings.isTesting));
 
                 // event from UI enable disable
                 if (UIeanble != null)
@@ -108,7 +108,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void licenseStateChanged(bool state)
         {
-            onConsole?.Invoke(string.Format("{0} {1} licenseStateChanged {2}", cJunk, device.Name, state));
+            onConsole?.Invoke(string.Format("{0} {1} licenseStateChanged {2}", cLogTag, device.Name, state));
             ((SOLNOTECProperty<bool>)owner.Properties["on"]).Value = state;
         }
 
@@ -119,7 +119,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(string.Format("{0} {1} establishAttributes isTesting=\"{2}\" number=\"{3}\"", cJunk, device.Name, owner.isTesting, Number));
+                onConsole?.Invoke(string.Format("{0} {1} establishAttributes isTesting=\"{2}\" number=\"{3}\"", cLogTag, device.Name, owner.isTesting, Number));
 
                 owner.beginExtension(true, false);
 
@@ -214,7 +214,7 @@ namespace SOLNOTEC.SDK.Device
 
         public bool trigger(int index)
         {
-            onConsole?.Invoke(string.Format("{0} {1} trigger index=\"{2}\" licensed={3} enabled={4}", cJunk, device.Name, index, owner.isLicensed, owner.isEnabled));
+            onConsole?.Invoke(string.Format("{0} {1} trigger index=\"{2}\" licensed={3} enabled={4}", cLogTag, device.Name, index, owner.isLicensed, owner.isEnabled));
 
             try
             {
@@ -279,7 +279,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void enableDisableUI(bool state)
         {
-            onConsole?.Invoke(string.Format("{0} {1} enableDisableUI state=\"{2}\"", cJunk, device.Name, state));
+            onConsole?.Invoke(string.Format("{0} {1} enableDisableUI state=\"{2}\"", cLogTag, device.Name, state));
 
 
             var enabledUI = state == true ? TPenabled() : TPdisabled();
@@ -299,7 +299,7 @@ namespace SOLNOTEC.SDK.Device
 
         private string TPenabled()
         {
-            onConsole?.Invoke(string.Format("{0} {1} TPenabled hasHome={2} hasRoom={3}", cJunk, device.Name, settings.hasHome, settings.hasRoom));
+            onConsole?.Invoke(string.Format("{0} {1} TPenabled hasHome={2} hasRoom={3}", cLogTag, device.Name, settings.hasHome, settings.hasRoom));
 
             return
                 CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom) +
@@ -347,7 +347,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void updateUI()
         {
-            onConsole?.Invoke(string.Format("{0} {1} updateUI hadError=\"{2}\" initializing=\"{3}\" licensed={4} enabled={5}", cJunk, device.Name, owner.Base._hasError, owner.initializing, owner.isLicensed, owner.isEnabled));
+            onConsole?.Invoke(string.Format("{0} {1} updateUI hadError=\"{2}\" initializing=\"{3}\" licensed={4} enabled={5}", cLogTag, device.Name, owner.Base._hasError, owner.initializing, owner.isLicensed, owner.isEnabled));
 
 
             if (owner.Base._hasError || owner.initializing || owner.isLicensed == false)
@@ -359,7 +359,7 @@ namespace SOLNOTEC.SDK.Device
         //handlers
         private void UIenableDisable_onValueChanged(bool state)
         {
-            onConsole?.Invoke(string.Format("{0} {1} baseOnValueChange state={2}", cJunk, device.Name, state));
+            onConsole?.Invoke(string.Format("{0} {1} baseOnValueChange state={2}", cLogTag, device.Name, state));
 
             enableDisableUI(state);
         }

@@ -5,7 +5,7 @@ namespace SOLNOTEC.SDK.Device
     public partial class CPLLCSDKDeviceEventList
     {
         //log tag
-        private const string cJunk = "[CPLLCSDKDeviceEventList]";
+        private const string cLogTag = "[CPLLCSDKDeviceEventList]";
 
         //properties (the common ones of the owner) and the icon attribute
         private const string cIcon = "IconCover";
