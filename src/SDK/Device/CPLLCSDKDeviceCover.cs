@@ -20,7 +20,7 @@ namespace SOLNOTEC.SDK.Device
         private CPLLCSDKDeviceSettings settings { get; set; }
 
         private SOLNOTECTimer transitioner { get; set; }
-        private int event_ { get; set; }
+        private int lastEvent { get; set; }
 
         public CPLLCSDKDeviceCover(ICPLLCOwner owner, SOLNOTECCoverDevice device)
         {
@@ -222,12 +222,12 @@ namespace SOLNOTEC.SDK.Device
 
         private void trigger(int value, string name)
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.trigger {0} {1} value={2} name={3} lastValue={4}", cLogTag, device.Name, value, name, event_));
-            if (event_ != value)
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceCover.trigger {0} {1} value={2} name={3} lastValue={4}", cLogTag, device.Name, value, name, lastEvent));
+            if (lastEvent != value)
             {
                 if (owner.Events.ContainsKey(name) == true) owner.Events[name].Trigger();
                 //update
-                event_ = value;
+                lastEvent = value;
             }
         }
 
