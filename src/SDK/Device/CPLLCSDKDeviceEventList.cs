@@ -37,7 +37,7 @@ namespace SOLNOTEC.SDK.Device
         private CPLLCSDKDeviceSettings settings { get; set; }
 
         private CPLLCSDKExtensionUIScreen UIscreen { get; set; }
-        private CPLLCSDKExtensionUIEnableDisable UIeanble { get; set; }
+        private CPLLCSDKExtensionUIEnableDisable UIenableDisable { get; set; }
 
         public CPLLCSDKDeviceEventList(ICPLLCOwner owner, SOLNOTECBaseDevice device, int number = cMaximum)
         {
@@ -50,7 +50,7 @@ namespace SOLNOTEC.SDK.Device
                 number_ = Math.Max(1, Math.Min(99, number));
                 texts = new string[Number];
 
-                if (settings.hasEnableDisable == true) UIeanble = new CPLLCSDKExtensionUIEnableDisable(this.owner);
+                if (settings.hasEnableDisable == true) UIenableDisable = new CPLLCSDKExtensionUIEnableDisable(this.owner);
 
                 UIscreen = new CPLLCSDKExtensionUIScreen(this.owner, this.device, settings, 10);
             }
@@ -75,7 +75,7 @@ namespace SOLNOTEC.SDK.Device
         //implements IDisposable
         public void Dispose()
         {
-            UIeanble?.Dispose();
+            UIenableDisable?.Dispose();
             UIscreen?.Dispose();
         }
 
@@ -87,11 +87,11 @@ namespace SOLNOTEC.SDK.Device
                 onConsole?.Invoke(string.Format("{0} {1} Link isTesting=\"{2}\"", cLogTag, device.Name, settings.isTesting));
 
                 // event from UI enable disable
-                if (UIeanble != null)
+                if (UIenableDisable != null)
                 {
-                    UIeanble.onConsole = onConsole_;
-                    UIeanble.onException += onException;
-                    UIeanble.onValueChanged += UIenableDisable_onValueChanged;
+                    UIenableDisable.onConsole = onConsole_;
+                    UIenableDisable.onException += onException;
+                    UIenableDisable.onValueChanged += UIenableDisable_onValueChanged;
                 }
                 else
                     enableDisableUI(true);
@@ -134,7 +134,7 @@ namespace SOLNOTEC.SDK.Device
 
                 owner.nd.addSaved<string>("event", string.Empty);
 
-                UIeanble?.establishAttributes();
+                UIenableDisable?.establishAttributes();
 
                 addAttributes?.Invoke();
 
@@ -161,8 +161,8 @@ namespace SOLNOTEC.SDK.Device
 
             last_ = owner.nd.getSaved<string>("event", string.Empty) ?? string.Empty;
 
-            UIeanble?.retrieveAttributes();
-            if (UIeanble != null) enableDisableUI(UIeanble.State); else enableDisableUI(true);
+            UIenableDisable?.retrieveAttributes();
+            if (UIenableDisable != null) enableDisableUI(UIenableDisable.State); else enableDisableUI(true);
         }
 
         public void establishProperties()
@@ -177,7 +177,7 @@ namespace SOLNOTEC.SDK.Device
                 //extra
                 owner.Properties["on"] = new SOLNOTECProperty<bool>(owner, "on") { Value = true };
 
-                UIeanble?.establishProperties();
+                UIenableDisable?.establishProperties();
             }
             catch (Exception e) { onException?.Invoke(GetType().Name + " " + this.device.Name + " establishProperties", e); }
         }
@@ -186,7 +186,7 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke(GetType().Name + " " + device.Name + " establishActions");
 
-            UIeanble?.establishActions();
+            UIenableDisable?.establishActions();
 
             SOLNOTECAction.UI(owner, cTest).onExecuted += actionTest;
         }
@@ -198,7 +198,7 @@ namespace SOLNOTEC.SDK.Device
                 onConsole?.Invoke(GetType().Name + " " + device.Name + " establishEvents");
 
                 //Add events
-                UIeanble?.establishEvents();
+                UIenableDisable?.establishEvents();
 
                 for (var i = 1; i <= Number; i++)
                 {
@@ -337,7 +337,7 @@ namespace SOLNOTEC.SDK.Device
             using (((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate(startAsyncThread: false))
             {
                 ((SOLNOTECProperty<string>)owner.Properties[cTitle]).Value = settings.uiTitle;
-                UIeanble?.initializeUI();
+                UIenableDisable?.initializeUI();
             }
 
             updateValues();
