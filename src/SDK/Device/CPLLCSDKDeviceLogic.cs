@@ -391,45 +391,45 @@ namespace SOLNOTEC.SDK.Device
 
         private void refreshActive(bool raise)
         {
-            List<bool> v = new List<bool>(from s in getUISignalList().Used select s.State);
+            List<bool> states = new List<bool>(from s in getUISignalList().Used select s.State);
 
-            bool e = false;
+            bool active = false;
 
-            if (v.Count > 0)
+            if (states.Count > 0)
             {
                 switch (Logic)
                 {
                     case SOLNOTECLogicType.And:
-                        e = v.All((n) => n);
+                        active = states.All((n) => n);
                         break;
 
                     case SOLNOTECLogicType.Or:
-                        e = v.Any((n) => n);
+                        active = states.Any((n) => n);
                         break;
 
                     case SOLNOTECLogicType.Xor:
-                        e = (v.Count((n) => n) % 2) == 1;
+                        active = (states.Count((n) => n) % 2) == 1;
                         break;
                 }
             }
 
-            bool evt = e != Active;
+            bool changed = active != Active;
 
-            setActive(e);
+            setActive(active);
 
             onConsole?.Invoke(string.Format("CPLLCSDKDeviceLogic: {0} {1} count {2} active {3} evt {4} / {5}", getBase().Name,
-                Logic, v.Count, e, evt, raise));
+                Logic, states.Count, active, changed, raise));
 
             updateUIFeedback();
 
-            if (!evt || !raise)
+            if (!changed || !raise)
             {
                 return;
             }
 
             raiseEvent();
 
-            onOutputChanged?.Invoke(e);
+            onOutputChanged?.Invoke(active);
         }
 
         public void handleInitialization()
@@ -479,17 +479,17 @@ namespace SOLNOTEC.SDK.Device
 
         private void updateUIFeedback()
         {
-            string v = Active ? getIconOpen() : getIconClose();
+            string icon = Active ? getIconOpen() : getIconClose();
 
-            string s = Active ? "iconFeedback" : "iconInactive";
+            string status = Active ? "iconFeedback" : "iconInactive";
 
-            onConsole?.Invoke("CPLLCSDKDeviceLogic: " + getBase().Name + " updateUIFeedback " + v + " / " + s);
+            onConsole?.Invoke("CPLLCSDKDeviceLogic: " + getBase().Name + " updateUIFeedback " + icon + " / " + status);
 
             using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate())
             {
-                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.ActiveIcon"]).Value = v;
-                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.Challenge"]).Value = s;
-                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.PinEntryStatus"]).Value = s;
+                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.ActiveIcon"]).Value = icon;
+                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.Challenge"]).Value = status;
+                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.PinEntryStatus"]).Value = status;
                 ((SOLNOTECProperty<string>)getOwner().Properties["sUI.Title"]).Value = getDeviceSettings().uiTitle;
             }
         }
@@ -498,18 +498,18 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke(string.Format("CPLLCSDKDeviceLogic: {0} enableDisableUI - state {1}", getBase().Name, state));
 
-            string v = state ? updateUIEnable() : updateUIDisable();
+            string page = state ? updateUIEnable() : updateUIDisable();
 
-            string c = state ? string.Empty : "iconOffline";
+            string icon = state ? string.Empty : "iconOffline";
 
-            string x = state ? string.Empty : "modeDisabled";
+            string mode = state ? string.Empty : "modeDisabled";
 
             using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate())
             {
-                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.Page.Data"]).Value = v;
-                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.Extended.Data.1"]).Value = c;
-                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.Challenge"]).Value = x;
-                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.PinEntryStatus"]).Value = x;
+                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.Page.Data"]).Value = page;
+                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.Extended.Data.1"]).Value = icon;
+                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.Challenge"]).Value = mode;
+                ((SOLNOTECProperty<string>)getOwner().Properties["sUI.PinEntryStatus"]).Value = mode;
             }
 
             if (state)
@@ -524,10 +524,10 @@ namespace SOLNOTEC.SDK.Device
                 getBase().Name, getDeviceSettings().hasHome, getDeviceSettings().hasRoom, getDeviceSettings().hasClick, getDeviceSettings().hasTileOnly,
                 getDeviceSettings().hasPin));
 
-            bool oc = getDeviceSettings().hasTileOnly;
+            bool tileOnly = getDeviceSettings().hasTileOnly;
 
-            return CPLLCSDKUIX.uiHeader(getDeviceSettings().hasHome, getDeviceSettings().hasRoom, getDeviceSettings().hasClick || oc,
-                oc, getDeviceSettings().hasPin) +
+            return CPLLCSDKUIX.uiHeader(getDeviceSettings().hasHome, getDeviceSettings().hasRoom, getDeviceSettings().hasClick || tileOnly,
+                tileOnly, getDeviceSettings().hasPin) +
 
                 CPLLCSDKUIX.uiPageBegin("4", true) +
 
@@ -542,13 +542,13 @@ namespace SOLNOTEC.SDK.Device
 
         private string updateUISignalList()
         {
-            int q = getUISignalList()?.Count ?? 0;
+            int count = getUISignalList()?.Count ?? 0;
 
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceLogic: {0} updateUISignalList - Signals {1}", getBase().Name, q));
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceLogic: {0} updateUISignalList - Signals {1}", getBase().Name, count));
 
-            if (q < 2)
+            if (count < 2)
             {
-                return q == 1 ? getUISignalList().createUI(12) : string.Empty;
+                return count == 1 ? getUISignalList().createUI(12) : string.Empty;
             }
 
             return CPLLCSDKUIX.uiControlGroupBegin("List", 12) + getUISignalList().createUI(15) + CPLLCSDKUIX.uiControlGroupEnd(12);
@@ -647,14 +647,14 @@ namespace SOLNOTEC.SDK.Device
             updateUIFeedback();
         }
 
-        private void UISignalList_onStateChanged(int i, bool s)
+        private void UISignalList_onStateChanged(int index, bool state)
         {
             onConsole?.Invoke(string.Format("CPLLCSDKDeviceLogic: {0} UISignalList_onStateChanged - index {1} state {2}",
-                getBase().Name, i, s));
+                getBase().Name, index, state));
 
             getUIPinCode()?.timerExtend();
 
-            onSignalChanged?.Invoke(i, s);
+            onSignalChanged?.Invoke(index, state);
 
             refreshActive(true);
         }
