@@ -95,9 +95,9 @@ namespace SOLNOTEC.SDK.Device
                 onConsole?.Invoke(string.Format("{0}HVAC>Link> ({1}/{2}/{3}", new object[]
                 {
                     "\n",
-                    (object)this.HVACDevice.Name,
-                    (object)this.HVACSettings.isTesting,
-                    (object)this.HVACUIEnableDisable
+                    this.HVACDevice.Name,
+                    this.HVACSettings.isTesting,
+                    this.HVACUIEnableDisable
                 }));
 
                 if (HVACUIEnableDisable != null)
@@ -146,7 +146,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(string.Format("{0}HVAC>establishAttributes> ({1}/{2}/{3}", (object)"\n", (object)this.HVACDevice.Name, (object)this.HVACOwner.isTesting, (object)this.HVACSettings.hasUi));
+                onConsole?.Invoke(string.Format("{0}HVAC>establishAttributes> ({1}/{2}/{3}", "\n", this.HVACDevice.Name, this.HVACOwner.isTesting, this.HVACSettings.hasUi));
 
                 HVACOwner.beginExtension(suppressDefaultUi: true);
 
@@ -173,7 +173,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void RetrieveAttributes()
         {
-            onConsole?.Invoke(string.Format("Device HVAC> {0} - Retrieve Attributes", (object)this.HVACDevice.Name));
+            onConsole?.Invoke(string.Format("Device HVAC> {0} - Retrieve Attributes", this.HVACDevice.Name));
 
             this.HVACUIPinCode?.retrieveAttributes();
             HVACSettings.hasPin = HVACUIPinCode?.hasPinCode == true;
@@ -198,7 +198,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(String.Format("Device HVAC> {0} - Establish Properties", (object)HVACDevice.Name));
+                onConsole?.Invoke(String.Format("Device HVAC> {0} - Establish Properties", HVACDevice.Name));
 
                 HVACOwner.Base.establishPropertiesUI();
 
@@ -228,7 +228,7 @@ namespace SOLNOTEC.SDK.Device
         public void establishActions()
         {
 
-            onConsole?.Invoke(String.Format("Device HVAC> {0} - Establish Actions", (object)HVACDevice.Name));
+            onConsole?.Invoke(String.Format("Device HVAC> {0} - Establish Actions", HVACDevice.Name));
 
             HVACUIEnableDisable?.establishActions();
             HVACUIPinCode?.establishActions();
@@ -238,7 +238,7 @@ namespace SOLNOTEC.SDK.Device
         }
         public void setRelays(IEnumerable<SOLNOTECRelayDevice> relays)
         {
-            onConsole?.Invoke(string.Format("Device HVAC> {0} - setRelays", (object)this.HVACDevice.Name));
+            onConsole?.Invoke(string.Format("Device HVAC> {0} - setRelays", this.HVACDevice.Name));
             HVACRelays = ((relays != null) ? relays.Where(r => r != null).ToList<SOLNOTECRelayDevice>() : null) ?? new List<SOLNOTECRelayDevice>();
         }
         private void createActionsRelayDevice()
@@ -246,14 +246,13 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke(string.Format("{0}Relay> ({1}/{2}", new object[]
             {
                 "\n",
-                (object)this.HVACDevice.Name,
-                (object)this.HVACRelays.Count
+                this.HVACDevice.Name,
+                this.HVACRelays.Count
             }));
             SOLNOTECAction.Remove(HVACOwner, ActionRelaysName);
             SOLNOTECAction.Remove(HVACOwner, ActionRelaysOnName);
             SOLNOTECAction.Remove(HVACOwner, ActionRelaySingleName);
-            bool flag = this.HVACOwner.Properties.ContainsKey(DevicePropRelaysName);
-            if (flag)
+            if (this.HVACOwner.Properties.ContainsKey(DevicePropRelaysName))
             {
                 this.HVACOwner.Properties[DevicePropRelaysName].Remove();
                 this.HVACOwner.Properties.Remove(DevicePropRelaysName);
@@ -265,7 +264,7 @@ namespace SOLNOTEC.SDK.Device
             List<DriverEntityAvailableValue> list = new List<DriverEntityAvailableValue>();
             for (int i = 0; i < this.HVACRelays.Count; i++)
             {
-                list.Add(CPLLCIO.CreateAvailableValue(string.Format("Output {0}", (object)(i + 1)), this.HVACRelays[i].Name));
+                list.Add(CPLLCIO.CreateAvailableValue(string.Format("Output {0}", i + 1), this.HVACRelays[i].Name));
             }
             this.HVACOwner.Properties[DevicePropRelaysName] = new SOLNOTECProperty<IEnumerable<DriverEntityAvailableValue>>(HVACOwner, DevicePropRelaysName)
             {
@@ -286,11 +285,10 @@ namespace SOLNOTEC.SDK.Device
         }
         private void createActionsRelayDevice(string actionName, string actionDescription, bool hasDelay, Action<SOLNOTECRelayDevice, double> assignRelay)
         {
-            onConsole?.Invoke(string.Format("Device HVAC> {0} - Relay> {1}", (object)this.HVACDevice.Name, (object)actionName));
+            onConsole?.Invoke(string.Format("Device HVAC> {0} - Relay> {1}", this.HVACDevice.Name, actionName));
             SOLNOTECAction action = new SOLNOTECAction(this.HVACOwner, actionName, actionDescription);
-            action.AddParameter<string>("Output", (Func<IEnumerable<DriverEntityAvailableValue>>)null, (Func<string>)null, DevicePropRelaysName, false, false, (Type)null, (string)null);
-            bool flag = hasDelay;
-            if (flag)
+            action.AddParameter<string>("Output", null, null, DevicePropRelaysName, false, false, null, null);
+            if (hasDelay)
             {
                 action.AddParameter<double>("Duration", null, null, null, false, false, null, null);
             }
@@ -308,9 +306,9 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke(string.Format("{0}HVAC>establishEvents> ({1}/{2}/{3}", new object[]
             {
                 "\n",
-                (object)this.HVACDevice.Name,
-                (object)device.Name,
-                (object)duration
+                this.HVACDevice.Name,
+                device.Name,
+                duration
             }));
             if (duration <= 0.0)
             {
@@ -341,7 +339,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void establishEvents()
         {
-            onConsole?.Invoke(string.Format("Device HVAC> {0} - Events", (object)HVACDevice.Name));
+            onConsole?.Invoke(string.Format("Device HVAC> {0} - Events", HVACDevice.Name));
 
             HVACUIEnableDisable?.establishEvents();
             HVACUIPinCode?.establishEvents();
@@ -361,7 +359,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(string.Format("Device HVAC> {0} - handleInitialization", (object)HVACDevice.Name));
+                onConsole?.Invoke(string.Format("Device HVAC> {0} - handleInitialization", HVACDevice.Name));
             }
             catch (Exception ec)
             {
@@ -376,7 +374,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void enableDisableUI(bool state)
         {
-            onConsole?.Invoke(string.Format("Device HVAC> {0} - enableDisableUI", (object)HVACDevice.Name));
+            onConsole?.Invoke(string.Format("Device HVAC> {0} - enableDisableUI", HVACDevice.Name));
             String interactiveUI = state ? uiHVAC() : uiHVACDisable();
             String miniUi = state ? string.Empty : "Tap to Enable";
             String constraintSlider = state ? HVACUiExtensionHvac.getFB() : "0,255";
@@ -402,12 +400,12 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke(String.Format("{0}HVAC>uiHVAC> ({1}/{2}/{3}/{4}/{5}/{6}", new object[]
             {
                 "\n",
-                (object)HVACDevice.Name,
-                (object)HVACSettings.hasHome,
-                (object)HVACSettings.hasRoom,
-                (object)HVACSettings.hasClick,
-                (object)HVACSettings.hasTileOnly,
-                (object)HVACSettings.hasPin
+                HVACDevice.Name,
+                HVACSettings.hasHome,
+                HVACSettings.hasRoom,
+                HVACSettings.hasClick,
+                HVACSettings.hasTileOnly,
+                HVACSettings.hasPin
             }));
             return String.Concat(
                 // Add header
@@ -416,7 +414,7 @@ namespace SOLNOTEC.SDK.Device
                 CPLLCSDKUIX.uiPageBegin($"{HVACDevice.Name}"),
 
                 this.HVACUIPinCode?.createUI(15),
-                CPLLCSDKUIX.uiControlGroupBegin("", (ushort)12),
+                CPLLCSDKUIX.uiControlGroupBegin("", 12),
                     this.HVACUiExtensionHvac?.createUI(15),
                 CPLLCSDKUIX.uiControlGroupEnd(12),
                 // Finish up the UI
@@ -425,7 +423,7 @@ namespace SOLNOTEC.SDK.Device
         }
         private String uiHVACDisable()
         {
-            onConsole?.Invoke(String.Format("Device HVAC> {0} - uiHVACDisable", (object)HVACDevice.Name));
+            onConsole?.Invoke(String.Format("Device HVAC> {0} - uiHVACDisable", HVACDevice.Name));
             return String.Concat(
                 CPLLCSDKUIX.uiHeader(HVACSettings.hasHome, HVACSettings.hasRoom),
                 CPLLCSDKUIX.uiPageBegin($"{HVACDevice.Name}"),
@@ -439,7 +437,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(String.Format("{0}HVAC>update> ({1}/{2}", (object)"\n", (object)this.HVACDevice.Name, (object)this.HVACDevice.isOn));
+                onConsole?.Invoke(String.Format("{0}HVAC>update> ({1}/{2}", "\n", this.HVACDevice.Name, this.HVACDevice.isOn));
                 updateUI();
             }
             catch (Exception ec)
@@ -450,7 +448,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void updateUIInitialize()
         {
-            onConsole?.Invoke(string.Format("Device HVAC> {0} - updateUIInitialize", (object)HVACDevice.Name));
+            onConsole?.Invoke(string.Format("Device HVAC> {0} - updateUIInitialize", HVACDevice.Name));
             using (HVACOwner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 ((SOLNOTECProperty<string>)HVACOwner.Properties[DevicePropCoverType]).Value = HVACSettings.coverType;
@@ -469,7 +467,7 @@ namespace SOLNOTEC.SDK.Device
                 onConsole?.Invoke(String.Format("{0}HVAC>updateUI> ({1}/{2}/{3}/{4}/{5}/{6}", new object[]
                 {
                     "\n",
-                    (object)HVACDevice.Name,
+                    HVACDevice.Name,
                     HVACOwner.Base._hasError,
                     HVACOwner.initializing,
                     HVACOwner.isLicensed,
@@ -485,7 +483,7 @@ namespace SOLNOTEC.SDK.Device
                     updateUIInitialize();
                 }
 
-                onConsole?.Invoke(String.Format("Device HVAC> {0} - updateUI", (object)HVACDevice.Name));
+                onConsole?.Invoke(String.Format("Device HVAC> {0} - updateUI", HVACDevice.Name));
                 if (HVACSettings.isDevice)
                 {
                     HVACUiExtensionHvac?.updateDeviceValues();
@@ -508,20 +506,20 @@ namespace SOLNOTEC.SDK.Device
 
         private void onHVACUIEnableDisableValueChanged(bool b)
         {
-            onConsole?.Invoke(String.Format("{0}HVAC>onHVACUIEnableDisableValueChanged> ({1}/{2})", (object)("\n"), (object)HVACDevice.Name, b));
+            onConsole?.Invoke(String.Format("{0}HVAC>onHVACUIEnableDisableValueChanged> ({1}/{2})", "\n", HVACDevice.Name, b));
 
             enableDisableUI(b);
         }
 
         private void onHVACUIPinCodePinLocked()
         {
-            onConsole?.Invoke(string.Format("Device HVAC> {0} - onHVACUIPinCodePinLocked", (object)HVACDevice.Name));
+            onConsole?.Invoke(string.Format("Device HVAC> {0} - onHVACUIPinCodePinLocked", HVACDevice.Name));
 
             HVACSettings.hasPin = HVACUIPinCode.hasPinCode;
         }
         private void onHVACUIPinCodePinUnlocked()
         {
-            onConsole?.Invoke(string.Format("Device HVAC> {0} - onHVACUIPinCodePinUnlocked", (object)HVACDevice.Name));
+            onConsole?.Invoke(string.Format("Device HVAC> {0} - onHVACUIPinCodePinUnlocked", HVACDevice.Name));
 
             ((SOLNOTECProperty<string>)HVACOwner.Properties[DevicePropConstraintsWheel]).Value = HVACUiExtensionHvac.getLabel();
             HVACSettings.hasPin = HVACUIPinCode.hasPinCode;
@@ -533,7 +531,7 @@ namespace SOLNOTEC.SDK.Device
 
         private void onHVACUIStateChanged(string state, string label)
         {
-            onConsole?.Invoke(string.Format("{0}HVAC>onHVACUIStateChanged> ({1}:{2}", (object)"\n", (object)HVACDevice.Name, (object)HVACSettings.isDevice));
+            onConsole?.Invoke(string.Format("{0}HVAC>onHVACUIStateChanged> ({1}:{2}", "\n", HVACDevice.Name, HVACSettings.isDevice));
             using (HVACOwner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 ((SOLNOTECProperty<string>)HVACOwner.Properties[DevicePropMiniUiState]).Value = state;
