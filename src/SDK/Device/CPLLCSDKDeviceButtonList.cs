@@ -39,7 +39,7 @@ namespace SOLNOTEC.SDK.Device
         private CPLLCSDKExtensionUIEnableDisable _enableDisable;
         private CPLLCSDKExtensionUIPinCode _pin;
         protected CPLLCSDKExtensionUIButtonList _list { get; set; }
-        private bool _bDone = false;
+        private bool _restoreStarted = false;
         private SOLNOTECTimer _restoreTimer;
 
 
@@ -242,12 +242,12 @@ namespace SOLNOTEC.SDK.Device
         public string[] getValues(int index)
         {
             onConsole?.Invoke($"{_sprb}{_device.Name} Values {index}");
-            var l = _list?.Values;
-            if (l == null || index < 0 || index >= l.Count)
+            var values = _list?.Values;
+            if (values == null || index < 0 || index >= values.Count)
             {
                 return new string[0];
             }
-            return l[index];
+            return values[index];
         }
 
         public void establishEvents()
@@ -286,16 +286,16 @@ namespace SOLNOTEC.SDK.Device
 
         private void _restore()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} _restore {_settings.useSaveState} {_bDone}");
+            onConsole?.Invoke($"{_sprb}{_device.Name} _restore {_settings.useSaveState} {_restoreStarted}");
             if (!_settings.useSaveState)
             {
                 return;
             }
-            if (_bDone || _list == null)
+            if (_restoreStarted || _list == null)
             {
                 return;
             }
-            _bDone = true;
+            _restoreStarted = true;
             _restoreTimer = new SOLNOTECTimer(_waitCallback, 5, false, false);
         }
 
@@ -308,23 +308,23 @@ namespace SOLNOTEC.SDK.Device
         private void _updateDefaults()
         {
             var icon = _list?.getIcon();
-            var l = _list?.getLabel();
+            var label = _list?.getLabel();
 
             if (string.IsNullOrEmpty(icon))
             {
                 icon = _icon;
             }
-            if (string.IsNullOrEmpty(l))
+            if (string.IsNullOrEmpty(label))
             {
-                l = _uiLabel;
+                label = _uiLabel;
             }
 
-            onConsole?.Invoke($"{_sprb}{_device.Name} updateDefaults {icon} {l}");
+            onConsole?.Invoke($"{_sprb}{_device.Name} updateDefaults {icon} {label}");
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 (_owner.Properties[JSONFBIcon] as SOLNOTECProperty<string>).Value = icon;
-                (_owner.Properties[JSONFBlack] as SOLNOTECProperty<string>).Value = l;
-                (_owner.Properties[JSONFBlackUI] as SOLNOTECProperty<string>).Value = l;
+                (_owner.Properties[JSONFBlack] as SOLNOTECProperty<string>).Value = label;
+                (_owner.Properties[JSONFBlackUI] as SOLNOTECProperty<string>).Value = label;
                 (_owner.Properties[JSONUITitle] as SOLNOTECProperty<string>).Value = getLabel();
             }
         }
@@ -341,15 +341,15 @@ namespace SOLNOTEC.SDK.Device
         public void enableDisableUI(bool state)
         {
             onConsole?.Invoke($"{_sprb}{_device.Name} enableDisableUI {state}");
-            var u = state ? UIFull() : UIEmpty();
-            var e = state ? string.Empty : "1";
-            var r = state ? _uiLabel : "Disabled";
+            var ui = state ? UIFull() : UIEmpty();
+            var disabled = state ? string.Empty : "1";
+            var label = state ? _uiLabel : "Disabled";
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                (_owner.Properties[JSONUI] as SOLNOTECProperty<string>).Value = u;
-                (_owner.Properties[JSONFBclh] as SOLNOTECProperty<string>).Value = e;
-                (_owner.Properties[JSONFBlack] as SOLNOTECProperty<string>).Value = r;
-                (_owner.Properties[JSONFBlackUI] as SOLNOTECProperty<string>).Value = r;
+                (_owner.Properties[JSONUI] as SOLNOTECProperty<string>).Value = ui;
+                (_owner.Properties[JSONFBclh] as SOLNOTECProperty<string>).Value = disabled;
+                (_owner.Properties[JSONFBlack] as SOLNOTECProperty<string>).Value = label;
+                (_owner.Properties[JSONFBlackUI] as SOLNOTECProperty<string>).Value = label;
             }
             if (state)
             {
@@ -456,13 +456,13 @@ namespace SOLNOTEC.SDK.Device
             onButtonRepeat?.Invoke(index, count);
         }
 
-        private void onChanged(string a, string b)
+        private void onChanged(string icon, string text)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} onChanged {a} {b}");
+            onConsole?.Invoke($"{_sprb}{_device.Name} onChanged {icon} {text}");
             _updateDefaults();
         }
 
-        private void buttonResetTime(string a, IDictionary<string, DriverEntityValue> b)
+        private void buttonResetTime(string action, IDictionary<string, DriverEntityValue> parameters)
         {
             onConsole?.Invoke($"{_sprb}{_device.Name} _resetButtonHold {_settings.hasClick}");
             if (!_settings.hasClick)
