@@ -12,7 +12,7 @@ namespace SOLNOTEC.SDK.Device
 {
     public class CPLLCSDKDeviceButtonList : ICPLLCDeviceExtension, ICPLLCDevice, IDisposable
     {
-        private const string _sprb = "ButtonList: ";
+        private const string _logTag = "ButtonList: ";
         private const string JSONIcon = "DefaultIcon";
         private const string JSONUILabel = "DefaultUILabel";
         private const string JSONEnabled = "Enabled";
@@ -96,7 +96,7 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} DeviceButtonList {item}, Buttons {number}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} DeviceButtonList {item}, Buttons {number}");
             return new CPLLCSDKExtensionUIButtonList(_owner, _settings.coverType, 100, item, number);
         }
 
@@ -113,7 +113,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{_sprb}{_device.Name} Link UI Configuration {_settings.isTesting}");
+                onConsole?.Invoke($"{_logTag}{_device.Name} Link UI Configuration {_settings.isTesting}");
                 if (_enableDisable != null)
                 {
                     _enableDisable.onConsole = _onConsole;
@@ -147,7 +147,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void licenseStateChanged(bool state)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} LicenseStateChanged {state}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} LicenseStateChanged {state}");
             (_owner.Properties[JSONEnabled] as SOLNOTECProperty<bool>).Value = state;
         }
 
@@ -156,7 +156,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{_sprb}{_device.Name} EstablishAttributes {_owner.isTesting} {_settings.hasUi}");
+                onConsole?.Invoke($"{_logTag}{_device.Name} EstablishAttributes {_owner.isTesting} {_settings.hasUi}");
                 _owner.beginExtension(true, false);
                 _screen.establishAttributes();
                 _pin.establishAttributes();
@@ -235,13 +235,13 @@ namespace SOLNOTEC.SDK.Device
 
         public void press(int index)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} Feedback(Press) {index}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} Feedback(Press) {index}");
             _list?.press(index);
         }
 
         public string[] getValues(int index)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} Values {index}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} Values {index}");
             var values = _list?.Values;
             if (values == null || index < 0 || index >= values.Count)
             {
@@ -274,19 +274,19 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{_sprb}{_device.Name} Initialization");
+                onConsole?.Invoke($"{_logTag}{_device.Name} Initialization");
                 _updateDefaults();
                 _restore();
             }
             catch (Exception ex)
             {
-                onException?.Invoke($"{_sprb}{_device.Name} Initialization", ex);
+                onException?.Invoke($"{_logTag}{_device.Name} Initialization", ex);
             }
         }
 
         private void _restore()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} _restore {_settings.useSaveState} {_restoreStarted}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} _restore {_settings.useSaveState} {_restoreStarted}");
             if (!_settings.useSaveState)
             {
                 return;
@@ -301,7 +301,7 @@ namespace SOLNOTEC.SDK.Device
 
         private void _waitCallback()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} _waitCallback");
+            onConsole?.Invoke($"{_logTag}{_device.Name} _waitCallback");
             _list?.restore();
         }
 
@@ -319,7 +319,7 @@ namespace SOLNOTEC.SDK.Device
                 label = _uiLabel;
             }
 
-            onConsole?.Invoke($"{_sprb}{_device.Name} updateDefaults {icon} {label}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} updateDefaults {icon} {label}");
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 (_owner.Properties[JSONFBIcon] as SOLNOTECProperty<string>).Value = icon;
@@ -340,7 +340,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void enableDisableUI(bool state)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} enableDisableUI {state}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} enableDisableUI {state}");
             var ui = state ? UIFull() : UIEmpty();
             var disabled = state ? string.Empty : "1";
             var label = state ? _uiLabel : "Disabled";
@@ -359,7 +359,7 @@ namespace SOLNOTEC.SDK.Device
 
         private string UIFull()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} UIFull {_settings.hasHome} {_settings.hasRoom} {_settings.hasClick} {_settings.hasTileOnly} {_settings.hasPin}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} UIFull {_settings.hasHome} {_settings.hasRoom} {_settings.hasClick} {_settings.hasTileOnly} {_settings.hasPin}");
             return CPLLCSDKUIX.uiHeader(_settings.hasHome, _settings.hasRoom, _settings.hasClick, _settings.hasTileOnly, _settings.hasPin)
                + CPLLCSDKUIX.uiPageBegin("Listed Buttons", true)
                + _pin?.createUI(15)
@@ -372,7 +372,7 @@ namespace SOLNOTEC.SDK.Device
 
         private string UIEmpty()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} UIEmpty");
+            onConsole?.Invoke($"{_logTag}{_device.Name} UIEmpty");
             return CPLLCSDKUIX.uiHeader(_settings.hasHome, _settings.hasRoom)
                    + CPLLCSDKUIX.uiPageBegin("Listed Buttons", true)
                    + CPLLCSDKUIX.uiPageEnd()
@@ -387,7 +387,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void updateUIInitialize()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} updateUIInitialize {_settings.uiTitle}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} updateUIInitialize {_settings.uiTitle}");
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 (_owner.Properties[JSONUITitle] as SOLNOTECProperty<string>).Value = _settings.uiTitle;
@@ -403,7 +403,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{_sprb}{_device.Name} updateUI {_owner.Base._hasError} {_owner.initializing} {_owner.isLicensed} {_owner.isEnabled}");
+                onConsole?.Invoke($"{_logTag}{_device.Name} updateUI {_owner.Base._hasError} {_owner.initializing} {_owner.isLicensed} {_owner.isEnabled}");
                 if (_owner.Base._hasError || _owner.initializing || _owner.isLicensed == false)
                 {
                     return;
@@ -419,52 +419,52 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception ex)
             {
-                onException?.Invoke($"{_sprb}{_device.Name} updateUI", ex);
+                onException?.Invoke($"{_logTag}{_device.Name} updateUI", ex);
             }
         }
 
         private void enableDisableModeChanged(bool b)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} enableDisableModeChanged {b}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} enableDisableModeChanged {b}");
             enableDisableUI(b);
         }
 
         private void pinLocked()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} pinLocked");
+            onConsole?.Invoke($"{_logTag}{_device.Name} pinLocked");
             _settings.hasPin = _pin.hasPinCode;
             _updateDefaults();
         }
 
         private void pinUnlocked()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} pinUnlocked");
+            onConsole?.Invoke($"{_logTag}{_device.Name} pinUnlocked");
             _settings.hasPin = _pin.hasPinCode;
             _updateDefaults();
         }
 
         private void buttonPressed(int index)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} buttonPressed {index}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} buttonPressed {index}");
             _pin?.timerExtend();
             onButtonPressed?.Invoke(index);
         }
 
         private void buttonRepeat(int index, int count)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} buttonRepeat {index} {count}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} buttonRepeat {index} {count}");
             onButtonRepeat?.Invoke(index, count);
         }
 
         private void onChanged(string icon, string text)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} onChanged {icon} {text}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} onChanged {icon} {text}");
             _updateDefaults();
         }
 
         private void buttonResetTime(string action, IDictionary<string, DriverEntityValue> parameters)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} _resetButtonHold {_settings.hasClick}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} _resetButtonHold {_settings.hasClick}");
             if (!_settings.hasClick)
             {
                 return;
