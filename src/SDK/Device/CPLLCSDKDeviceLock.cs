@@ -52,9 +52,9 @@ namespace SOLNOTEC.SDK.Device
 			if (!isStopping && isLockState == state) return;
 
             isLockState = state;
-            var update = state ? (isStopping ? LockEventType.LockedRemotely : LockEventType.Locked) : (isStopping ? LockEventType.UnlockedRemotely : LockEventType.Unlocked);
+            var eventType = state ? (isStopping ? LockEventType.LockedRemotely : LockEventType.Locked) : (isStopping ? LockEventType.UnlockedRemotely : LockEventType.Unlocked);
 
-            ((SOLNOTECProperty<LockEvent>)owner.Properties[PropertyName.kLockEvent]).Value = new LockEvent(update);
+            ((SOLNOTECProperty<LockEvent>)owner.Properties[PropertyName.kLockEvent]).Value = new LockEvent(eventType);
 		}
 
 		public void Link()
@@ -298,7 +298,7 @@ namespace SOLNOTEC.SDK.Device
 			}
 		}
 
-		private void Lock(string arg1, IDictionary<string, DriverEntityValue> arg2)
+		private void Lock(string action, IDictionary<string, DriverEntityValue> parameters)
 		{
 			onConsole?.Invoke($"SOLNOTEC Device {device.Name} Lock Executed");
 			owner.Actions[ActionName.kLock].returnedValue = LockErrorCode.None;
@@ -306,7 +306,7 @@ namespace SOLNOTEC.SDK.Device
 			startPolling();
 		}
 
-		private void Unlock(string arg1, IDictionary<string, DriverEntityValue> arg2)
+		private void Unlock(string action, IDictionary<string, DriverEntityValue> parameters)
 		{
 			onConsole?.Invoke($"SOLNOTEC Device {device.Name} Unlock Executed");
 			owner.Actions[ActionName.kUnlock].returnedValue = LockErrorCode.None;
@@ -314,42 +314,42 @@ namespace SOLNOTEC.SDK.Device
 			startPolling();
 		}
 
-		private void SetAutoLock(string arg1, IDictionary<string, DriverEntityValue> arg2)
+		private void SetAutoLock(string action, IDictionary<string, DriverEntityValue> parameters)
 		{
 			onConsole?.Invoke($"SOLNOTEC Device {device.Name} Set Autolock Executed");
-			var param = SOLNOTECAction.getBool(arg2, ParameterName.kState);
+			var param = SOLNOTECAction.getBool(parameters, ParameterName.kState);
 			((SOLNOTECProperty<bool>)owner.Properties[PropertyName.kAutolock]).Value = param;
 			owner.Actions[ActionName.kSetAutoLock].returnedValue = LockErrorCode.None;
 		}
 
-		private void SetAutoLockTime(string arg1, IDictionary<string, DriverEntityValue> arg2)
+		private void SetAutoLockTime(string action, IDictionary<string, DriverEntityValue> parameters)
 		{
 			onConsole?.Invoke($"SOLNOTEC Device {device.Name} Set Autolock Time Executed");
-			var param = SOLNOTECAction.getLong(arg2, ParameterName.kAutolockTime);
+			var param = SOLNOTECAction.getLong(parameters, ParameterName.kAutolockTime);
 			((SOLNOTECProperty<long>)owner.Properties[PropertyName.kAutolockTimeSetting]).Value = param;
 			owner.Actions[ActionName.kSetAutoLockTime].returnedValue = LockErrorCode.None;
 		}
 
-		private void SetPrivacyMode(string arg1, IDictionary<string, DriverEntityValue> arg2)
+		private void SetPrivacyMode(string action, IDictionary<string, DriverEntityValue> parameters)
 		{
 			onConsole?.Invoke($"SOLNOTEC Device {device.Name} Set Privacy Mode Executed");
-			var param = SOLNOTECAction.getBool(arg2, ParameterName.kState);
+			var param = SOLNOTECAction.getBool(parameters, ParameterName.kState);
 			((SOLNOTECProperty<bool>)owner.Properties[PropertyName.kPrivacyMode]).Value = param;
 			owner.Actions[ActionName.kSetPrivacyMode].returnedValue = LockErrorCode.None;
 		}
 
-		private void SetPinCodeUser(string arg1, IDictionary<string, DriverEntityValue> arg2)
+		private void SetPinCodeUser(string action, IDictionary<string, DriverEntityValue> parameters)
 		{
 			onConsole?.Invoke($"SOLNOTEC Device {device.Name} Set Pin Code User Executed");
-			var param = SOLNOTECAction.getLong(arg2, ParameterName.kUserID);
+			var param = SOLNOTECAction.getLong(parameters, ParameterName.kUserID);
 			((SOLNOTECProperty<long>)owner.Properties[PropertyName.kPinCodesUserIDSetting]).Value = param;
 			owner.Actions[ActionName.kSetPinCodesUser].returnedValue = LockErrorCode.None;
 		}
 
-		private void SetVolume(string arg1, IDictionary<string, DriverEntityValue> arg2)
+		private void SetVolume(string action, IDictionary<string, DriverEntityValue> parameters)
 		{
 			onConsole?.Invoke($"SOLNOTEC Device {device.Name} Set Volume Executed");
-			var param = SOLNOTECAction.getLong(arg2, ParameterName.kVolume);
+			var param = SOLNOTECAction.getLong(parameters, ParameterName.kVolume);
 			((SOLNOTECProperty<long>)owner.Properties[PropertyName.kVolumeSetting]).Value = param;
 			owner.Actions[ActionName.kSetVolume].returnedValue = LockErrorCode.None;
 		}
