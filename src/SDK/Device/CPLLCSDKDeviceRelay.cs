@@ -357,7 +357,7 @@ namespace SOLNOTEC.SDK.Device
 
 		private void OnPinLocked()
 		{
-			this.onConsole?.Invoke($"{DateTime.Now.ToString("HH:mm:ss.fff")} CPLLCSDKDeviceRelay.OnPinLocked: Device {this.@device.Name} Pin Lock State Changed To Locked.");
+			this.onConsole?.Invoke($"{DateTime.Now.ToString("HH:mm:ss.fff")} CPLLCSDKDeviceRelay.OnPinLocked: Device {this.device.Name} Pin Lock State Changed To Locked.");
 			this.settings.hasPin = this.pinCodeControlUI.hasPinCode;
 			if (!this.settings.hasClose && !this.settings.hasOpen)
 				this.toggleControlUI.Value = true;
@@ -366,7 +366,7 @@ namespace SOLNOTEC.SDK.Device
 
 		private void OnPinUnlocked()
 		{
-			this.onConsole?.Invoke($"{DateTime.Now.ToString("HH:mm:ss.fff")} CPLLCSDKDeviceRelay.OnPinUnLocked: Device {this.@device.Name} Pin Lock State Changed To Unlocked.");
+			this.onConsole?.Invoke($"{DateTime.Now.ToString("HH:mm:ss.fff")} CPLLCSDKDeviceRelay.OnPinUnLocked: Device {this.device.Name} Pin Lock State Changed To Unlocked.");
 			((SOLNOTECProperty<string>)this.owner.Properties["ButtonToggleLabel"]).Value = this.toggleControlUI.getLabel();
 			this.settings.hasPin = this.pinCodeControlUI.hasPinCode;
 			if (!this.settings.hasClose && !this.settings.hasOpen)
@@ -379,12 +379,12 @@ namespace SOLNOTEC.SDK.Device
 			this.pinCodeControlUI?.timerExtend();
 		}
 
-		void OnStateChanged(string s, string frameValue)
+		void OnStateChanged(string state, string frameValue)
 		{
 			this.onConsole?.Invoke($"{DateTime.Now.ToString("HH:mm:ss.fff")} CPLLCSDKDeviceRelay.OnStateChanged: Device {this.device.Name} Value Changed with Device {this.settings.isDevice}.");
 			using (this.owner.Base.PropertyChangeTracker.StartBatchedUpdate())
 			{
-				((SOLNOTECProperty<string>)this.owner.Properties["ButtonState"]).Value = s;
+				((SOLNOTECProperty<string>)this.owner.Properties["ButtonState"]).Value = state;
 				((SOLNOTECProperty<string>)this.owner.Properties["ButtonLabel"]).Value = frameValue;
 				((SOLNOTECProperty<string>)this.owner.Properties["ButtonToggleLabel"]).Value = frameValue;
 			}
