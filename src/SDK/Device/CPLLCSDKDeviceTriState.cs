@@ -9,8 +9,6 @@ using SOLNOTEC.BaseClass;
 using static Crestron.DeviceDrivers.SDK.EntityModel.BaseDevice;
 using static Crestron.DeviceDrivers.SDK.EntityModel.DelegateDataDrivenConfigurationController;
 
-#pragma warning restore CS8632
-
 
 
 namespace SOLNOTEC.SDK.Device
@@ -112,9 +110,9 @@ namespace SOLNOTEC.SDK.Device
                 _owner = owner;
                 _settings = owner.Settings;
 
-                var bRoomClose = CPLLCSDKUIX.closeButton(_settings);
-                var bRoomOpen = CPLLCSDKUIX.openButton(_settings);
-                var bRoomStop = CPLLCSDKUIX.stopButton(_definition, _settings);
+                var closeButton = CPLLCSDKUIX.closeButton(_settings);
+                var openButton = CPLLCSDKUIX.openButton(_settings);
+                var stopButton = CPLLCSDKUIX.stopButton(_definition, _settings);
 
                 if (_settings.hasEnableDisable)
                 {
@@ -123,7 +121,7 @@ namespace SOLNOTEC.SDK.Device
 
                 extScreen = new CPLLCSDKExtensionUIScreen(_owner, _definition, _settings, 10);
                 extPin = new CPLLCSDKExtensionUIPinCode(_owner, _definition, _settings, 20);
-                extTriState = new CPLLCSDKExtensionUITriState(_owner, _definition, _settings, 100, bRoomClose, bRoomOpen, bRoomStop);
+                extTriState = new CPLLCSDKExtensionUITriState(_owner, _definition, _settings, 100, closeButton, openButton, stopButton);
 
                 if (!string.IsNullOrEmpty(_settings.selectorLabel))
                 {
@@ -318,8 +316,8 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke($"CPLLCSDKDeviceTriState: {_definition.Name} enableDisableUI");
 
-            var uiEnable = state ? $"{getEnabled()}" : $"{getDisabled()}";
-            var uiScreen = state ? $"{string.Empty}" : $"{@"dvPnlLoading"}";
+            var uiEnable = state ? getEnabled() : getDisabled();
+            var uiScreen = state ? string.Empty : "dvPnlLoading";
             var uiTriState = state ? extTriState.getFB() : @"";
 
             using (((BaseDriverEntity)_owner.Base).PropertyChangeTracker.StartBatchedUpdate())
