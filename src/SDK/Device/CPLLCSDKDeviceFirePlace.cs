@@ -122,8 +122,8 @@ namespace SOLNOTEC.SDK.Device
                 this.uiPinCode.onConsole = _console;
                 this.uiPinCode.onException += onException;
                 this.uiPinCode.Link(this.settings.isTesting);
-                this.uiPinCode.onPinLocked += onClosed;
-                this.uiPinCode.onPinUnLocked += onOpened;
+                this.uiPinCode.onPinLocked += onPinLocked;
+                this.uiPinCode.onPinUnLocked += onPinUnlocked;
 
                 this.uiClose.onConsole = _console;
                 this.uiClose.onException += onException;
@@ -406,7 +406,7 @@ namespace SOLNOTEC.SDK.Device
         public void enableDisableUI(bool state)
         {
             onConsole?.Invoke($"SOLNOTEC {GetType().FullName}::enableDisableUI() '{this.device.Name}'");
-			var clientUI = state ? createCopyDeviceUI() : createDeviceLockoutUI();
+			var clientUI = state ? createDeviceUI() : createDeviceLockoutUI();
 			var clientUIIcon = state ? string.Empty : "lockOutIcon";
 			var feedback = state ? this.uiClose.getFB() : "No Access";
             using (this.owner.Base.PropertyChangeTracker.StartBatchedUpdate())
@@ -422,9 +422,9 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// basic device ui to go online
         /// </summary>
-        string createCopyDeviceUI()
+        string createDeviceUI()
         {
-			onConsole?.Invoke(string.Format("SOLNOTEC {0}::createCopyDeviceUI() '{1}': hasHome '{2}' hasRoom '{3}' hasClick '{4}' hasTileOnly '{5}' hasPin '{6}'", new object[]{ this.GetType().FullName, this.device.Name, this.settings.hasHome, this.settings.hasRoom, this.settings.hasClick, this.settings.hasTileOnly, this.settings.hasPin }));
+			onConsole?.Invoke(string.Format("SOLNOTEC {0}::createDeviceUI() '{1}': hasHome '{2}' hasRoom '{3}' hasClick '{4}' hasTileOnly '{5}' hasPin '{6}'", new object[]{ this.GetType().FullName, this.device.Name, this.settings.hasHome, this.settings.hasRoom, this.settings.hasClick, this.settings.hasTileOnly, this.settings.hasPin }));
 			return
             CPLLCSDKUIX.uiHeader(this.settings.hasHome, this.settings.hasRoom, this.settings.hasClick, this.settings.hasTileOnly, this.settings.hasPin) + 
             CPLLCSDKUIX.uiPageBegin("MAIN", true) +
@@ -554,9 +554,9 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// [DEVICE] device event: when PIN locks
         /// </summary>
-        void onClosed()
+        void onPinLocked()
         {
-            onConsole?.Invoke($"SOLNOTEC {GetType().FullName}::onClosed() intercept '{this.device.Name}'");
+            onConsole?.Invoke($"SOLNOTEC {GetType().FullName}::onPinLocked() intercept '{this.device.Name}'");
 			this.settings.hasPin = this.uiPinCode.hasPinCode;
             if (!this.settings.hasClose && !this.settings.hasOpen) {
                 this.uiClose.Value = true;
@@ -567,9 +567,9 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// [DEVICE] device event: when PIN unlocks
         /// </summary>
-        void onOpened()
+        void onPinUnlocked()
         {
-            onConsole?.Invoke($"SOLNOTEC {GetType().FullName}::onOpened() intercept '{this.device.Name}'");
+            onConsole?.Invoke($"SOLNOTEC {GetType().FullName}::onPinUnlocked() intercept '{this.device.Name}'");
 			((SOLNOTECProperty<string>)this.owner.Properties["Roster Item Cue"]).Value = this.uiClose.getLabel();
 			this.settings.hasPin = this.uiPinCode.hasPinCode;
 			if (!this.settings.hasClose && !this.settings.hasOpen) {
@@ -633,12 +633,12 @@ namespace SOLNOTEC.SDK.Device
 			this.device.setFanSpeed(v);
 		} 		
 		
-		void onLight(long b)
+		void onLight(long level)
         {
-            onConsole?.Invoke($"SOLNOTEC {this.GetType().FullName}::onLight() '{this.device.Name}' Level '{b}'");
+            onConsole?.Invoke($"SOLNOTEC {this.GetType().FullName}::onLight() '{this.device.Name}' Level '{level}'");
             if (!this.settings.isDevice) { return; }
-            if (b != 0) this.device.setLightOn(this.device.light); else this.device.setLightOff(this.device.light);
-            this.device.setLightLevel(this.device.light, b/100.0);
+            if (level != 0) this.device.setLightOn(this.device.light); else this.device.setLightOff(this.device.light);
+            this.device.setLightLevel(this.device.light, level/100.0);
 
         }  	
 		
@@ -649,12 +649,12 @@ namespace SOLNOTEC.SDK.Device
             if (b) this.device.setLightOn(this.device.light); else this.device.setLightOff(this.device.light);
         }  	
 		
-		void onUpLight(long b)
+		void onUpLight(long level)
         {
-            onConsole?.Invoke($"SOLNOTEC {this.GetType().FullName}::onUpLight() '{this.device.Name}' Level '{b}'");
+            onConsole?.Invoke($"SOLNOTEC {this.GetType().FullName}::onUpLight() '{this.device.Name}' Level '{level}'");
             if (!this.settings.isDevice) { return; }
-            if (b != 0) this.device.setLightOn(this.device.upLight); else this.device.setLightOff(this.device.upLight);
-            this.device.setLightLevel(this.device.upLight, b/100.0);
+            if (level != 0) this.device.setLightOn(this.device.upLight); else this.device.setLightOff(this.device.upLight);
+            this.device.setLightLevel(this.device.upLight, level/100.0);
         }  	
 		
 		void onUpLightSwitch(bool b)
@@ -664,12 +664,12 @@ namespace SOLNOTEC.SDK.Device
             if (b) this.device.setLightOn(this.device.upLight); else this.device.setLightOff(this.device.upLight);
         }  
 		
-		void onDownLight(long b)
+		void onDownLight(long level)
         {
-            onConsole?.Invoke($"SOLNOTEC {this.GetType().FullName}::onDownLight() '{this.device.Name}' Level '{b}'");
+            onConsole?.Invoke($"SOLNOTEC {this.GetType().FullName}::onDownLight() '{this.device.Name}' Level '{level}'");
             if (!this.settings.isDevice) { return; }
-            if (b != 0) this.device.setLightOn(this.device.downLight); else this.device.setLightOff(this.device.downLight);
-            this.device.setLightLevel(this.device.downLight, b/100.0);
+            if (level != 0) this.device.setLightOn(this.device.downLight); else this.device.setLightOff(this.device.downLight);
+            this.device.setLightLevel(this.device.downLight, level/100.0);
         }  	
 		
 		void onDownLightSwitch(bool b)
