@@ -171,8 +171,8 @@ namespace SOLNOTEC.SDK.Device
 
         private static DriverEntityValueRelativeRange establishDriverEntityValueRelativeRange(SOLNOTECScale scale)
         {
-            var rounding = ((double)scale.deviceMax - (double)scale.deviceMin);
-            return new DriverEntityValueRelativeRange(rounding > 0 ? 1 / rounding : .01);
+            var span = scale.deviceMax - scale.deviceMin;
+            return new DriverEntityValueRelativeRange(span > 0 ? 1 / span : .01);
         }
 
         public void establishAttributes(Crestron.DeviceDrivers.SDK.EntityModel.DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
@@ -555,11 +555,11 @@ namespace SOLNOTEC.SDK.Device
             try
             {
                 if (!owner.isLicensed) return; //V3.3.33 - bypass if not in license
-                double attr_C = SOLNOTECAction.getDouble(response, ATTR_LEVEL);
+                double attr_S = SOLNOTECAction.getDouble(response, ATTR_LEVEL);
                 long? attr_RAMPRATE = SOLNOTECAction.getLongNull(response, Definitions.Action.ATTR_RAMPRATE);
-                onConsole?.Invoke($"{TraceGuid.id} - LIGHT: MIX_COLOR -- {device.Name} - ctx.attr_S: {SOLNOTECAction.getDoubleDisplay(attr_C)}, attr_RAMPRATE: {SOLNOTECAction.getLongDisplay(attr_RAMPRATE)}, islicensed: {owner.isLicensed}");
-                startRamp("ATTR_LT_COLOR", attr_C, attr_RAMPRATE, device.S);
-                device.S = attr_C;
+                onConsole?.Invoke($"{TraceGuid.id} - LIGHT: MIX_COLOR -- {device.Name} - ctx.attr_S: {SOLNOTECAction.getDoubleDisplay(attr_S)}, attr_RAMPRATE: {SOLNOTECAction.getLongDisplay(attr_RAMPRATE)}, islicensed: {owner.isLicensed}");
+                startRamp("ATTR_LT_COLOR", attr_S, attr_RAMPRATE, device.S);
+                device.S = attr_S;
                 device.TT = attr_RAMPRATE ?? 0;
                 updateSaturation();
                 device.setS();
@@ -575,12 +575,12 @@ namespace SOLNOTEC.SDK.Device
             try
             {
                 if (!owner.isLicensed) return;
-                double attr_C = SOLNOTECAction.getDouble(response, ATTR_LEVEL);
+                double attr_H = SOLNOTECAction.getDouble(response, ATTR_LEVEL);
                 long? attr_RAMPRATE = SOLNOTECAction.getLongNull(response, Definitions.Action.ATTR_RAMPRATE);
 
-                onConsole?.Invoke($"LIGHT: TUNE_COLOR -- {device.Name} - attr_H: {SOLNOTECAction.getDoubleDisplay(attr_C)}, attr_RAMPRATE: {SOLNOTECAction.getLongDisplay(attr_RAMPRATE)}, islicensed: {owner.isLicensed}");
-                startRamp("ATTR_LT_HUE", attr_C, attr_RAMPRATE, device.H);
-                device.H = attr_C;
+                onConsole?.Invoke($"LIGHT: TUNE_COLOR -- {device.Name} - attr_H: {SOLNOTECAction.getDoubleDisplay(attr_H)}, attr_RAMPRATE: {SOLNOTECAction.getLongDisplay(attr_RAMPRATE)}, islicensed: {owner.isLicensed}");
+                startRamp("ATTR_LT_HUE", attr_H, attr_RAMPRATE, device.H);
+                device.H = attr_H;
                 device.TT = attr_RAMPRATE ?? 0;
                 updateHue();
                 device.setH();
