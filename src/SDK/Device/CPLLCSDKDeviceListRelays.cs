@@ -120,9 +120,9 @@ namespace SOLNOTEC.SDK.Device
 
 		public void Dispose()
 			{
-			foreach (var o in RelayTimers)
+			foreach (var timer in RelayTimers)
 				{
-				o?.Dispose();
+				timer?.Dispose();
 				}
 
 			handleUITimer?.Dispose();
@@ -780,7 +780,7 @@ namespace SOLNOTEC.SDK.Device
 		private string uiHasButtons()
 			{
 			onConsole?.Invoke($"[{GetType().Name}.uiHasButtons] '{device.Name}' hasHome = {settings.hasHome} hasRoom = {settings.hasRoom} hasClick = {settings.hasClick} hasTileOnly = {settings.hasTileOnly} hasPin = {settings.hasPin}");
-			var footer = uiHeader(settings.hasHome, settings.hasRoom, settings.hasClick, settings.hasTileOnly, settings.hasPin) + 
+			return uiHeader(settings.hasHome, settings.hasRoom, settings.hasClick, settings.hasTileOnly, settings.hasPin) + 
 				    uiPageBegin("fullA", true) + 
 				    pincodeUI?.createUI(15) + 
 					(hasThermostat ? thermoUI?.createUI(12, false) : string.Empty) + 
@@ -788,16 +788,12 @@ namespace SOLNOTEC.SDK.Device
 					(hasThermostat ? thermoUI?.createSyncUI(12) : string.Empty) +  
 					uiPageEnd() + 
 					uiFooter(listUI?.createAlerts(6) ?? string.Empty);
-
-			return footer;
 			}
 
 		private string uiBlank()
 			{
 			onConsole?.Invoke("[" + device.Name + "] Retrieving disabled UI");
-			var footer = uiHeader(settings.hasHome, settings.hasRoom) + uiPageBegin("fullA", true) + uiPageEnd() + uiFooter(string.Empty);
-
-			return footer;
+			return uiHeader(settings.hasHome, settings.hasRoom) + uiPageBegin("fullA", true) + uiPageEnd() + uiFooter(string.Empty);
 			}
 
 		public void update()
