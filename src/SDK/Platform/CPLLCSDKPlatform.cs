@@ -485,17 +485,17 @@ namespace SOLNOTEC.SDK.Platform
 		{
 			this.onConsole?.Invoke("[CPLLCSDKPlatform.handleApplyConfigurationItemsReturn]: " + this.errors().Count.ToString());
 			if (this.errors().Count <= 0) { return null; }
-			return new ConfigurationItemErrors(this.errors(), ((IEnumerable<string>) this.errors().Values).ToList<string>()[0]);
+			return new ConfigurationItemErrors(this.errors(), this.errors().Values.ToList<string>()[0]);
 		}
 		protected Action<string> toConsole 
 		{
-			get { return (Action<string>) this.onLog; }
+			get { return this.onLog; }
 		}
 		protected Action<string> onConsole 
 		{
 			get 
 			{ 
-				return (this.isTesting() ? (Action<string>) this.onLog : null); 
+				return (this.isTesting() ? this.onLog : null); 
 			}
 		}
 		protected void onException(string area, Exception ex) 
