@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace SOLNOTEC.Devices;
 
 public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
@@ -66,7 +68,7 @@ public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
     {
         onConsole?.Invoke("Starting setLightOn for " + ID);
         isOn = true;
-        Owner._postJSONState(new global::System.Collections.Generic.Dictionary<string, object>
+        Owner._postJSONState(new Dictionary<string, object>
         {
             { "lightOn", true }
         });
@@ -76,7 +78,7 @@ public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
     {
         onConsole?.Invoke("Starting setLightOff for " + ID);
         isOn = false;
-        Owner._postJSONState(new global::System.Collections.Generic.Dictionary<string, object>
+        Owner._postJSONState(new Dictionary<string, object>
         {
             { "lightOn", false }
         });
@@ -106,7 +108,7 @@ public class ModernFormsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
         else
         {
             isOn = true;
-            Owner._postJSONState(new global::System.Collections.Generic.Dictionary<string, object>
+            Owner._postJSONState(new Dictionary<string, object>
             {
                 { "lightOn", true },
                 { "lightBrightness", (int)deviceLevel }
