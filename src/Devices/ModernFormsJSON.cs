@@ -72,7 +72,7 @@ namespace SOLNOTEC.Devices
 		#region Variable
 		private string
 		_client,
-		_adrress,
+		_mac,
 		_light,
 		_fanType,
 		_fanMotor,
@@ -89,7 +89,7 @@ namespace SOLNOTEC.Devices
 
 		#region Properties
 		public string clientId { get => _client; set { _client = value; } }
-		public string mac { get => _adrress; set { _adrress = value; } }
+		public string mac { get => _mac; set { _mac = value; } }
 		public string lightType { get => _light; set { _light = value; } }
 		public string fanType { get => _fanType; set { _fanType = value; } }
 		public string fanMotorType { get => _fanMotor; set { _fanMotor = value; } }
