@@ -21,7 +21,7 @@ namespace SOLNOTEC.Devices
 		_name = string.Empty,
 		_firmwareRev = string.Empty;
 
-		private int _type;
+		private int _generation;
 
 		public Action onInvalidAddress;
 
@@ -57,8 +57,8 @@ namespace SOLNOTEC.Devices
 		public string FirmwareVersion => _firmwareRev;
 		private void _firmwareRevSet(string firmware) => _firmwareRev = firmware;
 
-		public int Generation => _type;
-		private void _typeSet(int type) => _type = type;
+		public int Generation => _generation;
+		private void _generationSet(int generation) => _generation = generation;
 
 		public bool hasLight => _hasLight;
 		private void _hasLightSet(bool on) => _hasLight = on;
@@ -130,21 +130,21 @@ namespace SOLNOTEC.Devices
 				_http.getJSON<MFJSONConfigLegacy>("/mf", 1);
 				if (_http.Response?.StatusCode == HttpStatusCode.OK)
 				{
-					_typeSet(2);
+					_generationSet(2);
 					return true;
 				}
 
 				_http.postJSON<MFJSONConfig>("/mf", new Dictionary<string, object>(), 1);
 				if (_http.Response?.StatusCode == HttpStatusCode.OK)
 				{
-					_typeSet(3);
+					_generationSet(3);
 					return true;
 				}
 
 				MFJSONGen4Device device = _http.postJSON<MFJSONGen4Device>("/camera/command", new Dictionary<string, object> { { "metadata", true } }, 1);
 				if (device?.systemType != null && device.systemType.Contains("mf"))
 				{
-					_typeSet(4);
+					_generationSet(4);
 					onError?.Invoke($"ModernForms {Address} Gen 4 register not supported.");
 					return false;
 				}
