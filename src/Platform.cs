@@ -173,7 +173,7 @@ namespace SOLNOTEC.SDK.ModernForms.Platform
 				SOLNOTECModernForms.Discover( 3, onConsole, onException ) );
 
 			// Look for any directly supplied hosts
-			string[] hosts = ( from lm in io().getString( "DeviceDiscoveryByMAC" ).Split( new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries ) select lm.ToUpper() ).ToArray();
+			string[] hosts = ( from entry in io().getString( "DeviceDiscoveryByMAC" ).Split( new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries ) select entry.ToUpper() ).ToArray();
 			foreach( string host in hosts )
 				{
 				// Already found - skip
@@ -233,11 +233,11 @@ namespace SOLNOTEC.SDK.ModernForms.Platform
 				IPlatformExtension device_ = null;
 
 				// ** Platform and Class handling
-				if( deviceBase is ModernFormsFan paired_1 )
-					device_ = new CPLLCSDKPairedFan( this, paired_1, isTesting() );
+				if( deviceBase is ModernFormsFan fan )
+					device_ = new CPLLCSDKPairedFan( this, fan, isTesting() );
 
-				else if( deviceBase is ModernFormsLight paired_2 )
-					device_ = new CPLLCSDKPairedLight( this, paired_2, isTesting() );
+				else if( deviceBase is ModernFormsLight light )
+					device_ = new CPLLCSDKPairedLight( this, light, isTesting() );
 
 				if( device_ == null )
 					return;
