@@ -122,7 +122,7 @@ namespace SOLNOTEC.SDK.Device
 
                 __button.onConsole = onConsoleEvent;
                 __button.onException += onException;
-                __button.onButtonPressed = __buttonventPressedDevice;
+                __button.onButtonPressed = __buttonEventPressedDevice;
                 __button.Link(__settings.isTesting);
 
                 updateUIInitialize();
@@ -206,7 +206,7 @@ namespace SOLNOTEC.SDK.Device
             SOLNOTECAction.UI(__owner, SOLNOTECActions.occurred).onExecuted += __actionUIDidExecute;
         }
 
-        private void __buttonventPressedDevice()
+        private void __buttonEventPressedDevice()
         {
             onConsole?.Invoke($" \\Device{__settings.idevicesext} ({__device.Name}, isDevice:{__settings.isDevice})");
 
@@ -363,7 +363,7 @@ namespace SOLNOTEC.SDK.Device
         private void __actionUIDidExecute(string action, IDictionary<string, DriverEntityValue> values)
         {
             onConsole?.Invoke($"Device:{__device.Name}: __actionUIDidExecute");
-            __buttonventPressedDevice();
+            __buttonEventPressedDevice();
             triggerEvent();
         }
     }
