@@ -844,7 +844,7 @@ namespace SOLNOTEC.SDK.Device
         public void enableDisableUI(bool state)
         {
             this.onConsole?.Invoke("CPLLCSDKDeviceFan" + "-" + Device.Name + "_"  + "enableDisableUI.");
-            string ui = state ? buildUi() : buildUiEnable();
+            string ui = state ? buildUi() : buildUiDisabled();
             var closeContact = state ? string.Empty : CPLLCSDKUIX.enableDisable();
             var value = state ? CtrlToggle.getFB() : "";
             using (Owner.Base.PropertyChangeTracker.StartBatchedUpdate())
@@ -887,9 +887,9 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// Implements disabled UI.
         /// </summary>
-        private string buildUiEnable()
+        private string buildUiDisabled()
         {
-            this.onConsole?.Invoke("CPLLCSDKDeviceFan" + "-" + Device.Name + "_"  + "buildUiEnable.");
+            this.onConsole?.Invoke("CPLLCSDKDeviceFan" + "-" + Device.Name + "_"  + "buildUiDisabled.");
             return CPLLCSDKUIX.uiHeader(DeviceSettings.hasHome, DeviceSettings.hasRoom)
                 + CPLLCSDKUIX.uiPageBegin("Fan")
                 + CPLLCSDKUIX.uiPageEnd()
