@@ -76,7 +76,7 @@ namespace SOLNOTEC.SDK.Device
 
 		private SOLNOTECTimer handleUITimer;
 
-		public CPLLCSDKDeviceListRelays(ICPLLCOwner owner, SOLNOTECBaseDevice device, string item, int number = 48, CPLLCHVACDevice sensor = null)
+		public CPLLCSDKDeviceListRelays(ICPLLCOwner owner, SOLNOTECBaseDevice device, string item, int number = CPLLCSDKExtensionUIListRelays.cMaximum, CPLLCHVACDevice sensor = null)
 			{
 			if (string.IsNullOrWhiteSpace(item))
 				{
@@ -101,7 +101,7 @@ namespace SOLNOTEC.SDK.Device
 
 				listUI = new CPLLCSDKExtensionUIListRelays(owner, settings.coverType, 100, item, number);
 
-				RelayDevices = new SOLNOTECRelayDevice[Math.Max(0, Math.Min(number, 50))];
+				RelayDevices = new SOLNOTECRelayDevice[Math.Max(0, Math.Min(number, CPLLCSDKExtensionUIListRelays.cLimit))];
 				RelayTimers  = new SOLNOTECTimer[RelayDevices.Length];
 
 				if (thermoDevice != null)

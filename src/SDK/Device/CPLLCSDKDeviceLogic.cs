@@ -64,7 +64,7 @@ namespace SOLNOTEC.SDK.Device
 
         #region Constructor ------------------------------------------------
 
-        public CPLLCSDKDeviceLogic(ICPLLCOwner owner, SOLNOTECBaseDevice device, SOLNOTECLogicType logic, int number = 20)
+        public CPLLCSDKDeviceLogic(ICPLLCOwner owner, SOLNOTECBaseDevice device, SOLNOTECLogicType logic, int number = CPLLCSDKExtensionUISignalList.cMaximum)
         {
             try
             {

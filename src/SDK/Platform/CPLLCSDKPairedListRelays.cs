@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Definitions;
+using SOLNOTEC.SDK.Extension;
 
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
@@ -18,7 +19,7 @@ namespace SOLNOTEC.SDK.Platform
         private CPLLCSDKDeviceListRelays _devicesdk;
 
         // public constructors
-        public CPLLCSDKPairedListRelays(CPLLCSDKPlatform owner, SOLNOTECBaseDevice device, string item, int number = 48, bool testing = false) : base(owner, device.ID)
+        public CPLLCSDKPairedListRelays(CPLLCSDKPlatform owner, SOLNOTECBaseDevice device, string item, int number = CPLLCSDKExtensionUIListRelays.cMaximum, bool testing = false) : base(owner, device.ID)
         {
             this.Device = device;
             _device = device;
