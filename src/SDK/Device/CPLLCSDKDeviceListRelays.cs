@@ -210,7 +210,7 @@ namespace SOLNOTEC.SDK.Device
 
 				addAttributes?.Invoke();
 
-				owner.nd.addNumber("cycleSeconds", "Cycle Seconds", "Default cycle time in seconds for timed relays", 5, 1, 300, false, false);
+				owner.nd.addNumber(ioCycle, "Cycle Seconds", "Default cycle time in seconds for timed relays", 5, 1, 300, false, false);
 
 				listUI.establishAttributes();
 
@@ -245,7 +245,7 @@ namespace SOLNOTEC.SDK.Device
 			screenUI?.retrieveAttributes();
 			promptUI?.retrieveAttributes();
 
-			var cycleSeconds = (int) owner.nd.getLong("cycleSeconds");
+			var cycleSeconds = (int) owner.nd.getLong(ioCycle);
 
 			cycleSecondsDefault = cycleSeconds < 1 ? 5 : Math.Min(cycleSeconds, 300);
 
@@ -451,21 +451,21 @@ namespace SOLNOTEC.SDK.Device
 				{
 				switch (command)
 					{
-					case "on":
+					case CPLLCSDKExtensionUIListRelays.cmdOn:
 						{
 						cycleOff(index);
 						relay.setOn();
 						break;
 						}
 
-					case "off":
+					case CPLLCSDKExtensionUIListRelays.cmdOff:
 						{
 						cycleOff(index);
 						relay.setOff();
 						break;
 						}
 
-					case "toggle":
+					case CPLLCSDKExtensionUIListRelays.cmdToggle:
 						{
 						cycleOff(index);
 
@@ -481,7 +481,7 @@ namespace SOLNOTEC.SDK.Device
 						break;
 						}
 
-					case "cycle":
+					case CPLLCSDKExtensionUIListRelays.cmdCycle:
 						{
 						cycleOn(index, relay);
 						break;
