@@ -43,7 +43,7 @@ namespace SOLNOTEC.SDK.Device
         private SOLNOTECTimer _restoreTimer;
 
 
-        public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = 10)
+        public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = CPLLCSDKExtensionUIButtonList.cMaximum)
         {
             if (string.IsNullOrWhiteSpace(item))
             {

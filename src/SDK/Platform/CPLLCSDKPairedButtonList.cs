@@ -4,6 +4,7 @@ using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Prompts;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Definitions;
+using SOLNOTEC.SDK.Extension;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 namespace SOLNOTEC.SDK.Platform
 {
@@ -13,10 +14,10 @@ namespace SOLNOTEC.SDK.Platform
         private CPLLCSDKDeviceButtonList _sdkDevice;
 
         public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, bool testing = false)
-        : this (owner, device, "False", null, null, 10, testing)
+        : this (owner, device, "False", null, null, CPLLCSDKExtensionUIButtonList.cMaximum, testing)
         {
         }
-        public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, string item, string[] parameters = null, string example = null, int number = 10, bool testing = false)
+        public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, string item, string[] parameters = null, string example = null, int number = CPLLCSDKExtensionUIButtonList.cMaximum, bool testing = false)
         : base(owner, device.ID)
         {
             this.Device = device;
