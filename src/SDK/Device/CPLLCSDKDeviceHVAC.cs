@@ -317,10 +317,10 @@ namespace SOLNOTEC.SDK.Device
             int index = this.HVACRelays.IndexOf(device);
             lock (HVACZoneTimer)
             {
-                SOLNOTECTimer cplcTimer;
-                if (HVACZoneTimer.TryGetValue(index, out cplcTimer))
+                SOLNOTECTimer timer;
+                if (HVACZoneTimer.TryGetValue(index, out timer))
                 {
-                    cplcTimer.Dispose();
+                    timer.Dispose();
                 }
                 HVACRelays.Where(r => r != device).ToList().ForEach(r => r.setOff());
                 device.setOn();
