@@ -642,7 +642,7 @@ namespace SOLNOTEC.SDK.Device
             {
                 (owner.Properties["STATUS_TEMP"] as SOLNOTECProperty<long>).Value = device.T;
             }
-            _hwTemp = (long)device.T;
+            _hwTemp = device.T;
             (owner.Properties["STATUS_TUNINGMODE"] as SOLNOTECProperty<LightTunableTuningMode>).Value = LightTunableTuningMode.White;
         }
 
