@@ -11,7 +11,7 @@ namespace SOLNOTEC.SDK.Device
 {
     public class CPLLCSDKDeviceButtonList : ICPLLCDeviceExtension, ICPLLCDevice, IDisposable
     {
-        private const string _sprb = "ButtonList: ";
+        private const string _logTag = "ButtonList: ";
         private const string JSONIcon = "DefaultIcon";
         private const string JSONUILabel = "DefaultUILabel";
         private const string JSONEnabled = "Enabled";
@@ -38,11 +38,11 @@ namespace SOLNOTEC.SDK.Device
         private CPLLCSDKExtensionUIEnableDisable _enableDisable;
         private CPLLCSDKExtensionUIPinCode _pin;
         protected CPLLCSDKExtensionUIButtonList _list { get; set; }
-        private bool _bDone = false;
+        private bool _restoreStarted = false;
         private SOLNOTECTimer _restoreTimer;
 
 
-        public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = 10)
+        public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = CPLLCSDKExtensionUIButtonList.cMaximum)
         {
             if (string.IsNullOrWhiteSpace(item))
             {
@@ -95,7 +95,7 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} DeviceButtonList {item}, Buttons {number}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} DeviceButtonList {item}, Buttons {number}");
             return new CPLLCSDKExtensionUIButtonList(_owner, _settings.coverType, 100, item, number);
         }
 
@@ -112,7 +112,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{_sprb}{_device.Name} Link UI Configuration {_settings.isTesting}");
+                onConsole?.Invoke($"{_logTag}{_device.Name} Link UI Configuration {_settings.isTesting}");
                 if (_enableDisable != null)
                 {
                     _enableDisable.onConsole = _onConsole;
@@ -146,7 +146,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void licenseStateChanged(bool state)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} LicenseStateChanged {state}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} LicenseStateChanged {state}");
             (_owner.Properties[JSONEnabled] as SOLNOTECProperty<bool>).Value = state;
         }
 
@@ -155,7 +155,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{_sprb}{_device.Name} EstablishAttributes {_owner.isTesting} {_settings.hasUi}");
+                onConsole?.Invoke($"{_logTag}{_device.Name} EstablishAttributes {_owner.isTesting} {_settings.hasUi}");
                 _owner.beginExtension(true, false);
                 _screen.establishAttributes();
                 _pin.establishAttributes();
@@ -234,19 +234,19 @@ namespace SOLNOTEC.SDK.Device
 
         public void press(int index)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} Feedback(Press) {index}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} Feedback(Press) {index}");
             _list?.press(index);
         }
 
         public string[] getValues(int index)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} Values {index}");
-            var l = _list?.Values;
-            if (l == null || index < 0 || index >= l.Count)
+            onConsole?.Invoke($"{_logTag}{_device.Name} Values {index}");
+            var values = _list?.Values;
+            if (values == null || index < 0 || index >= values.Count)
             {
                 return new string[0];
             }
-            return l[index];
+            return values[index];
         }
 
         public void establishEvents()
@@ -273,57 +273,57 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{_sprb}{_device.Name} Initialization");
+                onConsole?.Invoke($"{_logTag}{_device.Name} Initialization");
                 _updateDefaults();
                 _restore();
             }
             catch (Exception ex)
             {
-                onException?.Invoke($"{_sprb}{_device.Name} Initialization", ex);
+                onException?.Invoke($"{_logTag}{_device.Name} Initialization", ex);
             }
         }
 
         private void _restore()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} _restore {_settings.useSaveState} {_bDone}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} _restore {_settings.useSaveState} {_restoreStarted}");
             if (!_settings.useSaveState)
             {
                 return;
             }
-            if (_bDone || _list == null)
+            if (_restoreStarted || _list == null)
             {
                 return;
             }
-            _bDone = true;
+            _restoreStarted = true;
             _restoreTimer = new SOLNOTECTimer(_waitCallback, 5, false, false);
         }
 
         private void _waitCallback()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} _waitCallback");
+            onConsole?.Invoke($"{_logTag}{_device.Name} _waitCallback");
             _list?.restore();
         }
 
         private void _updateDefaults()
         {
             var icon = _list?.getIcon();
-            var l = _list?.getLabel();
+            var label = _list?.getLabel();
 
             if (string.IsNullOrEmpty(icon))
             {
                 icon = _icon;
             }
-            if (string.IsNullOrEmpty(l))
+            if (string.IsNullOrEmpty(label))
             {
-                l = _uiLabel;
+                label = _uiLabel;
             }
 
-            onConsole?.Invoke($"{_sprb}{_device.Name} updateDefaults {icon} {l}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} updateDefaults {icon} {label}");
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 (_owner.Properties[JSONFBIcon] as SOLNOTECProperty<string>).Value = icon;
-                (_owner.Properties[JSONFBlack] as SOLNOTECProperty<string>).Value = l;
-                (_owner.Properties[JSONFBlackUI] as SOLNOTECProperty<string>).Value = l;
+                (_owner.Properties[JSONFBlack] as SOLNOTECProperty<string>).Value = label;
+                (_owner.Properties[JSONFBlackUI] as SOLNOTECProperty<string>).Value = label;
                 (_owner.Properties[JSONUITitle] as SOLNOTECProperty<string>).Value = getLabel();
             }
         }
@@ -339,16 +339,16 @@ namespace SOLNOTEC.SDK.Device
 
         public void enableDisableUI(bool state)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} enableDisableUI {state}");
-            var u = state ? UIFull() : UIEmpty();
-            var e = state ? string.Empty : "1";
-            var r = state ? _uiLabel : "Disabled";
+            onConsole?.Invoke($"{_logTag}{_device.Name} enableDisableUI {state}");
+            var ui = state ? UIFull() : UIEmpty();
+            var disabled = state ? string.Empty : "1";
+            var label = state ? _uiLabel : "Disabled";
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                (_owner.Properties[JSONUI] as SOLNOTECProperty<string>).Value = u;
-                (_owner.Properties[JSONFBclh] as SOLNOTECProperty<string>).Value = e;
-                (_owner.Properties[JSONFBlack] as SOLNOTECProperty<string>).Value = r;
-                (_owner.Properties[JSONFBlackUI] as SOLNOTECProperty<string>).Value = r;
+                (_owner.Properties[JSONUI] as SOLNOTECProperty<string>).Value = ui;
+                (_owner.Properties[JSONFBclh] as SOLNOTECProperty<string>).Value = disabled;
+                (_owner.Properties[JSONFBlack] as SOLNOTECProperty<string>).Value = label;
+                (_owner.Properties[JSONFBlackUI] as SOLNOTECProperty<string>).Value = label;
             }
             if (state)
             {
@@ -358,7 +358,7 @@ namespace SOLNOTEC.SDK.Device
 
         private string UIFull()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} UIFull {_settings.hasHome} {_settings.hasRoom} {_settings.hasClick} {_settings.hasTileOnly} {_settings.hasPin}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} UIFull {_settings.hasHome} {_settings.hasRoom} {_settings.hasClick} {_settings.hasTileOnly} {_settings.hasPin}");
             return CPLLCSDKUIX.uiHeader(_settings.hasHome, _settings.hasRoom, _settings.hasClick, _settings.hasTileOnly, _settings.hasPin)
                + CPLLCSDKUIX.uiPageBegin("Listed Buttons", true)
                + _pin?.createUI(15)
@@ -371,7 +371,7 @@ namespace SOLNOTEC.SDK.Device
 
         private string UIEmpty()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} UIEmpty");
+            onConsole?.Invoke($"{_logTag}{_device.Name} UIEmpty");
             return CPLLCSDKUIX.uiHeader(_settings.hasHome, _settings.hasRoom)
                    + CPLLCSDKUIX.uiPageBegin("Listed Buttons", true)
                    + CPLLCSDKUIX.uiPageEnd()
@@ -386,7 +386,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void updateUIInitialize()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} updateUIInitialize {_settings.uiTitle}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} updateUIInitialize {_settings.uiTitle}");
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 (_owner.Properties[JSONUITitle] as SOLNOTECProperty<string>).Value = _settings.uiTitle;
@@ -402,7 +402,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{_sprb}{_device.Name} updateUI {_owner.Base._hasError} {_owner.initializing} {_owner.isLicensed} {_owner.isEnabled}");
+                onConsole?.Invoke($"{_logTag}{_device.Name} updateUI {_owner.Base._hasError} {_owner.initializing} {_owner.isLicensed} {_owner.isEnabled}");
                 if (_owner.Base._hasError || _owner.initializing || _owner.isLicensed == false)
                 {
                     return;
@@ -418,52 +418,52 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception ex)
             {
-                onException?.Invoke($"{_sprb}{_device.Name} updateUI", ex);
+                onException?.Invoke($"{_logTag}{_device.Name} updateUI", ex);
             }
         }
 
         private void enableDisableModeChanged(bool b)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} enableDisableModeChanged {b}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} enableDisableModeChanged {b}");
             enableDisableUI(b);
         }
 
         private void pinLocked()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} pinLocked");
+            onConsole?.Invoke($"{_logTag}{_device.Name} pinLocked");
             _settings.hasPin = _pin.hasPinCode;
             _updateDefaults();
         }
 
         private void pinUnlocked()
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} pinUnlocked");
+            onConsole?.Invoke($"{_logTag}{_device.Name} pinUnlocked");
             _settings.hasPin = _pin.hasPinCode;
             _updateDefaults();
         }
 
         private void buttonPressed(int index)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} buttonPressed {index}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} buttonPressed {index}");
             _pin?.timerExtend();
             onButtonPressed?.Invoke(index);
         }
 
         private void buttonRepeat(int index, int count)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} buttonRepeat {index} {count}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} buttonRepeat {index} {count}");
             onButtonRepeat?.Invoke(index, count);
         }
 
-        private void onChanged(string a, string b)
+        private void onChanged(string icon, string text)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} onChanged {a} {b}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} onChanged {icon} {text}");
             _updateDefaults();
         }
 
-        private void buttonResetTime(string a, IDictionary<string, DriverEntityValue> b)
+        private void buttonResetTime(string action, IDictionary<string, DriverEntityValue> parameters)
         {
-            onConsole?.Invoke($"{_sprb}{_device.Name} _resetButtonHold {_settings.hasClick}");
+            onConsole?.Invoke($"{_logTag}{_device.Name} _resetButtonHold {_settings.hasClick}");
             if (!_settings.hasClick)
             {
                 return;

@@ -37,7 +37,7 @@ namespace SOLNOTEC.SDK.Device
         private CPLLCSDKDeviceSettings settings { get; set; }
 
         private CPLLCSDKExtensionUIScreen UIscreen { get; set; }
-        private CPLLCSDKExtensionUIEnableDisable UIeanble { get; set; }
+        private CPLLCSDKExtensionUIEnableDisable UIenableDisable { get; set; }
 
         public CPLLCSDKDeviceEventList(ICPLLCOwner owner, SOLNOTECBaseDevice device, int number = cMaximum)
         {
@@ -50,7 +50,7 @@ namespace SOLNOTEC.SDK.Device
                 number_ = Math.Max(1, Math.Min(99, number));
                 texts = new string[Number];
 
-                if (settings.hasEnableDisable == true) UIeanble = new CPLLCSDKExtensionUIEnableDisable(this.owner);
+                if (settings.hasEnableDisable == true) UIenableDisable = new CPLLCSDKExtensionUIEnableDisable(this.owner);
 
                 UIscreen = new CPLLCSDKExtensionUIScreen(this.owner, this.device, settings, 10);
             }
@@ -75,7 +75,7 @@ namespace SOLNOTEC.SDK.Device
         //implements IDisposable
         public void Dispose()
         {
-            UIeanble?.Dispose();
+            UIenableDisable?.Dispose();
             UIscreen?.Dispose();
         }
 
@@ -84,14 +84,14 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(string.Format("{0} {1} Link isTesting=\"{2}\"", cJunk, device.Name, settings.isTesting));
+                onConsole?.Invoke(string.Format("{0} {1} Link isTesting=\"{2}\"", cLogTag, device.Name, settings.isTesting));
 
                 // event from UI enable disable
-                if (UIeanble != null)
+                if (UIenableDisable != null)
                 {
-                    UIeanble.onConsole = onConsole_;
-                    UIeanble.onException += onException;
-                    UIeanble.onValueChanged += UIenableDisable_onValueChanged;
+                    UIenableDisable.onConsole = onConsole_;
+                    UIenableDisable.onException += onException;
+                    UIenableDisable.onValueChanged += UIenableDisable_onValueChanged;
                 }
                 else
                     enableDisableUI(true);
@@ -108,7 +108,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void licenseStateChanged(bool state)
         {
-            onConsole?.Invoke(string.Format("{0} {1} licenseStateChanged {2}", cJunk, device.Name, state));
+            onConsole?.Invoke(string.Format("{0} {1} licenseStateChanged {2}", cLogTag, device.Name, state));
             ((SOLNOTECProperty<bool>)owner.Properties["on"]).Value = state;
         }
 
@@ -119,7 +119,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(string.Format("{0} {1} establishAttributes isTesting=\"{2}\" number=\"{3}\"", cJunk, device.Name, owner.isTesting, Number));
+                onConsole?.Invoke(string.Format("{0} {1} establishAttributes isTesting=\"{2}\" number=\"{3}\"", cLogTag, device.Name, owner.isTesting, Number));
 
                 owner.beginExtension(true, false);
 
@@ -134,7 +134,7 @@ namespace SOLNOTEC.SDK.Device
 
                 owner.nd.addSaved<string>("event", string.Empty);
 
-                UIeanble?.establishAttributes();
+                UIenableDisable?.establishAttributes();
 
                 addAttributes?.Invoke();
 
@@ -161,8 +161,8 @@ namespace SOLNOTEC.SDK.Device
 
             last_ = owner.nd.getSaved<string>("event", string.Empty) ?? string.Empty;
 
-            UIeanble?.retrieveAttributes();
-            if (UIeanble != null) enableDisableUI(UIeanble.State); else enableDisableUI(true);
+            UIenableDisable?.retrieveAttributes();
+            if (UIenableDisable != null) enableDisableUI(UIenableDisable.State); else enableDisableUI(true);
         }
 
         public void establishProperties()
@@ -177,7 +177,7 @@ namespace SOLNOTEC.SDK.Device
                 //extra
                 owner.Properties["on"] = new SOLNOTECProperty<bool>(owner, "on") { Value = true };
 
-                UIeanble?.establishProperties();
+                UIenableDisable?.establishProperties();
             }
             catch (Exception e) { onException?.Invoke(GetType().Name + " " + this.device.Name + " establishProperties", e); }
         }
@@ -186,7 +186,7 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke(GetType().Name + " " + device.Name + " establishActions");
 
-            UIeanble?.establishActions();
+            UIenableDisable?.establishActions();
 
             SOLNOTECAction.UI(owner, cTest).onExecuted += actionTest;
         }
@@ -198,7 +198,7 @@ namespace SOLNOTEC.SDK.Device
                 onConsole?.Invoke(GetType().Name + " " + device.Name + " establishEvents");
 
                 //Add events
-                UIeanble?.establishEvents();
+                UIenableDisable?.establishEvents();
 
                 for (var i = 1; i <= Number; i++)
                 {
@@ -214,7 +214,7 @@ namespace SOLNOTEC.SDK.Device
 
         public bool trigger(int index)
         {
-            onConsole?.Invoke(string.Format("{0} {1} trigger index=\"{2}\" licensed={3} enabled={4}", cJunk, device.Name, index, owner.isLicensed, owner.isEnabled));
+            onConsole?.Invoke(string.Format("{0} {1} trigger index=\"{2}\" licensed={3} enabled={4}", cLogTag, device.Name, index, owner.isLicensed, owner.isEnabled));
 
             try
             {
@@ -279,7 +279,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void enableDisableUI(bool state)
         {
-            onConsole?.Invoke(string.Format("{0} {1} enableDisableUI state=\"{2}\"", cJunk, device.Name, state));
+            onConsole?.Invoke(string.Format("{0} {1} enableDisableUI state=\"{2}\"", cLogTag, device.Name, state));
 
 
             var enabledUI = state == true ? TPenabled() : TPdisabled();
@@ -299,7 +299,7 @@ namespace SOLNOTEC.SDK.Device
 
         private string TPenabled()
         {
-            onConsole?.Invoke(string.Format("{0} {1} TPenabled hasHome={2} hasRoom={3}", cJunk, device.Name, settings.hasHome, settings.hasRoom));
+            onConsole?.Invoke(string.Format("{0} {1} TPenabled hasHome={2} hasRoom={3}", cLogTag, device.Name, settings.hasHome, settings.hasRoom));
 
             return
                 CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom) +
@@ -337,7 +337,7 @@ namespace SOLNOTEC.SDK.Device
             using (((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate(startAsyncThread: false))
             {
                 ((SOLNOTECProperty<string>)owner.Properties[cTitle]).Value = settings.uiTitle;
-                UIeanble?.initializeUI();
+                UIenableDisable?.initializeUI();
             }
 
             updateValues();
@@ -347,7 +347,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void updateUI()
         {
-            onConsole?.Invoke(string.Format("{0} {1} updateUI hadError=\"{2}\" initializing=\"{3}\" licensed={4} enabled={5}", cJunk, device.Name, owner.Base._hasError, owner.initializing, owner.isLicensed, owner.isEnabled));
+            onConsole?.Invoke(string.Format("{0} {1} updateUI hadError=\"{2}\" initializing=\"{3}\" licensed={4} enabled={5}", cLogTag, device.Name, owner.Base._hasError, owner.initializing, owner.isLicensed, owner.isEnabled));
 
 
             if (owner.Base._hasError || owner.initializing || owner.isLicensed == false)
@@ -359,7 +359,7 @@ namespace SOLNOTEC.SDK.Device
         //handlers
         private void UIenableDisable_onValueChanged(bool state)
         {
-            onConsole?.Invoke(string.Format("{0} {1} baseOnValueChange state={2}", cJunk, device.Name, state));
+            onConsole?.Invoke(string.Format("{0} {1} baseOnValueChange state={2}", cLogTag, device.Name, state));
 
             enableDisableUI(state);
         }

@@ -76,7 +76,7 @@ namespace SOLNOTEC.SDK.Device
 
 		private SOLNOTECTimer handleUITimer;
 
-		public CPLLCSDKDeviceListRelays(ICPLLCOwner owner, SOLNOTECBaseDevice device, string item, int number = 48, CPLLCHVACDevice sensor = null)
+		public CPLLCSDKDeviceListRelays(ICPLLCOwner owner, SOLNOTECBaseDevice device, string item, int number = CPLLCSDKExtensionUIListRelays.cMaximum, CPLLCHVACDevice sensor = null)
 			{
 			if (string.IsNullOrWhiteSpace(item))
 				{
@@ -101,7 +101,7 @@ namespace SOLNOTEC.SDK.Device
 
 				listUI = new CPLLCSDKExtensionUIListRelays(owner, settings.coverType, 100, item, number);
 
-				RelayDevices = new SOLNOTECRelayDevice[Math.Max(0, Math.Min(number, 50))];
+				RelayDevices = new SOLNOTECRelayDevice[Math.Max(0, Math.Min(number, CPLLCSDKExtensionUIListRelays.cLimit))];
 				RelayTimers  = new SOLNOTECTimer[RelayDevices.Length];
 
 				if (thermoDevice != null)
@@ -120,9 +120,9 @@ namespace SOLNOTEC.SDK.Device
 
 		public void Dispose()
 			{
-			foreach (var o in RelayTimers)
+			foreach (var timer in RelayTimers)
 				{
-				o?.Dispose();
+				timer?.Dispose();
 				}
 
 			handleUITimer?.Dispose();
@@ -210,7 +210,7 @@ namespace SOLNOTEC.SDK.Device
 
 				addAttributes?.Invoke();
 
-				owner.nd.addNumber("cycleSeconds", "Cycle Seconds", "Default cycle time in seconds for timed relays", 5, 1, 300, false, false);
+				owner.nd.addNumber(ioCycle, "Cycle Seconds", "Default cycle time in seconds for timed relays", 5, 1, 300, false, false);
 
 				listUI.establishAttributes();
 
@@ -245,7 +245,7 @@ namespace SOLNOTEC.SDK.Device
 			screenUI?.retrieveAttributes();
 			promptUI?.retrieveAttributes();
 
-			var cycleSeconds = (int) owner.nd.getLong("cycleSeconds");
+			var cycleSeconds = (int) owner.nd.getLong(ioCycle);
 
 			cycleSecondsDefault = cycleSeconds < 1 ? 5 : Math.Min(cycleSeconds, 300);
 
@@ -451,21 +451,21 @@ namespace SOLNOTEC.SDK.Device
 				{
 				switch (command)
 					{
-					case "on":
+					case CPLLCSDKExtensionUIListRelays.cmdOn:
 						{
 						cycleOff(index);
 						relay.setOn();
 						break;
 						}
 
-					case "off":
+					case CPLLCSDKExtensionUIListRelays.cmdOff:
 						{
 						cycleOff(index);
 						relay.setOff();
 						break;
 						}
 
-					case "toggle":
+					case CPLLCSDKExtensionUIListRelays.cmdToggle:
 						{
 						cycleOff(index);
 
@@ -481,7 +481,7 @@ namespace SOLNOTEC.SDK.Device
 						break;
 						}
 
-					case "cycle":
+					case CPLLCSDKExtensionUIListRelays.cmdCycle:
 						{
 						cycleOn(index, relay);
 						break;
@@ -780,7 +780,7 @@ namespace SOLNOTEC.SDK.Device
 		private string uiHasButtons()
 			{
 			onConsole?.Invoke($"[{GetType().Name}.uiHasButtons] '{device.Name}' hasHome = {settings.hasHome} hasRoom = {settings.hasRoom} hasClick = {settings.hasClick} hasTileOnly = {settings.hasTileOnly} hasPin = {settings.hasPin}");
-			var footer = uiHeader(settings.hasHome, settings.hasRoom, settings.hasClick, settings.hasTileOnly, settings.hasPin) + 
+			return uiHeader(settings.hasHome, settings.hasRoom, settings.hasClick, settings.hasTileOnly, settings.hasPin) + 
 				    uiPageBegin("fullA", true) + 
 				    pincodeUI?.createUI(15) + 
 					(hasThermostat ? thermoUI?.createUI(12, false) : string.Empty) + 
@@ -788,16 +788,12 @@ namespace SOLNOTEC.SDK.Device
 					(hasThermostat ? thermoUI?.createSyncUI(12) : string.Empty) +  
 					uiPageEnd() + 
 					uiFooter(listUI?.createAlerts(6) ?? string.Empty);
-
-			return footer;
 			}
 
 		private string uiBlank()
 			{
 			onConsole?.Invoke("[" + device.Name + "] Retrieving disabled UI");
-			var footer = uiHeader(settings.hasHome, settings.hasRoom) + uiPageBegin("fullA", true) + uiPageEnd() + uiFooter(string.Empty);
-
-			return footer;
+			return uiHeader(settings.hasHome, settings.hasRoom) + uiPageBegin("fullA", true) + uiPageEnd() + uiFooter(string.Empty);
 			}
 
 		public void update()
