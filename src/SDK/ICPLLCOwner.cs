@@ -16,7 +16,7 @@ namespace SOLNOTEC.SDK
 		IDictionary<string, ICPLLCProperty> Properties { get; }
 		IDictionary<string, SOLNOTECAction> Actions { get; }
 		IDictionary<string, SOLNOTECEvent> Events { get; }
-		CPLLCIO nd { get; }
+		CPLLCIO Configuration { get; }
 		CPLLCIO Attributes { get; }
 		CPLLCIO UIDef { get; }
 		string Name { get; }

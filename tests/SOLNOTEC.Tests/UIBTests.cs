@@ -191,7 +191,7 @@ namespace SOLNOTEC.Tests
 			shade.Settings.coverType = "Shade";
 			shade.Settings.promptTransition = true;
 			var shadeLogic = shade.Link(new CPLLCSDKDeviceTriState(shade, cover));
-			Func<string, string> offered = (id) => shade.nd.Args.Definition.Items.First(item => item.Id == id).DefaultValue;
+			Func<string, string> offered = (id) => shade.Configuration.Args.Definition.Items.First(item => item.Id == id).DefaultValue;
 			Assert.Equal("8", offered("C1 Transition Close"));                             // the installer is offered the device's times
 			Assert.Equal("3", offered("C1 Transition Open"));
 			shade.Apply(("C1 Transition Close", 2L), ("C1 Transition Open", 1L), ("Prompt-Shade-Enable-Auto", true));

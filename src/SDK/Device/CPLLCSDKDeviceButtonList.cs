@@ -159,8 +159,8 @@ namespace SOLNOTEC.SDK.Device
                 _owner.beginExtension(true, false);
                 _screen.establishAttributes();
                 _pin.establishAttributes();
-                _owner.nd.addString(JSONIcon, "Default Icon", "Default Icon for Dialog Events", _settings.iconClose, false, false);
-                _owner.nd.addString(JSONUILabel, "Default Label", "Default UI Label for Navigation", string.Empty, false, false);
+                _owner.Configuration.addString(JSONIcon, "Default Icon", "Default Icon for Dialog Events", _settings.iconClose, false, false);
+                _owner.Configuration.addString(JSONUILabel, "Default Label", "Default UI Label for Navigation", string.Empty, false, false);
                 _list.establishAttributes();
                 _enableDisable?.establishAttributes();
                 addAttributes?.Invoke();
@@ -178,8 +178,8 @@ namespace SOLNOTEC.SDK.Device
             _pin?.retrieveAttributes();
             _settings.hasPin = _pin?.hasPinCode ?? false;
             _screen?.retrieveAttributes();
-            _icon = _owner.nd.getString(JSONIcon);
-            _uiLabel = _owner.nd.getString(JSONUILabel);
+            _icon = _owner.Configuration.getString(JSONIcon);
+            _uiLabel = _owner.Configuration.getString(JSONUILabel);
             if (string.IsNullOrEmpty(_icon))
             {
                 _icon = _settings.iconClose;

@@ -106,7 +106,7 @@ namespace SOLNOTEC.SDK.Device
 
                 owner.beginExtension(false, true);
 
-                owner.nd.addStep("Cover");
+                owner.Configuration.addStep("Cover");
                 owner.standardPromptsExtension();
 
                 owner.endExtension(func);

@@ -125,14 +125,14 @@ namespace SOLNOTEC.SDK.Device
 
                 UIscreen.establishAttributes();
 
-                owner.nd.addString(cIcon, "Color icon shown when controls are disable", "1", settings.iconClose, required: false, secret: false);
+                owner.Configuration.addString(cIcon, "Color icon shown when controls are disable", "1", settings.iconClose, required: false, secret: false);
 
                 for (var i = 1; i <= Number; i++)
                 {
-                    owner.nd.addString(eventKey(i), string.Format("Event {0} text", i), string.Format(@"{0} <text equal=""This is a sample"">This is a sample</text> |", i, i), string.Empty, required: false, secret: false);
+                    owner.Configuration.addString(eventKey(i), string.Format("Event {0} text", i), string.Format(@"{0} <text equal=""This is a sample"">This is a sample</text> |", i, i), string.Empty, required: false, secret: false);
                 }
 
-                owner.nd.addSaved<string>("event", string.Empty);
+                owner.Configuration.addSaved<string>("event", string.Empty);
 
                 UIenableDisable?.establishAttributes();
 
@@ -150,16 +150,16 @@ namespace SOLNOTEC.SDK.Device
             UIscreen?.retrieveAttributes();
 
             //use default close icon if cleared
-            icon_ = owner.nd.getString(cIcon);
+            icon_ = owner.Configuration.getString(cIcon);
             if (string.IsNullOrWhiteSpace(icon_)) icon_ = settings.iconClose;
 
 
             for (var i = 1; i <= Number; i++)
             {
-                texts[i - 1] = (owner.nd.getString(eventKey(i)) ?? string.Empty).Trim();
+                texts[i - 1] = (owner.Configuration.getString(eventKey(i)) ?? string.Empty).Trim();
             }
 
-            last_ = owner.nd.getSaved<string>("event", string.Empty) ?? string.Empty;
+            last_ = owner.Configuration.getSaved<string>("event", string.Empty) ?? string.Empty;
 
             UIenableDisable?.retrieveAttributes();
             if (UIenableDisable != null) enableDisableUI(UIenableDisable.State); else enableDisableUI(true);
@@ -226,7 +226,7 @@ namespace SOLNOTEC.SDK.Device
                 owner.Events[name].Trigger();
 
                 last_ = eventText(index);
-                owner.nd.storeSaved<string>("event", Last, null);
+                owner.Configuration.storeSaved<string>("event", Last, null);
 
                 updateValues();
 

@@ -184,8 +184,8 @@ namespace SOLNOTEC.SDK.Device
 
                 owner.beginExtension(false, false);
 
-                owner.nd.addStep("_x.signal = signal;");
-                owner.nd.addPolling(device);
+                owner.Configuration.addStep("_x.signal = signal;");
+                owner.Configuration.addPolling(device);
 
                 owner.endExtension(func);
             }

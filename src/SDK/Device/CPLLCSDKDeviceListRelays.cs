@@ -210,15 +210,15 @@ namespace SOLNOTEC.SDK.Device
 
 				addAttributes?.Invoke();
 
-				owner.nd.addNumber(ioCycle, "Cycle Seconds", "Default cycle time in seconds for timed relays", 5, 1, 300, false, false);
+				owner.Configuration.addNumber(ioCycle, "Cycle Seconds", "Default cycle time in seconds for timed relays", 5, 1, 300, false, false);
 
 				listUI.establishAttributes();
 
 				if (thermoUI != null)
 					{
-					owner.nd.addBoolean("hvacUse", "HVAC Use", "Specifies if the room control and sensor should be used.", false, false, false);
-					owner.nd.addNumber("heatRelay", "Heat Index", ioLabel("first stage heat"), 0, 0, RelayDevices.Length, false, false);
-					owner.nd.addNumber("cool1Relay", "Cool Index", ioLabel("first stage cool"), 0, 0, RelayDevices.Length, false, false);
+					owner.Configuration.addBoolean("hvacUse", "HVAC Use", "Specifies if the room control and sensor should be used.", false, false, false);
+					owner.Configuration.addNumber("heatRelay", "Heat Index", ioLabel("first stage heat"), 0, 0, RelayDevices.Length, false, false);
+					owner.Configuration.addNumber("cool1Relay", "Cool Index", ioLabel("first stage cool"), 0, 0, RelayDevices.Length, false, false);
 					establishSupportedMode(ioModeHeat, "Heat", "Heat");
 					establishSupportedMode(ioModeCool, "Cool", "Cool");
 					establishSupportedMode(ioModeDual, "Dual", "Dual");
@@ -245,13 +245,13 @@ namespace SOLNOTEC.SDK.Device
 			screenUI?.retrieveAttributes();
 			promptUI?.retrieveAttributes();
 
-			var cycleSeconds = (int) owner.nd.getLong(ioCycle);
+			var cycleSeconds = (int) owner.Configuration.getLong(ioCycle);
 
 			cycleSecondsDefault = cycleSeconds < 1 ? 5 : Math.Min(cycleSeconds, 300);
 
 			if (thermoUI != null)
 				{
-				hasThermostat = owner.nd.getBool("hvacUse");
+				hasThermostat = owner.Configuration.getBool("hvacUse");
 				heatRelay     = getCyclingRelay("heatRelay");
 				coolRelay     = getCyclingRelay("cool1Relay");
 				validateSupportMode();
@@ -311,7 +311,7 @@ namespace SOLNOTEC.SDK.Device
 				return;
 				}
 
-			owner.nd.addBoolean(attrib, mode + " Mode", "HVAC mode '" + mode + "' value against '" + name + "' mode", true, false, false);
+			owner.Configuration.addBoolean(attrib, mode + " Mode", "HVAC mode '" + mode + "' value against '" + name + "' mode", true, false, false);
 			}
 
 		private void validateSupportMode()
@@ -320,17 +320,17 @@ namespace SOLNOTEC.SDK.Device
 
 			var modes = new List<string>();
 
-			if (!owner.nd.getBool(ioModeHeat))
+			if (!owner.Configuration.getBool(ioModeHeat))
 				{
 				modes.Add("heat");
 				}
 
-			if (!owner.nd.getBool(ioModeCool))
+			if (!owner.Configuration.getBool(ioModeCool))
 				{
 				modes.Add("cool");
 				}
 
-			if (!owner.nd.getBool(ioModeDual))
+			if (!owner.Configuration.getBool(ioModeDual))
 				{
 				modes.Add("dual");
 				}
@@ -368,7 +368,7 @@ namespace SOLNOTEC.SDK.Device
 			{
 			onConsole?.Invoke("[" + device.Name + "] Retrieving cycling relay for " + index);
 
-			var stage = (int) owner.nd.getLong(index);
+			var stage = (int) owner.Configuration.getLong(index);
 
 			return stage < 1 || stage > RelayDevices.Length ? 0 : stage;
 			}

@@ -96,7 +96,7 @@ namespace SOLNOTEC.SDK.Device
 
 				owner.beginExtension(false, false);
 
-				owner.nd.addStep("Demo Values will be shown.");
+				owner.Configuration.addStep("Demo Values will be shown.");
 				owner.standardPromptsExtension();
 
 				owner.endExtension(func);

@@ -14,7 +14,7 @@ namespace SOLNOTEC.SDK.Extension
 {
 	/// <summary>
 	/// The entity of a paired device and the owner of its device logic and UI elements:
-	/// its properties, actions, events, configuration (nd) and state.
+	/// its properties, actions, events, configuration and state.
 	/// </summary>
 	public class CPLLCSDKExtensionBase : ReflectedAttributeDriverEntity, ICPLLCOwner
 	{
@@ -49,8 +49,8 @@ namespace SOLNOTEC.SDK.Extension
 
 		protected CPLLCSDKExtensionBase(DriverControllerCreationArgs args, DriverImplementationResources resources, string id) : base(id)
 		{
-			this.nd = new CPLLCIO(this.attributes, DataDrivenConfigurationControllerArgs.FromResources(args, resources, id));
-			this.nd.onException = this.onException;
+			this.Configuration = new CPLLCIO(this.attributes, DataDrivenConfigurationControllerArgs.FromResources(args, resources, id));
+			this.Configuration.onException = this.onException;
 			this.ioPolling.onTimedout = this.onPollingTriggered;
 		}
 
@@ -66,9 +66,9 @@ namespace SOLNOTEC.SDK.Extension
 		/// </summary>
 		public IDictionary<string, DriverEntityTypeDefinition> TypeDefinitions { get; private set; } = new Dictionary<string, DriverEntityTypeDefinition>();
 		public EntityTypeLookup TypeLookup { get; private set; } = new EntityTypeLookup();
-		public CPLLCIO nd { get; private set; }
-		public CPLLCIO Attributes { get { return this.nd; } }
-		public CPLLCIO UIDef { get { return this.nd; } }
+		public CPLLCIO Configuration { get; private set; }
+		public CPLLCIO Attributes { get { return this.Configuration; } }
+		public CPLLCIO UIDef { get { return this.Configuration; } }
 		public string Name { get { return this._name; } }
 		public DataDrivenConfigurationController ConfigurationController { get; set; }
 		public bool isTesting { get; set; }
@@ -103,30 +103,30 @@ namespace SOLNOTEC.SDK.Extension
 			this.isInitialized = false;
 			this.suppressDefaultUi = suppressDefaultUi;
 			this.useGroup = useGroup;
-			this.nd.onConsole = this.onConsole;
-			this.nd.addStep("Device");
+			this.Configuration.onConsole = this.onConsole;
+			this.Configuration.addStep("Device");
 		}
 		public void endExtension(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
 		{
 			this.onConsole?.Invoke("[" + this._module + ".endExtension] suppressDefaultUi: " + this.suppressDefaultUi.ToString());
 			if (!this.suppressDefaultUi)
 			{
-				if (this.useGroup) { this.nd.addStep("UI"); }
-				this.nd.addMissingUI(this.Settings.defHome, this.Settings.defRoom, this.Settings.defClick, this.Settings.defFeedback, this.Settings.defTileOnly);
+				if (this.useGroup) { this.Configuration.addStep("UI"); }
+				this.Configuration.addMissingUI(this.Settings.defHome, this.Settings.defRoom, this.Settings.defClick, this.Settings.defFeedback, this.Settings.defTileOnly);
 			}
-			this.ConfigurationController = new DelegateDataDrivenConfigurationController(this.nd.Args, func);
-			this.nd.ConfigurationController = this.ConfigurationController;
+			this.ConfigurationController = new DelegateDataDrivenConfigurationController(this.Configuration.Args, func);
+			this.Configuration.ConfigurationController = this.ConfigurationController;
 		}
 		public void standardPromptsExtension()
 		{
 			this.onConsole?.Invoke("[" + this._module + ".standardPromptsExtension]");
 			this.hasStandardPrompts = true;
-			if (this.Settings.promptScreen) { this.nd.addScreen(this.Settings.defHome, this.Settings.defRoom); }
-			if (this.Settings.promptClick) { this.nd.addClick(this.Settings.defClick); }
-			if (this.Settings.promptFeedback) { this.nd.addFeedback(this.Settings.defFeedback); }
-			if (this.Settings.promptTileOnly) { this.nd.addTileOnly(this.Settings.defTileOnly); }
-			if (this.Settings.promptStop) { this.nd.addStop(this.Settings.defStop); }
-			if (this.Settings.promptTransition) { this.nd.addTransition(); }
+			if (this.Settings.promptScreen) { this.Configuration.addScreen(this.Settings.defHome, this.Settings.defRoom); }
+			if (this.Settings.promptClick) { this.Configuration.addClick(this.Settings.defClick); }
+			if (this.Settings.promptFeedback) { this.Configuration.addFeedback(this.Settings.defFeedback); }
+			if (this.Settings.promptTileOnly) { this.Configuration.addTileOnly(this.Settings.defTileOnly); }
+			if (this.Settings.promptStop) { this.Configuration.addStop(this.Settings.defStop); }
+			if (this.Settings.promptTransition) { this.Configuration.addTransition(); }
 		}
 		public void pollingExtension()
 		{
@@ -148,14 +148,14 @@ namespace SOLNOTEC.SDK.Extension
 		{
 			this.onConsole?.Invoke("[" + this._module + ".ApplyConfigurationItems] Step: " + stepId + " Action: " + action.ToString());
 			this.eDict = new Dictionary<string, string>();
-			this.nd.Update(values);
+			this.Configuration.Update(values);
 			this.polling?.retrieveAttributes();
 			if (this.hasStandardPrompts)
 			{
-				this.Settings.hasHome = this.nd.getBool("IL.ADD_HOME");
-				this.Settings.hasRoom = this.nd.getBool("IL.ADD_ROOM");
-				this.Settings.hasClick = this.nd.getBool("IL.ADD_CLICK");
-				this.Settings.hasTileOnly = this.nd.getBool("ADD_ONLY_ROOM_SCREEN");
+				this.Settings.hasHome = this.Configuration.getBool("IL.ADD_HOME");
+				this.Settings.hasRoom = this.Configuration.getBool("IL.ADD_ROOM");
+				this.Settings.hasClick = this.Configuration.getBool("IL.ADD_CLICK");
+				this.Settings.hasTileOnly = this.Configuration.getBool("ADD_ONLY_ROOM_SCREEN");
 			}
 			return this.handleApplyConfigurationItemsReturn();
 		}
@@ -245,7 +245,7 @@ namespace SOLNOTEC.SDK.Extension
 			this.polling?.startPolling();
 			// a device without the polling control polls by the items of CPLLCIO.addPolling
 			this.ioPolling.Stop();
-			if (this.polling == null && this.nd.getBool("ENABLE_POLLING")) { this.ioPolling.Start((int)this.nd.getLong("POLLING_SECONDS")); }
+			if (this.polling == null && this.Configuration.getBool("ENABLE_POLLING")) { this.ioPolling.Start((int)this.Configuration.getLong("POLLING_SECONDS")); }
 		}
 		public void stopPolling()
 		{

@@ -384,7 +384,7 @@ namespace SOLNOTEC.SDK.Extension {
         /// <param name="start"></param>
         protected void addSaved<T>(string name, T start) {
             onConsole?.Invoke($"{Id} --> [{getElementType()}] [addSaved] {name}, start = {start}");
-            getOwner().nd.addSaved<T>(name, start);
+            getOwner().Configuration.addSaved<T>(name, start);
         }
         /// <summary>
         /// Get an element specific saved value
@@ -394,7 +394,7 @@ namespace SOLNOTEC.SDK.Extension {
         /// <returns></returns>
         protected T getSaved<T>(string name, T value) {
             onConsole?.Invoke($"{Id} --> [{getElementType()}] [getSaved] {name}");
-            return getOwner().nd.getSaved<T>(name, value);
+            return getOwner().Configuration.getSaved<T>(name, value);
         }
         /// <summary>
         /// Store an element specific saved value
@@ -404,21 +404,21 @@ namespace SOLNOTEC.SDK.Extension {
         /// <param name="value"></param>
         protected void storeSaved<T>(string name, T value) {
             onConsole?.Invoke($"{Id} --> [{getElementType()}] [storeSaved] {name}, value = {value}");
-            getOwner().nd.storeSaved<T>(name, value, getOwner().ConfigurationController ?? getOwner().Base?.ConfigurationController);
+            getOwner().Configuration.storeSaved<T>(name, value, getOwner().ConfigurationController ?? getOwner().Base?.ConfigurationController);
         }
         /// <summary>
         /// Setup an element specific parameter
         /// </summary>
         protected void addParameters(string id, string title, string[] names, string example, string value = "", bool required = false) {
             onConsole?.Invoke($"{Id} --> [{getElementType()}] [addParameters] {id}");
-            getOwner().nd.addParameters(id, title, names, example, value, required);
+            getOwner().Configuration.addParameters(id, title, names, example, value, required);
         }
         /// <summary>
         /// Get an element specific parameter value
         /// </summary>
         protected string[] getParameters(string id, int count) {
             onConsole?.Invoke($"{Id} --> [{getElementType()}] [getParameters] {id}, {count}");
-            return getOwner().nd.getParameters(id, count);
+            return getOwner().Configuration.getParameters(id, count);
         }
         /// <summary>
         /// Helper to get an argument as text for UI experiences

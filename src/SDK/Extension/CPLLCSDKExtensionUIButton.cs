@@ -77,12 +77,12 @@ namespace SOLNOTEC.SDK.Extension {
         public void establishAttributes(string title, string help, string value = "", bool required = false) {
             onConsole?.Invoke($"{Id} --> [{getElementType()}] [establishAttributes] noAttributes = {Value.noAttributes}");
             if (Value.noAttributes) { return; }
-            getOwner().nd.addString(Id, title, help, value, required);
+            getOwner().Configuration.addString(Id, title, help, value, required);
         }
         public override void retrieveAttributes() {
             onConsole?.Invoke($"{Id} --> [{getElementType()}] [retrieveAttributes] noAttributes = {Value.noAttributes}");
             if (Value.noAttributes) { return; }
-            Value.text = getOwner().nd.getString(Id);
+            Value.text = getOwner().Configuration.getString(Id);
             Value.uiText = Value.text;
             Value.active = !string.IsNullOrEmpty(Value.text);
             onConsole?.Invoke($"{Id} --> [{getElementType()}] [retrieveAttributes] UiText result = {Value.text} enabled = {Value.active}");

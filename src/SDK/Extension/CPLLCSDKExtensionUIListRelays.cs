@@ -137,7 +137,7 @@ namespace SOLNOTEC.SDK.Extension {
 		}
 		public override void establishAttributes() {
 			onConsole?.Invoke(string.Format("{0} CPLLCSDKExtensionUIListRelays.establishAttributes {1} - {2}", new object[] { Id, GetType().Name, getItemCount() }));
-			for (int i = 0; i < getItemCount(); ++i) getOwner().nd.addString(ioText(i), ioLabel(i), "Name of the relay", string.Empty, false, false);
+			for (int i = 0; i < getItemCount(); ++i) getOwner().Configuration.addString(ioText(i), ioLabel(i), "Name of the relay", string.Empty, false, false);
 		}
 		public override void retrieveAttributes() {
 			onConsole?.Invoke(Id + " CPLLCSDKExtensionUIListRelays.retrieveAttributes " + GetType().Name + "");
@@ -145,7 +145,7 @@ namespace SOLNOTEC.SDK.Extension {
 			_Indices.Clear();
 			var values = new List<Crestron.DeviceDrivers.EntityModel.Data.DriverEntityAvailableValue>();
 			for (int index = 0; index < getItemCount(); ++index) {
-				var name = getOwner().nd.getString(ioText(index))?.Trim() ?? string.Empty;
+				var name = getOwner().Configuration.getString(ioText(index))?.Trim() ?? string.Empty;
 				string defaultName;
 				if (name == string.Empty && _Defaults.TryGetValue(index, out defaultName)) name = defaultName;
 				_Names.Add(name);

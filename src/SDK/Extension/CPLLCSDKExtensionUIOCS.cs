@@ -369,7 +369,7 @@ namespace SOLNOTEC.SDK.Extension
             addSaved(closeSaveLabel(), "open");
 
             // add the stop initialization value
-            if (settings.promptStop && !settings.forceStop) { owner.nd.addBoolean(stopLabel(), "Stop", "Prompt to user to use a stop", settings.defStop); }
+            if (settings.promptStop && !settings.forceStop) { owner.Configuration.addBoolean(stopLabel(), "Stop", "Prompt to user to use a stop", settings.defStop); }
 
             // check if we should register these items
             if (!settings.promptFields) { return; }
@@ -378,18 +378,18 @@ namespace SOLNOTEC.SDK.Extension
             if (!getIsList())
             {
                 string label = CPLLCIO.checkTranslation(settings.uiTitle);
-                owner.nd.addString(nameLabel(), "Device Title", "Enter the name of the device that will be displayed to the user", label);
+                owner.Configuration.addString(nameLabel(), "Device Title", "Enter the name of the device that will be displayed to the user", label);
             }
-            owner.nd.addString(iconLabel("_close"), $"{device.ID}_{Close.uiText}_icon" , $"Button icon for {Close.uiText}", Close.icon);
-            owner.nd.addString(textLabel("_close"), $"{device.ID}_{Close.uiText}_text" , $"Button label for {Close.uiText}", Close.uiText);
-            owner.nd.addString(feedbackLabel("_close"), $"{device.ID}_{Close.uiText}_feedback" , $"Close button feedback for {Close.uiText}", Close.uiFeedback);
-            owner.nd.addString(movingLabel("_close"), $"{device.ID}_{Close.uiText}_moving_{Open.uiText}" , $"Moving feedback for {Open.uiText}", Close.uiMoving);
+            owner.Configuration.addString(iconLabel("_close"), $"{device.ID}_{Close.uiText}_icon" , $"Button icon for {Close.uiText}", Close.icon);
+            owner.Configuration.addString(textLabel("_close"), $"{device.ID}_{Close.uiText}_text" , $"Button label for {Close.uiText}", Close.uiText);
+            owner.Configuration.addString(feedbackLabel("_close"), $"{device.ID}_{Close.uiText}_feedback" , $"Close button feedback for {Close.uiText}", Close.uiFeedback);
+            owner.Configuration.addString(movingLabel("_close"), $"{device.ID}_{Close.uiText}_moving_{Open.uiText}" , $"Moving feedback for {Open.uiText}", Close.uiMoving);
 
             // add the open values
-            owner.nd.addString(iconLabel("_open"), $"{device.ID}_{Open.uiText}_icon" , $"Button icon for {Open.uiText}", Open.icon);
-            owner.nd.addString(textLabel("_open"), $"{device.ID}_{Open.uiText}_text" , $"Button label for {Open.uiText}", Open.uiText);
-            owner.nd.addString(feedbackLabel("_open"), $"{device.ID}_{Open.uiText}_feedback" , $"Open button feedback for {Open.uiText}", Open.uiFeedback);
-            owner.nd.addString(movingLabel("_open"), $"{device.ID}_{Open.uiText}_moving_{Close.uiText}" , $"Moving feedback for {Close.uiText}", Open.uiMoving);
+            owner.Configuration.addString(iconLabel("_open"), $"{device.ID}_{Open.uiText}_icon" , $"Button icon for {Open.uiText}", Open.icon);
+            owner.Configuration.addString(textLabel("_open"), $"{device.ID}_{Open.uiText}_text" , $"Button label for {Open.uiText}", Open.uiText);
+            owner.Configuration.addString(feedbackLabel("_open"), $"{device.ID}_{Open.uiText}_feedback" , $"Open button feedback for {Open.uiText}", Open.uiFeedback);
+            owner.Configuration.addString(movingLabel("_open"), $"{device.ID}_{Open.uiText}_moving_{Close.uiText}" , $"Moving feedback for {Close.uiText}", Open.uiMoving);
         }
 
         /// <summary>
@@ -399,7 +399,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             Value = getSaved(closeSaveLabel(), "open") == "close";
 
-            Stop.active = settings.forceStop || owner.nd.getBool(stopLabel());
+            Stop.active = settings.forceStop || owner.Configuration.getBool(stopLabel());
             this.onConsole?.Invoke($"{this.Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOCS.retrieveAttributes()\r" +
                                    $"\t\t\t\t\t   value: {Value}\r" +
                                    $"\t\t\t\t\t   stop: {Stop.active}\r" +
@@ -418,22 +418,22 @@ namespace SOLNOTEC.SDK.Extension
             // set the simple prompts. If the device is a list the name is always registered by the user
             if (!getIsList())
             {
-                settings.uiTitle = owner.nd.getString(nameLabel());
+                settings.uiTitle = owner.Configuration.getString(nameLabel());
                 settings.coverType = settings.uiTitle;
             }
 
             // set the close icon label
-            Close.icon = owner.nd.getString(iconLabel("_close"));
-            Close.uiText = owner.nd.getString(textLabel("_close"));
-            Close.uiFeedback = owner.nd.getString(feedbackLabel("_close"));
-            Close.uiMoving = owner.nd.getString(movingLabel("_close"));
+            Close.icon = owner.Configuration.getString(iconLabel("_close"));
+            Close.uiText = owner.Configuration.getString(textLabel("_close"));
+            Close.uiFeedback = owner.Configuration.getString(feedbackLabel("_close"));
+            Close.uiMoving = owner.Configuration.getString(movingLabel("_close"));
             Close.text = Close.uiText;
 
             // set the open values
-            Open.icon = owner.nd.getString(iconLabel("_open"));
-            Open.uiText = owner.nd.getString(textLabel("_open"));
-            Open.uiFeedback = owner.nd.getString(feedbackLabel("_open"));
-            Open.uiMoving = owner.nd.getString(movingLabel("_open"));
+            Open.icon = owner.Configuration.getString(iconLabel("_open"));
+            Open.uiText = owner.Configuration.getString(textLabel("_open"));
+            Open.uiFeedback = owner.Configuration.getString(feedbackLabel("_open"));
+            Open.uiMoving = owner.Configuration.getString(movingLabel("_open"));
             Open.text = Open.uiText;
         }
 

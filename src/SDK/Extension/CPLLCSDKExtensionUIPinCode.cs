@@ -280,7 +280,7 @@ namespace SOLNOTEC.SDK.Extension
                 return;
             }
 
-            this.owner.nd.addString(this.prAMBPCCode,           // name
+            this.owner.Configuration.addString(this.prAMBPCCode,           // name
                                     "Pin Code String",         // description
                                     "Pin code from room",       // description Extended
                                     this.settings.defPin ?? String.Empty, // default
@@ -288,7 +288,7 @@ namespace SOLNOTEC.SDK.Extension
                                     false                       // hasFeedback
             );
 
-            this.owner.nd.addNumber(this.prAMBPCSeconds,        // name
+            this.owner.Configuration.addNumber(this.prAMBPCSeconds,        // name
                                     "Pin Code Timeout Seconds", // description
                                     "Timeout for Pin Code entry", // description Extended
                                     10,                         // default
@@ -313,10 +313,10 @@ namespace SOLNOTEC.SDK.Extension
             this.onCode_Set(this.getSaved<String>(this.prAMBPCValue, String.Empty));
 
             // Save configured pin code from attributes
-            this.onCodeSaved_Set(this.owner.nd.getString(this.prAMBPCCode));
+            this.onCodeSaved_Set(this.owner.Configuration.getString(this.prAMBPCCode));
 
             // Save timeout from attributes
-            this.onTimeOut_Set(this.owner.nd.getLong(this.prAMBPCSeconds));
+            this.onTimeOut_Set(this.owner.Configuration.getLong(this.prAMBPCSeconds));
 
             // Setup Pin Code mode
             this.onHasPinCode_Set(!String.IsNullOrEmpty(this.onCodeSaved));

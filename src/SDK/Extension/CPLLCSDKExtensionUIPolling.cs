@@ -86,7 +86,7 @@ namespace SOLNOTEC.SDK.Extension
             ));
             //------------------------------
 
-            this.owner.nd.addNumber(this.prAMBPollingOn,                    // name
+            this.owner.Configuration.addNumber(this.prAMBPollingOn,                    // name
                                     "Polling Time in seconds",              // description
                                     "How often to trigger polling Events",  // description Extended 
                                     this.device.pollingSeconds,             // default
@@ -108,7 +108,7 @@ namespace SOLNOTEC.SDK.Extension
             );
             //------------------------------
 
-            this.device.pollingSeconds = (int)this.owner.nd.getLong(this.prAMBPollingOn);
+            this.device.pollingSeconds = (int)this.owner.Configuration.getLong(this.prAMBPollingOn);
         }
 
         public override void establishProperties()

@@ -61,7 +61,7 @@ namespace SOLNOTEC.SDK.Extension
             {
                 if (this.settings.promptClick)
                 {
-                    this.owner.nd.addBoolean(this.prAMBPromptClick,                  // name
+                    this.owner.Configuration.addBoolean(this.prAMBPromptClick,                  // name
                                              this.NameBase + " Allow Click Events",  // description
                                              "Allow Click Events",                   // description Extended
                                              this.settings.defClick,                 // default
@@ -72,7 +72,7 @@ namespace SOLNOTEC.SDK.Extension
 
                 if (this.settings.promptAuto)
                 {
-                    this.owner.nd.addBoolean(this.prAMBPromptAuto,          // name
+                    this.owner.Configuration.addBoolean(this.prAMBPromptAuto,          // name
                                              this.NameBase + " Enable Auto Mode",   // description
                                              "Enable Auto Mode",                    // description Extended
                                              false,                                 // default
@@ -83,7 +83,7 @@ namespace SOLNOTEC.SDK.Extension
 
                 if (this.settings.promptAutoSeconds)
                 {
-                    this.owner.nd.addBoolean(this.prAMBPromptAutoSeconds,           // name
+                    this.owner.Configuration.addBoolean(this.prAMBPromptAutoSeconds,           // name
                                              this.NameBase + " Enable Auto Seconds", // description
                                              "Enable Auto Seconds",                  // description Extended
                                              false,                                  // default
@@ -94,7 +94,7 @@ namespace SOLNOTEC.SDK.Extension
 
                 if (this.settings.promptAuto)
                 {
-                    this.owner.nd.addNumber(this.prAMBPromptMaxNumber,                        // name
+                    this.owner.Configuration.addNumber(this.prAMBPromptMaxNumber,                        // name
                                             this.NameBase + " Count for Auto",      // description
                                             (this.settings.promptAutoSeconds ? "Set Auto Seconds Number" : "Set Auto Mode Number"), // description Extended
                                             (int)this.settings.max,                 // default
@@ -107,7 +107,7 @@ namespace SOLNOTEC.SDK.Extension
 
                 if (this.settings.promptFeedback)
                 {
-                    this.owner.nd.addBoolean(this.prAMBPromptFeedback,                    // name
+                    this.owner.Configuration.addBoolean(this.prAMBPromptFeedback,                    // name
                                              this.NameBase + " Enable Use Only Feedback", // description
                                              "Enable Use Only Feedback",                  // description Extended
                                              this.settings.defFeedback,                   // default
@@ -121,7 +121,7 @@ namespace SOLNOTEC.SDK.Extension
 
             if (this.settings.promptClick)
             {
-                this.owner.nd.addBoolean(this.prAMBPromptClick,                  // name
+                this.owner.Configuration.addBoolean(this.prAMBPromptClick,                  // name
                                          "Allow Click Events",                   // description
                                          "Allow Click Events",                   // description Extended
                                          this.settings.defClick,                 // default
@@ -132,7 +132,7 @@ namespace SOLNOTEC.SDK.Extension
 
             if (this.settings.promptTileOnly)
             {
-                this.owner.nd.addBoolean(this.prAMBPromptUO,                  // name
+                this.owner.Configuration.addBoolean(this.prAMBPromptUO,                  // name
                                          "Use Only Tile View",                   // description
                                          "Use Only Tile View",                   // description Extended
                                          this.settings.defTileOnly,                 // default
@@ -143,7 +143,7 @@ namespace SOLNOTEC.SDK.Extension
 
             if (this.settings.promptAuto)
             {
-                this.owner.nd.addBoolean(this.prAMBPromptAuto,          // name
+                this.owner.Configuration.addBoolean(this.prAMBPromptAuto,          // name
                                          "Enable Auto Mode",            // description
                                          "Enable Auto Mode",            // description Extended
                                          false,                         // default
@@ -154,7 +154,7 @@ namespace SOLNOTEC.SDK.Extension
 
             if (this.settings.promptAutoSeconds)
             {
-                this.owner.nd.addBoolean(this.prAMBPromptAutoSeconds,           // name
+                this.owner.Configuration.addBoolean(this.prAMBPromptAutoSeconds,           // name
                                          "Enable Auto Seconds",                 // description
                                          "Enable Auto Seconds",                 // description Extended
                                          false,                                 // default
@@ -165,7 +165,7 @@ namespace SOLNOTEC.SDK.Extension
 
             if (this.settings.promptAuto)
             {
-                this.owner.nd.addNumber(this.prAMBPromptMaxNumber,                                       // name
+                this.owner.Configuration.addNumber(this.prAMBPromptMaxNumber,                                       // name
                                         "Count for Auto",                                                // description
                                         (this.settings.promptAutoSeconds ? "Set Auto Seconds Number" : "Set Auto Mode Number"), // description Extended
                                         (int)this.settings.max,         // default
@@ -178,7 +178,7 @@ namespace SOLNOTEC.SDK.Extension
 
             if (this.settings.promptFeedback)
             {
-                this.owner.nd.addBoolean(this.prAMBPromptFeedback,                    // name
+                this.owner.Configuration.addBoolean(this.prAMBPromptFeedback,                    // name
                                          "Enable Use Only Feedback",                  // description
                                          "Enable Use Only Feedback",                  // description Extended
                                          this.settings.defFeedback,                   // default
@@ -200,24 +200,24 @@ namespace SOLNOTEC.SDK.Extension
             //------------------------------
 
             this.settings.hasClick = this.settings.promptClick 
-                ? this.owner.nd.getBool(this.prAMBPromptClick) 
+                ? this.owner.Configuration.getBool(this.prAMBPromptClick) 
                 : this.settings.defClick;
 
             this.settings.hasTileOnly = this.settings.promptTileOnly
-                ? this.owner.nd.getBool(this.prAMBPromptUO)
+                ? this.owner.Configuration.getBool(this.prAMBPromptUO)
                 : this.settings.defTileOnly;
 
-            this.settings.hasAuto = this.owner.nd.getBool(this.prAMBPromptAuto);
+            this.settings.hasAuto = this.owner.Configuration.getBool(this.prAMBPromptAuto);
 
-            this.settings.hasAutoSeconds = this.settings.promptAutoSeconds && this.owner.nd.getBool(this.prAMBPromptAutoSeconds);
+            this.settings.hasAutoSeconds = this.settings.promptAutoSeconds && this.owner.Configuration.getBool(this.prAMBPromptAutoSeconds);
 
             if (this.settings.promptAuto)
             {
-                this.settings.max = Math.Max(1, this.owner.nd.getLong(this.prAMBPromptMaxNumber));
+                this.settings.max = Math.Max(1, this.owner.Configuration.getLong(this.prAMBPromptMaxNumber));
             }
 
             this.settings.useOnlyFeedback = this.settings.promptFeedback
-                ? this.owner.nd.getBool(this.prAMBPromptFeedback)
+                ? this.owner.Configuration.getBool(this.prAMBPromptFeedback)
                 : this.settings.defFeedback;
         }
 

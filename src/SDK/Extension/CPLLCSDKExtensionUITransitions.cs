@@ -47,8 +47,8 @@ namespace SOLNOTEC.SDK.Extension
       SOLNOTECBaseDeviceOpenCloseStop c4 = device as SOLNOTECBaseDeviceOpenCloseStop;
       if (c4 == null || !settings.promptTransition) return;
 
-      owner.nd.addNumber(TransitionClose, "C4 Transition Close Time", "Transition (seconds) to fully close windows", (int)(c4.transitionClose / 1000));
-      owner.nd.addNumber(TransitionOpen, "C4 Transition Open Time", "Transition (seconds) to fully open windows", (int)(c4.transitionOpen / 1000));
+      owner.Configuration.addNumber(TransitionClose, "C4 Transition Close Time", "Transition (seconds) to fully close windows", (int)(c4.transitionClose / 1000));
+      owner.Configuration.addNumber(TransitionOpen, "C4 Transition Open Time", "Transition (seconds) to fully open windows", (int)(c4.transitionOpen / 1000));
     }
     public override void retrieveAttributes()
     {
@@ -56,8 +56,8 @@ namespace SOLNOTEC.SDK.Extension
       SOLNOTECBaseDeviceOpenCloseStop c4 = device as SOLNOTECBaseDeviceOpenCloseStop;
       if (c4 == null || !settings.promptTransition) return;
 
-      c4.transitionOpen = owner.nd.getLong(TransitionOpen) * 1000;
-      c4.transitionClose = owner.nd.getLong(TransitionClose) * 1000;
+      c4.transitionOpen = owner.Configuration.getLong(TransitionOpen) * 1000;
+      c4.transitionClose = owner.Configuration.getLong(TransitionClose) * 1000;
     }
     public override void establishProperties()
     {
