@@ -165,7 +165,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             try
             {
-                onConsole?.Invoke(string.Format("{0}.{1}.OnUiMode() mode:{2} isDevice:{3}{4}", Id, getElementType(), mode, settings.isDevice, CPLLCSDKUIX.cEOL));
+                onConsole?.Invoke(string.Format("{0}.{1}.OnUiMode() s:{2} isDevice:{3}{4}", Id, getElementType(), mode, settings.isDevice, CPLLCSDKUIX.cEOL));
                 thermostat?.setMode(mode, false);
                 thermostat?.updateUI();
                 DeviceCheck(() =>
