@@ -343,8 +343,8 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void Link(bool isTesting = false)
         {
-            this.onConsole?.Invoke(string.Format($"{this.Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOCS.Link()\r" +
-                                                 $"\t\t\t\t\t   isTesting: {isTesting}"));
+            this.onConsole?.Invoke($"{this.Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOCS.Link()\r" +
+                                   $"\t\t\t\t\t   isTesting: {isTesting}");
             base.Link(isTesting);
             openButton.onConsole = this.consoleAction;
             openButton.onException = this.onException;

@@ -108,8 +108,8 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void Link(bool isTesting = false)
         {
-            this.onConsole?.Invoke(string.Format($"{Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOnOff.Link()\r" +
-                                                 $"\t\t\t\t\t   isTesting: {isTesting}"));
+            this.onConsole?.Invoke($"{Id}.{uiOwnerName()}: CPLLCSDKExtensionUIOnOff.Link()\r" +
+                                   $"\t\t\t\t\t   isTesting: {isTesting}");
             base.Link(isTesting);
             onButton.onConsole = this.consoleAction;
             onButton.onException = this.onException;

@@ -400,7 +400,7 @@ namespace SOLNOTEC.SDK.Extension
             removeAction(actionFB);
             if (settings.hasActions)
             {
-                addSequenceAction(actionFB, $"{friendlyName(getElementType(), "Toggle")}", handleToggle);
+                addSequenceAction(actionFB, friendlyName(getElementType(), "Toggle"), handleToggle);
             }
             addUIAction(actionUI, doUIActions);
         }
