@@ -496,24 +496,24 @@ namespace SOLNOTEC.SDK.Extension
                     CPLLCSDKUIX.uiBound("iconState", uiIconState) +
                     CPLLCSDKUIX.uiBound("labelState", uiInfoCurrentState) +
                 CPLLCSDKUIX.uiEndofLine(false) +
-                CPLLCSDKUIX.uiBeginOfLine(indent + 3) +
+                CPLLCSDKUIX.uiBeginOfLine(indent + CPLLCSDKUIX.tabIndent) +
                     CPLLCSDKUIX.uiBound("heatSp", uiHeatSp) +
                     CPLLCSDKUIX.uiBound("heatActive", uiHeatActiveVisible) +
                 CPLLCSDKUIX.uiEndofLine(false) +
-                CPLLCSDKUIX.uiBeginOfLine(indent + 3) +
+                CPLLCSDKUIX.uiBeginOfLine(indent + CPLLCSDKUIX.tabIndent) +
                     CPLLCSDKUIX.uiBound("coolSp", uiCoolSp) +
                     CPLLCSDKUIX.uiBound("coolActive", uiCoolActiveVisible) +
                 CPLLCSDKUIX.uiEndofLine(false) +
-                CPLLCSDKUIX.uiBeginOfLine(indent + 3) +
+                CPLLCSDKUIX.uiBeginOfLine(indent + CPLLCSDKUIX.tabIndent) +
                     CPLLCSDKUIX.uiBound("autoSp", uiAutoSp) +
                     CPLLCSDKUIX.uiBound("autoActive", uiAutoActiveVisible) +
                 CPLLCSDKUIX.uiEndofLine(false) +
-                CPLLCSDKUIX.uiBeginOfLine(indent + 3) +
+                CPLLCSDKUIX.uiBeginOfLine(indent + CPLLCSDKUIX.tabIndent) +
                     CPLLCSDKUIX.uiBound("cmd1", uiCurrentTemp) +
                     CPLLCSDKUIX.uiBound("cmd2", uiInfoState) +
                     CPLLCSDKUIX.uiBound("cmd3", uiCurrentTempSticky) +
                 CPLLCSDKUIX.uiEndofLine(false) +
-                CPLLCSDKUIX.uiBeginOfLine(indent + 3) +
+                CPLLCSDKUIX.uiBeginOfLine(indent + CPLLCSDKUIX.tabIndent) +
                     CPLLCSDKUIX.uiBound("currentValue", uiHeatIcon) + 
                     uiCommon() +
                 CPLLCSDKUIX.uiEndofLine(true);
