@@ -278,7 +278,7 @@ public class CPLLCSDKExtensionUITextDisplay : CPLLCSDKExtensionUIBase
     public void setLine(int line, string text)
     {
         onConsole?.Invoke($"{Id} {getElementType()} setLine {line} {text}");
-        if (line < 1 || line > 3) return;
+        if (line < 1 || line > maxLines) return;
         text = text != default ? text : String.Empty; Text[line - 1] = text;
         switch (line) { case 1: this.setProperty<string>(prLine1, Text[0]); break; case 2: this.setProperty<string>(prLine2, Text[1]); break; case 3: this.setProperty<string>(prLine3, Text[2]); break; }
     }

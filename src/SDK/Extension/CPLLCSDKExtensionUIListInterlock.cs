@@ -9,7 +9,7 @@ namespace SOLNOTEC.SDK.Extension {
 			set { _lastIndex = value; }
 		}
 
-		public CPLLCSDKExtensionUIListInterlock(ICPLLCOwner owner, string type, int id, string item, int number = 10) : base (owner, type, id, item, number) {
+		public CPLLCSDKExtensionUIListInterlock(ICPLLCOwner owner, string type, int id, string item, int number = cMaximum) : base (owner, type, id, item, number) {
 			Prefix = "btnInterlock";
 			Example = "Choose Selection";
         }
