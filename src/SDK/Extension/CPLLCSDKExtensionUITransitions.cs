@@ -44,20 +44,20 @@ namespace SOLNOTEC.SDK.Extension
     public override void establishAttributes()
     {
       onConsole?.Invoke(string.Format("{0} {1} Attributes...({2})", Id, Title, settings.promptTransition));
-      SOLNOTECBaseDeviceOpenCloseStop c4 = device as SOLNOTECBaseDeviceOpenCloseStop;
-      if (c4 == null || !settings.promptTransition) return;
+      SOLNOTECBaseDeviceOpenCloseStop cover = device as SOLNOTECBaseDeviceOpenCloseStop;
+      if (cover == null || !settings.promptTransition) return;
 
-      owner.Configuration.addNumber(TransitionClose, "C4 Transition Close Time", "Transition (seconds) to fully close windows", (int)(c4.transitionClose / 1000));
-      owner.Configuration.addNumber(TransitionOpen, "C4 Transition Open Time", "Transition (seconds) to fully open windows", (int)(c4.transitionOpen / 1000));
+      owner.Configuration.addNumber(TransitionClose, "C4 Transition Close Time", "Transition (seconds) to fully close windows", (int)(cover.transitionClose / 1000));
+      owner.Configuration.addNumber(TransitionOpen, "C4 Transition Open Time", "Transition (seconds) to fully open windows", (int)(cover.transitionOpen / 1000));
     }
     public override void retrieveAttributes()
     {
       onConsole?.Invoke(string.Format("{0} {1} Attributes...({2})", Id, Title, settings.promptTransition));
-      SOLNOTECBaseDeviceOpenCloseStop c4 = device as SOLNOTECBaseDeviceOpenCloseStop;
-      if (c4 == null || !settings.promptTransition) return;
+      SOLNOTECBaseDeviceOpenCloseStop cover = device as SOLNOTECBaseDeviceOpenCloseStop;
+      if (cover == null || !settings.promptTransition) return;
 
-      c4.transitionOpen = owner.Configuration.getLong(TransitionOpen) * 1000;
-      c4.transitionClose = owner.Configuration.getLong(TransitionClose) * 1000;
+      cover.transitionOpen = owner.Configuration.getLong(TransitionOpen) * 1000;
+      cover.transitionClose = owner.Configuration.getLong(TransitionClose) * 1000;
     }
     public override void establishProperties()
     {
