@@ -379,22 +379,22 @@ namespace SOLNOTEC.Support
         }
 
         /// <summary>
-        /// FromCrestron(percentage): Converts from 0 to 65535 value to 0 to
+        /// FromCrestron(analog): Converts from 0 to 65535 value to 0 to
         /// 100 percent.
         /// </summary>
-        /// <param name="percentage">
+        /// <param name="analog">
         /// UShort: 0 to 65535.
         /// </param>
         /// <returns>UShort: 0 to 100.</returns>
-        public static ushort FromCrestron(ushort percentage)
+        public static ushort FromCrestron(ushort analog)
         {
             // Crestron100Percent.
-            if (percentage == Crestron100Percent)
+            if (analog == Crestron100Percent)
             {
                 return 100;
             }
             // Round to nearest.
-            return (ushort)((percentage / (float)Crestron1Percent) + 0.5f);
+            return (ushort)((analog / (float)Crestron1Percent) + 0.5f);
         }
 
         /// <summary>
