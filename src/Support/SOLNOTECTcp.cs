@@ -134,7 +134,7 @@ namespace SOLNOTEC.Support
         void _link(int instance)
         {                                                 
             bool firstAttempt = true;
-            bool notConnected = false;
+            bool wasConnected = false;
             int reconnectCount = 0;
 
             try
@@ -155,11 +155,11 @@ namespace SOLNOTEC.Support
                     {
                         reconnectCount = 0;  
                                              
-                        if (notConnected)     
+                        if (wasConnected)     
                             onReconnected?.Invoke();
 
                         
-                        notConnected = true;
+                        wasConnected = true;
 
                         _receiveLoop(instance);
 
