@@ -9,9 +9,9 @@ namespace SOLNOTEC.Support
 
     public static class SOLNOTECString
     {
-        #region API: toDateTime
+        #region API: toTimeSpan
 
-        public static TimeSpan? toDateTime(string input)
+        public static TimeSpan? toTimeSpan(string input)
         {
             if (string.IsNullOrWhiteSpace(input)) 
                 return null;
@@ -22,7 +22,7 @@ namespace SOLNOTEC.Support
             return result;
         }
 
-        #endregion // API: toDateTime
+        #endregion // API: toTimeSpan
 
         #region API: toString
 

@@ -615,8 +615,8 @@ namespace SOLNOTEC.Tests
 			Assert.Equal("aA\r", SOLNOTECString.toString(@"a\x41\x0d"));
 			Assert.Null(SOLNOTECString.toString(@"a\xZ1"));
 			Assert.Null(SOLNOTECString.toString(@"a\x4"));
-			Assert.Equal(TimeSpan.FromMinutes(90), SOLNOTECString.toDateTime("01:30"));
-			Assert.Null(SOLNOTECString.toDateTime("soon"));
+			Assert.Equal(TimeSpan.FromMinutes(90), SOLNOTECString.toTimeSpan("01:30"));
+			Assert.Null(SOLNOTECString.toTimeSpan("soon"));
 			Assert.Equal(new[] { 0, 1, 2, 5 }, SOLNOTECString.toEvents("?0-2,x,5"));
 		}
 
