@@ -219,10 +219,10 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Watcher onCreated
         /// </summary>
-        /// <param name="message">
+        /// <param name="fileEvent">
         /// SOLNOTECFileEvent.
         /// </param>
-        private void watcherCreated(SOLNOTECFileEvent message)
+        private void watcherCreated(SOLNOTECFileEvent fileEvent)
         {
             delegateSet(true);
         }
@@ -230,10 +230,10 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Delegate onDeleted.
         /// </summary>
-        /// <param name="message">
+        /// <param name="fileEvent">
         /// SOLNOTECFileEvent.
         /// </param>
-        private void watcherDeleted(SOLNOTECFileEvent message)
+        private void watcherDeleted(SOLNOTECFileEvent fileEvent)
         {
             delegateSet(false);
         }
