@@ -251,28 +251,28 @@ namespace SOLNOTEC.Support
 
         #region scheduleFire (single event)
 
-        void firePulse(SOLNOTECScheduleEvent x)
+        void firePulse(SOLNOTECScheduleEvent scheduled)
         {
-            onConsole?.Invoke($"[SOLNOTECScheduler.scheduleFire] Event '{x.name}' ({x.datetime})");
+            onConsole?.Invoke($"[SOLNOTECScheduler.scheduleFire] Event '{scheduled.name}' ({scheduled.datetime})");
 
-            var t = x.datetime;
+            var t = scheduled.datetime;
 
             try { onEventTriggered?.Invoke(new DateTime(t.Year, t.Month, t.Day, t.Hour, t.Minute, 0, t.Kind)); }
-            catch (Exception e) { onException?.Invoke("[SOLNOTECScheduler.scheduleFire] onEventTriggered: " + x.name, e); }
+            catch (Exception e) { onException?.Invoke("[SOLNOTECScheduler.scheduleFire] onEventTriggered: " + scheduled.name, e); }
 
-            try { onEventFired?.Invoke(x); }
-            catch (Exception e) { onException?.Invoke("[SOLNOTECScheduler.scheduleFire] onEventFired: " + x.name, e); }
+            try { onEventFired?.Invoke(scheduled); }
+            catch (Exception e) { onException?.Invoke("[SOLNOTECScheduler.scheduleFire] onEventFired: " + scheduled.name, e); }
         }
 
         #endregion // scheduleFire
 
         #region insertSorted (helper)
 
-        static void insertSorted(List<SOLNOTECScheduleEvent> list, SOLNOTECScheduleEvent x)
+        static void insertSorted(List<SOLNOTECScheduleEvent> list, SOLNOTECScheduleEvent scheduled)
         {
             int i = list.Count;
-            while (i > 0 && list[i - 1].datetime > x.datetime) i--;
-            list.Insert(i, x);
+            while (i > 0 && list[i - 1].datetime > scheduled.datetime) i--;
+            list.Insert(i, scheduled);
         }
 
         #endregion // insertSorted
