@@ -22,7 +22,7 @@ namespace SOLNOTEC.SDK.Platform
 			{
 			// Switch
 			Device = device;
-			set_device( device );
+			setDevice( device );
 
 			Base = this;
 			Entity = this;
@@ -94,18 +94,18 @@ namespace SOLNOTEC.SDK.Platform
 			Settings.defAuto = "0";
 
 			// SDK Process and Interface ...
-			set_sdk( new CPLLCSDKDeviceRelay( Base, get_device() ) );
+			setSDK( new CPLLCSDKDeviceRelay( Base, getDevice() ) );
 
 			getSDK().establishAttributes( ApplyConfigurationItems );
 			getSDK().establishProperties();
 			}
 
-		SOLNOTECRelayDevice get_device()
+		SOLNOTECRelayDevice getDevice()
 			{
 			return device;
 			}
 
-		void set_device( SOLNOTECRelayDevice value )
+		void setDevice( SOLNOTECRelayDevice value )
 			{
 			device = value;
 			}
@@ -115,7 +115,7 @@ namespace SOLNOTEC.SDK.Platform
 			return sdk;
 			}
 
-		void set_sdk( CPLLCSDKDeviceRelay value )
+		void setSDK( CPLLCSDKDeviceRelay value )
 			{
 			sdk = value;
 			}
@@ -123,22 +123,22 @@ namespace SOLNOTEC.SDK.Platform
 		public override string ToString()
 			{
 			// Force unique item_id and name syncronization
-			return "Relay:" + get_device().Name;
+			return "Relay:" + getDevice().Name;
 			}
 
 		public override void updateDevice( SOLNOTECBaseDevice device )
 			{
-			onConsole?.Invoke( "updateDevice" + " " + get_device().Name + "->" + "New backing instance" );
+			onConsole?.Invoke( "updateDevice" + " " + getDevice().Name + "->" + "New backing instance" );
 
-			set_device( (SOLNOTECRelayDevice)device );
+			setDevice( (SOLNOTECRelayDevice)device );
 			}
 
 		public override void Link()
 			{
-			onConsole?.Invoke( $"{_module}.Link: {get_device().Name} [isTesting:{isTesting}]" );
+			onConsole?.Invoke( $"{_module}.Link: {getDevice().Name} [isTesting:{isTesting}]" );
 
 			// Sync Name
-			_name = get_device().Name;
+			_name = getDevice().Name;
 
 			// debug setup
 			getSDK().onConsole = toConsole;
@@ -151,7 +151,7 @@ namespace SOLNOTEC.SDK.Platform
 
 		protected override ConfigurationItemErrors ApplyConfigurationItems( DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values )
 			{
-			onConsole?.Invoke( $"{_module}.ApplyConfigurationItems: [{get_device().Name}] {action} > {stepId}" );
+			onConsole?.Invoke( $"{_module}.ApplyConfigurationItems: [{getDevice().Name}] {action} > {stepId}" );
 
 			if( stepId == IOController.getAlerts() )
 				// Ignore Alerts
@@ -173,8 +173,8 @@ namespace SOLNOTEC.SDK.Platform
 
 				onEnd();
 
-				if( get_device().hasPolling )
-					get_device().pollingUpdate();
+				if( getDevice().hasPolling )
+					getDevice().pollingUpdate();
 				}
 
 			return handleApplyConfigurationItemsReturn();
