@@ -289,8 +289,8 @@ namespace SOLNOTEC.SDK.Device
                 owner.Actions["TUNE_COLOR_LIGHT"].AddParameter<double>(Definitions.Action.ATTR_SAT, null, attr_SAT, null, true, true);
             }
             owner.Actions["TUNE_COLOR_LIGHT"].AddParameter<double>(Definitions.Action.ATTR_INT, null, attr_INT, null, true, true);
-            if (device.isCCT) owner.Actions["TUNE_COLOR_LIGHT"].AddParameter<long>(Definitions.Action.ATTR_TEMP, ATTR_TEMP, null, null, true,true, attr_TEMP);
-            owner.Actions["TUNE_COLOR_LIGHT"].AddParameter<long>(Definitions.Action.ATTR_RAMPRATE, null, null, null, true, true, ATTR_RAMPRATE);
+            if (device.isCCT) owner.Actions["TUNE_COLOR_LIGHT"].AddParameter<long>(Definitions.Action.ATTR_TEMP, ATTR_TEMP, null, null, true,true, UNITS_KELVIN);
+            owner.Actions["TUNE_COLOR_LIGHT"].AddParameter<long>(Definitions.Action.ATTR_RAMPRATE, null, null, null, true, true, UNITS_MS);
             owner.Actions["TUNE_COLOR_LIGHT"].Create();
             owner.Actions["TUNE_COLOR_LIGHT"].onExecuted += UPDATE_TUNECOLOR;
         }
@@ -307,13 +307,13 @@ namespace SOLNOTEC.SDK.Device
 
             owner.Actions["MIX_COLOR"] = new SOLNOTECAction(owner, "MIX_COLOR");
             owner.Actions["MIX_COLOR"].AddParameter<double>(ATTR_LEVEL, null, attr_SAT, null, false, false);
-            owner.Actions["MIX_COLOR"].AddParameter<long>(Definitions.Action.ATTR_RAMPRATE, null, null, null, true, true, ATTR_RAMPRATE);
+            owner.Actions["MIX_COLOR"].AddParameter<long>(Definitions.Action.ATTR_RAMPRATE, null, null, null, true, true, UNITS_MS);
             owner.Actions["MIX_COLOR"].Create();
             owner.Actions["MIX_COLOR"].onExecuted += MIX_COLOR;
 
             owner.Actions["TUNE_COLOR"] = new SOLNOTECAction(owner, "TUNE_COLOR");
             owner.Actions["TUNE_COLOR"].AddParameter<double>(ATTR_LEVEL, null, attr_HUE, null, false, false);
-            owner.Actions["TUNE_COLOR"].AddParameter<long>(Definitions.Action.ATTR_RAMPRATE, null, null, null, true, true, ATTR_RAMPRATE);
+            owner.Actions["TUNE_COLOR"].AddParameter<long>(Definitions.Action.ATTR_RAMPRATE, null, null, null, true, true, UNITS_MS);
             owner.Actions["TUNE_COLOR"].Create();
             owner.Actions["TUNE_COLOR"].onExecuted += TUNE_COLOR;
         }
@@ -326,7 +326,7 @@ namespace SOLNOTEC.SDK.Device
             owner.Properties["ATTR_LT_TUNE"] = new SOLNOTECProperty<LevelTransition>(owner, "ATTR_LT_TUNE");
             owner.Actions["TUNE_UP"] = new SOLNOTECAction(owner, "TUNE_UP");
             owner.Actions["TUNE_UP"].AddParameter<double>(ATTR_LEVEL, null, attr_INT, null, false, false);
-            owner.Actions["TUNE_UP"].AddParameter<long>(Definitions.Action.ATTR_RAMPRATE, null, null, null, true, true, ATTR_RAMPRATE);
+            owner.Actions["TUNE_UP"].AddParameter<long>(Definitions.Action.ATTR_RAMPRATE, null, null, null, true, true, UNITS_MS);
             owner.Actions["TUNE_UP"].Create();
             owner.Actions["TUNE_UP"].onExecuted += TUNE_TUNE;
             owner.Actions[ACTION_RUNUPDOWN] = new SOLNOTECAction(owner, ACTION_RUNUPDOWN);
@@ -615,14 +615,14 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke($"CPLLCSDKDeviceLight: {device.Name} establishTemp");
             _attr_TEMPScale = new DriverEntityValueRange((long)device.cct.min, (long)device.cct.max, 100);
-            owner.Properties[ATTR_TEMP] = new SOLNOTECProperty<DriverEntityValueRange>(owner, ATTR_TEMP, null, null, attr_TEMP)
+            owner.Properties[ATTR_TEMP] = new SOLNOTECProperty<DriverEntityValueRange>(owner, ATTR_TEMP, null, null, UNITS_KELVIN)
             { Value = _attr_TEMPScale };
-            owner.Properties["STATUS_TEMP"] = new SOLNOTECProperty<long>(owner, "STATUS_TEMP", ATTR_TEMP, null, attr_TEMP);
+            owner.Properties["STATUS_TEMP"] = new SOLNOTECProperty<long>(owner, "STATUS_TEMP", ATTR_TEMP, null, UNITS_KELVIN);
             owner.Properties["ATTR_LT_TEMP"] = new SOLNOTECProperty<LevelTransition>(owner, "ATTR_LT_TEMP");
 
             owner.Actions["TUNE_TEMP"] = new SOLNOTECAction(owner, "TUNE_TEMP");
-            owner.Actions["TUNE_TEMP"].AddParameter<long>(ATTR_LEVEL, ATTR_TEMP, null, null, false, false, attr_TEMP);
-            owner.Actions["TUNE_TEMP"].AddParameter<long>(Definitions.Action.ATTR_RAMPRATE, null, null, null, true, true, ATTR_RAMPRATE);
+            owner.Actions["TUNE_TEMP"].AddParameter<long>(ATTR_LEVEL, ATTR_TEMP, null, null, false, false, UNITS_KELVIN);
+            owner.Actions["TUNE_TEMP"].AddParameter<long>(Definitions.Action.ATTR_RAMPRATE, null, null, null, true, true, UNITS_MS);
             owner.Actions["TUNE_TEMP"].Create();
             owner.Actions["TUNE_TEMP"].onExecuted += TUNE_TEMP;
             owner.Actions[ACTION_RUNTEMPUPDOWN] = new SOLNOTECAction(owner, ACTION_RUNTEMPUPDOWN);

@@ -13,8 +13,8 @@ namespace SOLNOTEC.SDK.Device
         private const string attr_INT = "attr_INT";
 
         // units
-        private const string ATTR_RAMPRATE = "ms";
-        private const string attr_TEMP = "K";
+        private const string UNITS_MS = "ms";
+        private const string UNITS_KELVIN = "K";
 
         // action names
         private const string ACTIONLIGHTSUBCAT_ON = "ON";
