@@ -132,7 +132,7 @@ namespace SOLNOTEC.SDK.Device
             }
         }
 
-        private void startRamp(string property, double value, long? rate, double? _startingValue)
+        private void startRamp(string property, double value, long? rate, double? startingValue)
         {
             onConsole?.Invoke($"{TraceGuid.id} - LIGHT: startRamp -- {device.Name} - prop: {property}, value: {value}, rate: {SOLNOTECAction.getLongDisplay(rate)}");
             if (!owner.Properties.ContainsKey(property)) return;
@@ -141,7 +141,7 @@ namespace SOLNOTEC.SDK.Device
 
             if (!(rate > 0)) return;
 
-            (owner.Properties[property] as SOLNOTECProperty<LevelTransition>).Value = new LevelTransition(value, rate.Value, _startingValue);
+            (owner.Properties[property] as SOLNOTECProperty<LevelTransition>).Value = new LevelTransition(value, rate.Value, startingValue);
 
             lock (_timers)
             {
