@@ -43,8 +43,3 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel.Helper
 {
 	internal static class NamespaceAnchor { }
 }
-
-namespace Crestron_Newtonsoft.ThirdParty.Newtonsoft_Updated.Newtonsoft.Json
-{
-	internal static class NamespaceAnchor { }
-}

@@ -5,7 +5,6 @@ using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.SDK.JoinMap;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
-using Crestron_Newtonsoft.ThirdParty.Newtonsoft_Updated.Newtonsoft.Json;
 
 namespace SOLNOTEC.SDK.Device
 {
