@@ -173,7 +173,7 @@ namespace SOLNOTEC.Tests
 
 			Run(paired, "TUNE_UP", ("level", 0.995));
 			Run(paired, "RUNUPDOWN", ("commandFunction", "Held"));
-			System.Threading.Thread.Sleep(700);
+			System.Threading.SpinWait.SpinUntil(() => light.Calls.Contains("level 1"), 5000);
 			Run(paired, "RUNUPDOWN", ("commandFunction", "Finish"));
 			Assert.Equal(new[] { "level 0.995", "level 1" }, Take(light.Calls));
 		}
