@@ -141,6 +141,7 @@ namespace SOLNOTEC.Tests
 					catch (IOException) { }
 					catch (SocketException) { break; }
 					catch (ObjectDisposedException) { break; }
+					catch (InvalidOperationException) { break; }
 				}
 			}) { IsBackground = true }.Start();
 			try
